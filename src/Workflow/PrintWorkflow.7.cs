@@ -1,0 +1,45 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using Zennenex.Product;
+namespace Zennenex.Services.Workflow
+{
+    /// <summary>
+    /// 印刷过程工作流
+    /// </summary>
+    public partial class PrintWorkflow : ServiceBase
+    {
+        public event Action<ITableConfiguration, string> TableStepState;
+
+        #region methods
+
+        /// <summary>
+        /// 更新对象的序列时间
+        /// </summary>
+        private void UpdateSeqTime(Dictionary<string, TimeSpan> dic, string addstr, Stopwatch sw)
+        {
+            // Stopped while recording so the stored time is fixed, then restarted so timing goes
+            // on across steps.
+            sw.Stop();
+
+            // A repeated step name gets the current time appended so Add doesn't throw on a
+            // duplicate key; a third repeat within the same second would still collide.
+            if (dic.ContainsKey(addstr))
+                addstr += DateTime.Now.ToString("HH:mm:ss");
+            dic.Add(addstr, sw.Elapsed);
+            sw.Start();
+        }
+
+        #endregion
+
+        #region event handlers
+        public event EventHandler JobFoolProofEventHandler;
+        #endregion
+
+        public event Action UpdateAlreadyPrinted;
+        #region PhotoModeChange
+        public event PrintWorkflow.dele_PhotoModeChange Event_PhotoModeChange;
+        #endregion
+        public event EventHandler EnableStopButton;
+    }
+}
