@@ -1,0 +1,16 @@
+using System;
+
+namespace Zennenex.Plugin.Common.Plugins.Cameras.Align
+{
+    /// <summary>A light source reports its accumulated on-time.</summary>
+    public class UsedTimeUpdateEventArgs : EventArgs
+    {
+        public UsedTimeUpdateEventArgs(double usedTime)
+        {
+            UsedTime = usedTime;
+        }
+
+        /// <summary>Accumulated on-time in hours.</summary>
+        public double UsedTime { get; }
+    }
+}

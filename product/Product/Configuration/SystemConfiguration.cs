@@ -1,0 +1,69 @@
+using System;
+using Newtonsoft.Json;
+using Zennenex.Entities.ZennenexExposure;
+
+namespace Zennenex.Product.Configuration
+{
+    /// <summary>Machine-wide settings, read from configs/system.json on first use.</summary>
+    public class SystemConfiguration
+    {
+        private static readonly Lazy<SystemConfiguration> _instance = new Lazy<SystemConfiguration>(() => SettingsFile.Load<SystemConfiguration>("system.json"));
+
+        public static SystemConfiguration Instance => _instance.Value;
+
+        private CalibMode _calibmode;
+
+        /// <summary>Raised after Calibmode has changed to another value.</summary>
+        public event EventHandler CalibModeChangeEventHandler;
+
+        [JsonProperty]
+        public string MachineName { get; private set; }
+
+        [JsonProperty]
+        public CalibMode Calibmode
+        {
+            get => _calibmode;
+            set
+            {
+                if (_calibmode == value) return;
+                _calibmode = value;
+                CalibModeChangeEventHandler?.Invoke(this, EventArgs.Empty);
+            }
+        }
+
+        [JsonProperty]
+        public RunMode RunMode { get; set; }
+
+        [JsonProperty]
+        public ExposureXPos ExposureXPos { get; private set; }
+
+        /// <summary>Pause between boards in continuous loop mode, in seconds.</summary>
+        [JsonProperty]
+        public double Boardtime { get; private set; }
+
+        [JsonProperty]
+        public bool DoorEnable { get; private set; }
+
+        [JsonProperty]
+        public bool PowerOnCheck { get; private set; }
+
+        /// <summary>Hours between automatic calibrations; below 0.001 none run.</summary>
+        [JsonProperty]
+        public double AutoCalibrationInterval { get; private set; }
+
+        /// <summary>Minutes the blower may stay disconnected before the alarm.</summary>
+        [JsonProperty]
+        public double BlowingDisconnectDuration { get; private set; }
+
+        [JsonProperty]
+        public double ScaleMeasureNumber { get; private set; }
+
+        /// <summary>Start of the day shift; the night shift begins 12 hours later.</summary>
+        [JsonProperty]
+        public DateTime ShiftTime { get; private set; }
+
+        /// <summary>Idle minutes after which a new production record starts; negative disables.</summary>
+        [JsonProperty]
+        public int DurationIdeTime { get; private set; }
+    }
+}

@@ -1,0 +1,40 @@
+using System;
+using System.Linq;
+using Zennenex.Plugin.Common.Plugins.Motion;
+using Zennenex.Product.Plugin;
+using Zennenex.Stubs.Devices;
+
+namespace Zennenex.Start
+{
+    /// <summary>
+    /// The sim command: the inputs that the real machine gets from the world, given to the device
+    /// stand-ins.
+    /// </summary>
+    public partial class Shell
+    {
+        private void Sim(string[] args)
+        {
+            switch (Arg(args, 0, "input").ToLowerInvariant())
+            {
+                case "servo":
+                    // sim servo <axis> on|off: the drive of an axis is enabled or drops out.
+                    var axis = Find(PluginHelper.QueryPlugins<IMotionController>().SelectMany(c => c.Axes), a => a.Name, Arg(args, 1, "axis"), "axis");
+                    ((StubAxis)axis).SetServo(OnOff(args, 2));
+                    _out.WriteLine("axis {0} servo {1}", axis.Name, ((StubAxis)axis).ServoOn ? "on" : "off");
+                    break;
+                default:
+                    throw new ArgumentException(string.Format("unknown sim input '{0}'", args[0]));
+            }
+        }
+
+        private static bool OnOff(string[] args, int index)
+        {
+            var value = Arg(args, index, "on|off").ToLowerInvariant();
+            if (value != "on" && value != "off")
+            {
+                throw new ArgumentException(string.Format("'{0}' is not on or off", args[index]));
+            }
+            return value == "on";
+        }
+    }
+}

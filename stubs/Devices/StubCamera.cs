@@ -1,0 +1,221 @@
+// Stands in for an alignment camera (industrial area-scan camera with its lightings and a
+// hardware trigger input wired to the pulse output of one axis). It grabs 8-bit grey frames of
+// what lies under it; in trigger mode it grabs one frame per pulse of its trigger axis, in
+// free-running mode one frame every FramePeriodMs.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
+using Zennenex.Kernal.Camera;
+using Zennenex.Kernal.Logs;
+using Zennenex.Kernal.Thread;
+using Zennenex.Plugin.Common.Plugins.Camera;
+using Zennenex.Plugin.Common.Plugins.Motion;
+using Zennenex.Product.Plugin;
+
+namespace Zennenex.Stubs.Devices
+{
+    public class StubCamera : ICamera
+    {
+        /// <summary>A round mark seen by the camera: centre and radius in pixels, grey level 0..255.</summary>
+        public class SceneMark
+        {
+            public double X { get; set; }
+
+            public double Y { get; set; }
+
+            public double Radius { get; set; }
+
+            public byte Level { get; set; }
+        }
+
+        private readonly object _sync = new object();
+        private BlockingCollection<int> _grabs;
+        private System.Threading.Thread _worker;
+
+        #region settings
+
+        public string Name { get; set; }
+
+        public bool Enable { get; set; }
+
+        public int FrameWidth { get; set; } = 2448;
+
+        public int FrameHeight { get; set; } = 2048;
+
+        /// <summary>µm.</summary>
+        public double PixelSize { get; set; } = 3.45;
+
+        public List<LightingType> Lightings { get; set; } = new List<LightingType>();
+
+        public double ExposureTime { get; set; }
+
+        /// <summary>The axis whose pulses reach the camera's trigger input; empty when none is wired.</summary>
+        public string TriggerAxis { get; set; } = string.Empty;
+
+        /// <summary>Grey level of the empty table under the lighting.</summary>
+        public byte Background { get; set; } = 200;
+
+        /// <summary>Frame interval when free running, ms.</summary>
+        public int FramePeriodMs { get; set; } = 100;
+
+        #endregion
+
+        [JsonIgnore]
+        public bool Initialized { get; private set; }
+
+        [JsonIgnore]
+        public bool TriggerMode { get; set; }
+
+        [JsonIgnore]
+        public bool Snapping { get; private set; }
+
+        [JsonIgnore]
+        public int GrabCount { get; private set; }
+
+        public event Action<ICamera, CameraImageData> ImageReceived;
+
+        public void Initialize()
+        {
+            if (FrameWidth <= 0 || FrameHeight <= 0 || PixelSize <= 0)
+                throw new InvalidOperationException(Name + ": frame size and pixel size must be positive");
+            foreach (var trigger in PluginHelper.QueryPlugins<StubPulseTrigger>())
+                trigger.PulseFired += OnPulse;
+            Initialized = true;
+        }
+
+        #region grabbing
+
+        public CameraImageData GetCurrentImage(LightingType lighting)
+        {
+            CheckLighting(lighting);
+            return Grab();
+        }
+
+        public ZennenexHandle StartSnap(LightingType lighting)
+        {
+            return ZennenexHandle.StartNew(() =>
+            {
+                CheckLighting(lighting);
+                lock (_sync)
+                {
+                    if (Snapping)
+                        throw new InvalidOperationException(Name + " is already snapping");
+                    GrabCount = 0;
+                    _grabs = new BlockingCollection<int>();
+                    var grabs = _grabs;
+                    var freeRunning = !TriggerMode;
+                    _worker = new System.Threading.Thread(() => SnapLoop(grabs, freeRunning)) { IsBackground = true, Name = Name + " snap" };
+                    Snapping = true;
+                    _worker.Start();
+                }
+            }, Name + " StartSnap");
+        }
+
+        public ZennenexHandle StopSnap()
+        {
+            return ZennenexHandle.StartNew(() =>
+            {
+                System.Threading.Thread worker;
+                lock (_sync)
+                {
+                    if (!Snapping)
+                        return;
+                    Snapping = false;
+                    _grabs.CompleteAdding();
+                    worker = _worker;
+                }
+                // Frames already triggered are still delivered before the snap ends.
+                worker.Join();
+            }, Name + " StopSnap");
+        }
+
+        private void OnPulse(StubPulseTrigger trigger, IAxis axis, double position)
+        {
+            lock (_sync)
+            {
+                if (Snapping && TriggerMode && axis.Name == TriggerAxis)
+                    _grabs.Add(0);
+            }
+        }
+
+        private void SnapLoop(BlockingCollection<int> grabs, bool freeRunning)
+        {
+            while (true)
+            {
+                if (freeRunning)
+                {
+                    if (grabs.IsAddingCompleted)
+                        return;
+                    System.Threading.Thread.Sleep(FramePeriodMs);
+                }
+                else if (!grabs.TryTake(out _, -1))
+                {
+                    return;
+                }
+                var image = Grab();
+                try
+                {
+                    ImageReceived?.Invoke(this, image);
+                }
+                catch (Exception ex)
+                {
+                    Log.Error(this, Name + " image handler failed", ex);
+                }
+                // The count goes up once the frame is handed over, so a handler sees the index of its frame.
+                GrabCount++;
+            }
+        }
+
+        private void CheckLighting(LightingType lighting)
+        {
+            if (!Initialized)
+                throw new InvalidOperationException(Name + " is not initialized");
+            if (Lightings.Count > 0 && !Lightings.Contains(lighting))
+                throw new ArgumentException(Name + " has no lighting " + lighting);
+        }
+
+        #endregion
+
+        #region image
+
+        private CameraImageData Grab()
+        {
+            return RenderFrame(MarksUnderCamera());
+        }
+
+        /// <summary>The marks of what lies under the camera, in frame pixels. The table is empty for now.</summary>
+        private IEnumerable<SceneMark> MarksUnderCamera()
+        {
+            return Enumerable.Empty<SceneMark>();
+        }
+
+        /// <summary>Draws a frame: the table background with the given marks on it.</summary>
+        private CameraImageData RenderFrame(IEnumerable<SceneMark> marks)
+        {
+            var pixels = new byte[FrameWidth * FrameHeight];
+            for (var i = 0; i < pixels.Length; i++)
+                pixels[i] = Background;
+            foreach (var mark in marks)
+            {
+                var r2 = mark.Radius * mark.Radius;
+                var y0 = Math.Max(0, (int)Math.Floor(mark.Y - mark.Radius));
+                var y1 = Math.Min(FrameHeight - 1, (int)Math.Ceiling(mark.Y + mark.Radius));
+                var x0 = Math.Max(0, (int)Math.Floor(mark.X - mark.Radius));
+                var x1 = Math.Min(FrameWidth - 1, (int)Math.Ceiling(mark.X + mark.Radius));
+                for (var y = y0; y <= y1; y++)
+                {
+                    for (var x = x0; x <= x1; x++)
+                    {
+                        if ((x - mark.X) * (x - mark.X) + (y - mark.Y) * (y - mark.Y) <= r2)
+                            pixels[y * FrameWidth + x] = mark.Level;
+                    }
+                }
+            }
+            return new CameraImageData(FrameWidth, FrameHeight, pixels);
+        }
+
+        #endregion
+    }
+}

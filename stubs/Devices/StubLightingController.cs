@@ -1,0 +1,29 @@
+// Stand-in for the controller of the alignment cameras' lightings (own serial controller, or
+// PLC outputs shared by the tables).
+using System.Collections.Generic;
+using Newtonsoft.Json;
+using Zennenex.Kernal.Camera;
+using Zennenex.Plugin.Common.Plugins.Electrolic.Lighting;
+
+namespace Zennenex.Stubs.Devices
+{
+    public class StubLightingController : ILightingController
+    {
+        public string Name { get; set; }
+
+        public bool Enable { get; set; }
+
+        public bool Initialized { get; private set; }
+
+        public void Initialize()
+        {
+            Initialized = true;
+        }
+
+        [JsonProperty]
+        public ControllerType controllerType { get; private set; }
+
+        [JsonProperty]
+        public List<LightingType> Lightings { get; private set; }
+    }
+}

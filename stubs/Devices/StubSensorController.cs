@@ -1,0 +1,90 @@
+// Stand-in for the environment sensor controller (room temperature and humidity, chiller water,
+// control room, vacuum gauges of the tables). Readings come from the start program's
+// `sim sensor ...` command.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json;
+using Zennenex.Entities.Enums;
+using Zennenex.Plugin.Common.Plugins.Electrolic.Sensor;
+
+namespace Zennenex.Stubs.Devices
+{
+    public class StubSensorController : ISensorController
+    {
+        /// <summary>One sensor; its reading is NaN (status Error) until it has one.</summary>
+        public class StubSensorInfo : ISensorInfo
+        {
+            [JsonProperty]
+            public int ID { get; private set; }
+
+            [JsonProperty]
+            public string Name { get; private set; }
+
+            [JsonProperty]
+            public SensorType SensorType { get; private set; }
+
+            [JsonProperty]
+            public string PlatformName { get; private set; } = string.Empty;
+
+            [JsonProperty]
+            public double Value { get; internal set; } = double.NaN;
+
+            [JsonIgnore]
+            public SensorStatus SensorStatus => double.IsNaN(Value) ? SensorStatus.Error : SensorStatus.Normal;
+
+            [JsonProperty]
+            public double PositiveLimit { get; private set; }
+
+            [JsonProperty]
+            public double NegativeLimit { get; private set; }
+
+            public double Refresh()
+            {
+                return Value;
+            }
+        }
+
+        [JsonProperty("Sensors")]
+        private List<StubSensorInfo> _sensors = new List<StubSensorInfo>();
+
+        #region IPlugin
+
+        public string Name { get; set; }
+
+        public bool Enable { get; set; }
+
+        public bool Initialized { get; private set; }
+
+        public void Initialize()
+        {
+            if (_sensors.GroupBy(s => s.ID).Any(g => g.Count() > 1) || _sensors.GroupBy(s => s.Name).Any(g => g.Count() > 1))
+                throw new InvalidDataException("sensor IDs and names must be unique");
+            Initialized = true;
+        }
+
+        #endregion
+
+        #region ISensorController
+
+        [JsonIgnore]
+        public List<ISensorInfo> Sensors => _sensors.Count == 0 ? null : _sensors.ConvertAll(s => (ISensorInfo)s);
+
+        public event EventHandler<SensorControllerValueUpdatedEventArgs> SensorControllerValueUpdated;
+
+        #endregion
+
+        #region Sim inputs
+
+        /// <summary>A new reading of the named sensor (NaN = no valid reading); raises SensorControllerValueUpdated.</summary>
+        public void SetValue(string sensorName, double value)
+        {
+            var sensor = _sensors.FirstOrDefault(s => s.Name == sensorName) ?? throw new ArgumentException("no sensor " + sensorName);
+            sensor.Value = value;
+            SensorControllerValueUpdated?.Invoke(this, new SensorControllerValueUpdatedEventArgs(new List<ISensorInfo> { sensor }));
+        }
+
+        #endregion
+    }
+}

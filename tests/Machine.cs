@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+using Zennenex.Product;
+using Zennenex.Product.Configuration;
+using Zennenex.Start;
+
+namespace Zennenex.Tests
+{
+    /// <summary>
+    /// The machine as the start program builds it: settings, plugins and tables, started once for
+    /// every test of the collection, with the shell's output captured.
+    /// </summary>
+    public class MachineFixture
+    {
+        private readonly StringWriter _output = new StringWriter();
+
+        public MachineFixture()
+        {
+            Shell = new Shell(TextWriter.Synchronized(_output));
+            Shell.Start();
+        }
+
+        public Shell Shell { get; }
+
+        /// <summary>Runs one command line and returns what it printed.</summary>
+        public string Run(string line)
+        {
+            lock (_output)
+            {
+                var sb = _output.GetStringBuilder();
+                var start = sb.Length;
+                Assert.True(Shell.Execute(line));
+                return sb.ToString(start, sb.Length - start);
+            }
+        }
+
+        public ITableConfiguration Table(string name)
+        {
+            return TableManager.Instance.Tables.Single(t => t.Name == name);
+        }
+    }
+
+    [CollectionDefinition("machine")]
+    public class MachineCollection : ICollectionFixture<MachineFixture>
+    {
+    }
+}
