@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Zennenex.MsgQueue;
 using Zennenex.Plugin.Common.Plugins.Motion;
 using Zennenex.Product.Plugin;
 using Zennenex.Stubs.Devices;
@@ -21,6 +22,11 @@ namespace Zennenex.Start
                     var axis = Find(PluginHelper.QueryPlugins<IMotionController>().SelectMany(c => c.Axes), a => a.Name, Arg(args, 1, "axis"), "axis");
                     ((StubAxis)axis).SetServo(OnOff(args, 2));
                     _out.WriteLine("axis {0} servo {1}", axis.Name, ((StubAxis)axis).ServoOn ? "on" : "off");
+                    break;
+                case "mq":
+                    // sim mq <topic> <text>: a message arrives from the factory's message queue.
+                    var topic = (TopicName)Enum.Parse(typeof(TopicName), Arg(args, 1, "topic"), true);
+                    MQTT.Instance.Deliver(topic, string.Join(" ", args.Skip(2)));
                     break;
                 default:
                     throw new ArgumentException(string.Format("unknown sim input '{0}'", args[0]));

@@ -4,11 +4,15 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using Zennenex.Kernal._2D;
+using Zennenex.Kernal.Messages;
 using Zennenex.Kernal.Utity;
+using Zennenex.MsgQueue;
 using Zennenex.Product;
+using Zennenex.Product.Alarm;
 using Zennenex.Product.Configuration;
 using Zennenex.Product.Plugin;
 using Zennenex.Services.Coordinates;
+using Zennenex.Services.Job;
 
 namespace Zennenex.Start
 {
@@ -30,6 +34,13 @@ namespace Zennenex.Start
                 { "move", Move },
                 { "convert", Convert },
                 { "sim", Sim },
+                { "jobs", Jobs },
+                { "load", Load },
+                { "unload", Unload },
+                { "reprint", Reprint },
+                { "edit", Edit },
+                { "refresh", Refresh },
+                { "alarms", Alarms },
             };
         }
 
@@ -46,6 +57,22 @@ namespace Zennenex.Start
             var running = PluginHelper.InitializePlugins();
             _out.WriteLine("plugins running: {0}", running);
             _out.WriteLine("coordinates: {0}, tables: {1}", CoorManager.Instance.Coordinates.Count, TableManager.Instance.Tables.Count);
+            PrintEvents();
+            // The main window's job lists.
+            _out.WriteLine("jobs ready: {0}", JobProviderService.Instance.viewModelReadToPrint.Jobs.Count);
+        }
+
+        /// <summary>
+        /// Prints the events the services raise: alarms, messages, what is published to the
+        /// factory's message queue.
+        /// </summary>
+        private void PrintEvents()
+        {
+            AlarmHelper.Instance.AlarmAdded += (s, e) => _out.WriteLine("alarm {0} [{1}] {2}", e.ID, e.AlarmLevel, e.Message);
+            AlarmHelper.Instance.AlarmRemoved += (s, e) => _out.WriteLine("alarm {0} cleared", e.ID);
+            MessageManager.MessageShown += (s, e) => _out.WriteLine("message [{0}] {1}", e.Level, e.Message);
+            MQTT.Instance.MessagePublished += (topic, text) => _out.WriteLine("mq publish {0}: {1}", topic, text);
+            JobProviderService.Instance.CurrentJobLoaded += (s, e) => _out.WriteLine("job loaded: {0}", JobProviderService.Instance.CurrentJob?.Name ?? "none");
         }
 
         public void Stop()

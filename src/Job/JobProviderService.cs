@@ -78,7 +78,7 @@ namespace Zennenex.Services.Job
         /// <summary>
         ///     分区信息
         /// </summary>
-        public IDictionary<LayerSide, IEnumerable<ValueTuple<int /*index*/, RectD /*中心点*/>>> Partitions { get; set; }
+        public IDictionary<LayerSide, IEnumerable<(int No /*index*/, RectD R /*中心点*/)>> Partitions { get; set; }
 
         /// <summary>
         ///     当前拼板中的板反索引
@@ -93,7 +93,7 @@ namespace Zennenex.Services.Job
         /// <summary>
         /// 取区域内坐标, 相ex进行板反转
         /// </summary>
-        public IEnumerable<ValueTuple<RectD, DefaultExposurePos>> LocalRegions { get; private set; } = null;
+        public IEnumerable<(RectD R, DefaultExposurePos Pos)> LocalRegions { get; private set; } = null;
 
         /// <summary>
         /// 取区域内坐标
@@ -180,7 +180,7 @@ namespace Zennenex.Services.Job
                     {
                         //取靶点坐标
                         var poss = MarksOutOfGeomRegion.Aggregate("", (m, n) => m + $"({n.CenterX},{n.CenterY})");
-                        var msg = $@"有靶点不在区域内{Environment.NewLine}层名称-{sideLayer.Name}{Environment.NewLine}区域外靶点坐标{poss}{Environment.NewLine}图形区域{GeomRegion}";
+                        var msg = $@"有靶点不在区域内{System.Environment.NewLine}层名称-{sideLayer.Name}{System.Environment.NewLine}区域外靶点坐标{poss}{System.Environment.NewLine}图形区域{GeomRegion}";
                         throw new JobServiceException((uint)0, msg);
                     };
                 }

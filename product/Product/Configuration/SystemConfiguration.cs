@@ -58,9 +58,22 @@ namespace Zennenex.Product.Configuration
         [JsonProperty]
         public double ScaleMeasureNumber { get; private set; }
 
-        /// <summary>Start of the day shift; the night shift begins 12 hours later.</summary>
-        [JsonProperty]
-        public DateTime ShiftTime { get; private set; }
+        [JsonProperty("ShiftTime")]
+        private DateTime _shiftTime;
+
+        /// <summary>
+        /// Start of the current production day's day shift (the configured time of day, today or,
+        /// before that time, yesterday); the night shift begins 12 hours later.
+        /// </summary>
+        [JsonIgnore]
+        public DateTime ShiftTime
+        {
+            get
+            {
+                var start = DateTime.Today + _shiftTime.TimeOfDay;
+                return start > DateTime.Now ? start.AddDays(-1) : start;
+            }
+        }
 
         /// <summary>Idle minutes after which a new production record starts; negative disables.</summary>
         [JsonProperty]

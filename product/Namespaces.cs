@@ -16,3 +16,4 @@ namespace Zennenex.Kernal.Motor { }
 namespace Zennenex.Kernal.MotorControl.Configurations { }
 namespace Zennenex.Kernal.Motors { }
 namespace Zennenex.Kernal._3D.EasyVectorMath { }
+namespace Zennenex.Product.ProduceRecord { }

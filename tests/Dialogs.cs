@@ -1,0 +1,40 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+
+namespace Zennenex.Tests
+{
+    /// <summary>
+    /// Answers the message boxes the code shows (under Xvfb) with the default button, as an
+    /// operator would, while the action runs: `xdotool key Return` every 300 ms.
+    /// </summary>
+    internal static class Dialogs
+    {
+        public static void Answer(Action action)
+        {
+            using (var done = new ManualResetEvent(false))
+            {
+                var answerer = new Thread(() =>
+                {
+                    while (!done.WaitOne(300))
+                    {
+                        using (var p = Process.Start(new ProcessStartInfo("xdotool", "key Return") { UseShellExecute = false }))
+                        {
+                            p.WaitForExit();
+                        }
+                    }
+                }) { IsBackground = true };
+                answerer.Start();
+                try
+                {
+                    action();
+                }
+                finally
+                {
+                    done.Set();
+                    answerer.Join();
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,79 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+using Zennenex.Kernal.Utity;
+using Zennenex.Services;
+using Zennenex.Services.Job;
+
+namespace Zennenex.Tests
+{
+    /// <summary>The services' trace files and the production capacity record.</summary>
+    [Collection("machine")]
+    public class ServiceTests
+    {
+        private readonly MachineFixture _machine;
+
+        public ServiceTests(MachineFixture machine)
+        {
+            _machine = machine;
+        }
+
+        private class ProbeService : ServiceBase
+        {
+            public ProbeService() : base("probe")
+            {
+            }
+
+            public void Write(string table, string text, bool error)
+            {
+                if (error)
+                {
+                    Error(table, "{0}", text);
+                }
+                else
+                {
+                    Info(table, "{0}", text);
+                }
+            }
+        }
+
+        [Fact]
+        public void WritesForAClearedTableWaitForItsNextTraceFile()
+        {
+            var service = new ProbeService();
+            ZennenexContext.Initialize("TraceA", "TraceTable");
+            ZennenexContext.Clear("TraceTable");
+            service.Write("TraceTable", "while cleared", true);
+
+            var name = "TraceB" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            ZennenexContext.Initialize(name, "TraceTable");
+            service.Write("TraceTable", "after reopening", false);
+            ZennenexContext.Clear("TraceTable");
+
+            var file = Directory.GetFiles(Path.Combine(FileSystem.LogsPath, "exposures"), name + "*").Single();
+            var text = File.ReadAllText(file);
+            Assert.True(text.IndexOf("while cleared") >= 0 && text.IndexOf("while cleared") < text.IndexOf("after reopening"), text);
+        }
+
+        [Fact]
+        public void TheCapacityRecordResumesForTheSameJobAndStartsAnewForAnother()
+        {
+            _machine.Run("load DEMO-1S");
+            ZennenexContext.InitializeProduceCapatity();
+            var first = ZennenexContext.ProduceCapacity;
+            ZennenexContext.UpdateProduceCapcitaty(2);
+
+            ZennenexContext.ProduceCapacity = null;
+            ZennenexContext.InitializeProduceCapatity();
+            Assert.Equal(first.Id, ZennenexContext.ProduceCapacity.Id);
+            Assert.Equal(first.Capacitaty, ZennenexContext.ProduceCapacity.Capacitaty);
+
+            _machine.Run("load DEMO-2S");
+            ZennenexContext.InitializeProduceCapatity();
+            Assert.NotEqual(first.Id, ZennenexContext.ProduceCapacity.Id);
+            Assert.Equal("DEMO-2S", ZennenexContext.ProduceCapacity.JobName);
+            Assert.Equal(0, ZennenexContext.ProduceCapacity.Capacitaty);
+        }
+    }
+}
