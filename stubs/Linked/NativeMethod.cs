@@ -12,8 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Reflection.Emit;
-using System.Runtime.InteropServices;
 
 namespace Zennenex.CalibrationLib
 {
@@ -45,7 +43,7 @@ namespace Zennenex.CalibrationLib
         /// </summary>
         public static int VIcalib2_CoordInitReadData(int id, ref byte path)
         {
-            var fileName = _readUtf16(ref path);
+            var fileName = ReadUtf16(ref path);
             Grid grid;
             try
             {
@@ -112,30 +110,13 @@ namespace Zennenex.CalibrationLib
             return grid == null ? NoData : Ok;
         }
 
-        /// <summary>
-        /// Reads the null-terminated UTF-16 string that starts at a byte reference. Built as a
-        /// small IL method that pins the reference while Marshal reads it, so the library needs no
-        /// unsafe code.
-        /// </summary>
-        private delegate string RefByteReader(ref byte first);
-
-        private static readonly RefByteReader _readUtf16 = CreateReader();
-
-        private static RefByteReader CreateReader()
+        /// <summary>Reads the null-terminated UTF-16 string that starts at the referenced byte.</summary>
+        private static unsafe string ReadUtf16(ref byte path)
         {
-            var method = new DynamicMethod("ReadUtf16", typeof(string), new[] { typeof(byte).MakeByRefType() }, typeof(NativeMethod).Module);
-            var il = method.GetILGenerator();
-            var pinned = il.DeclareLocal(typeof(byte).MakeByRefType(), true);
-            il.Emit(OpCodes.Ldarg_0);
-            il.Emit(OpCodes.Stloc, pinned);
-            il.Emit(OpCodes.Ldloc, pinned);
-            il.Emit(OpCodes.Conv_I);
-            il.Emit(OpCodes.Call, typeof(Marshal).GetMethod(nameof(Marshal.PtrToStringUni), new[] { typeof(IntPtr) }));
-            il.Emit(OpCodes.Ldc_I4_0);
-            il.Emit(OpCodes.Conv_U);
-            il.Emit(OpCodes.Stloc, pinned);
-            il.Emit(OpCodes.Ret);
-            return (RefByteReader)method.CreateDelegate(typeof(RefByteReader));
+            fixed (byte* p = &path)
+            {
+                return new string((char*)p);
+            }
         }
 
         private class Grid
