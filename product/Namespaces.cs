@@ -91,3 +91,6 @@ namespace Zennenex.Services.TableLog { }
 namespace Zennenex.Services.UI { }
 namespace Zennenex.Simulation { }
 namespace Zennenex.Utils { }
+namespace Zennenex.Cam.Common.Camera { }
+namespace Zennenex.JobCommonUI.ViewModels.Flow { }
+namespace Zennenex.Plugin.Common.Plugins.MachineVision { }

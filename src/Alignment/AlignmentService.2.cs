@@ -134,7 +134,7 @@ namespace Zennenex.Services.Alignment
             catch (Exception e)
             {
                 Log.Error(this, e.Message);
-                PluginLog.PluginLoggerHelper.StackInfoDetail(this, e);
+                Plugin.Common.Plugins.PluginLog.PluginLoggerHelper.StackInfoDetail(this, e);
 
                 // Every failure here, including a missing context list, surfaces as
                 // AlignmentServiceException with the original as inner exception.
@@ -316,7 +316,7 @@ namespace Zennenex.Services.Alignment
             foreach (var table in TableManager.Instance.Tables)
             {
                 var _bledNames = table.Bleds.Split(',').ToList().Select(c => string.Format("{0}{1}", "B", c));
-                var bledCrs = CalibrationResultHelper.GetResults<BLedLocationCalibration.BledLocationCalibrationResult>().Where(c => _bledNames.Contains(c.BLedName));
+                var bledCrs = CalibrationResultHelper.GetResults<CalibrationLib.BLedLocationCalibration.BledLocationCalibrationResult>().Where(c => _bledNames.Contains(c.BLedName));
                 var dic = new Dictionary<string, PointD>();
                 bledCrs.ForAll(r =>
                 {
@@ -370,9 +370,9 @@ namespace Zennenex.Services.Alignment
             // The online suffix is added only in online normal mode with an online PLC and
             // alignment needed, and not for a bottom-inner job on layer side 0.
             if (OnlineConfiguration.Instance.OnlineMode && plcController.PlcLocation == Zennenex.Plugin.Common.Plugins.PLC.PlcLocation.Online &&
-               SystemConfiguration.Instance.RunMode == ZennenexExposure.RunMode.Normal &&
+               SystemConfiguration.Instance.RunMode == Entities.ZennenexExposure.RunMode.Normal &&
                JobProviderService.Instance.NeedAlignment &&
-               (JobProviderService.Instance.CurrentJob.JobType != ZennenexJob.JobType.BottomInner || !(table.CurrentLayserSide == 0)))
+               (JobProviderService.Instance.CurrentJob.JobType != Entities.ZennenexJob.JobType.BottomInner || !(table.CurrentLayserSide == 0)))
             {
                 var upName = ZennenexContext.Get<string>(table.Name, "UpTableName");
                 // The suffix is built from the side of the upper table and then the side of this

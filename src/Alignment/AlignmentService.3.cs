@@ -128,7 +128,7 @@ namespace Zennenex.Services.Alignment
                     }
                     else
                     {
-                        if (JobProviderService.Instance.NeedAlignment && JobProviderService.Instance.CurrentJob.JobType == ZennenexJob.JobType.Plan)
+                        if (JobProviderService.Instance.NeedAlignment && JobProviderService.Instance.CurrentJob.JobType == Entities.ZennenexJob.JobType.Plan)
                         {
                             var frist = markPositions.First().IdealWorldPosition;
                             var last = markPositions.Last().IdealWorldPosition;
@@ -145,13 +145,13 @@ namespace Zennenex.Services.Alignment
                         {
                             switch (JobProviderService.Instance.CurrentJob.RegistrationScaleMode)
                             {
-                                case ZennenexJob.ScaleMode.Similarity:
+                                case Entities.ZennenexJob.ScaleMode.Similarity:
                                     return CalculateSimilarityScaleResult(platform.Name, markPositions, false);
-                                case ZennenexJob.ScaleMode.NonLinear:
+                                case Entities.ZennenexJob.ScaleMode.NonLinear:
                                     return CalculateNonLinearScaleResult(markPositions, false);
-                                case ZennenexJob.ScaleMode.Linear:
+                                case Entities.ZennenexJob.ScaleMode.Linear:
                                     return CalculateLinearScaleResult(markPositions, false);
-                                case ZennenexJob.ScaleMode.Off:
+                                case Entities.ZennenexJob.ScaleMode.Off:
                                     return null;
                                 default:
                                     return CalculateLinearScaleResult(markPositions, false);
@@ -178,7 +178,7 @@ namespace Zennenex.Services.Alignment
                     // SplitAreaNum is 1-based and the partition index is 0-based, so partition 0
                     // takes marks from area 1. Other job types give every partition the same full
                     // set of matched marks.
-                    if (JobProviderService.Instance.CurrentJob.JobType == ZennenexJob.JobType.Scale)
+                    if (JobProviderService.Instance.CurrentJob.JobType == Entities.ZennenexJob.JobType.Scale)
                         markPositions = tuppleMark.Value.Where(mark => mark.MarkInfo.SplitAreaNum == (part.Item1 + 1) && mark.Matched).ToList();
                     
                     else
@@ -192,7 +192,7 @@ namespace Zennenex.Services.Alignment
                         return null;
                     }
 
-                    if (JobProviderService.Instance.NeedAlignment && JobProviderService.Instance.CurrentJob.JobType == ZennenexJob.JobType.Plan)
+                    if (JobProviderService.Instance.NeedAlignment && JobProviderService.Instance.CurrentJob.JobType == Entities.ZennenexJob.JobType.Plan)
                     {
                         Matrix innerMx = new Matrix();
                         var frist = markPositions.First().IdealWorldPosition;
@@ -232,13 +232,13 @@ namespace Zennenex.Services.Alignment
                         // result.
                         switch (JobProviderService.Instance.CurrentJob.RegistrationScaleMode)
                         {
-                            case ZennenexJob.ScaleMode.NonLinear:
+                            case Entities.ZennenexJob.ScaleMode.NonLinear:
                                 innerMx = CalculateNonLinearScaleResult(markPositions,false);
                                 break;
-                            case ZennenexJob.ScaleMode.Linear:
+                            case Entities.ZennenexJob.ScaleMode.Linear:
                                 innerMx = CalculateLinearScaleResult(markPositions,false);
                                 break;
-                            case ZennenexJob.ScaleMode.Similarity:
+                            case Entities.ZennenexJob.ScaleMode.Similarity:
                                 innerMx = CalculateSimilarityScaleResult(platform.Name, markPositions, false);
                                 break;
                             default:
@@ -279,7 +279,7 @@ namespace Zennenex.Services.Alignment
 
         public Matrix CalculateAlignemt_b(ITableConfiguration table, Matrix _matrix, IList<PointD> camPos, IList<PointD> idealPos, IList<PointD> regionPos)
         {
-            if (JobProviderService.Instance.NeedAlignment && JobProviderService.Instance.CurrentJob.JobType == ZennenexJob.JobType.Plan)
+            if (JobProviderService.Instance.NeedAlignment && JobProviderService.Instance.CurrentJob.JobType == Entities.ZennenexJob.JobType.Plan)
             {
                 // The plan branch needs at least two region points and does no count check of its
                 // own. The spacing comes from regionPos, not from idealPos.
@@ -311,28 +311,28 @@ namespace Zennenex.Services.Alignment
             {
                 switch (JobProviderService.Instance.CurrentJob.RegistrationScaleMode)
                 {
-                    case ZennenexJob.ScaleMode.NonLinear:
+                    case Entities.ZennenexJob.ScaleMode.NonLinear:
                         // A projective fit needs four point pairs, so both camera and region lists
                         // are checked. The alarm text reports only the camera count.
                         if (camPos.Count < 4 || regionPos.Count < 4)
                         {
-                            var ss = Resources.RX.GetString("ZENNENEX_SERVICE_CALC_ALIGNEMTN_RESULT_FAILED", camPos.Count, ZennenexJob.ScaleMode.NonLinear.GetDescription(), 4);
+                            var ss = Resources.RX.GetString("ZENNENEX_SERVICE_CALC_ALIGNEMTN_RESULT_FAILED", camPos.Count, Entities.ZennenexJob.ScaleMode.NonLinear.GetDescription(), 4);
                             // Alarm 7302 is raised and null is returned, so the caller must handle
                             // a null matrix.
                             RaiseAlarm(7302, ss, Zennenex.Product.Alarm.AlarmLevel.Medium, AlarmRelease.Alarm);
                             return null;
                         }
                         return camPos.ProjectionTransform(regionPos);
-                    case ZennenexJob.ScaleMode.Linear:
+                    case Entities.ZennenexJob.ScaleMode.Linear:
                         // An affine fit needs three point pairs.
                         if (camPos.Count < 3 || regionPos.Count < 3)
                         {
-                            var ss = Resources.RX.GetString("ZENNENEX_SERVICE_CALC_ALIGNEMTN_RESULT_FAILED", camPos.Count, ZennenexJob.ScaleMode.Linear.GetDescription(), 3);
+                            var ss = Resources.RX.GetString("ZENNENEX_SERVICE_CALC_ALIGNEMTN_RESULT_FAILED", camPos.Count, Entities.ZennenexJob.ScaleMode.Linear.GetDescription(), 3);
                             RaiseAlarm(7302, ss, Zennenex.Product.Alarm.AlarmLevel.Medium, AlarmRelease.Alarm);
                             return null;
                         }
                         return camPos.AffineTransform(regionPos);
-                    case ZennenexJob.ScaleMode.Off:
+                    case Entities.ZennenexJob.ScaleMode.Off:
                         return null;
                     default:
                         // Modes not listed above, including Similarity, get an affine fit. The

@@ -72,12 +72,12 @@ namespace Zennenex.Services.Alignment
             }
         }
 
-        public IDictionary<RegionMatrixTuple, List<RuntimeMarkInfo>> GetRegionMarks(ITableConfiguration platform, ZennenexJob.EntityLayer layer)
+        public IDictionary<RegionMatrixTuple, List<RuntimeMarkInfo>> GetRegionMarks(ITableConfiguration platform, Entities.ZennenexJob.EntityLayer layer)
         {
             var surfaceMatrix = ZennenexContext.GetDefaultMatrices(platform.Name);
 
             var lol = platform.LocatorLocation.ToVector();
-            var pcbRegions = JobProviderService.Instance.LocalRegions.Select(c => c.r);
+            var pcbRegions = JobProviderService.Instance.LocalRegions.Select(c => c.R);
             var wholematrixFlip = Matrix.CreateDefault();
             // The back side flips the whole layout about the centre of the valid area, but only
             // for the 对位口 flip mode with more than one board region.
@@ -110,7 +110,7 @@ namespace Zennenex.Services.Alignment
                 DefaultMatrix = c.Value,
                 InvertDefaultMatrix = c.Value.Invert(),//根据拼版的方向来转换
             },
-                c => JobProviderService.Instance.InnerMarks
+                c => JobProviderService.Instance.InnerMarks[platform]
                                                 .Where(d => c.Key.Region.Contains(d.IdealWorldPosition - lol))
                                                 .ToList());
             var totalErrMsg = "";

@@ -235,7 +235,7 @@ namespace Zennenex.Services.Alignment
                             for (int retryTime = 0; retryTime < 2 && OnlineConfiguration.Instance.NeedMeasure; retryTime++)
                             {
                                 MQTT.Instance.PublishByFormat(TopicName.自动同步涨缩值, new PointD(newX, newY).ToJson(), false);
-                                if (!MQTT.Instance.WaitMsgReturn(TopicName.自动同步涨缩值, ref result))
+                                if (!MQTT.Instance.WaitMsgReturn(TopicName.自动同步涨缩值, out result))
                                 {
                                     // A retry is offered only after the first failure; a second
                                     // failure, or a "No", shows the manual-entry notice.

@@ -11,14 +11,19 @@ namespace Zennenex.Services.Alignment
     public class RegionMatrixTuple
     {
         /// <summary>
-        /// Holds a region together with its matrix; both are fixed once constructed.
+        /// Holds a region together with its matrix; GetRegionMarks fills the members with an
+        /// initializer.
         /// </summary>
         public RegionMatrixTuple(RectD region, Matrix matrix)
         {
             Region = region;
-            Matrix = matrix;
+            DefaultMatrix = matrix;
         }
-        public RectD Region { get; }
-        public Matrix Matrix { get; }
+        public RegionMatrixTuple() { }
+        public string FileName { get; set; }
+        public RectD Region { get; set; }
+        public Matrix DefaultMatrix { get; set; }
+        public Matrix InvertDefaultMatrix { get; set; }
+        public Matrix Matrix => DefaultMatrix;
     }
 }

@@ -19,6 +19,7 @@ using Zennenex.Product;
 using Zennenex.Product.Alarm;
 using Zennenex.Product.Configuration;
 using Zennenex.Product.Flow;
+using Zennenex.Services.Alignment;
 using Zennenex.Services.Exceptions;
 using Zennenex.Services.Resources;
 
@@ -99,6 +100,22 @@ namespace Zennenex.Services.Job
         /// 取区域内坐标
         /// </summary>
         public RectD PcbRegion { get; private set; }
+
+        /// <summary>
+        /// The alignment marks of each table's current side, placed on the table: each region's
+        /// default matrix maps the marks into its region and the locator location moves them into
+        /// exposure coordinates. Built afresh on every read; a table whose default matrices are not
+        /// set yet has none.
+        /// </summary>
+        public IDictionary<ITableConfiguration, List<RuntimeMarkInfo>> InnerMarks => Marks.ToDictionary(t => t.Key, t =>
+        {
+            var matrices = ZennenexContext.GetDefaultMatrices(t.Key.Name);
+            var side = t.Key.CurrentLayserSide;
+            if (matrices == null || !t.Value.TryGetValue(side, out var marks) || marks == null)
+                return new List<RuntimeMarkInfo>();
+            var lol = t.Key.LocatorLocation.ToVector();
+            return matrices.SelectMany(m => marks.Select(mk => new RuntimeMarkInfo(mk, m.Value.Transform(new PointD(mk.CenterX, mk.CenterY)) + lol, Layers[side].LightType))).ToList();
+        });
 
         /// <summary>
         ///     Flip

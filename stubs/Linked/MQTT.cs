@@ -38,24 +38,6 @@ namespace Zennenex.MsgQueue
         public double ScaleY { get; set; } = 1;
     }
 
-    /// <summary>
-    /// Graphics region of the board lying on each table, as announced for the line.
-    /// </summary>
-    public static class GeometricsMap
-    {
-        private static readonly ConcurrentDictionary<string, RectD> Map = new ConcurrentDictionary<string, RectD>();
-
-        public static void Set(ITableConfiguration table, RectD region)
-        {
-            Map[table.Name] = region;
-        }
-
-        public static bool TryGetValue(ITableConfiguration table, out RectD region)
-        {
-            return Map.TryGetValue(table.Name, out region);
-        }
-    }
-
     public class MQTT
     {
         private readonly ConcurrentDictionary<TopicName, BlockingCollection<string>> _replies = new ConcurrentDictionary<TopicName, BlockingCollection<string>>();

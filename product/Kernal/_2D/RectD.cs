@@ -82,6 +82,17 @@ namespace Zennenex.Kernal._2D
 
         /// <summary>The bounding box of this rectangle mapped by the matrix.</summary>
         public RectD TransformMatrix(Matrix matrix) => matrix.Transform(this);
+
+        /// <summary>A rectangle of the job's region size at this rectangle's location.</summary>
+        public RectD FromJobRect(double height, double width) => new RectD(X, Y, width, height) { FileName = FileName };
+        #endregion
+
+        #region exposure region
+        /// <summary>Graphics file exposed in this rectangle when it is an exposure region; null otherwise.</summary>
+        public string FileName { get; set; }
+
+        /// <summary>The rectangle itself, as the region of an exposure region.</summary>
+        public RectD Region => this;
         #endregion
 
         public override bool Equals(object obj) => obj is RectD r && r.X == X && r.Y == Y && r.Width == Width && r.Height == Height;
