@@ -28,6 +28,15 @@ namespace Zennenex.Start
                     var topic = (TopicName)Enum.Parse(typeof(TopicName), Arg(args, 1, "topic"), true);
                     MQTT.Instance.Deliver(topic, string.Join(" ", args.Skip(2)));
                     break;
+                case "board":
+                    // sim board <table> <dx> <dy> <degrees> <scale>: how the board really lies on
+                    // the table, as its alignment cameras see it.
+                    var table = FindTable(Arg(args, 1, "table"));
+                    var placement = new[] { Number(args, 2, "dx"), Number(args, 3, "dy"), Number(args, 4, "degrees"), Number(args, 5, "scale") };
+                    foreach (var camera in new[] { table.CoordAlgnmentLeft.TopCamera, table.CoordAlgnmentRight.TopCamera }.OfType<StubCamera>())
+                        camera.BoardPlacement = placement;
+                    _out.WriteLine("board on {0} placed at {1}", table.Name, string.Join(" ", placement));
+                    break;
                 default:
                     throw new ArgumentException(string.Format("unknown sim input '{0}'", args[0]));
             }

@@ -73,6 +73,7 @@ namespace Zennenex.Start
             MessageManager.MessageShown += (s, e) => _out.WriteLine("message [{0}] {1}", e.Level, e.Message);
             MQTT.Instance.MessagePublished += (topic, text) => _out.WriteLine("mq publish {0}: {1}", topic, text);
             JobProviderService.Instance.CurrentJobLoaded += (s, e) => _out.WriteLine("job loaded: {0}", JobProviderService.Instance.CurrentJob?.Name ?? "none");
+            PrintAlignmentEvents();
         }
 
         public void Stop()

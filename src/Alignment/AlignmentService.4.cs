@@ -118,9 +118,9 @@ namespace Zennenex.Services.Alignment
             {
                 foreach (var mark in item.Value)
                 {
-                    // This second check tests the raw world position without subtracting the
-                    // locator; any mark that fails is listed in the exception.
-                    if (!item.Key.Region.Contains(mark.IdealWorldPosition))
+                    // This second check tests the position relative to the locator, as the
+                    // filter above does; any mark that fails is listed in the exception.
+                    if (!item.Key.Region.Contains(mark.IdealWorldPosition - lol))
                     {
                         totalErrMsg += "坐标：" + mark.GetCamPosition().ToString() + "\r\n";
                     }

@@ -427,7 +427,8 @@ namespace Zennenex.Services.Alignment
         public List<PointD> MeasuredCenter_before { get; set; }
 
         /// <summary>
-        /// Throws if RealWorldPosition or Coordinate is still null.
+        /// A mark not found yet (no RealWorldPosition) or not given a coordinate shows those parts
+        /// empty; FindMark writes every mark of a group before grabbing it.
         /// </summary>
         public override string ToString()
         {
@@ -435,8 +436,8 @@ namespace Zennenex.Services.Alignment
                    string.Format("Cam-Size=[{0},{1}] mm,", MarkInfo.Width, MarkInfo.Height) +
                    string.Format("IDEAL=[{0:F5},{1:F5}] mm,", IdealWorldPosition.X, IdealWorldPosition.Y) +
                    string.Format("MATCHED={0},", Matched)+
-                   string.Format("REAL=[{0:F5},{1:F5}] mm", RealWorldPosition.X,RealWorldPosition.Y)+
-                   "Coordinate.Name="+Coordinate.Name;
+                   string.Format("REAL=[{0:F5},{1:F5}] mm", RealWorldPosition?.X,RealWorldPosition?.Y)+
+                   "Coordinate.Name="+Coordinate?.Name;
         }
 
         public int LocationIndex { get; set; }

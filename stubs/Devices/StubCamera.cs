@@ -1,18 +1,25 @@
 // Stands in for an alignment camera (industrial area-scan camera with its lightings and a
 // hardware trigger input wired to the pulse output of one axis). It grabs 8-bit grey frames of
 // what lies under it; in trigger mode it grabs one frame per pulse of its trigger axis, in
-// free-running mode one frame every FramePeriodMs.
+// free-running mode one frame every FramePeriodMs. What lies under it is the board of the loaded
+// job, laid on its table with the BoardPlacement error (the start's `sim board` input), seen from
+// where the camera's alignment axes stand.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
+using Zennenex.Kernal._2D;
 using Zennenex.Kernal.Camera;
 using Zennenex.Kernal.Logs;
 using Zennenex.Kernal.Thread;
 using Zennenex.Plugin.Common.Plugins.Camera;
 using Zennenex.Plugin.Common.Plugins.Motion;
+using Zennenex.Product;
+using Zennenex.Product.Configuration;
 using Zennenex.Product.Plugin;
+using Zennenex.Services.Coordinates;
+using Zennenex.Services.Job;
 
 namespace Zennenex.Stubs.Devices
 {
@@ -59,6 +66,18 @@ namespace Zennenex.Stubs.Devices
 
         /// <summary>Frame interval when free running, ms.</summary>
         public int FramePeriodMs { get; set; } = 100;
+
+        /// <summary>Magnification of the lens: the object-side pixel is PixelSize / LensRatio.</summary>
+        public double LensRatio { get; set; } = 2;
+
+        /// <summary>
+        /// How the board really lies on the camera's table against where the job places it:
+        /// shift X and Y (mm), rotation (degrees) and scale, about the table's locator location.
+        /// </summary>
+        public double[] BoardPlacement { get; set; } = { 0, 0, 0, 1 };
+
+        /// <summary>Grey level of the board's marks.</summary>
+        public byte MarkLevel { get; set; } = 40;
 
         #endregion
 
@@ -185,10 +204,35 @@ namespace Zennenex.Stubs.Devices
             return RenderFrame(MarksUnderCamera());
         }
 
-        /// <summary>The marks of what lies under the camera, in frame pixels. The table is empty for now.</summary>
+        /// <summary>
+        /// The marks of what lies under the camera, in frame pixels: the loaded job's marks of the
+        /// table's current side where the job places them, moved by BoardPlacement, seen from the
+        /// current position of the camera's alignment coordinate. The frame's X runs against the
+        /// axis X, its Y with the axis Y.
+        /// </summary>
         private IEnumerable<SceneMark> MarksUnderCamera()
         {
-            return Enumerable.Empty<SceneMark>();
+            var jobs = JobProviderService.Instance;
+            var coordinate = CoorManager.Instance.Coordinates.FirstOrDefault(c => c.CoordinateType == CoordinateType.Alignment && c.TopCamera?.Name == Name);
+            var table = TableManager.Instance.Tables.FirstOrDefault(t => t.Name == coordinate?.PlatformName);
+            if (table == null || jobs.CurrentJob == null || jobs.Marks == null || !jobs.InnerMarks.TryGetValue(table, out var marks))
+                return Enumerable.Empty<SceneMark>();
+            var pixel = PixelSize / 1000 / LensRatio;
+            var at = coordinate.GetIdealPos();
+            var lol = table.LocatorLocation;
+            var placement = Matrix.CreateDefault().Offset(-lol.X, -lol.Y).Scale(BoardPlacement[3], BoardPlacement[3])
+                .Rotate(BoardPlacement[2] * Math.PI / 180).Offset(lol.X + BoardPlacement[0], lol.Y + BoardPlacement[1]);
+            return marks.Select(m =>
+            {
+                var seen = CoordinatePositionHelper.ConvertExposureToAlignment(table, coordinate, placement.Transform(m.IdealWorldPosition));
+                return new SceneMark
+                {
+                    X = (FrameWidth - 1) / 2.0 - (seen.X - at.X) / pixel,
+                    Y = (FrameHeight - 1) / 2.0 + (seen.Y - at.Y) / pixel,
+                    Radius = (m.MarkInfo.Width + m.MarkInfo.Height) / 4 / pixel,
+                    Level = MarkLevel
+                };
+            }).Where(m => m.X + m.Radius >= 0 && m.X - m.Radius < FrameWidth && m.Y + m.Radius >= 0 && m.Y - m.Radius < FrameHeight).ToList();
         }
 
         /// <summary>Draws a frame: the table background with the given marks on it.</summary>
