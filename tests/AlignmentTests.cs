@@ -175,5 +175,33 @@ namespace Zennenex.Tests
             Assert.True(twin.Matched);
             Assert.Equal(group[0].RealWorldPosition_before, twin.RealWorldPosition_before);
         }
+    
+        [Fact]
+        public void FixedScaleModeReplacesTheMeasuredScaleByTheJobs()
+        {
+            var table = Prepare(LayerSide.Front);
+            var result = Align(table, out _);
+            var job = JobProviderService.Instance.CurrentJob;
+            var before = (job.RegistrationScaleMode, job.RegistrationScaleX, job.RegistrationScaleY);
+            try
+            {
+                job.RegistrationScaleMode = ScaleMode.补偿涨缩;
+                job.RegistrationScaleX = 1.0002;
+                job.RegistrationScaleY = 0.9997;
+                var centre = table.Geometrics.Center;
+                var placed = result.First().Value.Matrix.Transform(centre);
+                Service.TransformScaleToItem(PointD.Zero, table, null, result);
+
+                var matrix = result.First().Value.Matrix;
+                Assert.Equal(1.0002, matrix.ScaleX, 9);
+                Assert.Equal(0.9997, matrix.ScaleY, 9);
+                // The table's graphics centre stays where the measured matrix put it.
+                Assert.True(matrix.Transform(centre).GetDistance(placed) < 1e-9);
+            }
+            finally
+            {
+                (job.RegistrationScaleMode, job.RegistrationScaleX, job.RegistrationScaleY) = before;
+            }
+        }
     }
 }
