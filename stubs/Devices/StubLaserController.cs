@@ -15,7 +15,7 @@ namespace Zennenex.Stubs.Devices
     {
         private readonly object _sync = new object();
         private StubTemperatureSensor _sensor;
-        private double _usedHours;
+        private double _usedSeconds;
 
         #region settings
 
@@ -95,7 +95,7 @@ namespace Zennenex.Stubs.Devices
 
         public double GetTotalTime()
         {
-            return _usedHours;
+            return _usedSeconds;
         }
 
         public double GetPositiveTemperature()
@@ -117,11 +117,11 @@ namespace Zennenex.Stubs.Devices
             SensorControllerValueUpdated?.Invoke(this, new SensorControllerValueUpdatedEventArgs(new List<ISensorInfo> { _sensor }));
         }
 
-        /// <summary>Sim input: the accumulated on-time the laser reports, hours.</summary>
+        /// <summary>Sim input: the accumulated on-time the laser reports, given in hours (it reports seconds).</summary>
         public void SetUsedHours(double hours)
         {
-            _usedHours = hours;
-            UsedTimeUpdated?.Invoke(this, new UsedTimeUpdateEventArgs(hours));
+            _usedSeconds = hours * 3600;
+            UsedTimeUpdated?.Invoke(this, new UsedTimeUpdateEventArgs(_usedSeconds));
         }
 
         #endregion

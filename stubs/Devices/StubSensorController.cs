@@ -80,9 +80,20 @@ namespace Zennenex.Stubs.Devices
         /// <summary>A new reading of the named sensor (NaN = no valid reading); raises SensorControllerValueUpdated.</summary>
         public void SetValue(string sensorName, double value)
         {
-            var sensor = _sensors.FirstOrDefault(s => s.Name == sensorName) ?? throw new ArgumentException("no sensor " + sensorName);
-            sensor.Value = value;
-            SensorControllerValueUpdated?.Invoke(this, new SensorControllerValueUpdatedEventArgs(new List<ISensorInfo> { sensor }));
+            SetValues(new[] { new KeyValuePair<string, double>(sensorName, value) });
+        }
+
+        /// <summary>New readings of several sensors taken in one poll; one SensorControllerValueUpdated carries them all.</summary>
+        public void SetValues(IEnumerable<KeyValuePair<string, double>> readings)
+        {
+            var sensors = new List<ISensorInfo>();
+            foreach (var reading in readings)
+            {
+                var sensor = _sensors.FirstOrDefault(s => s.Name == reading.Key) ?? throw new ArgumentException("no sensor " + reading.Key);
+                sensor.Value = reading.Value;
+                sensors.Add(sensor);
+            }
+            SensorControllerValueUpdated?.Invoke(this, new SensorControllerValueUpdatedEventArgs(sensors));
         }
 
         #endregion

@@ -15,8 +15,12 @@ namespace Zennenex.Entities.Enums
         [Description("湿度传感器")]
         Humidity = 2,
         湿度传感器 = 2,
-        [Description("传感器")]
-        Sensor = 4,
+        /// <summary>
+        /// A device's own probe (the DMD probes, the environment thermometers): a temperature
+        /// sensor, so that the environment list shows its reading in ℃.
+        /// </summary>
+        [Description("温度传感器")]
+        Sensor = Temperature,
         [Description("版本")]
         Version = 8,
         [Description("相机温度")]

@@ -49,7 +49,14 @@ namespace Zennenex.Product.Configuration
 
         /// <summary>Hours between automatic calibrations; below 0.001 none run.</summary>
         [JsonProperty]
-        public double AutoCalibrationInterval { get; private set; }
+        public double AutoCalibrationInterval { get; set; }
+
+        /// <summary>
+        /// The environment list shows the room's temperature sensors (true) instead of the DLP
+        /// engines, the lasers and the DMD probes (false).
+        /// </summary>
+        [JsonProperty]
+        public bool ShowEnvTempData { get; private set; }
 
         /// <summary>Minutes the blower may stay disconnected before the alarm.</summary>
         [JsonProperty]

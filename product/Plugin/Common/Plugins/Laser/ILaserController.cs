@@ -18,7 +18,7 @@ namespace Zennenex.Plugin.Common.Plugins.Laser
 
         void CloseLaser();
 
-        /// <summary>Accumulated on-time, hours.</summary>
+        /// <summary>Accumulated on-time, seconds.</summary>
         double GetTotalTime();
 
         /// <summary>Upper temperature limit, °C.</summary>

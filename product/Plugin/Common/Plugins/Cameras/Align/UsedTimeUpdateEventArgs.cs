@@ -10,7 +10,7 @@ namespace Zennenex.Plugin.Common.Plugins.Cameras.Align
             UsedTime = usedTime;
         }
 
-        /// <summary>Accumulated on-time in hours.</summary>
+        /// <summary>Accumulated on-time in seconds.</summary>
         public double UsedTime { get; }
     }
 }
