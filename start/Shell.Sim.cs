@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Zennenex.MsgQueue;
+using Zennenex.Plugin.Common.Plugins.Electrolic.Switch;
 using Zennenex.Plugin.Common.Plugins.Motion;
 using Zennenex.Product.Plugin;
 using Zennenex.Stubs.Devices;
@@ -27,6 +29,36 @@ namespace Zennenex.Start
                     // sim mq <topic> <text>: a message arrives from the factory's message queue.
                     var topic = (TopicName)Enum.Parse(typeof(TopicName), Arg(args, 1, "topic"), true);
                     MQTT.Instance.Deliver(topic, string.Join(" ", args.Skip(2)));
+                    break;
+                case "sensor":
+                    // sim sensor <name> <value> [<name> <value> ...]: readings taken in one poll of the sensor controller.
+                    var readings = new List<KeyValuePair<string, double>>();
+                    for (var i = 1; i == 1 || i < args.Length; i += 2)
+                    {
+                        readings.Add(new KeyValuePair<string, double>(Arg(args, i, "sensor"), Number(args, i + 1, "value")));
+                    }
+                    var sensors = PluginHelper.QueryPlugins<StubSensorController>().FirstOrDefault(c => c.Sensors?.Any(s => s.Name == readings[0].Key) == true)
+                        ?? throw new ArgumentException(string.Format("no sensor named '{0}'", readings[0].Key));
+                    sensors.SetValues(readings);
+                    break;
+                case "switch":
+                    // sim switch <type> [<table>] on|off: an input (the emergency button, a Start button ...) changes.
+                    var type = (SwitchType)Enum.Parse(typeof(SwitchType), Arg(args, 1, "switch"), true);
+                    PluginHelper.QueryPlugins<StubSwitchController>().First().SetSwitch(type, args.Length > 3 ? args[2] : string.Empty, OnOff(args, args.Length - 1));
+                    break;
+                case "laser":
+                    // sim laser <name> <temperature> <hours>: the laser head's temperature and its on-time.
+                    var laser = Find(PluginHelper.QueryPlugins<StubLaserController>(), l => l.Name, Arg(args, 1, "laser"), "laser");
+                    var temperature = Number(args, 2, "temperature");
+                    var hours = Number(args, 3, "hours");
+                    laser.SetTemperature(temperature);
+                    laser.SetUsedHours(hours);
+                    break;
+                case "dlp":
+                    // sim dlp <engine> <temperature>: the temperature a DLP light engine reads.
+                    var dlps = PluginHelper.QueryPlugins<StubDlpController>();
+                    var engine = Find(dlps.SelectMany(c => c.Engines), d => d.Name, Arg(args, 1, "engine"), "DLP engine");
+                    dlps.First(c => c.Engines.Contains(engine)).SetTemperature(engine.ID, Number(args, 2, "temperature"));
                     break;
                 default:
                     throw new ArgumentException(string.Format("unknown sim input '{0}'", args[0]));

@@ -41,6 +41,8 @@ namespace Zennenex.Start
                 { "edit", Edit },
                 { "refresh", Refresh },
                 { "alarms", Alarms },
+                { "env", Env },
+                { "calib", Calib },
             };
         }
 
@@ -58,6 +60,7 @@ namespace Zennenex.Start
             _out.WriteLine("plugins running: {0}", running);
             _out.WriteLine("coordinates: {0}, tables: {1}", CoorManager.Instance.Coordinates.Count, TableManager.Instance.Tables.Count);
             PrintEvents();
+            StartEnvironment();
             // The main window's job lists.
             _out.WriteLine("jobs ready: {0}", JobProviderService.Instance.viewModelReadToPrint.Jobs.Count);
         }
@@ -77,6 +80,7 @@ namespace Zennenex.Start
 
         public void Stop()
         {
+            StopEnvironment();
         }
         #endregion
 
