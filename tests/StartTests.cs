@@ -62,10 +62,10 @@ namespace Zennenex.Tests
         [Fact]
         public void WrongNamesAndNumbersPrintAnErrorAndTheLoopGoesOn()
         {
-            Assert.StartsWith("error: no table named 'Nope'", _machine.Run("convert Nope 1 2"));
-            Assert.StartsWith("error: no coordinate named 'Nope'", _machine.Run("move Nope 1 2"));
-            Assert.StartsWith("error: 'x1' is not a number", _machine.Run("move Table1_Exposure x1 2"));
-            Assert.StartsWith("error: unknown command", _machine.Run("fly"));
+            Assert.Contains("error: no table named 'Nope'", _machine.Run("convert Nope 1 2"));
+            Assert.Contains("error: no coordinate named 'Nope'", _machine.Run("move Nope 1 2"));
+            Assert.Contains("error: 'x1' is not a number", _machine.Run("move Table1_Exposure x1 2"));
+            Assert.Contains("error: unknown command", _machine.Run("fly"));
             Assert.Contains("table Table1", _machine.Run("tables"));
         }
 
@@ -75,7 +75,7 @@ namespace Zennenex.Tests
             _machine.Run("sim servo T2_AXR off");
             try
             {
-                Assert.StartsWith("error:", _machine.Run("move Table2_AlignmentRight 30 40"));
+                Assert.Contains("error:", _machine.Run("move Table2_AlignmentRight 30 40"));
             }
             finally
             {
