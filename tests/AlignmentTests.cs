@@ -4,10 +4,14 @@ using System.Linq;
 using Xunit;
 using Zennenex.Entities.ZennenexJob;
 using Zennenex.Kernal._2D;
+using Zennenex.Kernal.Core;
 using Zennenex.Kernal.Thread;
 using Zennenex.Product;
 using Zennenex.Product.Alarm;
 using Zennenex.Product.Configuration;
+using Zennenex.Product.Plugin;
+using Zennenex.Plugin.Common.Plugins.Camera;
+using Zennenex.Plugin.Common.Plugins.Motion;
 using Zennenex.Services;
 using Zennenex.Services.Alignment;
 using Zennenex.Services.Coordinates;
@@ -43,15 +47,16 @@ namespace Zennenex.Tests
         private static AlignmentService Service => AlignmentService.Instance;
 
         /// <summary>
-        /// What the workflow does before alignment: the job loaded, the table's side and
+        /// What the workflow does before alignment: the job loaded, the table's side, trace file and
         /// coordinates set, and each region's default matrix (here the mark coordinates are region
         /// coordinates).
         /// </summary>
-        private ITableConfiguration Prepare(LayerSide side)
+        private ITableConfiguration Prepare(LayerSide side, string job = "DEMO-2S")
         {
-            _machine.Run("load DEMO-2S");
+            _machine.Run("load " + job);
             var table = _machine.Table("Table1");
             table.CurrentLayserSide = side;
+            ZennenexContext.Initialize(string.Join("_", job, JobProviderService.Instance.Layers[side].Name, table.Name), table.Name);
             ZennenexContext.SetCoordinate(table.Name, CoorManager.Instance.Coordinates.Where(c => c.PlatformName.Contains(table.Name)));
             ZennenexContext.SetDefaultMatrices(table.Name, JobProviderService.Instance.LocalRegions.ToDictionary(r => r.R, r => Matrix.CreateDefault()));
             return table;
@@ -174,6 +179,62 @@ namespace Zennenex.Tests
             ZennenexHandle.WaitAll(group.Select(m => m.Handle), 3001);
             Assert.True(twin.Matched);
             Assert.Equal(group[0].RealWorldPosition_before, twin.RealWorldPosition_before);
+        }
+    
+        [Fact]
+        public void FlyPhotoGrabsEveryMarkOnThePulsesOfOnePass()
+        {
+            // Fly photo needs each camera's marks in one column: the four-corner job.
+            var table = Prepare(LayerSide.Front, "DEMO-1S");
+            var mode = AlignmentConfiguration.Instance.PhotoMode;
+            var cameras = new[] { table.CoordAlgnmentLeft.TopCamera, table.CoordAlgnmentRight.TopCamera }.ToList();
+            AlignmentConfiguration.Instance.PhotoMode = PhotoMode.FlyMode;
+            try
+            {
+                // 靶点分配坐标系 and 移动X初对位位置 in fly mode.
+                var marks = Service.GetRegionMarks(table, JobProviderService.Instance.Layers[LayerSide.Front]).SelectMany(r => r.Value).ToList();
+                var flyGroups = Service.FlyGroupMarks(table, marks).Select(g => Service.GroupMarks(table, g)).ToList();
+                Assert.Single(flyGroups);
+                Assert.Equal(new[] { "M27 M28", "M25 M26" }, flyGroups[0].Select(row => string.Join(" ", row.Select(m => m.MarkInfo.Name))));
+                Service.moveX(table, flyGroups[0]);
+                ZennenexContext.Get<ZennenexHandle>(table.Name, "move_x").WaitDone(20000);
+
+                // The workflow's trigger table: one pulse per row of paired marks, top row first,
+                // frames keyed by pulse index; the last entry is where the pass ends.
+                var triggers = new List<double>();
+                var left = new Dictionary<int, RuntimeMarkInfo>();
+                var right = new Dictionary<int, RuntimeMarkInfo>();
+                foreach (var row in flyGroups[0])
+                {
+                    var y = row.Average(m => CoordinatePositionHelper.ConvertExposureToAlignment(table, m.Coordinate, m.IdealWorldPosition).Y);
+                    row.ForEach(m => m.SetAligmentPos(y));
+                    left.Add(triggers.Count, row.Single(m => m.Coordinate == table.CoordAlgnmentLeft));
+                    right.Add(triggers.Count, row.Single(m => m.Coordinate == table.CoordAlgnmentRight));
+                    triggers.Add(y);
+                }
+                var lowest = triggers.Min();
+                table.CoordAlgnmentLeft.BeginMove(AxisType.Y, triggers.Max() + 40).WaitDone(8000);
+                triggers.Add(lowest - 40);
+
+                cameras.ForEach(c => c.TriggerMode = true);
+                Service.FlyPhotoFindMark(table, triggers, PluginHelper.QueryPlugin<IPulseTrigger>(), left, right, cameras, true);
+                cameras.ForEach(c => c.TriggerMode = false);
+                ZennenexHandle.WaitAll(marks.Select(m => m.Handle), 3002);
+
+                Assert.True(table.CoordAlgnmentLeft.GetIdealPos().Y < lowest);
+                var expected = Placement(table, Shipped);
+                Assert.All(marks, m =>
+                {
+                    Assert.True(m.Matched, m.MarkInfo.Name);
+                    var error = m.RealWorldPosition_before.Single().GetDistance(expected.Transform(m.IdealWorldPosition));
+                    Assert.True(error * 1000 < JobProviderService.Instance.CurrentJob.RegistrationJE, m.MarkInfo.Name + " " + error);
+                });
+            }
+            finally
+            {
+                cameras.ForEach(c => c.TriggerMode = false);
+                AlignmentConfiguration.Instance.PhotoMode = mode;
+            }
         }
     
         [Fact]

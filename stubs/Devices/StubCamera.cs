@@ -38,7 +38,7 @@ namespace Zennenex.Stubs.Devices
         }
 
         private readonly object _sync = new object();
-        private BlockingCollection<int> _grabs;
+        private BlockingCollection<List<SceneMark>> _grabs;
         private System.Threading.Thread _worker;
 
         #region settings
@@ -122,7 +122,7 @@ namespace Zennenex.Stubs.Devices
                     if (Snapping)
                         throw new InvalidOperationException(Name + " is already snapping");
                     GrabCount = 0;
-                    _grabs = new BlockingCollection<int>();
+                    _grabs = new BlockingCollection<List<SceneMark>>();
                     var grabs = _grabs;
                     var freeRunning = !TriggerMode;
                     _worker = new System.Threading.Thread(() => SnapLoop(grabs, freeRunning)) { IsBackground = true, Name = Name + " snap" };
@@ -154,26 +154,29 @@ namespace Zennenex.Stubs.Devices
         {
             lock (_sync)
             {
+                // The frame is exposed at the pulse: it shows what lies under the camera with the
+                // trigger axis at the pulse position, though the axis has moved on since.
                 if (Snapping && TriggerMode && axis.Name == TriggerAxis)
-                    _grabs.Add(0);
+                    _grabs.Add(MarksUnderCamera(position));
             }
         }
 
-        private void SnapLoop(BlockingCollection<int> grabs, bool freeRunning)
+        private void SnapLoop(BlockingCollection<List<SceneMark>> grabs, bool freeRunning)
         {
             while (true)
             {
+                List<SceneMark> scene = null;
                 if (freeRunning)
                 {
                     if (grabs.IsAddingCompleted)
                         return;
                     System.Threading.Thread.Sleep(FramePeriodMs);
                 }
-                else if (!grabs.TryTake(out _, -1))
+                else if (!grabs.TryTake(out scene, -1))
                 {
                     return;
                 }
-                var image = Grab();
+                var image = scene == null ? Grab() : RenderFrame(scene);
                 try
                 {
                     ImageReceived?.Invoke(this, image);
@@ -207,18 +210,21 @@ namespace Zennenex.Stubs.Devices
         /// <summary>
         /// The marks of what lies under the camera, in frame pixels: the loaded job's marks of the
         /// table's current side where the job places them, moved by BoardPlacement, seen from the
-        /// current position of the camera's alignment coordinate. The frame's X runs against the
-        /// axis X, its Y with the axis Y.
+        /// current position of the camera's alignment coordinate (for a triggered frame, with its Y
+        /// axis at the pulse position triggerY). The frame's X runs against the axis X, its Y with
+        /// the axis Y.
         /// </summary>
-        private IEnumerable<SceneMark> MarksUnderCamera()
+        private List<SceneMark> MarksUnderCamera(double triggerY = double.NaN)
         {
             var jobs = JobProviderService.Instance;
             var coordinate = CoorManager.Instance.Coordinates.FirstOrDefault(c => c.CoordinateType == CoordinateType.Alignment && c.TopCamera?.Name == Name);
             var table = TableManager.Instance.Tables.FirstOrDefault(t => t.Name == coordinate?.PlatformName);
             if (table == null || jobs.CurrentJob == null || jobs.Marks == null || !jobs.InnerMarks.TryGetValue(table, out var marks))
-                return Enumerable.Empty<SceneMark>();
+                return new List<SceneMark>();
             var pixel = PixelSize / 1000 / LensRatio;
             var at = coordinate.GetIdealPos();
+            if (!double.IsNaN(triggerY))
+                at.Y += triggerY - coordinate.Y.GetPosition(PositionType.Command);
             var lol = table.LocatorLocation;
             var placement = Matrix.CreateDefault().Offset(-lol.X, -lol.Y).Scale(BoardPlacement[3], BoardPlacement[3])
                 .Rotate(BoardPlacement[2] * Math.PI / 180).Offset(lol.X + BoardPlacement[0], lol.Y + BoardPlacement[1]);
