@@ -37,6 +37,13 @@ namespace Zennenex.Start
                         camera.BoardPlacement = placement;
                     _out.WriteLine("board on {0} placed at {1}", table.Name, string.Join(" ", placement));
                     break;
+                case "bled":
+                    // sim bled <camera> <x> <y> <diameter>: where the light of the BLED the camera
+                    // checks falls, in its alignment coordinates (mm).
+                    var seer = Find(PluginHelper.QueryPlugins<StubCamera>(), c => c.Name, Arg(args, 1, "camera"), "camera");
+                    seer.BledSpot = new[] { Number(args, 2, "x"), Number(args, 3, "y"), Number(args, 4, "diameter") };
+                    _out.WriteLine("bled spot of {0} at {1}", seer.Name, string.Join(" ", seer.BledSpot));
+                    break;
                 default:
                     throw new ArgumentException(string.Format("unknown sim input '{0}'", args[0]));
             }

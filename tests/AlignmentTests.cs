@@ -1,20 +1,28 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using Xunit;
+using Zennenex.CalibrationLib.BLedLocationCalibration;
 using Zennenex.Entities.ZennenexJob;
 using Zennenex.Kernal._2D;
 using Zennenex.Kernal.Core;
 using Zennenex.Kernal.Thread;
+using Zennenex.Kernal.Utity;
 using Zennenex.Product;
 using Zennenex.Product.Alarm;
 using Zennenex.Product.Configuration;
+using Zennenex.Product.Flow;
 using Zennenex.Product.Plugin;
 using Zennenex.Plugin.Common.Plugins.Camera;
+using Zennenex.Plugin.Common.Plugins.Electrolic.BLed;
 using Zennenex.Plugin.Common.Plugins.Motion;
 using Zennenex.Services;
 using Zennenex.Services.Alignment;
 using Zennenex.Services.Coordinates;
+using Zennenex.Services.Exposure;
 using Zennenex.Services.Job;
 using Zennenex.Stubs.Devices;
 
@@ -47,7 +55,7 @@ namespace Zennenex.Tests
         private static AlignmentService Service => AlignmentService.Instance;
 
         /// <summary>
-        /// What the workflow does before alignment: the job loaded, the table's side, trace file and
+        /// What the workflow does before alignment: the job loaded, the table's side and
         /// coordinates set, and each region's default matrix (here the mark coordinates are region
         /// coordinates).
         /// </summary>
@@ -56,7 +64,6 @@ namespace Zennenex.Tests
             _machine.Run("load " + job);
             var table = _machine.Table("Table1");
             table.CurrentLayserSide = side;
-            ZennenexContext.Initialize(string.Join("_", job, JobProviderService.Instance.Layers[side].Name, table.Name), table.Name);
             ZennenexContext.SetCoordinate(table.Name, CoorManager.Instance.Coordinates.Where(c => c.PlatformName.Contains(table.Name)));
             ZennenexContext.SetDefaultMatrices(table.Name, JobProviderService.Instance.LocalRegions.ToDictionary(r => r.R, r => Matrix.CreateDefault()));
             return table;
@@ -189,6 +196,8 @@ namespace Zennenex.Tests
             var mode = AlignmentConfiguration.Instance.PhotoMode;
             var cameras = new[] { table.CoordAlgnmentLeft.TopCamera, table.CoordAlgnmentRight.TopCamera }.ToList();
             AlignmentConfiguration.Instance.PhotoMode = PhotoMode.FlyMode;
+            // The workflow opens the table's trace file at its start; the fly steps write to it.
+            ZennenexContext.Initialize("DEMO-1S_DEMO-1S-TOP_" + table.Name, table.Name);
             try
             {
                 // 靶点分配坐标系 and 移动X初对位位置 in fly mode.
@@ -234,6 +243,39 @@ namespace Zennenex.Tests
             {
                 cameras.ForEach(c => c.TriggerMode = false);
                 AlignmentConfiguration.Instance.PhotoMode = mode;
+                ZennenexContext.Clear(table.Name);
+            }
+        }
+    
+        [Fact]
+        public void BledLocationCorrectionMeasuresWhereTheBledLightNowFalls()
+        {
+            var table = Prepare(LayerSide.Front);
+            var camera = (StubCamera)table.CoordAlgnmentLeft.TopCamera;
+            var spot = camera.BledSpot;
+            var path = Path.Combine(FileSystem.ConfigsPath, "calibration", "BledLocationCalibrationResult.json");
+            var saved = File.ReadAllText(path);
+            try
+            {
+                // B1's light, checked by the left camera, now falls 40 µm right and 25 µm down.
+                _machine.Run(string.Format(CultureInfo.InvariantCulture, "sim bled {0} {1} {2} {3}", camera.Name, spot[0] + 0.04, spot[1] - 0.025, spot[2]));
+                var bleds = new[] { "B1", "B2" }.Select(n => new BledDoInnerMark { Bled = new BledInfo { Name = n } }).ToArray();
+                Service.CorrectBledLocation(table, ref bleds);
+
+                var offsets = JArray.Parse(File.ReadAllText(path)).ToDictionary(r => (string)r["BLedName"], r => r["BledSupOffset"].ToObject<double[]>());
+                var nominal = new PointD(spot[0], spot[1]);
+                var moved = CoordinatePositionHelper.ConverAlignmentToExposure(table, table.CoordAlgnmentLeft, nominal.Offset(0.04, -0.025))
+                    - CoordinatePositionHelper.ConverAlignmentToExposure(table, table.CoordAlgnmentLeft, nominal);
+                Assert.True(Math.Abs(offsets["B1"][0] - moved.X) < 1e-3 && Math.Abs(offsets["B1"][1] - moved.Y) < 1e-3, string.Join(" ", offsets["B1"]));
+                // B2 has not moved; Table2's B3 was not asked for.
+                Assert.All(offsets["B2"], v => Assert.True(Math.Abs(v) < 1e-3, v.ToString()));
+                Assert.Equal(new[] { 0.0, 0.0 }, offsets["B3"]);
+            }
+            finally
+            {
+                _machine.Run(string.Format(CultureInfo.InvariantCulture, "sim bled {0} {1} {2} {3}", camera.Name, spot[0], spot[1], spot[2]));
+                File.WriteAllText(path, saved);
+                CalibrationResultHelper.GetResults<BledLocationCalibrationResult>(null, false, true);
             }
         }
     

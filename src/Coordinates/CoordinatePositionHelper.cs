@@ -176,7 +176,9 @@ namespace Zennenex.Services.Coordinates
                 }
                 return r;
             }
-            else if (from.CoordinateType == CoordinateType.Alignment)
+            // A bottom A/B coordinate runs on the alignment cameras' axes and converts as they do
+            // (AlignmentService.CorrectBledLocation converts its positions to exposure).
+            else if (from.CoordinateType == CoordinateType.Alignment || from.CoordinateType == CoordinateType.BottomAAndBotoomB)
             {
                 // For the alignment-to-exposure direction the compensation comes from the target
                 // exposure system's cameras.

@@ -2,8 +2,8 @@
 // hardware trigger input wired to the pulse output of one axis). It grabs 8-bit grey frames of
 // what lies under it; in trigger mode it grabs one frame per pulse of its trigger axis, in
 // free-running mode one frame every FramePeriodMs. What lies under it is the board of the loaded
-// job, laid on its table with the BoardPlacement error (the start's `sim board` input), seen from
-// where the camera's alignment axes stand.
+// job, laid on its table with the BoardPlacement error (the start's `sim board` input), and the
+// light spot of the BLED it checks (`sim bled`), seen from where the camera's alignment axes stand.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -76,8 +76,14 @@ namespace Zennenex.Stubs.Devices
         /// </summary>
         public double[] BoardPlacement { get; set; } = { 0, 0, 0, 1 };
 
-        /// <summary>Grey level of the board's marks.</summary>
+        /// <summary>Grey level of the board's marks and of the BLED spot.</summary>
         public byte MarkLevel { get; set; } = 40;
+
+        /// <summary>
+        /// Where the light of the BLED this camera checks falls on the table: alignment X and Y of
+        /// the spot's centre and its diameter (mm); empty when the camera sees none.
+        /// </summary>
+        public double[] BledSpot { get; set; } = new double[0];
 
         #endregion
 
@@ -208,37 +214,42 @@ namespace Zennenex.Stubs.Devices
         }
 
         /// <summary>
-        /// The marks of what lies under the camera, in frame pixels: the loaded job's marks of the
-        /// table's current side where the job places them, moved by BoardPlacement, seen from the
-        /// current position of the camera's alignment coordinate (for a triggered frame, with its Y
-        /// axis at the pulse position triggerY). The frame's X runs against the axis X, its Y with
-        /// the axis Y.
+        /// The marks of what lies under the camera, in frame pixels: the BLED spot and the loaded
+        /// job's marks of the table's current side where the job places them, moved by
+        /// BoardPlacement, seen from the current position of the camera's alignment coordinate (for
+        /// a triggered frame, with its Y axis at the pulse position triggerY). The frame's X runs
+        /// against the axis X, its Y with the axis Y.
         /// </summary>
         private List<SceneMark> MarksUnderCamera(double triggerY = double.NaN)
         {
             var jobs = JobProviderService.Instance;
             var coordinate = CoorManager.Instance.Coordinates.FirstOrDefault(c => c.CoordinateType == CoordinateType.Alignment && c.TopCamera?.Name == Name);
             var table = TableManager.Instance.Tables.FirstOrDefault(t => t.Name == coordinate?.PlatformName);
-            if (table == null || jobs.CurrentJob == null || jobs.Marks == null || !jobs.InnerMarks.TryGetValue(table, out var marks))
+            if (table == null)
                 return new List<SceneMark>();
             var pixel = PixelSize / 1000 / LensRatio;
             var at = coordinate.GetIdealPos();
             if (!double.IsNaN(triggerY))
                 at.Y += triggerY - coordinate.Y.GetPosition(PositionType.Command);
-            var lol = table.LocatorLocation;
-            var placement = Matrix.CreateDefault().Offset(-lol.X, -lol.Y).Scale(BoardPlacement[3], BoardPlacement[3])
-                .Rotate(BoardPlacement[2] * Math.PI / 180).Offset(lol.X + BoardPlacement[0], lol.Y + BoardPlacement[1]);
-            return marks.Select(m =>
+            Func<PointD, double, SceneMark> place = (seen, diameter) => new SceneMark
             {
-                var seen = CoordinatePositionHelper.ConvertExposureToAlignment(table, coordinate, placement.Transform(m.IdealWorldPosition));
-                return new SceneMark
-                {
-                    X = (FrameWidth - 1) / 2.0 - (seen.X - at.X) / pixel,
-                    Y = (FrameHeight - 1) / 2.0 + (seen.Y - at.Y) / pixel,
-                    Radius = (m.MarkInfo.Width + m.MarkInfo.Height) / 4 / pixel,
-                    Level = MarkLevel
-                };
-            }).Where(m => m.X + m.Radius >= 0 && m.X - m.Radius < FrameWidth && m.Y + m.Radius >= 0 && m.Y - m.Radius < FrameHeight).ToList();
+                X = (FrameWidth - 1) / 2.0 - (seen.X - at.X) / pixel,
+                Y = (FrameHeight - 1) / 2.0 + (seen.Y - at.Y) / pixel,
+                Radius = diameter / 2 / pixel,
+                Level = MarkLevel
+            };
+            var scene = new List<SceneMark>();
+            if (BledSpot.Length == 3)
+                scene.Add(place(new PointD(BledSpot[0], BledSpot[1]), BledSpot[2]));
+            if (jobs.CurrentJob != null && jobs.Marks != null && jobs.InnerMarks.TryGetValue(table, out var marks))
+            {
+                var lol = table.LocatorLocation;
+                var placement = Matrix.CreateDefault().Offset(-lol.X, -lol.Y).Scale(BoardPlacement[3], BoardPlacement[3])
+                    .Rotate(BoardPlacement[2] * Math.PI / 180).Offset(lol.X + BoardPlacement[0], lol.Y + BoardPlacement[1]);
+                scene.AddRange(marks.Select(m => place(CoordinatePositionHelper.ConvertExposureToAlignment(table, coordinate, placement.Transform(m.IdealWorldPosition)),
+                    (m.MarkInfo.Width + m.MarkInfo.Height) / 2)));
+            }
+            return scene.Where(m => m.X + m.Radius >= 0 && m.X - m.Radius < FrameWidth && m.Y + m.Radius >= 0 && m.Y - m.Radius < FrameHeight).ToList();
         }
 
         /// <summary>Draws a frame: the table background with the given marks on it.</summary>
