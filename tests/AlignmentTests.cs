@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using Zennenex.CalibrationLib.BLedLocationCalibration;
@@ -304,6 +305,68 @@ namespace Zennenex.Tests
             finally
             {
                 (job.RegistrationScaleMode, job.RegistrationScaleX, job.RegistrationScaleY) = before;
+            }
+        }
+
+        [Fact]
+        public void InnerOuterSemiAutoTakesTheUpstreamOuterScaleOnTheOuterSideOnly()
+        {
+            var table = Prepare(LayerSide.Front);
+            var outer = Align(table, out _);
+            table.CurrentLayserSide = LayerSide.Inner;
+            var inner = Align(table, out _);
+            var job = JobProviderService.Instance.CurrentJob;
+            var before = (job.RegistrationScaleMode, job.JobType, OnlineConfiguration.Instance.OnlineMode);
+            try
+            {
+                job.RegistrationScaleMode = ScaleMode.内外层半自动;
+                job.JobType = JobType.Production;
+                JsonConvert.PopulateObject("{ \"OnlineMode\": true }", OnlineConfiguration.Instance);
+                // What the online flow stores from the upstream machine's record of the board.
+                ZennenexContext.Set(table.Name, "UpouterAScale", (1.0003, 0.9998));
+                var innerMatrix = inner.First().Value.Matrix;
+
+                Service.TransformScaleToItem(PointD.Zero, table, null, inner);
+                table.CurrentLayserSide = LayerSide.Out;
+                Service.TransformScaleToItem(PointD.Zero, table, null, outer);
+
+                Assert.Same(innerMatrix, inner.First().Value.Matrix);
+                Assert.Equal(1.0003, outer.First().Value.Matrix.ScaleX, 9);
+                Assert.Equal(0.9998, outer.First().Value.Matrix.ScaleY, 9);
+            }
+            finally
+            {
+                (job.RegistrationScaleMode, job.JobType) = (before.RegistrationScaleMode, before.JobType);
+                ZennenexContext.Clear(table.Name, "UpouterAScale");
+                JsonConvert.PopulateObject("{ \"OnlineMode\": " + before.OnlineMode.ToString().ToLowerInvariant() + " }", OnlineConfiguration.Instance);
+            }
+        }
+
+        [Fact]
+        public void MeasuringOnlineScalesTheGraphicsToThePreMeasuredBoard()
+        {
+            var table = Prepare(LayerSide.Front);
+            var result = Align(table, out _);
+            var job = JobProviderService.Instance.CurrentJob;
+            var before = (job.RegistrationScaleMode, job.PreMeasuredWidth, job.PreMeasuredHeight);
+            try
+            {
+                job.RegistrationScaleMode = ScaleMode.SCALE2STANDART_SAEPARATION;
+                job.PreMeasuredWidth = 600.12;
+                job.PreMeasuredHeight = 399.94;
+                var measured = result.First().Value.Matrix;
+                // 固定涨缩配置 takes this path when the line measures boards (NeedMeasure).
+                var geoms = JobProviderService.Instance.Geoms[JobProviderService.Instance.Layers[LayerSide.Front]].GetRect();
+                Service.OnlineAutoMeasureFixScale(table, geoms, result);
+
+                // The 600 x 400 graphics grow to the measured board on top of the measured scale.
+                var matrix = result.First().Value.Matrix;
+                Assert.Equal(measured.ScaleX * 600.12 / 600, matrix.ScaleX, 9);
+                Assert.Equal(measured.ScaleY * 399.94 / 400, matrix.ScaleY, 9);
+            }
+            finally
+            {
+                (job.RegistrationScaleMode, job.PreMeasuredWidth, job.PreMeasuredHeight) = before;
             }
         }
     }
