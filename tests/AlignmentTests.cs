@@ -1,16 +1,29 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
+using Zennenex.CalibrationLib.BLedLocationCalibration;
 using Zennenex.Entities.ZennenexJob;
 using Zennenex.Kernal._2D;
+using Zennenex.Kernal.Core;
 using Zennenex.Kernal.Thread;
+using Zennenex.Kernal.Utity;
 using Zennenex.Product;
 using Zennenex.Product.Alarm;
 using Zennenex.Product.Configuration;
+using Zennenex.Product.Flow;
+using Zennenex.Product.Plugin;
+using Zennenex.Plugin.Common.Plugins.Camera;
+using Zennenex.Plugin.Common.Plugins.Electrolic.BLed;
+using Zennenex.Plugin.Common.Plugins.Motion;
 using Zennenex.Services;
 using Zennenex.Services.Alignment;
 using Zennenex.Services.Coordinates;
+using Zennenex.Services.Exposure;
 using Zennenex.Services.Job;
 using Zennenex.Stubs.Devices;
 
@@ -47,9 +60,9 @@ namespace Zennenex.Tests
         /// coordinates set, and each region's default matrix (here the mark coordinates are region
         /// coordinates).
         /// </summary>
-        private ITableConfiguration Prepare(LayerSide side)
+        private ITableConfiguration Prepare(LayerSide side, string job = "DEMO-2S")
         {
-            _machine.Run("load DEMO-2S");
+            _machine.Run("load " + job);
             var table = _machine.Table("Table1");
             table.CurrentLayserSide = side;
             ZennenexContext.SetCoordinate(table.Name, CoorManager.Instance.Coordinates.Where(c => c.PlatformName.Contains(table.Name)));
@@ -177,6 +190,97 @@ namespace Zennenex.Tests
         }
     
         [Fact]
+        public void FlyPhotoGrabsEveryMarkOnThePulsesOfOnePass()
+        {
+            // Fly photo needs each camera's marks in one column: the four-corner job.
+            var table = Prepare(LayerSide.Front, "DEMO-1S");
+            var mode = AlignmentConfiguration.Instance.PhotoMode;
+            var cameras = new[] { table.CoordAlgnmentLeft.TopCamera, table.CoordAlgnmentRight.TopCamera }.ToList();
+            AlignmentConfiguration.Instance.PhotoMode = PhotoMode.FlyMode;
+            // The workflow opens the table's trace file at its start; the fly steps write to it.
+            ZennenexContext.Initialize("DEMO-1S_DEMO-1S-TOP_" + table.Name, table.Name);
+            try
+            {
+                // 靶点分配坐标系 and 移动X初对位位置 in fly mode.
+                var marks = Service.GetRegionMarks(table, JobProviderService.Instance.Layers[LayerSide.Front]).SelectMany(r => r.Value).ToList();
+                var flyGroups = Service.FlyGroupMarks(table, marks).Select(g => Service.GroupMarks(table, g)).ToList();
+                Assert.Single(flyGroups);
+                Assert.Equal(new[] { "M27 M28", "M25 M26" }, flyGroups[0].Select(row => string.Join(" ", row.Select(m => m.MarkInfo.Name))));
+                Service.moveX(table, flyGroups[0]);
+                ZennenexContext.Get<ZennenexHandle>(table.Name, "move_x").WaitDone(20000);
+
+                // The workflow's trigger table: one pulse per row of paired marks, top row first,
+                // frames keyed by pulse index; the last entry is where the pass ends.
+                var triggers = new List<double>();
+                var left = new Dictionary<int, RuntimeMarkInfo>();
+                var right = new Dictionary<int, RuntimeMarkInfo>();
+                foreach (var row in flyGroups[0])
+                {
+                    var y = row.Average(m => CoordinatePositionHelper.ConvertExposureToAlignment(table, m.Coordinate, m.IdealWorldPosition).Y);
+                    row.ForEach(m => m.SetAligmentPos(y));
+                    left.Add(triggers.Count, row.Single(m => m.Coordinate == table.CoordAlgnmentLeft));
+                    right.Add(triggers.Count, row.Single(m => m.Coordinate == table.CoordAlgnmentRight));
+                    triggers.Add(y);
+                }
+                var lowest = triggers.Min();
+                table.CoordAlgnmentLeft.BeginMove(AxisType.Y, triggers.Max() + 40).WaitDone(8000);
+                triggers.Add(lowest - 40);
+
+                cameras.ForEach(c => c.TriggerMode = true);
+                Service.FlyPhotoFindMark(table, triggers, PluginHelper.QueryPlugin<IPulseTrigger>(), left, right, cameras, true);
+                cameras.ForEach(c => c.TriggerMode = false);
+                ZennenexHandle.WaitAll(marks.Select(m => m.Handle), 3002);
+
+                Assert.True(table.CoordAlgnmentLeft.GetIdealPos().Y < lowest);
+                var expected = Placement(table, Shipped);
+                Assert.All(marks, m =>
+                {
+                    Assert.True(m.Matched, m.MarkInfo.Name);
+                    var error = m.RealWorldPosition_before.Single().GetDistance(expected.Transform(m.IdealWorldPosition));
+                    Assert.True(error * 1000 < JobProviderService.Instance.CurrentJob.RegistrationJE, m.MarkInfo.Name + " " + error);
+                });
+            }
+            finally
+            {
+                cameras.ForEach(c => c.TriggerMode = false);
+                AlignmentConfiguration.Instance.PhotoMode = mode;
+                ZennenexContext.Clear(table.Name);
+            }
+        }
+    
+        [Fact]
+        public void BledLocationCorrectionMeasuresWhereTheBledLightNowFalls()
+        {
+            var table = Prepare(LayerSide.Front);
+            var camera = (StubCamera)table.CoordAlgnmentLeft.TopCamera;
+            var spot = camera.BledSpot;
+            var path = Path.Combine(FileSystem.ConfigsPath, "calibration", "BledLocationCalibrationResult.json");
+            var saved = File.ReadAllText(path);
+            try
+            {
+                // B1's light, checked by the left camera, now falls 40 µm right and 25 µm down.
+                _machine.Run(string.Format(CultureInfo.InvariantCulture, "sim bled {0} {1} {2} {3}", camera.Name, spot[0] + 0.04, spot[1] - 0.025, spot[2]));
+                var bleds = new[] { "B1", "B2" }.Select(n => new BledDoInnerMark { Bled = new BledInfo { Name = n } }).ToArray();
+                Service.CorrectBledLocation(table, ref bleds);
+
+                var offsets = JArray.Parse(File.ReadAllText(path)).ToDictionary(r => (string)r["BLedName"], r => r["BledSupOffset"].ToObject<double[]>());
+                var nominal = new PointD(spot[0], spot[1]);
+                var moved = CoordinatePositionHelper.ConverAlignmentToExposure(table, table.CoordAlgnmentLeft, nominal.Offset(0.04, -0.025))
+                    - CoordinatePositionHelper.ConverAlignmentToExposure(table, table.CoordAlgnmentLeft, nominal);
+                Assert.True(Math.Abs(offsets["B1"][0] - moved.X) < 1e-3 && Math.Abs(offsets["B1"][1] - moved.Y) < 1e-3, string.Join(" ", offsets["B1"]));
+                // B2 has not moved; Table2's B3 was not asked for.
+                Assert.All(offsets["B2"], v => Assert.True(Math.Abs(v) < 1e-3, v.ToString()));
+                Assert.Equal(new[] { 0.0, 0.0 }, offsets["B3"]);
+            }
+            finally
+            {
+                _machine.Run(string.Format(CultureInfo.InvariantCulture, "sim bled {0} {1} {2} {3}", camera.Name, spot[0], spot[1], spot[2]));
+                File.WriteAllText(path, saved);
+                CalibrationResultHelper.GetResults<BledLocationCalibrationResult>(null, false, true);
+            }
+        }
+    
+        [Fact]
         public void FixedScaleModeReplacesTheMeasuredScaleByTheJobs()
         {
             var table = Prepare(LayerSide.Front);
@@ -201,6 +305,68 @@ namespace Zennenex.Tests
             finally
             {
                 (job.RegistrationScaleMode, job.RegistrationScaleX, job.RegistrationScaleY) = before;
+            }
+        }
+
+        [Fact]
+        public void InnerOuterSemiAutoTakesTheUpstreamOuterScaleOnTheOuterSideOnly()
+        {
+            var table = Prepare(LayerSide.Front);
+            var outer = Align(table, out _);
+            table.CurrentLayserSide = LayerSide.Inner;
+            var inner = Align(table, out _);
+            var job = JobProviderService.Instance.CurrentJob;
+            var before = (job.RegistrationScaleMode, job.JobType, OnlineConfiguration.Instance.OnlineMode);
+            try
+            {
+                job.RegistrationScaleMode = ScaleMode.内外层半自动;
+                job.JobType = JobType.Production;
+                JsonConvert.PopulateObject("{ \"OnlineMode\": true }", OnlineConfiguration.Instance);
+                // What the online flow stores from the upstream machine's record of the board.
+                ZennenexContext.Set(table.Name, "UpouterAScale", (1.0003, 0.9998));
+                var innerMatrix = inner.First().Value.Matrix;
+
+                Service.TransformScaleToItem(PointD.Zero, table, null, inner);
+                table.CurrentLayserSide = LayerSide.Out;
+                Service.TransformScaleToItem(PointD.Zero, table, null, outer);
+
+                Assert.Same(innerMatrix, inner.First().Value.Matrix);
+                Assert.Equal(1.0003, outer.First().Value.Matrix.ScaleX, 9);
+                Assert.Equal(0.9998, outer.First().Value.Matrix.ScaleY, 9);
+            }
+            finally
+            {
+                (job.RegistrationScaleMode, job.JobType) = (before.RegistrationScaleMode, before.JobType);
+                ZennenexContext.Clear(table.Name, "UpouterAScale");
+                JsonConvert.PopulateObject("{ \"OnlineMode\": " + before.OnlineMode.ToString().ToLowerInvariant() + " }", OnlineConfiguration.Instance);
+            }
+        }
+
+        [Fact]
+        public void MeasuringOnlineScalesTheGraphicsToThePreMeasuredBoard()
+        {
+            var table = Prepare(LayerSide.Front);
+            var result = Align(table, out _);
+            var job = JobProviderService.Instance.CurrentJob;
+            var before = (job.RegistrationScaleMode, job.PreMeasuredWidth, job.PreMeasuredHeight);
+            try
+            {
+                job.RegistrationScaleMode = ScaleMode.SCALE2STANDART_SAEPARATION;
+                job.PreMeasuredWidth = 600.12;
+                job.PreMeasuredHeight = 399.94;
+                var measured = result.First().Value.Matrix;
+                // 固定涨缩配置 takes this path when the line measures boards (NeedMeasure).
+                var geoms = JobProviderService.Instance.Geoms[JobProviderService.Instance.Layers[LayerSide.Front]].GetRect();
+                Service.OnlineAutoMeasureFixScale(table, geoms, result);
+
+                // The 600 x 400 graphics grow to the measured board on top of the measured scale.
+                var matrix = result.First().Value.Matrix;
+                Assert.Equal(measured.ScaleX * 600.12 / 600, matrix.ScaleX, 9);
+                Assert.Equal(measured.ScaleY * 399.94 / 400, matrix.ScaleY, 9);
+            }
+            finally
+            {
+                (job.RegistrationScaleMode, job.PreMeasuredWidth, job.PreMeasuredHeight) = before;
             }
         }
     }
