@@ -36,6 +36,9 @@ namespace Zennenex.Stubs.Devices
 
             public bool Inverse { get; internal set; }
 
+            /// <summary>Raster size and shapes the CAM cut for the strip.</summary>
+            public StripRaster Raster { get; internal set; }
+
             /// <summary>Frames shown of this strip.</summary>
             public int Frames { get; internal set; }
         }
@@ -158,7 +161,8 @@ namespace Zennenex.Stubs.Devices
                             RasteRect = strip.RasteRect,
                             ScanDirection = strip.ScanDirection,
                             ResistCompensate = resistCompensate,
-                            Inverse = inverse
+                            Inverse = inverse,
+                            Raster = camProvider.CutStrip(strip)
                         };
                         lock (_sync)
                         {

@@ -24,5 +24,11 @@ namespace Zennenex.Cam.Common.Logic.CamProvider
         public RectD RasteRect { get; set; }
 
         public ScanDirection ScanDirection { get; set; }
+
+        /// <summary>Moves the raster rectangle by the vector.</summary>
+        public void Offset(VectorD v)
+        {
+            RasteRect = new RectD(RasteRect.Location + v, RasteRect.Size);
+        }
     }
 }
