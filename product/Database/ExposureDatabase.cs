@@ -32,5 +32,29 @@ namespace Zennenex.Database
                 return 1;
             }
         }
+
+        /// <summary>
+        /// Stores the record in the row with its ID, or appends it with the next ID when no row
+        /// has that ID; returns the ID.
+        /// </summary>
+        public int Save(EntityProduceInfo info)
+        {
+            lock (_lock)
+            {
+                var records = JsonStore.Read<List<EntityProduceInfo>>(_path);
+                var index = records.FindIndex(r => r.ID == info.ID);
+                if (info.ID <= 0 || index < 0)
+                {
+                    info.ID = records.Count == 0 ? 1 : records.Max(r => r.ID) + 1;
+                    records.Add(info);
+                }
+                else
+                {
+                    records[index] = info;
+                }
+                JsonStore.Write(_path, records);
+                return info.ID;
+            }
+        }
     }
 }
