@@ -91,3 +91,6 @@ namespace Zennenex.Services.TableLog { }
 namespace Zennenex.Services.UI { }
 namespace Zennenex.Simulation { }
 namespace Zennenex.Utils { }
+namespace Zennenex.Cam.Common.Configuration { }
+namespace Zennenex.CommonUI.Winform.Coonfiguration { }
+namespace Zennenex.Plugin.Common.Plugins.CCD.Location.Base { }

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using Zennenex.Product.Plugin;
 
 namespace Zennenex.Plugin.Common.Plugins.Electrolic.Switch
 {
@@ -34,6 +36,12 @@ namespace Zennenex.Plugin.Common.Plugins.Electrolic.Switch
 
         /// <summary>True when on (output set, or input active).</summary>
         public bool Opened { get; set; }
+
+        /// <summary>Sets the output through the controller that holds the switch.</summary>
+        public void Open(bool open)
+        {
+            PluginHelper.QueryPlugins<ISwitchController>().First(c => c.Switches.Contains(this)).OpenSwitch(SwitchType, PlatformName, open);
+        }
     }
 
     public class SwitchControllerStatusChangedEventArgs : EventArgs
