@@ -1,0 +1,62 @@
+// Stand-in for the board that switches the marking LEDs (BLEDs): it keeps which are lit and how
+// long each has burnt in total.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using Newtonsoft.Json;
+using Zennenex.Plugin.Common.Plugins.Electrolic.BLed;
+
+namespace Zennenex.Stubs.Devices
+{
+    public class StubBLedController : IBLedController
+    {
+        private readonly object _lock = new object();
+        private readonly Dictionary<string, Stopwatch> _burn = new Dictionary<string, Stopwatch>();
+
+        public string Name { get; set; }
+
+        public bool Enable { get; set; }
+
+        [JsonIgnore]
+        public bool Initialized { get; private set; }
+
+        /// <summary>The BLEDs, from the settings.</summary>
+        public List<BledInfo> Bleds { get; set; } = new List<BledInfo>();
+
+        public void Initialize()
+        {
+            if (Bleds.Select(b => b.Name).Distinct().Count() != Bleds.Count)
+                throw new InvalidOperationException(Name + ": the BLEDs need distinct names");
+            Bleds.ForEach(b => _burn[b.Name] = new Stopwatch());
+            Initialized = true;
+        }
+
+        public void Open(string bledName, bool open)
+        {
+            lock (_lock)
+            {
+                if (!_burn.TryGetValue(bledName, out var watch))
+                    throw new ArgumentException(Name + " has no BLED " + bledName);
+                if (open) watch.Start(); else watch.Stop();
+            }
+        }
+
+        public bool IsOpen(string bledName)
+        {
+            lock (_lock)
+            {
+                return _burn.TryGetValue(bledName, out var watch) && watch.IsRunning;
+            }
+        }
+
+        /// <summary>Total time the BLED has been lit.</summary>
+        public TimeSpan BurnTime(string bledName)
+        {
+            lock (_lock)
+            {
+                return _burn[bledName].Elapsed;
+            }
+        }
+    }
+}
