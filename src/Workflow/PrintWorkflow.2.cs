@@ -287,7 +287,7 @@ namespace Zennenex.Services.Workflow
             {
                 // On side B with CrossAB scaling, side A's alignment must already be stored under
                 // "Last_alignmentResult_A" for this table. Otherwise the start is refused.
-                if (platform.CurrentLayserSide == LayerSide.BottomOrB && JobProviderService.Instance.CurrentJob.RegistrationScaleMode == RegistrationScaleMode.CrossAB)
+                if (platform.CurrentLayserSide == LayerSide.BottomOrB && JobProviderService.Instance.CurrentJob.RegistrationScaleMode == ScaleMode.CrossAB)
                 {//如果当前面面B面，并且校准是AB同涨缩，则检查是否进行曝光过A面
                     var h = ZennenexContext.GetAlignment<IDictionary<(RectD, RectD), Services.Alignment.AlignmentResult>>(platform.Name, "Last_alignmentResult_A");
                     if (h == null || !h.Any())

@@ -123,7 +123,7 @@ namespace Zennenex.Services.Workflow
                         PE = job.RegistrationPE,
                         ScaleX = alignmentResult.Select(c => c.Matrix.ScaleX).Average(),
                         ScaleY = alignmentResult.Select(c => c.Matrix.ScaleY).Average(),
-                        DefaultMatrix = alignmentResult.Select(c => c.Matrix).Aggregate("", (i, j) => i + j.ToString() + Environment.NewLine),
+                        DefaultMatrix = alignmentResult.Select(c => c.Matrix).Aggregate("", (i, j) => i + j.ToString() + System.Environment.NewLine),
                         IdealScaleValue = matrixRealInFixedMeasure1.Aggregate("", (i, j) => $"{i}实际X:{j.ScaleX.ToString("f6")} 实际Y :{j.ScaleY.ToString("f6")} \r\n"),
                         ScaleValue = alignmentResult.Select(c => c.Matrix).Aggregate("", (i, j) => i + string.Format("应用X:{0} 应用Y :{1} \r\n", j.ScaleX, j.ScaleY)),
                         ScaleOffset = $"X:{job.RegistrationScaleX} Y:{job.RegistrationScaleY}"

@@ -1036,7 +1036,7 @@ namespace Zennenex.Services.Workflow
                                     // applies only online, with alignment needed,
                                     // TwoPointThreeArea scale mode, and the enabled PLC located
                                     // Up.
-                                    if (JobProviderService.Instance.CurrentJob.JobType == JobType.PCS || (OnlineConfiguration.Instance.OnlineMode && JobProviderService.Instance.CurrentJob.JobType == JobType.Panel && JobProviderService.Instance.NeedAlignment && JobProviderService.Instance.CurrentJob.RegistrationScaleMode == RegistrationScaleMode.TwoPointThreeArea && plc.PlcLocation == PlcLocation.Up))
+                                    if (JobProviderService.Instance.CurrentJob.JobType == JobType.PCS || (OnlineConfiguration.Instance.OnlineMode && JobProviderService.Instance.CurrentJob.JobType == JobType.Panel && JobProviderService.Instance.NeedAlignment && JobProviderService.Instance.CurrentJob.RegistrationScaleMode == ScaleMode.TwoPointThreeArea && plc.PlcLocation == PlcLocation.Up))
                                     {
                                         #region 内层获取真实对位结果进行计算，用于固定涨缩的补强或者内层使用在线守护模式
                                         var results = ZennenexContext.Get<IDictionary<(RectD, RectD), AlignmentResult>>(table.Name, "alignmentResult");

@@ -126,8 +126,8 @@ namespace Zennenex.Services.Workflow
             }
         }
         #endregion 構造函數
-        Alarm.AlarmLevel CurrentAlarmLevel = Alarm.AlarmLevel.Default;
-        Alarm.AlarmRelease CurrentAlarmRelease = Alarm.AlarmRelease.Default;
+        Zennenex.Product.Alarm.AlarmLevel CurrentAlarmLevel = Zennenex.Product.Alarm.AlarmLevel.Default;
+        Zennenex.Product.Alarm.AlarmRelease CurrentAlarmRelease = Zennenex.Product.Alarm.AlarmRelease.Default;
         private bool blowMachineCheckRunning = false;
         private bool calibrationFlowRunning = false;
         #region 流程
@@ -140,7 +140,7 @@ namespace Zennenex.Services.Workflow
         {
             // A table left in an error-release or warning-release state blocks any start; the
             // message points the operator to Stop, which clears the recoverable ones.
-            if (TableManager.Instance.Tables.Any(c => c.MachineStatus == Alarm.MachineStatus.ErrorRelease || c.MachineStatus == Alarm.MachineStatus.WarningRelease))
+            if (TableManager.Instance.Tables.Any(c => c.MachineStatus == Zennenex.Product.Alarm.MachineStatus.ErrorRelease || c.MachineStatus == Zennenex.Product.Alarm.MachineStatus.WarningRelease))
             {
                 CustomMessageBox.Error("存在没有修复的报警,点击Stop可消除部分非致命报警");
                 return;
@@ -163,7 +163,7 @@ namespace Zennenex.Services.Workflow
             TableManager.Instance.Tables.Where(c => c.Enable).ForAll(c => c.IsWhileContinue = true);
             TableManager.Instance.Tables.Where(c => c.Enable).ForAll(c => c.IsIfContinue = true);
 
-            CurrentAlarmLevel = Alarm.AlarmLevel.Default;
+            CurrentAlarmLevel = Zennenex.Product.Alarm.AlarmLevel.Default;
             var onlineCancelableHandle = new CancelableHandle("OnlineStartBoot");
             var cancelableHandle = new CancelableHandle("StartBoot");
             ZennenexContext.ClearNextMoveLocation();
@@ -300,7 +300,7 @@ namespace Zennenex.Services.Workflow
         {
             // Only releases up to Level2 can be cleared from software; ReLight and ReStart need a
             // power cycle.
-            if ((int)CurrentAlarmRelease <= (int)Alarm.AlarmRelease.Level2)
+            if ((int)CurrentAlarmRelease <= (int)Zennenex.Product.Alarm.AlarmRelease.Level2)
             {
                 var fa = PluginHelper.QueryPlugin<IMotionController>(FilterAddonState.Enabled);
                 // If any axis has lost servo power or homing, the reset is refused because the
@@ -314,15 +314,15 @@ namespace Zennenex.Services.Workflow
                 // Every table is reset, not only enabled ones, because StartBoot refuses to run
                 // while any table still holds a release state.
                 TableManager.Instance.Tables.ForAll(c => c.ResetMachinStatus());
-                CurrentAlarmRelease = Alarm.AlarmRelease.Default;
+                CurrentAlarmRelease = Zennenex.Product.Alarm.AlarmRelease.Default;
 
                 StopButtonState?.Invoke(false,"停止");
             }
             else
             {
-                if(CurrentAlarmRelease == Alarm.AlarmRelease.ReLight)
+                if(CurrentAlarmRelease == Zennenex.Product.Alarm.AlarmRelease.ReLight)
                     CustomMessageBox.Error("当前报警需要断电重启");
-                if(CurrentAlarmRelease == Alarm.AlarmRelease.ReStart)
+                if(CurrentAlarmRelease == Zennenex.Product.Alarm.AlarmRelease.ReStart)
                     CustomMessageBox.Error("当前报警需要断电重启");
             }
 
