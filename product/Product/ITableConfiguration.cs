@@ -88,6 +88,8 @@ namespace Zennenex.Product
         #region run state
         string Step { get; set; }
 
+        event Action<ITableConfiguration, string> StepChanged;
+
         string LastStepDump { get; set; }
 
         string StartTime { get; set; }

@@ -175,7 +175,22 @@ namespace Zennenex.Product.Configuration
         #endregion
 
         #region run state
-        public string Step { get; set; } = string.Empty;
+        private string _step = string.Empty;
+
+        /// <summary>The step of the print cycle the table is in; StepChanged is raised when it changes.</summary>
+        public string Step
+        {
+            get => _step;
+            set
+            {
+                var changed = _step != value;
+                _step = value;
+                if (changed)
+                    StepChanged?.Invoke(this, value);
+            }
+        }
+
+        public event Action<ITableConfiguration, string> StepChanged;
 
         public string LastStepDump { get; set; } = string.Empty;
 
