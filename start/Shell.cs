@@ -41,6 +41,11 @@ namespace Zennenex.Start
                 { "edit", Edit },
                 { "refresh", Refresh },
                 { "alarms", Alarms },
+                { "start", StartPrint },
+                { "stop", StopPrint },
+                { "reset", ResetPrint },
+                { "test", TestPrint },
+                { "mapping", Mapping },
             };
         }
 
@@ -72,6 +77,7 @@ namespace Zennenex.Start
             AlarmHelper.Instance.AlarmRemoved += (s, e) => _out.WriteLine("alarm {0} cleared", e.ID);
             MessageManager.MessageShown += (s, e) => _out.WriteLine("message [{0}] {1}", e.Level, e.Message);
             MQTT.Instance.MessagePublished += (topic, text) => _out.WriteLine("mq publish {0}: {1}", topic, text);
+            PrintCycleEvents();
             JobProviderService.Instance.CurrentJobLoaded += (s, e) => _out.WriteLine("job loaded: {0}", JobProviderService.Instance.CurrentJob?.Name ?? "none");
         }
 

@@ -1,0 +1,72 @@
+using System.Globalization;
+using System.Linq;
+using System.Windows.Forms;
+using Zennenex.Product.Configuration;
+using Zennenex.Services;
+using Zennenex.Services.Exposure;
+using Zennenex.Services.Job;
+using Zennenex.Services.Workflow;
+
+namespace Zennenex.Start
+{
+    /// <summary>
+    /// The main window's print buttons (start, stop, reset, test, 1D mapping) and what the window
+    /// shows of the cycle: progress, the step each table is in, the print state and the dialogs.
+    /// </summary>
+    public partial class Shell
+    {
+        private static PrintWorkflow Workflow => PrintWorkflow.Instance;
+
+        private void StartPrint(string[] args)
+        {
+            Workflow.StartBoot();
+            _out.WriteLine("start requested");
+        }
+
+        private void StopPrint(string[] args)
+        {
+            Workflow.StopBoot();
+            _out.WriteLine("stop requested");
+        }
+
+        private void ResetPrint(string[] args)
+        {
+            Workflow.ResetMachineStatus();
+            _out.WriteLine("reset: {0}", string.Join(", ", TableManager.Instance.Tables.Select(t => t.Name + "=" + t.MachineStatus)));
+        }
+
+        private void TestPrint(string[] args)
+        {
+            Workflow.Test();
+            _out.WriteLine("test requested");
+        }
+
+        private void Mapping(string[] args)
+        {
+            Workflow.Run1DMapping();
+            _out.WriteLine("mapping requested");
+        }
+
+        /// <summary>Prints the print cycle's events and answers its dialogs as the window does.</summary>
+        private void PrintCycleEvents()
+        {
+            foreach (var service in new ServiceBase[] { Workflow, ExposureService.Instance })
+            {
+                service.StatusProcess += (s, e) => _out.WriteLine(string.Format(CultureInfo.InvariantCulture, "progress {0} {1} {2}% {3:0.###}s", e.Table?.Name, e.Proecess, e.Value, e.tim));
+                // The window asks the operator; Cancel tells the cycle the answer was No.
+                service.MessWaitConfirmEvent += (s, e) =>
+                {
+                    _out.WriteLine("confirm {0}: {1}", e.Title, e.Content);
+                    e.Cancel = MessageBox.Show(e.Content, e.Title, e.IsYesNo ? MessageBoxButtons.YesNo : MessageBoxButtons.OK) == DialogResult.No;
+                };
+            }
+            Workflow.TableStepState += (t, state) => _out.WriteLine("table {0} state {1}", t.Name, state);
+            Workflow.PrintStatus += printing => _out.WriteLine("printing {0}", printing);
+            Workflow.boolGrate += () => _out.WriteLine("grating ruler of the exposure Y axis not ready");
+            Workflow.UpdateAlreadyPrinted += () => _out.WriteLine("printed {0}: {1}", JobProviderService.Instance.CurrentJob?.Name,
+                string.Join(", ", JobProviderService.Instance.Layers.Values.Select(l => l.Name + "=" + l.Printed)));
+            foreach (var table in TableManager.Instance.Tables)
+                table.StepChanged += (t, step) => _out.WriteLine("table {0} step {1}", t.Name, step);
+        }
+    }
+}
