@@ -94,3 +94,6 @@ namespace Zennenex.Utils { }
 namespace Zennenex.Cam.Common.Configuration { }
 namespace Zennenex.CommonUI.Winform.Coonfiguration { }
 namespace Zennenex.Plugin.Common.Plugins.CCD.Location.Base { }
+namespace Zennenex.Cam.Common.Camera { }
+namespace Zennenex.JobCommonUI.ViewModels.Flow { }
+namespace Zennenex.Plugin.Common.Plugins.MachineVision { }

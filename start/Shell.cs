@@ -79,6 +79,7 @@ namespace Zennenex.Start
             MQTT.Instance.MessagePublished += (topic, text) => _out.WriteLine("mq publish {0}: {1}", topic, text);
             PrintCycleEvents();
             JobProviderService.Instance.CurrentJobLoaded += (s, e) => _out.WriteLine("job loaded: {0}", JobProviderService.Instance.CurrentJob?.Name ?? "none");
+            PrintAlignmentEvents();
         }
 
         public void Stop()
