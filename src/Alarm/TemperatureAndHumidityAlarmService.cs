@@ -99,7 +99,7 @@ namespace Zennenex.Services.Alarm
                         {
                             string msg = string.Empty;
                             bool b = m.JudgeSensor(ref msg);
-                            errmsg += msg + Environment.NewLine;
+                            errmsg += msg + System.Environment.NewLine;
                             return b;
                         }))
                         {
