@@ -1,11 +1,15 @@
 using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
+using Zennenex.Plugin.Common.Plugins.DLP;
+using Zennenex.Product;
 using Zennenex.Product.Configuration;
+using Zennenex.Product.Plugin;
 using Zennenex.Services;
 using Zennenex.Services.Exposure;
 using Zennenex.Services.Job;
 using Zennenex.Services.Workflow;
+using Zennenex.Stubs.Devices;
 
 namespace Zennenex.Start
 {
@@ -66,7 +70,27 @@ namespace Zennenex.Start
             Workflow.UpdateAlreadyPrinted += () => _out.WriteLine("printed {0}: {1}", JobProviderService.Instance.CurrentJob?.Name,
                 string.Join(", ", JobProviderService.Instance.Layers.Values.Select(l => l.Name + "=" + l.Printed)));
             foreach (var table in TableManager.Instance.Tables)
-                table.StepChanged += (t, step) => _out.WriteLine("table {0} step {1}", t.Name, step);
+                table.StepChanged += (t, step) =>
+                {
+                    _out.WriteLine("table {0} step {1}", t.Name, step);
+                    if (step == "曝光结束")
+                        PrintDlpStrips(t);
+                };
+        }
+
+        private int _stripsShown;
+
+        /// <summary>The strips each DLP stand-in was given since the last exposure end, with the frames the trigger showed of each.</summary>
+        private void PrintDlpStrips(ITableConfiguration table)
+        {
+            foreach (var controller in PluginHelper.QueryPlugins<IDlpController>().OfType<StubDlpController>())
+            {
+                var history = controller.StripHistory;
+                foreach (var dlp in history.Skip(_stripsShown).GroupBy(r => r.DlpId))
+                    _out.WriteLine("dlp {0} printed for {1}: {2}", dlp.Key, table.Name,
+                        string.Join(", ", dlp.Select(r => string.Format(CultureInfo.InvariantCulture, "strip {0} {1} {2} frames", r.StripIndex, r.ScanDirection, r.Frames))));
+                _stripsShown = history.Count;
+            }
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Zennenex.MsgQueue;
+using Zennenex.Plugin.Common.Plugins.Electrolic.Switch;
 using Zennenex.Plugin.Common.Plugins.Motion;
 using Zennenex.Product.Plugin;
 using Zennenex.Stubs.Devices;
@@ -36,6 +37,15 @@ namespace Zennenex.Start
                     foreach (var camera in new[] { table.CoordAlgnmentLeft.TopCamera, table.CoordAlgnmentRight.TopCamera }.OfType<StubCamera>())
                         camera.BoardPlacement = placement;
                     _out.WriteLine("board on {0} placed at {1}", table.Name, string.Join(" ", placement));
+                    break;
+                case "switch":
+                    // sim switch <type> [<table>] on|off: a button, the emergency button or a fan
+                    // feedback changes; without a table it is a machine-wide input.
+                    var type = (SwitchType)Enum.Parse(typeof(SwitchType), Arg(args, 1, "switch type"), true);
+                    var platform = args.Length > 3 ? FindTable(args[2]).Name : string.Empty;
+                    var on = OnOff(args, args.Length - 1);
+                    PluginHelper.QueryPlugins<ISwitchController>().OfType<StubSwitchController>().First().SetSwitch(type, platform, on);
+                    _out.WriteLine("switch {0} {1} {2}", type, platform, on ? "on" : "off");
                     break;
                 default:
                     throw new ArgumentException(string.Format("unknown sim input '{0}'", args[0]));

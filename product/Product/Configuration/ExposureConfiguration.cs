@@ -19,6 +19,7 @@ namespace Zennenex.Product.Configuration
         [JsonProperty]
         public double MaxScanVelocity { get; private set; }
 
+        /// <summary>Laser level outside dosage mode; the cycle opens the lasers with it as a driver current, A.</summary>
         [JsonProperty]
         public double ScanPower { get; private set; }
 
