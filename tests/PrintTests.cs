@@ -1,0 +1,214 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+using Zennenex.Calibration;
+using Newtonsoft.Json.Linq;
+using Zennenex.Entities.ZennenexExposure;
+using Zennenex.Entities.ZennenexJob;
+using Zennenex.Kernal.Utity;
+using Zennenex.Plugin.Common.Plugins.DLP;
+using Zennenex.Plugin.Common.Plugins.Laser;
+using Zennenex.Product;
+using Zennenex.Product.Alarm;
+using Zennenex.Product.Configuration;
+using Zennenex.Product.Plugin;
+using Zennenex.Services.Coordinates;
+using Zennenex.Services.Job;
+using Zennenex.Services.Workflow;
+using Zennenex.Stubs.Devices;
+
+namespace Zennenex.Tests
+{
+    /// <summary>The print cycle started, stopped and reset from the program, and the rules it rests on.</summary>
+    [Collection("machine")]
+    public class PrintTests : IDisposable
+    {
+        private readonly MachineFixture _machine;
+
+        public PrintTests(MachineFixture machine)
+        {
+            _machine = machine;
+            ClearAlarms();
+        }
+
+        public void Dispose()
+        {
+            Stop();
+            SystemConfiguration.Instance.RunMode = RunMode.Once;
+            foreach (var table in TableManager.Instance.Tables)
+                table.ResetMachinStatus();
+            ClearAlarms();
+            _machine.Run("unload DEMO-2S");
+        }
+
+        private static PrintWorkflow Workflow => PrintWorkflow.Instance;
+
+        private static StubDlpController Dlps => PluginHelper.QueryPlugins<IDlpController>().OfType<StubDlpController>().Single();
+
+        private void ClearAlarms()
+        {
+            AlarmHelper.Instance.Remove(this, AlarmHelper.Instance.CurrentAlarms.Select(a => a.ID).ToArray());
+        }
+
+        private void Stop()
+        {
+            Workflow.StopBoot();
+            Assert.True(Until(() => TableManager.Instance.Tables.All(t => !t.IsRunning), 60));
+        }
+
+        private static int ProductionRecords()
+        {
+            var path = Path.Combine(FileSystem.ConfigsPath, "produceinfo.json");
+            return File.Exists(path) ? JArray.Parse(File.ReadAllText(path)).Count : 0;
+        }
+
+        private static bool Until(Func<bool> condition, int seconds)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.Elapsed.TotalSeconds > seconds)
+                    return false;
+                Thread.Sleep(50);
+            }
+            return true;
+        }
+
+        private void PressStart(string table)
+        {
+            _machine.Run("sim switch Start " + table + " on");
+            _machine.Run("sim switch Start " + table + " off");
+        }
+
+        [Fact]
+        public void StartPrintsABoardOnBothTablesWithItsRecords()
+        {
+            _machine.Run("load DEMO-2S");
+            var top = JobProviderService.Instance.Layers[LayerSide.Front];
+            var printed = top.Printed;
+            var strips = Dlps.StripHistory.Count;
+            var records = ProductionRecords();
+            var started = DateTime.Now;
+
+            Assert.Contains("start requested", _machine.Run("start"));
+            // RunMode Once waits at 等待启动 for each table's Start button.
+            Assert.True(Until(() => TableManager.Instance.Tables.All(t => t.Step == "等待启动"), 30));
+            PressStart("Table1");
+            PressStart("Table2");
+            // Each table runs to 结束 and comes back to wait for the next board, now on its reverse side.
+            Assert.True(Until(() => top.Printed == printed + 2 && TableManager.Instance.Tables.All(t => t.Step == "等待启动"), 120));
+
+            Assert.All(TableManager.Instance.Tables, t => Assert.Equal(LayerSide.Reverse, t.CurrentLayserSide));
+            // 2 engines, 4 strips each, on 2 tables; 412.22 mm of data at a 0.0076 mm grid pitch
+            // and 100 mm/s gives 542 trigger pulses, one frame each.
+            var shown = Dlps.StripHistory.Skip(strips).ToList();
+            Assert.Equal(16, shown.Count);
+            Assert.All(shown, s => Assert.Equal(542, s.Frames));
+            Assert.All(PluginHelper.QueryPlugins<ILaserController>().OfType<StubLaserController>(), l => Assert.False(l.IsOn));
+            Assert.Equal(records + 2, ProductionRecords());
+            var traces = Directory.GetFiles(Path.Combine(FileSystem.LogsPath, "exposures"), "DEMO-2SDEMO-2S-TOP*")
+                .Where(f => File.GetLastWriteTime(f) >= started.AddSeconds(-1)).ToList();
+            Assert.Contains(traces, f => f.Contains("Table1"));
+            Assert.Contains(traces, f => f.Contains("Table2"));
+        }
+
+        [Fact]
+        public void StopMidCycleBringsEveryTableToExitAndClosesTheLasers()
+        {
+            _machine.Run("load DEMO-2S");
+            _machine.Run("start");
+            Assert.True(Until(() => TableManager.Instance.Tables.All(t => t.Step == "等待启动"), 30));
+            PressStart("Table1");
+            PressStart("Table2");
+            Assert.True(Until(() => TableManager.Instance.Tables.Any(t => t.PrintProecess == PrintProecess.Print), 60));
+
+            Assert.Contains("stop requested", _machine.Run("stop"));
+            Assert.All(TableManager.Instance.Tables, t => Assert.Equal("退出", t.Step));
+            Assert.True(Until(() => TableManager.Instance.Tables.All(t => !t.IsRunning), 60));
+            Assert.True(Until(() => PluginHelper.QueryPlugins<ILaserController>().OfType<StubLaserController>().All(l => !l.IsOn), 10));
+        }
+
+        [Fact]
+        public void ResetIsRefusedWhileAnAxisHasLostServo()
+        {
+            var table = _machine.Table("Table1");
+            table.MachineStatus = MachineStatus.ForceStop;
+            _machine.Run("sim servo T1_X off");
+            try
+            {
+                Dialogs.Answer(() => _machine.Run("reset"));
+                Assert.Equal(MachineStatus.ForceStop, table.MachineStatus);
+            }
+            finally
+            {
+                _machine.Run("sim servo T1_X on");
+            }
+            Assert.Contains("Table1=Normal", _machine.Run("reset"));
+        }
+
+        [Fact]
+        public void AStartWithAnUnreleasedAlarmIsRefused()
+        {
+            _machine.Table("Table2").MachineStatus = MachineStatus.ErrorRelease;
+            Dialogs.Answer(() => _machine.Run("start"));
+            Thread.Sleep(500);
+            Assert.All(TableManager.Instance.Tables, t => Assert.False(t.IsRunning));
+        }
+
+        [Fact]
+        public void AlarmsActByTheirLevel()
+        {
+            var table1 = _machine.Table("Table1");
+            var table2 = _machine.Table("Table2");
+            // C with a table stops only that table.
+            AlarmHelper.Instance.Add(this, new AlarmInfo(9901, "test C", AlarmLevel.C, AlarmRelease.Reset, table1, "test"));
+            Assert.Equal(MachineStatus.ForceStop, table1.MachineStatus);
+            Assert.Equal("退出", table1.Step);
+            Assert.NotEqual(MachineStatus.ForceStop, table2.MachineStatus);
+            // D stops the boot and marks every table EMG.
+            AlarmHelper.Instance.Add(this, new AlarmInfo(9902, "test D", AlarmLevel.D, AlarmRelease.Reset, null, "test"));
+            Assert.All(TableManager.Instance.Tables, t => Assert.Equal(MachineStatus.EMG, t.MachineStatus));
+            Assert.All(TableManager.Instance.Tables, t => Assert.True(t.boolStop));
+            // Below the level now held, an alarm changes nothing.
+            AlarmHelper.Instance.Add(this, new AlarmInfo(9903, "test B", AlarmLevel.B, AlarmRelease.Reset, null, "test"));
+            Assert.All(TableManager.Instance.Tables, t => Assert.Equal(MachineStatus.EMG, t.MachineStatus));
+            // A recoverable one is cleared by reset.
+            Assert.Contains("Table1=Normal, Table2=Normal", _machine.Run("reset"));
+        }
+
+        [Fact]
+        public void CompensationFollowsTheCalibrationMode()
+        {
+            var tables = TableManager.Instance.Tables.Where(t => t.Name == "Table1").ToList();
+            var coordinates = CoorManager.Instance.Coordinates.Where(c => c.Name.Contains("Table1")).Cast<TZCoordinate>().ToList();
+            var mode = SystemConfiguration.Instance.Calibmode;
+            try
+            {
+                SystemConfiguration.Instance.Calibmode = CalibMode.OneStep;
+                Workflow.SetCompansate(tables);
+                Assert.All(coordinates, c => Assert.Equal(CompensateType.Laminatek | CompensateType.CTCalibration, c.CompensateType));
+                SystemConfiguration.Instance.Calibmode = CalibMode.TwoStep;
+                Workflow.SetCompansate(tables);
+                Assert.All(coordinates, c => Assert.Equal(CompensateType.DlpLive | CompensateType.DefectCorrect, c.CompensateType));
+            }
+            finally
+            {
+                SystemConfiguration.Instance.Calibmode = mode;
+                Workflow.SetCompansate(tables);
+            }
+            Assert.All(coordinates, c => Assert.Equal(CompensateType.Raw, c.CompensateType));
+        }
+
+        [Fact]
+        public void OutsideOnceTheCycleDoesNotWaitForTheStartButton()
+        {
+            _machine.Run("load DEMO-2S");
+            SystemConfiguration.Instance.RunMode = RunMode.Produce;
+            _machine.Run("start");
+            Assert.True(Until(() => TableManager.Instance.Tables.All(t => t.PrintProecess == PrintProecess.Load || t.PrintProecess == PrintProecess.Alignment), 30));
+        }
+    }
+}
