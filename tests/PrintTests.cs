@@ -87,6 +87,9 @@ namespace Zennenex.Tests
         public void StartPrintsABoardOnBothTablesWithItsRecords()
         {
             _machine.Run("load DEMO-2S");
+            // As shipped: a one-layer job loaded earlier switches the tables to one side for good.
+            foreach (var table in TableManager.Instance.Tables)
+                table.WorkMode = WorkMode.BothSide;
             var top = JobProviderService.Instance.Layers[LayerSide.Front];
             var printed = top.Printed;
             var strips = Dlps.StripHistory.Count;
