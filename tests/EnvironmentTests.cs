@@ -246,6 +246,12 @@ namespace Zennenex.Tests
             {
                 EMOAlarmService.Instance.ButtonEMOStatus -= handler;
                 _machine.Run("sim switch EmergencyButton on");
+                // The pressed button cut the drives' power: the operator powers them again.
+                foreach (var axis in PluginHelper.QueryPlugins<StubMotionController>().SelectMany(c => c.Axes))
+                {
+                    axis.SetServo(true);
+                }
+                AlarmHelper.Instance.Remove(this, 1000);
                 BackToNormal();
             }
         }

@@ -11,6 +11,7 @@ using Newtonsoft.Json;
 using Zennenex.Kernal.Logs;
 using Zennenex.Kernal.Thread;
 using Zennenex.Plugin.Common.Plugins.Motion;
+using Zennenex.Product.Alarm;
 
 namespace Zennenex.Stubs.Devices
 {
@@ -266,6 +267,17 @@ namespace Zennenex.Stubs.Devices
                     axis.Faulted = true;
                 }
             }
+        }
+
+        /// <summary>
+        /// The emergency circuit opened: it cuts the drives' power, so every axis loses its servo,
+        /// and the controller reports the emergency stop as an alarm, as its driver does.
+        /// </summary>
+        public void EmergencyStop()
+        {
+            foreach (var axis in Axes)
+                axis.SetServo(false);
+            AlarmHelper.Instance.Add(this, new AlarmInfo(1000, Name + "急停", AlarmLevel.D, AlarmRelease.Level2, null, Name));
         }
 
         /// <summary>The axis with the name, or null.</summary>

@@ -7,6 +7,8 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 using Zennenex.Plugin.Common.Plugins.Electrolic.Switch;
+using Zennenex.Plugin.Common.Plugins.Motion;
+using Zennenex.Product.Plugin;
 
 namespace Zennenex.Stubs.Devices
 {
@@ -98,6 +100,13 @@ namespace Zennenex.Stubs.Devices
                     throw new ArgumentException($"no switch {type} on '{platform}'");
             }
             Set(s => s.SwitchType == type && (s.PlatformName ?? string.Empty) == platform, on);
+            // The emergency button is wired into the drives' emergency circuit: pressed (open
+            // contact off) it stops the motion controllers.
+            if (type == SwitchType.EmergencyButton && !on)
+            {
+                foreach (var motion in PluginHelper.QueryPlugins<IMotionController>().OfType<StubMotionController>())
+                    motion.EmergencyStop();
+            }
         }
 
         #endregion
