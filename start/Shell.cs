@@ -46,6 +46,8 @@ namespace Zennenex.Start
                 { "reset", ResetPrint },
                 { "test", TestPrint },
                 { "mapping", Mapping },
+                { "env", Env },
+                { "calib", Calib },
             };
         }
 
@@ -63,6 +65,7 @@ namespace Zennenex.Start
             _out.WriteLine("plugins running: {0}", running);
             _out.WriteLine("coordinates: {0}, tables: {1}", CoorManager.Instance.Coordinates.Count, TableManager.Instance.Tables.Count);
             PrintEvents();
+            StartEnvironment();
             // The main window's job lists.
             _out.WriteLine("jobs ready: {0}", JobProviderService.Instance.viewModelReadToPrint.Jobs.Count);
         }
@@ -84,6 +87,7 @@ namespace Zennenex.Start
 
         public void Stop()
         {
+            StopEnvironment();
         }
         #endregion
 
