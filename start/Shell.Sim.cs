@@ -76,9 +76,42 @@ namespace Zennenex.Start
                     seer.BledSpot = new[] { Number(args, 2, "x"), Number(args, 3, "y"), Number(args, 4, "diameter") };
                     _out.WriteLine("bled spot of {0} at {1}", seer.Name, string.Join(" ", seer.BledSpot));
                     break;
+                case "plc":
+                    SimPlc(args);
+                    break;
                 default:
                     throw new ArgumentException(string.Format("unknown sim input '{0}'", args[0]));
             }
+        }
+
+        /// <summary>
+        /// sim plc [board &lt;table&gt; &lt;number&gt; | unload &lt;table&gt; | alarm on|off]: the loader line. A board
+        /// put on a table is signalled ready on the table's Start input, as the line is wired.
+        /// </summary>
+        private void SimPlc(string[] args)
+        {
+            var plc = PluginHelper.QueryPlugins<StubPlcController>().FirstOrDefault() ?? throw new ArgumentException("no PLC stand-in loaded");
+            switch (args.Length > 1 ? args[1].ToLowerInvariant() : string.Empty)
+            {
+                case "":
+                    break;
+                case "board":
+                    var table = FindTable(Arg(args, 2, "table"));
+                    plc.SetBoard(table.Name, (int)Number(args, 3, "board number"));
+                    var start = PluginHelper.QueryPlugins<StubSwitchController>().First();
+                    start.SetSwitch(SwitchType.Start, table.Name, true);
+                    start.SetSwitch(SwitchType.Start, table.Name, false);
+                    break;
+                case "unload":
+                    plc.Unload(FindTable(Arg(args, 2, "table")).Name);
+                    break;
+                case "alarm":
+                    plc.SetAlarm(OnOff(args, 2));
+                    break;
+                default:
+                    throw new ArgumentException(string.Format("unknown plc input '{0}'", args[1]));
+            }
+            _out.WriteLine(plc.Describe());
         }
 
         private static bool OnOff(string[] args, int index)

@@ -48,6 +48,7 @@ namespace Zennenex.Start
                 { "mapping", Mapping },
                 { "env", Env },
                 { "calib", Calib },
+                { "online", OnlineCheck },
             };
         }
 
@@ -83,6 +84,7 @@ namespace Zennenex.Start
             PrintCycleEvents();
             JobProviderService.Instance.CurrentJobLoaded += (s, e) => _out.WriteLine("job loaded: {0}", JobProviderService.Instance.CurrentJob?.Name ?? "none");
             PrintAlignmentEvents();
+            PrintOnlineEvents();
         }
 
         public void Stop()

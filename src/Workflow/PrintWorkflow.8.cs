@@ -102,9 +102,9 @@ namespace Zennenex.Services.Workflow
                                 break;
                             case "等待启动":
                                 #region 启动
-                                // In Once and RunMultipleCardAndStop modes, Step stays here until
-                                // set from outside this method.
-                                if (SystemConfiguration.Instance.RunMode == RunMode.Once || SystemConfiguration.Instance.RunMode == RunMode.RunMultipleCardAndStop)
+                                // In Once, RunMultipleCardAndStop and Produce (online) modes, Step
+                                // stays here until set from outside this method.
+                                if (SystemConfiguration.Instance.RunMode == RunMode.Once || SystemConfiguration.Instance.RunMode == RunMode.RunMultipleCardAndStop || SystemConfiguration.Instance.RunMode == RunMode.Produce)
                                 {
                                     break;
                                 }
