@@ -21,8 +21,6 @@ namespace Zennenex.Entities
 
         public CancellationToken Token => _source.Token;
 
-        public bool IsCanceled => _source.IsCancellationRequested;
-
         public void Cancel()
         {
             if (_source.IsCancellationRequested) return;

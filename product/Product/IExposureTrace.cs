@@ -9,8 +9,6 @@ namespace Zennenex.Product
 
         void Error(string sender, string msg, Exception ex);
 
-        void Error(string sender, Exception ex);
-
         void Warn(string sender, string format, params object[] args);
 
         void Info(string sender, string format, params object[] args);

@@ -19,12 +19,6 @@ namespace Zennenex.Services.Exceptions
             Code = code;
         }
 
-        public ExposureWorkflowException(uint code, Exception innerException)
-            : base(innerException?.Message, innerException)
-        {
-            Code = code;
-        }
-
         /// <summary>
         /// Error code given by the thrower (often the alarm id).
         /// </summary>

@@ -24,8 +24,6 @@ namespace Zennenex.Kernal.Thread
 
         public string Name { get; }
 
-        public bool IsDone => _completion.Task.IsCompleted;
-
         /// <summary>The failure of the operation, or null while running or after success.</summary>
         public Exception Error => _completion.Task.Exception?.InnerException;
 

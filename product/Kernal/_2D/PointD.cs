@@ -1,4 +1,3 @@
-using System;
 using System.Globalization;
 using Newtonsoft.Json;
 using Zennenex.Product;
@@ -30,10 +29,6 @@ namespace Zennenex.Kernal._2D
         [JsonIgnore]
         public bool IsZero => X == 0 && Y == 0;
 
-        /// <summary>Distance from the origin.</summary>
-        [JsonIgnore]
-        public double Length => Math.Sqrt(X * X + Y * Y);
-
         #region operators
         public static VectorD operator -(PointD a, PointD b) => new VectorD(a.X - b.X, a.Y - b.Y);
 
@@ -52,13 +47,9 @@ namespace Zennenex.Kernal._2D
 
         public PointD Offset(double dx, double dy) => new PointD(X + dx, Y + dy);
 
-        public PointD Offset(VectorD v) => new PointD(X + v.X, Y + v.Y);
-
         public PointD Offset(PointD p) => new PointD(X + p.X, Y + p.Y);
 
         public VectorD ToVector() => new VectorD(X, Y);
-
-        public PointD ToPointD() => new PointD(X, Y);
 
         public string DecimalPoint(int digits) => Format(X, Y, digits);
 

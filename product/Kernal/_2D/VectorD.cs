@@ -36,8 +36,6 @@ namespace Zennenex.Kernal._2D
 
         public static VectorD operator -(VectorD v) => new VectorD(-v.X, -v.Y);
 
-        public static VectorD operator *(VectorD v, double k) => new VectorD(v.X * k, v.Y * k);
-
         public static VectorD operator /(VectorD v, double k) => new VectorD(v.X / k, v.Y / k);
         #endregion
 
@@ -64,8 +62,6 @@ namespace Zennenex.Kernal._2D
         }
 
         public PointD ToPointD() => new PointD(X, Y);
-
-        public VectorD ToVector() => new VectorD(X, Y);
 
         public string DecimalPoint(int digits) => PointD.Format(X, Y, digits);
         #endregion

@@ -32,12 +32,5 @@ namespace Zennenex.Product.Configuration
             }
             return JsonConvert.DeserializeObject<T>(File.ReadAllText(path), JsonSettings);
         }
-
-        internal static void Save(string fileName, object value)
-        {
-            var path = GetPath(fileName);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, JsonConvert.SerializeObject(value, JsonSettings));
-        }
     }
 }

@@ -152,15 +152,6 @@ namespace Zennenex.Product.Plugin
             }
         }
 
-        /// <summary>State flags of a loaded plugin (0 when it is not loaded).</summary>
-        public static FilterAddonState GetState(IPlugin plugin)
-        {
-            lock (_lock)
-            {
-                return _entries.FirstOrDefault(e => ReferenceEquals(e.Plugin, plugin))?.State ?? 0;
-            }
-        }
-
         #endregion
 
         #region Queries

@@ -13,7 +13,6 @@ namespace Zennenex.Cam.Common.Logic.CamProvider
         private readonly object _sync = new object();
         private readonly RectD _bounds;
         private readonly List<CamShape> _shapes;
-        private readonly List<string> _texts = new List<string>();
         // Placed outlines (mm, board coordinates): the shapes, then the frame sides, then the texts.
         private List<PointD[]> _placed;
         private readonly List<PointD[]> _textPlaced = new List<PointD[]>();
@@ -36,11 +35,6 @@ namespace Zennenex.Cam.Common.Logic.CamProvider
         public float Resolution { get; private set; } = 5;
 
         public int BitDepth { get; private set; } = 8;
-
-        public IReadOnlyList<string> AuxiliaryTexts
-        {
-            get { lock (_sync) return _texts.ToList(); }
-        }
 
         public void SetPolarity(GraphPolarity polarity) => Polarity = polarity;
 
@@ -96,7 +90,6 @@ namespace Zennenex.Cam.Common.Logic.CamProvider
             lock (_sync)
             {
                 CheckAlive();
-                _texts.Add(content);
                 // The text is worked in µm; it is kept placed in mm like the shapes.
                 _textPlaced.Add(GetAuxiliaryTextRegion(content, auxiliaryType, location, fontSize, fontName, matrix).Select(p => p * 0.001).ToArray());
             }

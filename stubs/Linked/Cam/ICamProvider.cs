@@ -22,9 +22,6 @@ namespace Zennenex.Cam.Common.Logic.CamProvider
 
         int BitDepth { get; }
 
-        /// <summary>The auxiliary texts set, in the order set.</summary>
-        IReadOnlyList<string> AuxiliaryTexts { get; }
-
         void SetPolarity(GraphPolarity polarity);
 
         void SetFrame(double indentValue);
