@@ -177,9 +177,6 @@ namespace Zennenex.Stubs.Devices
                 ServoOn = on;
         }
 
-        /// <summary>The 1D compensation table (drive position -> error) as last set.</summary>
-        public IReadOnlyDictionary<double, double> Compensation => _compensation.ToDictionary(c => c.Key, c => c.Value);
-
         #endregion
 
         public override string ToString()

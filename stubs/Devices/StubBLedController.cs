@@ -41,22 +41,5 @@ namespace Zennenex.Stubs.Devices
                 if (open) watch.Start(); else watch.Stop();
             }
         }
-
-        public bool IsOpen(string bledName)
-        {
-            lock (_lock)
-            {
-                return _burn.TryGetValue(bledName, out var watch) && watch.IsRunning;
-            }
-        }
-
-        /// <summary>Total time the BLED has been lit.</summary>
-        public TimeSpan BurnTime(string bledName)
-        {
-            lock (_lock)
-            {
-                return _burn[bledName].Elapsed;
-            }
-        }
     }
 }

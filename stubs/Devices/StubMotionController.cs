@@ -26,7 +26,6 @@ namespace Zennenex.Stubs.Devices
 
         private readonly object _sync = new object();
         private readonly HashSet<int> _brokenGratings = new HashSet<int>();
-        private readonly List<KeyValuePair<int, string>> _programs = new List<KeyValuePair<int, string>>();
         private List<IAxis> _axes;
 
         #region settings
@@ -211,23 +210,7 @@ namespace Zennenex.Stubs.Devices
         {
             if (!Initialized)
                 throw new InvalidOperationException(Name + " is not initialized");
-            lock (_sync)
-            {
-                _programs.Add(new KeyValuePair<int, string>(buffer, program));
-            }
             Log.Info(this, string.Format("{0} buffer {1} runs {2} lines", Name, buffer, (program ?? string.Empty).Split('\n').Length));
-        }
-
-        /// <summary>The programs run so far: buffer number and program text, oldest first.</summary>
-        public List<KeyValuePair<int, string>> Programs
-        {
-            get
-            {
-                lock (_sync)
-                {
-                    return _programs.ToList();
-                }
-            }
         }
 
         #endregion
@@ -278,12 +261,6 @@ namespace Zennenex.Stubs.Devices
             foreach (var axis in Axes)
                 axis.SetServo(false);
             AlarmHelper.Instance.Add(this, new AlarmInfo(1000, Name + "急停", AlarmLevel.D, AlarmRelease.Level2, null, Name));
-        }
-
-        /// <summary>The axis with the name, or null.</summary>
-        public StubAxis GetAxis(string name)
-        {
-            return Axes.FirstOrDefault(a => a.Name == name);
         }
 
         #endregion

@@ -234,21 +234,5 @@ namespace Zennenex.Stubs.Devices
         }
 
         #endregion
-
-        #region sim view
-
-        /// <summary>Every trigger table programmed so far, oldest first.</summary>
-        public List<TriggerSetup> Setups
-        {
-            get
-            {
-                lock (_sync)
-                {
-                    return _setups.ToList();
-                }
-            }
-        }
-
-        #endregion
     }
 }

@@ -77,12 +77,6 @@ namespace Zennenex.Stubs.Devices
 
         #region Sim inputs
 
-        /// <summary>A new reading of the named sensor (NaN = no valid reading); raises SensorControllerValueUpdated.</summary>
-        public void SetValue(string sensorName, double value)
-        {
-            SetValues(new[] { new KeyValuePair<string, double>(sensorName, value) });
-        }
-
         /// <summary>New readings of several sensors taken in one poll; one SensorControllerValueUpdated carries them all.</summary>
         public void SetValues(IEnumerable<KeyValuePair<string, double>> readings)
         {

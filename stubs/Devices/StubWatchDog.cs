@@ -76,15 +76,6 @@ namespace Zennenex.Stubs.Devices
 
         #region Sim inputs
 
-        /// <summary>Stops the watchdog program (as when the controller halts it); heartbeats are no longer taken.</summary>
-        public void Stop()
-        {
-            lock (_lock)
-            {
-                _running = false;
-            }
-        }
-
         /// <summary>The program's state, for the sim command to print.</summary>
         public string Describe()
         {

@@ -9,7 +9,5 @@ namespace Zennenex.Plugin.Common.Plugins.Electrolic.BLed
 
         /// <summary>Switches the named BLED on or off.</summary>
         void Open(string bledName, bool open);
-
-        bool IsOpen(string bledName);
     }
 }
