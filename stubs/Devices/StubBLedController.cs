@@ -4,27 +4,19 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using Newtonsoft.Json;
 using Zennenex.Plugin.Common.Plugins.Electrolic.BLed;
 
 namespace Zennenex.Stubs.Devices
 {
-    public class StubBLedController : IBLedController
+    public class StubBLedController : StubPlugin, IBLedController
     {
         private readonly object _lock = new object();
         private readonly Dictionary<string, Stopwatch> _burn = new Dictionary<string, Stopwatch>();
 
-        public string Name { get; set; }
-
-        public bool Enable { get; set; }
-
-        [JsonIgnore]
-        public bool Initialized { get; private set; }
-
         /// <summary>The BLEDs, from the settings.</summary>
         public List<BledInfo> Bleds { get; set; } = new List<BledInfo>();
 
-        public void Initialize()
+        public override void Initialize()
         {
             if (Bleds.Select(b => b.Name).Distinct().Count() != Bleds.Count)
                 throw new InvalidOperationException(Name + ": the BLEDs need distinct names");

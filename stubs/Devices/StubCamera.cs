@@ -23,7 +23,7 @@ using Zennenex.Services.Job;
 
 namespace Zennenex.Stubs.Devices
 {
-    public class StubCamera : ICamera
+    public class StubCamera : StubPlugin, ICamera
     {
         /// <summary>A round mark seen by the camera: centre and radius in pixels, grey level 0..255.</summary>
         public class SceneMark
@@ -42,10 +42,6 @@ namespace Zennenex.Stubs.Devices
         private System.Threading.Thread _worker;
 
         #region settings
-
-        public string Name { get; set; }
-
-        public bool Enable { get; set; }
 
         public int FrameWidth { get; set; } = 2448;
 
@@ -88,9 +84,6 @@ namespace Zennenex.Stubs.Devices
         #endregion
 
         [JsonIgnore]
-        public bool Initialized { get; private set; }
-
-        [JsonIgnore]
         public bool TriggerMode { get; set; }
 
         [JsonIgnore]
@@ -101,7 +94,7 @@ namespace Zennenex.Stubs.Devices
 
         public event Action<ICamera, CameraImageData> ImageReceived;
 
-        public void Initialize()
+        public override void Initialize()
         {
             if (FrameWidth <= 0 || FrameHeight <= 0 || PixelSize <= 0)
                 throw new InvalidOperationException(Name + ": frame size and pixel size must be positive");

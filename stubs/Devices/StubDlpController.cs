@@ -19,7 +19,7 @@ using Zennenex.Product.Plugin;
 
 namespace Zennenex.Stubs.Devices
 {
-    public class StubDlpController : IDlpController
+    public class StubDlpController : StubPlugin, IDlpController
     {
         /// <summary>A strip the controller was given.</summary>
         public class StripRecord
@@ -52,10 +52,6 @@ namespace Zennenex.Stubs.Devices
 
         #region settings
 
-        public string Name { get; set; }
-
-        public bool Enable { get; set; }
-
         /// <summary>The light engines, from the settings.</summary>
         public List<StubDlp> Engines { get; set; } = new List<StubDlp>();
 
@@ -67,9 +63,6 @@ namespace Zennenex.Stubs.Devices
         #endregion
 
         #region state
-
-        [JsonIgnore]
-        public bool Initialized { get; private set; }
 
         [JsonIgnore]
         public List<IDlp> Dlps => _dlps ?? (_dlps = Engines.Cast<IDlp>().ToList());
@@ -120,7 +113,7 @@ namespace Zennenex.Stubs.Devices
 
         #endregion
 
-        public void Initialize()
+        public override void Initialize()
         {
             if (Engines.Count == 0 || Engines.Select(d => d.ID).Distinct().Count() != Engines.Count)
                 throw new InvalidOperationException(Name + ": the engines need distinct ids");

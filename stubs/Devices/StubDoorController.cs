@@ -6,25 +6,10 @@ using Zennenex.Plugin.Common.Plugins.Door;
 
 namespace Zennenex.Stubs.Devices
 {
-    public class StubDoorController : IDoorController
+    public class StubDoorController : StubPlugin, IDoorController
     {
         private readonly object _lock = new object();
         private int _move;
-
-        #region IPlugin
-
-        public string Name { get; set; }
-
-        public bool Enable { get; set; }
-
-        public bool Initialized { get; private set; }
-
-        public void Initialize()
-        {
-            Initialized = true;
-        }
-
-        #endregion
 
         /// <summary>Time the door takes to open or close.</summary>
         [JsonProperty]

@@ -11,17 +11,13 @@ using Zennenex.Plugin.Common.Plugins.Laser;
 
 namespace Zennenex.Stubs.Devices
 {
-    public class StubLaserController : ILaserController
+    public class StubLaserController : StubPlugin, ILaserController
     {
         private readonly object _sync = new object();
         private StubTemperatureSensor _sensor;
         private double _usedSeconds;
 
         #region settings
-
-        public string Name { get; set; }
-
-        public bool Enable { get; set; }
 
         /// <summary>Highest output power, W.</summary>
         public double MaxPower { get; set; } = 100;
@@ -40,9 +36,6 @@ namespace Zennenex.Stubs.Devices
         #endregion
 
         [JsonIgnore]
-        public bool Initialized { get; private set; }
-
-        [JsonIgnore]
         public bool IsOn { get; private set; }
 
         [JsonIgnore]
@@ -55,7 +48,7 @@ namespace Zennenex.Stubs.Devices
 
         public event EventHandler<UsedTimeUpdateEventArgs> UsedTimeUpdated;
 
-        public void Initialize()
+        public override void Initialize()
         {
             if (MaxPower <= 0 || PowerPerAmp <= 0)
                 throw new InvalidOperationException(Name + ": max power and power per ampere must be positive");

@@ -7,19 +7,8 @@ using Zennenex.Plugin.Common.Plugins.Electrolic.Lighting;
 
 namespace Zennenex.Stubs.Devices
 {
-    public class StubLightingController : ILightingController
+    public class StubLightingController : StubPlugin, ILightingController
     {
-        public string Name { get; set; }
-
-        public bool Enable { get; set; }
-
-        public bool Initialized { get; private set; }
-
-        public void Initialize()
-        {
-            Initialized = true;
-        }
-
         [JsonProperty]
         public ControllerType controllerType { get; private set; }
 

@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using Newtonsoft.Json;
 using Zennenex.Kernal.Logs;
 using Zennenex.Kernal.Thread;
 using Zennenex.Plugin.Common.Plugins.Motion;
@@ -15,7 +14,7 @@ using Zennenex.Product.Alarm;
 
 namespace Zennenex.Stubs.Devices
 {
-    public class StubMotionController : IMotionController
+    public class StubMotionController : StubPlugin, IMotionController
     {
         /// <summary>A running move; Abort holds the reason when it was stopped.</summary>
         internal class Motion
@@ -30,10 +29,6 @@ namespace Zennenex.Stubs.Devices
 
         #region settings
 
-        public string Name { get; set; }
-
-        public bool Enable { get; set; }
-
         /// <summary>The axes, from the settings.</summary>
         public List<StubAxis> Axes { get; set; } = new List<StubAxis>();
 
@@ -45,12 +40,9 @@ namespace Zennenex.Stubs.Devices
 
         #endregion
 
-        [JsonIgnore]
-        public bool Initialized { get; private set; }
-
         List<IAxis> IMotionController.Axes => _axes ?? (_axes = Axes.Cast<IAxis>().ToList());
 
-        public void Initialize()
+        public override void Initialize()
         {
             if (Axes.Count == 0 || Axes.Any(a => string.IsNullOrEmpty(a.Name) || a.MaxVelocity <= 0 || a.Acceleration <= 0 || a.Scale == 0))
                 throw new InvalidOperationException(Name + ": every axis needs a name, a max velocity, an acceleration and a scale");

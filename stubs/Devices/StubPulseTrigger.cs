@@ -12,7 +12,7 @@ using Zennenex.Plugin.Common.Plugins.Motion;
 
 namespace Zennenex.Stubs.Devices
 {
-    public class StubPulseTrigger : IPulseTrigger
+    public class StubPulseTrigger : StubPlugin, IPulseTrigger
     {
         /// <summary>One programmed trigger: its pulse positions (mm, in the order given) and what fired.</summary>
         public class TriggerSetup
@@ -45,13 +45,6 @@ namespace Zennenex.Stubs.Devices
         private readonly List<TriggerSetup> _setups = new List<TriggerSetup>();
         private readonly HashSet<StubAxis> _watched = new HashSet<StubAxis>();
 
-        public string Name { get; set; }
-
-        public bool Enable { get; set; }
-
-        [JsonIgnore]
-        public bool Initialized { get; private set; }
-
         /// <summary>The axis the PEG output (to the DLPs) is routed to; null until SwitchPEG.</summary>
         [JsonIgnore]
         public IAxis PegAxis { get; private set; }
@@ -62,11 +55,6 @@ namespace Zennenex.Stubs.Devices
 
         /// <summary>Raised for each pulse: this trigger, the axis, the pulse position (mm).</summary>
         public event Action<StubPulseTrigger, IAxis, double> PulseFired;
-
-        public void Initialize()
-        {
-            Initialized = true;
-        }
 
         #region setup
 

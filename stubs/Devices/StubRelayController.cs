@@ -8,7 +8,7 @@ using Zennenex.Plugin.Common.Plugins.Electrolic.Relay;
 
 namespace Zennenex.Stubs.Devices
 {
-    public class StubRelayController : IRelayController
+    public class StubRelayController : StubPlugin, IRelayController
     {
         /// <summary>One watched relay input; Energized when its voltage is present.</summary>
         public class RelayInput
@@ -25,13 +25,7 @@ namespace Zennenex.Stubs.Devices
 
         #region IPlugin
 
-        public string Name { get; set; }
-
-        public bool Enable { get; set; }
-
-        public bool Initialized { get; private set; }
-
-        public void Initialize()
+        public override void Initialize()
         {
             if (Inputs.GroupBy(i => i.Name).Any(g => g.Count() > 1))
                 throw new InvalidDataException("relay input names must be unique");

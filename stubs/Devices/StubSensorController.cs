@@ -11,7 +11,7 @@ using Zennenex.Plugin.Common.Plugins.Electrolic.Sensor;
 
 namespace Zennenex.Stubs.Devices
 {
-    public class StubSensorController : ISensorController
+    public class StubSensorController : StubPlugin, ISensorController
     {
         /// <summary>One sensor; its reading is NaN (status Error) until it has one.</summary>
         public class StubSensorInfo : ISensorInfo
@@ -51,13 +51,7 @@ namespace Zennenex.Stubs.Devices
 
         #region IPlugin
 
-        public string Name { get; set; }
-
-        public bool Enable { get; set; }
-
-        public bool Initialized { get; private set; }
-
-        public void Initialize()
+        public override void Initialize()
         {
             if (_sensors.GroupBy(s => s.ID).Any(g => g.Count() > 1) || _sensors.GroupBy(s => s.Name).Any(g => g.Count() > 1))
                 throw new InvalidDataException("sensor IDs and names must be unique");

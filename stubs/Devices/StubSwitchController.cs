@@ -12,19 +12,13 @@ using Zennenex.Product.Plugin;
 
 namespace Zennenex.Stubs.Devices
 {
-    public class StubSwitchController : ISwitchController
+    public class StubSwitchController : StubPlugin, ISwitchController
     {
         private readonly object _lock = new object();
 
         #region IPlugin
 
-        public string Name { get; set; }
-
-        public bool Enable { get; set; }
-
-        public bool Initialized { get; private set; }
-
-        public void Initialize()
+        public override void Initialize()
         {
             var twice = Switches.GroupBy(s => (s.SwitchType, s.PlatformName ?? string.Empty)).FirstOrDefault(g => g.Count() > 1);
             if (twice != null)

@@ -6,28 +6,13 @@ using Zennenex.Plugin.Common.Plugins.Electrolic;
 
 namespace Zennenex.Stubs.Devices
 {
-    public class StubWatchDog : IWatchDog
+    public class StubWatchDog : StubPlugin, IWatchDog
     {
         private readonly object _lock = new object();
         private string _buffer3 = string.Empty;
         private bool _loaded;
         private bool _running;
         private long _heartBeats;
-
-        #region IPlugin
-
-        public string Name { get; set; }
-
-        public bool Enable { get; set; }
-
-        public bool Initialized { get; private set; }
-
-        public void Initialize()
-        {
-            Initialized = true;
-        }
-
-        #endregion
 
         /// <summary>The watchdog program written into buffer 3.</summary>
         [JsonProperty]
