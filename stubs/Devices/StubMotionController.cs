@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using Newtonsoft.Json;
 using Zennenex.Kernal.Logs;
 using Zennenex.Kernal.Thread;
 using Zennenex.Plugin.Common.Plugins.Motion;
@@ -15,7 +14,7 @@ using Zennenex.Product.Alarm;
 
 namespace Zennenex.Stubs.Devices
 {
-    public class StubMotionController : IMotionController
+    public class StubMotionController : StubPlugin, IMotionController
     {
         /// <summary>A running move; Abort holds the reason when it was stopped.</summary>
         internal class Motion
@@ -26,14 +25,9 @@ namespace Zennenex.Stubs.Devices
 
         private readonly object _sync = new object();
         private readonly HashSet<int> _brokenGratings = new HashSet<int>();
-        private readonly List<KeyValuePair<int, string>> _programs = new List<KeyValuePair<int, string>>();
         private List<IAxis> _axes;
 
         #region settings
-
-        public string Name { get; set; }
-
-        public bool Enable { get; set; }
 
         /// <summary>The axes, from the settings.</summary>
         public List<StubAxis> Axes { get; set; } = new List<StubAxis>();
@@ -46,12 +40,9 @@ namespace Zennenex.Stubs.Devices
 
         #endregion
 
-        [JsonIgnore]
-        public bool Initialized { get; private set; }
-
         List<IAxis> IMotionController.Axes => _axes ?? (_axes = Axes.Cast<IAxis>().ToList());
 
-        public void Initialize()
+        public override void Initialize()
         {
             if (Axes.Count == 0 || Axes.Any(a => string.IsNullOrEmpty(a.Name) || a.MaxVelocity <= 0 || a.Acceleration <= 0 || a.Scale == 0))
                 throw new InvalidOperationException(Name + ": every axis needs a name, a max velocity, an acceleration and a scale");
@@ -211,23 +202,7 @@ namespace Zennenex.Stubs.Devices
         {
             if (!Initialized)
                 throw new InvalidOperationException(Name + " is not initialized");
-            lock (_sync)
-            {
-                _programs.Add(new KeyValuePair<int, string>(buffer, program));
-            }
             Log.Info(this, string.Format("{0} buffer {1} runs {2} lines", Name, buffer, (program ?? string.Empty).Split('\n').Length));
-        }
-
-        /// <summary>The programs run so far: buffer number and program text, oldest first.</summary>
-        public List<KeyValuePair<int, string>> Programs
-        {
-            get
-            {
-                lock (_sync)
-                {
-                    return _programs.ToList();
-                }
-            }
         }
 
         #endregion
@@ -278,12 +253,6 @@ namespace Zennenex.Stubs.Devices
             foreach (var axis in Axes)
                 axis.SetServo(false);
             AlarmHelper.Instance.Add(this, new AlarmInfo(1000, Name + "急停", AlarmLevel.D, AlarmRelease.Level2, null, Name));
-        }
-
-        /// <summary>The axis with the name, or null.</summary>
-        public StubAxis GetAxis(string name)
-        {
-            return Axes.FirstOrDefault(a => a.Name == name);
         }
 
         #endregion
