@@ -128,8 +128,11 @@ namespace Zennenex.Tests
             PressStart("Table2");
             Assert.True(Until(() => TableManager.Instance.Tables.Any(t => t.PrintProecess == PrintProecess.Print), 60));
 
-            Assert.Contains("stop requested", _machine.Run("stop"));
-            Assert.All(TableManager.Instance.Tables, t => Assert.Equal("退出", t.Step));
+            // The stop sends every table to 退出 at once; a strip loop already running finishes
+            // before its table leaves.
+            var text = _machine.Run("stop");
+            Assert.Contains("stop requested", text);
+            Assert.All(TableManager.Instance.Tables, t => Assert.Contains("table " + t.Name + " step 退出", text));
             Assert.True(Until(() => TableManager.Instance.Tables.All(t => !t.IsRunning), 60));
             Assert.True(Until(() => PluginHelper.QueryPlugins<ILaserController>().OfType<StubLaserController>().All(l => !l.IsOn), 10));
         }
