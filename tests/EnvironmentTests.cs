@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -31,20 +30,6 @@ namespace Zennenex.Tests
         }
 
         #region helpers
-        private static bool Eventually(Func<bool> condition, int milliseconds)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (watch.ElapsedMilliseconds > milliseconds)
-                {
-                    return false;
-                }
-                Thread.Sleep(50);
-            }
-            return true;
-        }
-
         private static bool Lamp(SwitchType type, string table = "")
         {
             return PluginHelper.QueryPlugin<ISwitchController>().Switches.Single(s => s.SwitchType == type && s.PlatformName == table).Opened;
@@ -63,10 +48,10 @@ namespace Zennenex.Tests
         private void BackToNormal()
         {
             SetStatus(MachineStatus.Normal, MachineStatus.Normal);
-            Assert.True(Eventually(() => Lamp(SwitchType.OutputResetLED) && !Lamp(SwitchType.OutputStopLED) && !Lamp(SwitchType.OutputQuasiStopLED)
+            Assert.True(Poll.Eventually(() => Lamp(SwitchType.OutputResetLED) && !Lamp(SwitchType.OutputStopLED) && !Lamp(SwitchType.OutputQuasiStopLED)
                 && new[] { "Table1", "Table2" }.All(t => Lamp(SwitchType.OutputWorkLED, t) && !Lamp(SwitchType.OutputAlarmLED, t)), 2000));
             Thread.Sleep(1100);
-            Assert.True(Eventually(() => !Lamp(SwitchType.OutputBeep), 1500));
+            Assert.True(Poll.Eventually(() => !Lamp(SwitchType.OutputBeep), 1500));
         }
 
         /// <summary>Puts the room back in its limits and releases the alarms the readings raised.</summary>
@@ -91,7 +76,7 @@ namespace Zennenex.Tests
 
                 // The DLP rows are read by the polling loop every SensorRefreshDuration (1 s).
                 _machine.Run("sim dlp DLP1 28");
-                Assert.True(Eventually(() => _machine.Run("env").Contains("DLP1: 28.00 ℃"), 3000), _machine.Run("env"));
+                Assert.True(Poll.Eventually(() => _machine.Run("env").Contains("DLP1: 28.00 ℃"), 3000), _machine.Run("env"));
             }
             finally
             {
@@ -192,7 +177,7 @@ namespace Zennenex.Tests
             Func<long> beats = () => long.Parse(Regex.Match(watchDog.Describe(), @"heartBeats=(\d+)").Groups[1].Value);
             var before = beats();
             Assert.Contains("running=True", watchDog.Describe());
-            Assert.True(Eventually(() => beats() > before, 3000), watchDog.Describe());
+            Assert.True(Poll.Eventually(() => beats() > before, 3000), watchDog.Describe());
 
             var mode = SystemConfiguration.Instance.RunMode;
             try
@@ -236,11 +221,11 @@ namespace Zennenex.Tests
             {
                 _machine.Run("sim switch EmergencyButton off");
                 SetStatus(MachineStatus.EMO, MachineStatus.Normal);
-                Assert.True(Eventually(() => texts.Contains("急停复位"), 3000));
+                Assert.True(Poll.Eventually(() => texts.Contains("急停复位"), 3000));
                 Assert.DoesNotContain("回零等待(20)", texts);
 
                 _machine.Run("sim switch EmergencyButton on");
-                Assert.True(Eventually(() => texts.Contains("回零等待(20)"), 4000), string.Join(",", texts));
+                Assert.True(Poll.Eventually(() => texts.Contains("回零等待(20)"), 4000), string.Join(",", texts));
             }
             finally
             {
@@ -262,8 +247,8 @@ namespace Zennenex.Tests
             try
             {
                 SetStatus(MachineStatus.Alarming, MachineStatus.Normal);
-                Assert.True(Eventually(() => Lamp(SwitchType.OutputStopLED) && Lamp(SwitchType.OutputAlarmLED, "Table1"), 2000));
-                Assert.True(Eventually(() => Lamp(SwitchType.OutputBeep), 3000));
+                Assert.True(Poll.Eventually(() => Lamp(SwitchType.OutputStopLED) && Lamp(SwitchType.OutputAlarmLED, "Table1"), 2000));
+                Assert.True(Poll.Eventually(() => Lamp(SwitchType.OutputBeep), 3000));
             }
             finally
             {
@@ -291,7 +276,7 @@ namespace Zennenex.Tests
                 }).ToList();
                 // The status timer runs the same check; a pass it began before the statuses were
                 // set may write its lamps after this one, until its next pass.
-                Eventually(() => lamps().SequenceEqual(expected), 2000);
+                Poll.Eventually(() => lamps().SequenceEqual(expected), 2000);
                 Assert.Equal(expected, lamps());
             }
             finally

@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 using Zennenex.Product;
 using Zennenex.Product.Configuration;
@@ -39,6 +41,25 @@ namespace Zennenex.Tests
         public ITableConfiguration Table(string name)
         {
             return TableManager.Instance.Tables.Single(t => t.Name == name);
+        }
+    }
+
+    /// <summary>Waits for what the machine's threads do.</summary>
+    internal static class Poll
+    {
+        /// <summary>True as soon as the condition holds, false when it still fails after the time.</summary>
+        public static bool Eventually(Func<bool> condition, int milliseconds)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > milliseconds)
+                {
+                    return false;
+                }
+                Thread.Sleep(50);
+            }
+            return true;
         }
     }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using Newtonsoft.Json;
@@ -52,7 +51,7 @@ namespace Zennenex.Tests
                 {
                     _machine.Run("stop");
                     // The online loops withdraw their board requests as they end.
-                    WaitFor(() => TableManager.Instance.Tables.All(t => !t.IsRunning && Signals(t.Name).Contains("askBoard=False")), 60);
+                    Assert.True(Poll.Eventually(() => TableManager.Instance.Tables.All(t => !t.IsRunning && Signals(t.Name).Contains("askBoard=False")), 60000), "timed out");
                 }
                 MessageManager.MessageShown -= collect;
                 JsonConvert.PopulateObject("{ \"OnlineMode\": false }", OnlineConfiguration.Instance);
@@ -71,23 +70,13 @@ namespace Zennenex.Tests
             string text = null;
             Dialogs.Answer(() => text = _machine.Run("start"), "Escape");
             Assert.Contains("start requested", text);
-            WaitFor(() => Signals("Table1").Contains("askBoard=True"), 30);
+            Assert.True(Poll.Eventually(() => Signals("Table1").Contains("askBoard=True"), 30000), "timed out");
         }
 
         /// <summary>The PLC's signals of the table, e.g. "Table1: board=101 askBoard=False result=1 blankComplete=False".</summary>
         private string Signals(string table)
         {
             return _plc.Describe().Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith(table + ":")) ?? string.Empty;
-        }
-
-        private static void WaitFor(Func<bool> condition, int seconds)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(watch.Elapsed.TotalSeconds < seconds, "timed out");
-                Thread.Sleep(50);
-            }
         }
 
         private int Count(string message)
@@ -102,7 +91,7 @@ namespace Zennenex.Tests
             {
                 StartOnline();
                 _machine.Run("sim plc board Table1 101");
-                WaitFor(() => Signals("Table1").Contains("result=1"), 90);
+                Assert.True(Poll.Eventually(() => Signals("Table1").Contains("result=1"), 90000), "timed out");
                 Assert.Equal(1, Count("当前板子编号:101"));
                 Assert.Equal(1, Count("Table1-曝光完成,写入PLC，曝光结果:True"));
                 Assert.Contains("askBoard=False", Signals("Table1"));
@@ -115,7 +104,7 @@ namespace Zennenex.Tests
                 Assert.Contains("askBoard=False result=1", Signals("Table1"));
 
                 _machine.Run("sim plc unload Table1");
-                WaitFor(() => Signals("Table1").Contains("askBoard=True result=0"), 10);
+                Assert.True(Poll.Eventually(() => Signals("Table1").Contains("askBoard=True result=0"), 10000), "timed out");
                 Assert.Equal(1, Count("Table1-移栽机下料完成"));
                 // Table2 got no board and still asks for one.
                 Assert.Contains("board=0 askBoard=True", Signals("Table2"));
@@ -136,7 +125,7 @@ namespace Zennenex.Tests
                     Dialogs.Answer(() =>
                     {
                         _machine.Run("sim plc board Table1 0");
-                        WaitFor(() => confirms.Count > 0, 30);
+                        Assert.True(Poll.Eventually(() => confirms.Count > 0, 30000), "timed out");
                     });
                     Assert.Equal("禁止启动: 当前移栽机板子编号为0，不允许启动！", confirms.Single());
                     Thread.Sleep(300);
@@ -167,7 +156,7 @@ namespace Zennenex.Tests
                     StartOnline();
                     Cache.Set("DownNGBoardIndex", ",7");
                     _machine.Run("sim plc board Table1 102");
-                    WaitFor(() => Signals("Table1").Contains("result=2"), 90);
+                    Assert.True(Poll.Eventually(() => Signals("Table1").Contains("result=2"), 90000), "timed out");
                     Assert.Equal(",7,102", Cache.Get("DownNGBoardIndex", string.Empty));
                     Assert.Equal(1, Count("Table1-曝光完成,写入PLC，曝光结果:False"));
                 });

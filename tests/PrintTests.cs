@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -56,25 +55,13 @@ namespace Zennenex.Tests
         private void Stop()
         {
             Workflow.StopBoot();
-            Assert.True(Until(() => TableManager.Instance.Tables.All(t => !t.IsRunning), 60));
+            Assert.True(Poll.Eventually(() => TableManager.Instance.Tables.All(t => !t.IsRunning), 60000));
         }
 
         private static int ProductionRecords()
         {
             var path = Path.Combine(FileSystem.ConfigsPath, "produceinfo.json");
             return File.Exists(path) ? JArray.Parse(File.ReadAllText(path)).Count : 0;
-        }
-
-        private static bool Until(Func<bool> condition, int seconds)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (watch.Elapsed.TotalSeconds > seconds)
-                    return false;
-                Thread.Sleep(50);
-            }
-            return true;
         }
 
         private void PressStart(string table)
@@ -98,11 +85,11 @@ namespace Zennenex.Tests
 
             Assert.Contains("start requested", _machine.Run("start"));
             // RunMode Once waits at 等待启动 for each table's Start button.
-            Assert.True(Until(() => TableManager.Instance.Tables.All(t => t.Step == "等待启动"), 30));
+            Assert.True(Poll.Eventually(() => TableManager.Instance.Tables.All(t => t.Step == "等待启动"), 30000));
             PressStart("Table1");
             PressStart("Table2");
             // Each table runs to 结束 and comes back to wait for the next board, now on its reverse side.
-            Assert.True(Until(() => top.Printed == printed + 2 && TableManager.Instance.Tables.All(t => t.Step == "等待启动"), 120));
+            Assert.True(Poll.Eventually(() => top.Printed == printed + 2 && TableManager.Instance.Tables.All(t => t.Step == "等待启动"), 120000));
 
             Assert.All(TableManager.Instance.Tables, t => Assert.Equal(LayerSide.Reverse, t.CurrentLayserSide));
             // 2 engines, 4 strips each, on 2 tables; 412.22 mm of data at a 0.0076 mm grid pitch
@@ -123,18 +110,18 @@ namespace Zennenex.Tests
         {
             _machine.Run("load DEMO-2S");
             _machine.Run("start");
-            Assert.True(Until(() => TableManager.Instance.Tables.All(t => t.Step == "等待启动"), 30));
+            Assert.True(Poll.Eventually(() => TableManager.Instance.Tables.All(t => t.Step == "等待启动"), 30000));
             PressStart("Table1");
             PressStart("Table2");
-            Assert.True(Until(() => TableManager.Instance.Tables.Any(t => t.PrintProecess == PrintProecess.Print), 60));
+            Assert.True(Poll.Eventually(() => TableManager.Instance.Tables.Any(t => t.PrintProecess == PrintProecess.Print), 60000));
 
             // The stop sends every table to 退出 at once; a strip loop already running finishes
             // before its table leaves.
             var text = _machine.Run("stop");
             Assert.Contains("stop requested", text);
             Assert.All(TableManager.Instance.Tables, t => Assert.Contains("table " + t.Name + " step 退出", text));
-            Assert.True(Until(() => TableManager.Instance.Tables.All(t => !t.IsRunning), 60));
-            Assert.True(Until(() => PluginHelper.QueryPlugins<ILaserController>().OfType<StubLaserController>().All(l => !l.IsOn), 10));
+            Assert.True(Poll.Eventually(() => TableManager.Instance.Tables.All(t => !t.IsRunning), 60000));
+            Assert.True(Poll.Eventually(() => PluginHelper.QueryPlugins<ILaserController>().OfType<StubLaserController>().All(l => !l.IsOn), 10000));
         }
 
         [Fact]
@@ -214,7 +201,7 @@ namespace Zennenex.Tests
             _machine.Run("load DEMO-2S");
             SystemConfiguration.Instance.RunMode = RunMode.Produce;
             _machine.Run("start");
-            Assert.True(Until(() => TableManager.Instance.Tables.All(t => t.PrintProecess == PrintProecess.Load || t.PrintProecess == PrintProecess.Alignment), 30));
+            Assert.True(Poll.Eventually(() => TableManager.Instance.Tables.All(t => t.PrintProecess == PrintProecess.Load || t.PrintProecess == PrintProecess.Alignment), 30000));
         }
     }
 }
