@@ -23,6 +23,8 @@ namespace Zennenex.Start
         private EnvironmentService _environment;
         private Timer _statusTimer;
         private string _emoButton;
+        /// <summary>What the environment's last event said: exposure disabled while temperature or humidity is out of range.</summary>
+        private volatile bool _exposureBlocked;
 
         private void StartEnvironment()
         {
@@ -31,7 +33,11 @@ namespace Zennenex.Start
             EnvironmentControl.Instance.StatusChanged += (s, ok) => _out.WriteLine("environment status {0}", ok ? "ok" : "out of limits");
 
             var alarms = TemperatureAndHumidityAlarmService.Instance;
-            alarms.AlarmEventHandler += (s, e) => _out.WriteLine("exposure {0} by the environment", e.Disable ? "blocked" : "released");
+            alarms.AlarmEventHandler += (s, e) =>
+            {
+                _exposureBlocked = e.Disable;
+                _out.WriteLine("exposure {0} by the environment", e.Disable ? "blocked" : "released");
+            };
             alarms.TemperatureAlarmHandler(this, EventArgs.Empty);
             _out.WriteLine("acs power-off protection {0}", alarms.AcsPowerAlarm() ? "on" : "off");
 

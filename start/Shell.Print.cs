@@ -1,3 +1,4 @@
+using System;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
@@ -23,6 +24,9 @@ namespace Zennenex.Start
 
         private void StartPrint(string[] args)
         {
+            // The window's start is disabled while the environment blocks exposure.
+            if (_exposureBlocked)
+                throw new InvalidOperationException("exposure is blocked by the environment");
             Workflow.StartBoot();
             _out.WriteLine("start requested");
         }

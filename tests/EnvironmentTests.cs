@@ -212,15 +212,15 @@ namespace Zennenex.Tests
         }
 
         [Fact]
-        public void AnEmoTableFlashesTheResetButtonAndTheCountdownStartsOnRelease()
+        public void TheEmergencyButtonFlashesTheResetButtonAndTheCountdownStartsOnRelease()
         {
             var texts = new ConcurrentQueue<string>();
             EventHandler<ButtonEMOStatusEventArgs> handler = (s, e) => texts.Enqueue(e.Text);
             EMOAlarmService.Instance.ButtonEMOStatus += handler;
             try
             {
+                // The button's alarm (level D) marks the tables EMG, which the status timer takes for an EMO.
                 _machine.Run("sim switch EmergencyButton off");
-                SetStatus(MachineStatus.EMO, MachineStatus.Normal);
                 Assert.True(Poll.Eventually(() => texts.Contains("急停复位"), 3000));
                 Assert.DoesNotContain("回零等待(20)", texts);
 

@@ -156,8 +156,8 @@ namespace Zennenex.Tests
         {
             var table1 = _machine.Table("Table1");
             var table2 = _machine.Table("Table2");
-            // C with a table stops only that table.
-            AlarmHelper.Instance.Add(this, new AlarmInfo(9901, "test C", AlarmLevel.C, AlarmRelease.Reset, table1, "test"));
+            // Stop (the cycle's error alarm, level C) with a table stops only that table.
+            AlarmHelper.Instance.Add(this, new AlarmInfo(9901, "test C", AlarmLevel.Stop, AlarmRelease.Reset, table1, "test"));
             Assert.Equal(MachineStatus.ForceStop, table1.MachineStatus);
             Assert.Equal("退出", table1.Step);
             Assert.NotEqual(MachineStatus.ForceStop, table2.MachineStatus);

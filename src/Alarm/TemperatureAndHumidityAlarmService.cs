@@ -169,9 +169,9 @@ namespace Zennenex.Services.Alarm
         {
             foreach (var sensor in e.Sensors)
             {
-                // Sensors whose name contains "DMD" are skipped, so they never raise or clear
-                // environment alarms.
-                if (!sensor.Name.Contains("DMD"))
+                // Only the room's sensors (named 环境, as EnvironmentControl classifies them) raise or
+                // clear environment alarms; the DMD probes and the chiller are skipped.
+                if (!sensor.Name.Contains("DMD") && sensor.Name.Contains("环境"))
                 {
                     // SensorType is tested as flags, so one sensor can feed both the temperature
                     // and the humidity checks.

@@ -71,17 +71,15 @@ namespace Zennenex.Stubs.Devices
 
         #region Sim inputs
 
-        /// <summary>New readings of several sensors taken in one poll; one SensorControllerValueUpdated carries them all.</summary>
+        /// <summary>New readings of some sensors; the poll that follows reports every sensor with its last value.</summary>
         public void SetValues(IEnumerable<KeyValuePair<string, double>> readings)
         {
-            var sensors = new List<ISensorInfo>();
             foreach (var reading in readings)
             {
                 var sensor = _sensors.FirstOrDefault(s => s.Name == reading.Key) ?? throw new ArgumentException("no sensor " + reading.Key);
                 sensor.Value = reading.Value;
-                sensors.Add(sensor);
             }
-            SensorControllerValueUpdated?.Invoke(this, new SensorControllerValueUpdatedEventArgs(sensors));
+            SensorControllerValueUpdated?.Invoke(this, new SensorControllerValueUpdatedEventArgs(Sensors));
         }
 
         #endregion

@@ -23,7 +23,7 @@ namespace Zennenex.Product.Alarm
         High = 60,
         Machine = 65,
         C = 70,
-        Stop = 75,
+        Stop = 70,
         D = 80,
         Emergency = 85,
         EmergencyStop = 85,

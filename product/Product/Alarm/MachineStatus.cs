@@ -17,8 +17,8 @@ namespace Zennenex.Product.Alarm
         ForceStop,
         WarningRelease,
         ErrorRelease,
-        EMG,
-        EMO
+        EMO,
+        EMG
     }
 
     /// <summary>
