@@ -84,7 +84,11 @@ namespace Zennenex.Start
 
         private int _stripsShown;
 
-        /// <summary>The strips each DLP stand-in was given since the last exposure end, with the frames the trigger showed of each.</summary>
+        /// <summary>
+        /// The strips each DLP stand-in was given since the last exposure end: the frames the
+        /// trigger showed of each, its raster rectangle, the shapes the CAM cut in it and whether
+        /// it was inverted.
+        /// </summary>
         private void PrintDlpStrips(ITableConfiguration table)
         {
             foreach (var controller in PluginHelper.QueryPlugins<IDlpController>().OfType<StubDlpController>())
@@ -92,7 +96,8 @@ namespace Zennenex.Start
                 var history = controller.StripHistory;
                 foreach (var dlp in history.Skip(_stripsShown).GroupBy(r => r.DlpId))
                     _out.WriteLine("dlp {0} printed for {1}: {2}", dlp.Key, table.Name,
-                        string.Join(", ", dlp.Select(r => string.Format(CultureInfo.InvariantCulture, "strip {0} {1} {2} frames", r.StripIndex, r.ScanDirection, r.Frames))));
+                        string.Join(", ", dlp.Select(r => string.Format(CultureInfo.InvariantCulture, "strip {0} {1} {2} frames {3} {4} shapes{5}",
+                            r.StripIndex, r.ScanDirection, r.Frames, r.RasteRect, r.Raster.Shapes, r.Inverse ? " inverted" : ""))));
                 _stripsShown = history.Count;
             }
         }

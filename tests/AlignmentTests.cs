@@ -100,22 +100,41 @@ namespace Zennenex.Tests
             return Matrix.CreateDefault().Offset(-lol.X, -lol.Y).Scale(p[3], p[3]).Rotate(p[2] * Math.PI / 180).Offset(lol.X + p[0], lol.Y + p[1]);
         }
 
-        [Fact]
-        public void RegionAlignmentRecoversThePlacementOfTheBoard()
+        [Theory]
+        [InlineData(LayerSide.Front, ScaleMode.LinearScale)]
+        [InlineData(LayerSide.Reverse, ScaleMode.LinearScale)]
+        [InlineData(LayerSide.Reverse, ScaleMode.SimilarityScale)]
+        public void RegionAlignmentRecoversThePlacementOfTheBoard(LayerSide side, ScaleMode scaleMode)
         {
-            var table = Prepare(LayerSide.Front);
-            var result = Align(table, out var marks);
+            var table = Prepare(side);
+            var job = JobProviderService.Instance.CurrentJob;
+            var before = job.RegistrationScaleMode;
+            job.RegistrationScaleMode = scaleMode;
+            IDictionary<(RectD, RectD), AlignmentResult> result;
+            List<RuntimeMarkInfo> marks;
+            try
+            {
+                result = Align(table, out marks);
+            }
+            finally
+            {
+                job.RegistrationScaleMode = before;
+            }
 
             Assert.All(marks, m => Assert.True(m.Matched, m.MarkInfo.Name));
             // One result per partition of the region, all from the region's 12 marks.
             Assert.Equal(3, result.Count);
             var lol = table.LocatorLocation.ToVector();
+            // The reverse side lies turned over about the board's centre (the job flips it left to right).
+            var turnedOver = side == LayerSide.Reverse ? Matrix.CreateDefault().Scale(-1, 1, 300, 0) : Matrix.CreateDefault();
             var expected = Placement(table, Shipped);
+            var matrix = result.First().Value.Matrix;
+            Assert.Equal(side == LayerSide.Reverse, matrix.M11 * matrix.M22 - matrix.M12 * matrix.M21 < 0);
             foreach (var mark in marks)
             {
-                var found = result.First().Value.Matrix.Transform(mark.GetCamPosition());
-                var truth = expected.Transform(mark.GetCamPosition() + lol);
-                Assert.True(found.GetDistance(truth) * 1000 < JobProviderService.Instance.CurrentJob.RegistrationJE, mark.MarkInfo.Name + " " + found + " " + truth);
+                var found = matrix.Transform(mark.GetCamPosition());
+                var truth = expected.Transform(turnedOver.Transform(mark.GetCamPosition()) + lol);
+                Assert.True(found.GetDistance(truth) * 1000 < job.RegistrationJE, mark.MarkInfo.Name + " " + found + " " + truth);
             }
         }
     

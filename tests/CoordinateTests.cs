@@ -60,9 +60,9 @@ namespace Zennenex.Tests
             SystemConfiguration.Instance.Calibmode = CalibMode.Normal;
             try
             {
-                // (450, 500) lies in the last calibrated region; (900, 900) lies outside them all,
+                // (750, 500) lies in the last calibrated region; (900, 900) lies outside them all,
                 // nearest to the last.
-                foreach (var p in new[] { new PointD(450, 500), new PointD(900, 900) })
+                foreach (var p in new[] { new PointD(750, 500), new PointD(900, 900) })
                 {
                     var r = CoordinatePositionHelper.ConvertExposureToAlignment(table, table.CoordAlgnmentLeft, new PointD(p.X, p.Y));
                     var expected = last.Transform(p) + new VectorD(table.LocatorOriginalLocation.X, table.LocatorOriginalLocation.Y) + offset;

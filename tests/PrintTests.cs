@@ -92,10 +92,10 @@ namespace Zennenex.Tests
             Assert.True(Poll.Eventually(() => top.Printed == printed + 2 && TableManager.Instance.Tables.All(t => t.Step == "等待启动"), 120000));
 
             Assert.All(TableManager.Instance.Tables, t => Assert.Equal(LayerSide.Reverse, t.CurrentLayserSide));
-            // 2 engines, 4 strips each, on 2 tables; 412.22 mm of data at a 0.0076 mm grid pitch
-            // and 100 mm/s gives 542 trigger pulses, one frame each.
+            // 11 engines 56 mm apart, 4 strips each, on 2 tables; 412.22 mm of data at a 0.0076 mm
+            // grid pitch and 100 mm/s gives 542 trigger pulses, one frame each.
             var shown = Dlps.StripHistory.Skip(strips).ToList();
-            Assert.Equal(16, shown.Count);
+            Assert.Equal(88, shown.Count);
             Assert.All(shown, s => Assert.Equal(542, s.Frames));
             Assert.All(PluginHelper.QueryPlugins<ILaserController>().OfType<StubLaserController>(), l => Assert.False(l.IsOn));
             Assert.Equal(records + 2, ProductionRecords());

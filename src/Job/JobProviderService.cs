@@ -104,8 +104,10 @@ namespace Zennenex.Services.Job
         /// <summary>
         /// The alignment marks of each table's current side, placed on the table: each region's
         /// default matrix maps the marks into its region and the locator location moves them into
-        /// exposure coordinates. Built afresh on every read; a table whose default matrices are not
-        /// set yet has none.
+        /// exposure coordinates. A reverse side lies turned over, mirrored as the job's flip type
+        /// says about its board's centre, or with several boards in the 对位口 flip mode about the
+        /// valid area's, as GetRegionMarks flips the regions. Built afresh on every read; a table
+        /// whose default matrices are not set yet has none.
         /// </summary>
         public IDictionary<ITableConfiguration, List<RuntimeMarkInfo>> InnerMarks => Marks.ToDictionary(t => t.Key, t =>
         {
@@ -114,7 +116,15 @@ namespace Zennenex.Services.Job
             if (matrices == null || !t.Value.TryGetValue(side, out var marks) || marks == null)
                 return new List<RuntimeMarkInfo>();
             var lol = t.Key.LocatorLocation.ToVector();
-            return matrices.SelectMany(m => marks.Select(mk => new RuntimeMarkInfo(mk, m.Value.Transform(new PointD(mk.CenterX, mk.CenterY)) + lol, Layers[side].LightType))).ToList();
+            Func<RectD, Matrix> turnOver = r =>
+            {
+                var c = AlignmentConfiguration.Instance.BoardFlipMode == Plugin.Common.Plugins.Platforms.BoardFlipMode.对位口 && matrices.Count > 1
+                    ? new PointD(AlignmentConfiguration.Instance.ValidAreaWidth / 2, AlignmentConfiguration.Instance.ValidAreaHeight / 2) : r.Center;
+                if (side != LayerSide.Reverse) return Matrix.CreateDefault();
+                return CurrentJob.RegistrationFlipType == CalibrationLib.CameraStageAngleCalibration.FlipType.上下翻转
+                    ? Matrix.CreateDefault().Scale(1, -1, 0, c.Y) : Matrix.CreateDefault().Scale(-1, 1, c.X, 0);
+            };
+            return matrices.SelectMany(m => marks.Select(mk => new RuntimeMarkInfo(mk, turnOver(m.Key).Transform(m.Value.Transform(new PointD(mk.CenterX, mk.CenterY))) + lol, Layers[side].LightType))).ToList();
         });
 
         /// <summary>
