@@ -40,6 +40,7 @@ namespace Zennenex.Tests
         private static readonly double[] Shipped = { 0.12, -0.08, 0.004, 1.00005 };
 
         private readonly MachineFixture _machine;
+        private readonly ShippedJobs _jobsFile = new ShippedJobs();
 
         public AlignmentTests(MachineFixture machine)
         {
@@ -51,6 +52,7 @@ namespace Zennenex.Tests
         {
             _machine.Run("sim board Table1 " + string.Join(" ", Shipped));
             AlarmHelper.Instance.Remove(this, AlarmHelper.Instance.CurrentAlarms.Select(a => a.ID).ToArray());
+            _jobsFile.Dispose();
         }
 
         private static AlignmentService Service => AlignmentService.Instance;

@@ -26,15 +26,7 @@ namespace Zennenex.Tests
             var interval = SystemConfiguration.Instance.AutoCalibrationInterval;
             var next = RegistryHelper.GetValue("NextCalibrationTick", null);
             var fired = new ManualResetEventSlim();
-            EventHandler handler = (s, e) =>
-            {
-                // The calib command (tests of the machine run alongside) opens the form as an
-                // automatic start; the timer's reminder never is one.
-                if (!service.IsAutoStartCalib)
-                {
-                    fired.Set();
-                }
-            };
+            EventHandler handler = (s, e) => fired.Set();
             try
             {
                 RegistryHelper.SetValue("NextCalibrationTick", DateTime.Now.AddHours(due ? -1 : 1).Ticks);

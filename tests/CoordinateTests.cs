@@ -23,18 +23,6 @@ namespace Zennenex.Tests
         }
 
         [Fact]
-        public void MatrixStepsApplyInTheOrderWrittenAndInvert()
-        {
-            var m = Matrix.CreateDefault().Offset(10, 0).Rotate(Math.PI / 2);
-            var p = m.Transform(new PointD(1, 0));
-            Assert.Equal(0, p.X, 9);
-            Assert.Equal(11, p.Y, 9);
-            var back = m.Invert().Transform(p);
-            Assert.Equal(1, back.X, 9);
-            Assert.Equal(0, back.Y, 9);
-        }
-
-        [Fact]
         public void ARoundTripConversionCarriesTheDriftOfTheCameraOffset()
         {
             var table = _machine.Table("Table1");

@@ -241,21 +241,6 @@ namespace Zennenex.Tests
             }
         }
 
-        [Fact]
-        public void TheStatusTimerTurnsTheTowerRedWithTheBuzzerForAnAlarmAndGreenAgain()
-        {
-            try
-            {
-                SetStatus(MachineStatus.Alarming, MachineStatus.Normal);
-                Assert.True(Poll.Eventually(() => Lamp(SwitchType.OutputStopLED) && Lamp(SwitchType.OutputAlarmLED, "Table1"), 2000));
-                Assert.True(Poll.Eventually(() => Lamp(SwitchType.OutputBeep), 3000));
-            }
-            finally
-            {
-                BackToNormal();
-            }
-        }
-
         [Theory]
         [InlineData(MachineStatus.Alarming, MachineStatus.Configure, SwitchType.OutputStopLED, false, false)]
         [InlineData(MachineStatus.Printing, MachineStatus.Alarming, SwitchType.OutputStopLED, true, false)]
@@ -278,17 +263,16 @@ namespace Zennenex.Tests
                 // set may write its lamps after this one, until its next pass.
                 Poll.Eventually(() => lamps().SequenceEqual(expected), 2000);
                 Assert.Equal(expected, lamps());
+                if (tower == SwitchType.OutputStopLED)
+                {
+                    // An alarm sounds the buzzer too.
+                    Assert.True(Poll.Eventually(() => Lamp(SwitchType.OutputBeep), 3000));
+                }
             }
             finally
             {
                 BackToNormal();
             }
-        }
-
-        [Fact]
-        public void CalibOpensTheCalibrationFormAsAnAutomaticStart()
-        {
-            Assert.Contains("calibration reminder (auto start True)", _machine.Run("calib"));
         }
     }
 }

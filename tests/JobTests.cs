@@ -14,14 +14,20 @@ namespace Zennenex.Tests
 {
     /// <summary>The job list's commands and the loading rules of the job service.</summary>
     [Collection("machine")]
-    public class JobTests
+    public class JobTests : IDisposable
     {
         private readonly MachineFixture _machine;
+        private readonly ShippedJobs _jobsFile = new ShippedJobs();
 
         public JobTests(MachineFixture machine)
         {
             _machine = machine;
             AlarmHelper.Instance.Remove(this, AlarmHelper.Instance.CurrentAlarms.Select(a => a.ID).ToArray());
+        }
+
+        public void Dispose()
+        {
+            _jobsFile.Dispose();
         }
 
         private static JobProviderService Jobs => JobProviderService.Instance;

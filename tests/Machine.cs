@@ -4,8 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Xunit;
+using Zennenex.Kernal.Utity;
 using Zennenex.Product;
 using Zennenex.Product.Configuration;
+using Zennenex.Services.Job;
 using Zennenex.Start;
 
 namespace Zennenex.Tests
@@ -41,6 +43,23 @@ namespace Zennenex.Tests
         public ITableConfiguration Table(string name)
         {
             return TableManager.Instance.Tables.Single(t => t.Name == name);
+        }
+    }
+
+    /// <summary>
+    /// The shipped jobs file as a test found it: loads, prints and copies write to it, and the
+    /// build copies configs/ beside the tests again only when it rebuilds them. Dispose writes it
+    /// back and has the job lists read it again.
+    /// </summary>
+    internal sealed class ShippedJobs : IDisposable
+    {
+        private static readonly string JobsPath = Path.Combine(FileSystem.ConfigsPath, "jobs.json");
+        private readonly byte[] _found = File.ReadAllBytes(JobsPath);
+
+        public void Dispose()
+        {
+            File.WriteAllBytes(JobsPath, _found);
+            JobProviderService.Instance.RefreshDb();
         }
     }
 

@@ -18,15 +18,21 @@ namespace Zennenex.Tests
 {
     /// <summary>Online mode: the loader line's PLC feeds the tables through OnlineFlow.</summary>
     [Collection("machine")]
-    public class OnlineTests
+    public class OnlineTests : IDisposable
     {
         private readonly MachineFixture _machine;
+        private readonly ShippedJobs _jobsFile = new ShippedJobs();
         private readonly StubPlcController _plc = PluginHelper.QueryPlugins<StubPlcController>().First();
         private readonly ConcurrentQueue<string> _messages = new ConcurrentQueue<string>();
 
         public OnlineTests(MachineFixture machine)
         {
             _machine = machine;
+        }
+
+        public void Dispose()
+        {
+            _jobsFile.Dispose();
         }
 
         /// <summary>

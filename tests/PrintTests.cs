@@ -26,6 +26,7 @@ namespace Zennenex.Tests
     public class PrintTests : IDisposable
     {
         private readonly MachineFixture _machine;
+        private readonly ShippedJobs _jobsFile = new ShippedJobs();
 
         public PrintTests(MachineFixture machine)
         {
@@ -41,6 +42,7 @@ namespace Zennenex.Tests
                 table.ResetMachinStatus();
             ClearAlarms();
             _machine.Run("unload DEMO-2S");
+            _jobsFile.Dispose();
         }
 
         private static PrintWorkflow Workflow => PrintWorkflow.Instance;

@@ -10,13 +10,19 @@ namespace Zennenex.Tests
 {
     /// <summary>The services' trace files and the production capacity record.</summary>
     [Collection("machine")]
-    public class ServiceTests
+    public class ServiceTests : IDisposable
     {
         private readonly MachineFixture _machine;
+        private readonly ShippedJobs _jobsFile = new ShippedJobs();
 
         public ServiceTests(MachineFixture machine)
         {
             _machine = machine;
+        }
+
+        public void Dispose()
+        {
+            _jobsFile.Dispose();
         }
 
         private class ProbeService : ServiceBase

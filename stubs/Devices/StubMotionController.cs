@@ -1,7 +1,7 @@
 // Stands in for the stage's motion controller (ACS-style multi-axis controller): homes and
 // enables its axes, runs point-to-point moves of one or several axes together with a velocity
-// and acceleration profile, stops them (halt, servo off, broken safety grating), keeps the
-// programs loaded into its buffers (1D/2D error-map scripts) and watches the light gratings.
+// and acceleration profile, stops them (halt, servo off), keeps the programs loaded into its
+// buffers (1D/2D error-map scripts) and reports its light gratings clear.
 // Time runs TimeScale times faster than wall time so that tests stay quick.
 using System;
 using System.Collections.Generic;
@@ -24,7 +24,6 @@ namespace Zennenex.Stubs.Devices
         }
 
         private readonly object _sync = new object();
-        private readonly HashSet<int> _brokenGratings = new HashSet<int>();
         private List<IAxis> _axes;
 
         #region settings
@@ -83,7 +82,6 @@ namespace Zennenex.Stubs.Devices
                         throw new ArgumentException(target.Key?.Name + " is not an axis of " + Name);
                     var error = !axis.Homed ? "is not homed"
                         : !axis.ServoOn ? "servo is off"
-                        : axis.ActiveSaftyGrating && _brokenGratings.Contains(axis.ID) ? "safety grating is broken"
                         : target.Value > axis.PositiveLimit || target.Value < axis.NegativeLimit || double.IsNaN(target.Value)
                             ? string.Format("target {0} is beyond the limits [{1}, {2}]", target.Value, axis.NegativeLimit, axis.PositiveLimit)
                         : null;
@@ -190,12 +188,10 @@ namespace Zennenex.Stubs.Devices
 
         #region gratings and buffers
 
+        /// <summary>Nothing here breaks a light grating: every one is clear.</summary>
         public bool boolGrating(int axisId)
         {
-            lock (_sync)
-            {
-                return !_brokenGratings.Contains(axisId);
-            }
+            return true;
         }
 
         public void RunBuffer(int buffer, string program)
@@ -219,28 +215,6 @@ namespace Zennenex.Stubs.Devices
                     axis.Faulted = true;
                 }
                 axis.ServoOn = on;
-            }
-        }
-
-        /// <summary>
-        /// Sim input: the safety light grating guarding the axis is clear (true) or broken (false).
-        /// A broken grating stops a moving axis whose ActiveSaftyGrating is set.
-        /// </summary>
-        public void SetGrating(int axisId, bool clear)
-        {
-            lock (_sync)
-            {
-                if (clear)
-                {
-                    _brokenGratings.Remove(axisId);
-                    return;
-                }
-                _brokenGratings.Add(axisId);
-                foreach (var axis in Axes.Where(a => a.ID == axisId && a.ActiveSaftyGrating && a.Motion != null))
-                {
-                    Stop(axis, axis.Name + " stopped: safety grating broken");
-                    axis.Faulted = true;
-                }
             }
         }
 

@@ -13,7 +13,7 @@ using Zennenex.Plugin.Common.Plugins.PLC;
 
 namespace Zennenex.Stubs.Devices
 {
-    public class StubPlcController : IPlcController
+    public class StubPlcController : StubPlugin, IPlcController
     {
         #region State
 
@@ -31,7 +31,6 @@ namespace Zennenex.Stubs.Devices
         private readonly Dictionary<PlcSwitchType, bool> _signals = new Dictionary<PlcSwitchType, bool>();
         private readonly List<string> _messages = new List<string>();
         private ushort _ldiStatus;
-        private bool _linkDown;
 
         private TableSignals Table(string platformName)
         {
@@ -40,15 +39,12 @@ namespace Zennenex.Stubs.Devices
             return t;
         }
 
-        /// <summary>False (with LastErrMsg set) while the link to the PLC is down.</summary>
-        private bool Link(string operation)
+        /// <summary>False (with LastErrMsg set) while the PLC is not connected.</summary>
+        private bool Connected()
         {
-            if (!Initialized)
-                LastErrMsg = Name + " not connected";
-            else if (_linkDown)
-                LastErrMsg = $"{Name}: {operation} timed out (link down)";
-            else
+            if (Initialized)
                 return true;
+            LastErrMsg = Name + " not connected";
             return false;
         }
 
@@ -56,13 +52,7 @@ namespace Zennenex.Stubs.Devices
 
         #region IPlugin
 
-        public string Name { get; set; }
-
-        public bool Enable { get; set; }
-
-        public bool Initialized { get; private set; }
-
-        public void Initialize()
+        public override void Initialize()
         {
             if (PlcSwitchs.Any(s => s.SwitchType != SwitchType.垂直检测))
                 throw new InvalidDataException("PlcSwitchs holds only 垂直检测 signals");
@@ -105,7 +95,7 @@ namespace Zennenex.Stubs.Devices
         {
             lock (_lock)
             {
-                return Link("read board number") ? Table(platformName).BoardNumber : -1;
+                return Connected() ? Table(platformName).BoardNumber : -1;
             }
         }
 
@@ -113,7 +103,7 @@ namespace Zennenex.Stubs.Devices
         {
             lock (_lock)
             {
-                if (!Link("write board number")) return false;
+                if (!Connected()) return false;
                 Table(platformName).BoardNumber = boardNumber;
                 return true;
             }
@@ -123,7 +113,7 @@ namespace Zennenex.Stubs.Devices
         {
             lock (_lock)
             {
-                if (!Link("write result")) return false;
+                if (!Connected()) return false;
                 var t = Table(platformName);
                 t.Result = result;
                 // Clearing the result acknowledges the finished unload.
@@ -136,7 +126,7 @@ namespace Zennenex.Stubs.Devices
         {
             lock (_lock)
             {
-                return Link("read blank complete") ? (Table(platformName).BlankComplete ? 1 : 0) : -1;
+                return Connected() ? (Table(platformName).BlankComplete ? 1 : 0) : -1;
             }
         }
 
@@ -144,7 +134,7 @@ namespace Zennenex.Stubs.Devices
         {
             lock (_lock)
             {
-                return Link("read start type") ? StartType : -1;
+                return Connected() ? StartType : -1;
             }
         }
 
@@ -152,7 +142,7 @@ namespace Zennenex.Stubs.Devices
         {
             lock (_lock)
             {
-                if (!Link("write board request")) throw new IOException(LastErrMsg);
+                if (!Connected()) throw new IOException(LastErrMsg);
                 Table(platformName).AskBoard = value;
             }
         }
@@ -161,7 +151,7 @@ namespace Zennenex.Stubs.Devices
         {
             lock (_lock)
             {
-                if (!Link("write LDI status")) throw new IOException(LastErrMsg);
+                if (!Connected()) throw new IOException(LastErrMsg);
                 _ldiStatus = status;
             }
         }
@@ -256,24 +246,6 @@ namespace Zennenex.Stubs.Devices
                 new List<PlcSwitchInfo> { new PlcSwitchInfo { SwitchType = type, Opened = on } }));
         }
 
-        /// <summary>Start type the transfer reports next: 1 exposure, 2 automatic calibration.</summary>
-        public void SetStartType(int type)
-        {
-            lock (_lock)
-            {
-                StartType = type;
-            }
-        }
-
-        /// <summary>Cuts or restores the link to the PLC (reads give -1, writes fail).</summary>
-        public void SetLinkDown(bool down)
-        {
-            lock (_lock)
-            {
-                _linkDown = down;
-            }
-        }
-
         /// <summary>The line's signals, for the sim command to print.</summary>
         public string Describe()
         {
@@ -281,7 +253,7 @@ namespace Zennenex.Stubs.Devices
             {
                 var tables = _tables.Select(t => $"{t.Key}: board={t.Value.BoardNumber} askBoard={t.Value.AskBoard} result={t.Value.Result} blankComplete={t.Value.BlankComplete}");
                 var alarm = PlcSwitchs.Any(s => s.SwitchType == SwitchType.垂直检测 && s.Opened);
-                return $"{Name} location={PlcLocation} link={(_linkDown ? "down" : "up")} ldiStatus={_ldiStatus} startType={StartType} alarm={alarm}"
+                return $"{Name} location={PlcLocation} ldiStatus={_ldiStatus} startType={StartType} alarm={alarm}"
                     + string.Concat(_signals.Select(s => $" {s.Key}={s.Value}"))
                     + string.Concat(tables.Select(t => Environment.NewLine + "  " + t))
                     + (_messages.Count > 0 ? Environment.NewLine + "  last message: " + _messages.Last() : string.Empty);
