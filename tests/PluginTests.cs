@@ -7,7 +7,11 @@ using Zennenex.Product.Plugin;
 
 namespace Zennenex.Tests
 {
-    /// <summary>Plugins are loaded as the settings name them and filtered by their state.</summary>
+    /// <summary>
+    /// Plugins are loaded as the settings name them and filtered by their state. In the machine's
+    /// collection, so that its initialising never runs beside the start's.
+    /// </summary>
+    [Collection("machine")]
     public class PluginTests
     {
         public class ProbePlugin : IPlugin
