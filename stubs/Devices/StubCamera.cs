@@ -208,7 +208,8 @@ namespace Zennenex.Stubs.Devices
 
         /// <summary>
         /// The marks of what lies under the camera, in frame pixels: the BLED spot and the loaded
-        /// job's marks of the table's current side where the job places them, moved by
+        /// job's marks of the table's current side where the job places them (a reverse side
+        /// turned over, as JobProviderService.InnerMarks lays it), moved by
         /// BoardPlacement, seen from the current position of the camera's alignment coordinate (for
         /// a triggered frame, with its Y axis at the pulse position triggerY). The frame's X runs
         /// against the axis X, its Y with the axis Y.
