@@ -118,13 +118,17 @@ namespace Zennenex.Services.Job
             var lol = t.Key.LocatorLocation.ToVector();
             Func<RectD, Matrix> turnOver = r =>
             {
+                if (side != LayerSide.Reverse) return Matrix.CreateDefault();
                 var c = AlignmentConfiguration.Instance.BoardFlipMode == Plugin.Common.Plugins.Platforms.BoardFlipMode.对位口 && matrices.Count > 1
                     ? new PointD(AlignmentConfiguration.Instance.ValidAreaWidth / 2, AlignmentConfiguration.Instance.ValidAreaHeight / 2) : r.Center;
-                if (side != LayerSide.Reverse) return Matrix.CreateDefault();
                 return CurrentJob.RegistrationFlipType == CalibrationLib.CameraStageAngleCalibration.FlipType.上下翻转
                     ? Matrix.CreateDefault().Scale(1, -1, 0, c.Y) : Matrix.CreateDefault().Scale(-1, 1, c.X, 0);
             };
-            return matrices.SelectMany(m => marks.Select(mk => new RuntimeMarkInfo(mk, turnOver(m.Key).Transform(m.Value.Transform(new PointD(mk.CenterX, mk.CenterY))) + lol, Layers[side].LightType))).ToList();
+            return matrices.SelectMany(m =>
+            {
+                var flip = turnOver(m.Key);
+                return marks.Select(mk => new RuntimeMarkInfo(mk, flip.Transform(m.Value.Transform(new PointD(mk.CenterX, mk.CenterY))) + lol, Layers[side].LightType));
+            }).ToList();
         });
 
         /// <summary>
