@@ -1,6 +1,9 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Zennenex.Plugin.Common.Plugins.DLP;
 using Zennenex.Product;
@@ -22,6 +25,16 @@ namespace Zennenex.Start
     {
         private static PrintWorkflow Workflow => PrintWorkflow.Instance;
 
+        /// <summary>
+        /// The tasks PrintWorkflow runs its cycle, its online feed and its burn-in on. It keeps them
+        /// to itself, but the program must not end before them: the runtime aborts the threads
+        /// left at its exit, and the cycle answers that abort in its catch with a box.
+        /// </summary>
+        private static readonly FieldInfo[] CycleTasks = new[] { "task", "onlineTask" }
+            .Select(name => typeof(PrintWorkflow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)).ToArray();
+
+        private readonly ManualResetEventSlim _stopDone = new ManualResetEventSlim(true);
+
         private void StartPrint(string[] args)
         {
             // The window's start is disabled while the environment blocks exposure.
@@ -29,6 +42,24 @@ namespace Zennenex.Start
                 throw new InvalidOperationException("exposure is blocked by the environment");
             Workflow.StartBoot();
             _out.WriteLine("start requested");
+        }
+
+        /// <summary>
+        /// As closing the main window does: a cycle that has not ended is stopped, and the program
+        /// waits for its end: its tasks, every table's run and the stop's shutdown of the
+        /// projectors and lasers.
+        /// </summary>
+        private void StopCycle()
+        {
+            var tasks = CycleTasks.Select(f => f.GetValue(Workflow) as Task).Where(t => t != null && !t.IsCompleted).ToArray();
+            if (tasks.Length == 0 && TableManager.Instance.Tables.All(t => !t.IsRunning))
+                return;
+            _stopDone.Reset();
+            StopPrint(new string[0]);
+            // The tasks catch whatever their cycle throws.
+            Task.WaitAll(tasks);
+            TableManager.Instance.Tables.ForEach(t => t.waitHandle.WaitOne());
+            _stopDone.Wait();
         }
 
         private void StopPrint(string[] args)
@@ -68,6 +99,7 @@ namespace Zennenex.Start
                     e.Cancel = MessageBox.Show(e.Content, e.Title, e.IsYesNo ? MessageBoxButtons.YesNo : MessageBoxButtons.OK) == DialogResult.No;
                 };
             }
+            Workflow.EnableStopButton += (s, e) => _stopDone.Set();
             Workflow.TableStepState += (t, state) => _out.WriteLine("table {0} state {1}", t.Name, state);
             Workflow.PrintStatus += printing => _out.WriteLine("printing {0}", printing);
             Workflow.boolGrate += () => _out.WriteLine("grating ruler of the exposure Y axis not ready");
@@ -77,6 +109,10 @@ namespace Zennenex.Start
                 table.StepChanged += (t, step) =>
                 {
                     _out.WriteLine("table {0} step {1}", t.Name, step);
+                    // A table holds the projectors from 检查DLP to 曝光结束 (no other table
+                    // prints meanwhile), so the strips in between are its board's.
+                    if (step == "检查DLP")
+                        _stripsShown = PluginHelper.QueryPlugins<IDlpController>().OfType<StubDlpController>().Sum(c => c.StripHistory.Count);
                     if (step == "曝光结束")
                         PrintDlpStrips(t);
                 };
@@ -85,7 +121,7 @@ namespace Zennenex.Start
         private int _stripsShown;
 
         /// <summary>
-        /// The strips each DLP stand-in was given since the last exposure end: the frames the
+        /// The strips each DLP stand-in was given since the table's exposure began: the frames the
         /// trigger showed of each, its raster rectangle, the shapes the CAM cut in it and whether
         /// it was inverted.
         /// </summary>

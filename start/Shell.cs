@@ -89,13 +89,7 @@ namespace Zennenex.Start
 
         public void Stop()
         {
-            // As closing the main window does: a running cycle is stopped and its tables' threads are waited for.
-            var running = TableManager.Instance.Tables.Where(t => t.IsRunning).ToList();
-            if (running.Count > 0)
-            {
-                StopPrint(new string[0]);
-                running.ForEach(t => t.waitHandle.WaitOne());
-            }
+            StopCycle();
             StopEnvironment();
         }
         #endregion

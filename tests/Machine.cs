@@ -19,14 +19,28 @@ namespace Zennenex.Tests
     public class MachineFixture
     {
         private readonly StringWriter _output = new StringWriter();
+        private readonly TextWriter _writer;
 
         public MachineFixture()
         {
-            Shell = new Shell(TextWriter.Synchronized(_output));
+            _writer = TextWriter.Synchronized(_output);
+            Shell = new Shell(_writer);
             Shell.Start();
         }
 
         public Shell Shell { get; }
+
+        /// <summary>All the shell printed so far, the events of the machine's threads included.</summary>
+        public string Output
+        {
+            get
+            {
+                lock (_writer)
+                {
+                    return _output.ToString();
+                }
+            }
+        }
 
         /// <summary>Runs one command line and returns what it printed.</summary>
         public string Run(string line)

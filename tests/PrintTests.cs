@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using Xunit;
 using Zennenex.Calibration;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Zennenex.Entities.ZennenexExposure;
 using Zennenex.Entities.ZennenexJob;
@@ -105,6 +106,69 @@ namespace Zennenex.Tests
                 .Where(f => File.GetLastWriteTime(f) >= started.AddSeconds(-1)).ToList();
             Assert.Contains(traces, f => f.Contains("Table1"));
             Assert.Contains(traces, f => f.Contains("Table2"));
+        }
+
+        [Fact]
+        public void EachTableBurnsItsOwnBledsIntoAnInnerBoardsASide()
+        {
+            // The shipped calibration places B1/B2 on Table1's bottom coordinates and B3/B4 on
+            // Table2's; the BLED controller must switch all four.
+            TestJobs.Copy("DEMO-2S", "INNER-BLED", j =>
+            {
+                j.JobType = JobType.内层;
+                j.ResistBledSpan = 0.5;
+                j.RegistrationAlignmentType = AlignmentType.NoAlignment;
+            });
+            JsonConvert.PopulateObject("{ \"Bleds\": \"1,2\" }", _machine.Table("Table1"));
+            JsonConvert.PopulateObject("{ \"Bleds\": \"3,4\" }", _machine.Table("Table2"));
+            try
+            {
+                TestJobs.Load("INNER-BLED");
+                foreach (var table in TableManager.Instance.Tables)
+                    table.WorkMode = WorkMode.BothSide;
+                var a = JobProviderService.Instance.Layers[LayerSide.A];
+                var printed = a.Printed;
+                _machine.Run("start");
+                Assert.True(Poll.Eventually(() => TableManager.Instance.Tables.All(t => t.Step == "等待启动"), 30000));
+                PressStart("Table1");
+                PressStart("Table2");
+                Assert.True(Poll.Eventually(() => a.Printed == printed + 2, 120000), string.Join(", ", TableManager.Instance.Tables.Select(t => t.Name + " " + t.Step)));
+            }
+            finally
+            {
+                Stop();
+                foreach (var table in TableManager.Instance.Tables)
+                    JsonConvert.PopulateObject("{ \"Bleds\": \"\" }", table);
+            }
+        }
+
+        [Fact]
+        public void AnExposureEndPrintsOnlyTheStripsOfItsBoardNotTheBurnIns()
+        {
+            _machine.Run("load DEMO-2S");
+            foreach (var table in TableManager.Instance.Tables)
+                table.WorkMode = WorkMode.BothSide;
+            _machine.Run("start");
+            Assert.True(Poll.Eventually(() => TableManager.Instance.Tables.All(t => t.Step == "等待启动"), 30000));
+            // The burn-in, accepted while the cycle waits for the Start buttons, shows strips for
+            // both tables' places until the stop.
+            var strips = Dlps.StripHistory.Count;
+            Dialogs.Answer(() => _machine.Run("test"));
+            Assert.True(Poll.Eventually(() => Dlps.StripHistory.Count >= strips + 88, 60000));
+            Stop();
+
+            var top = JobProviderService.Instance.Layers[LayerSide.Front];
+            var printed = top.Printed;
+            _machine.Run("start");
+            Assert.True(Poll.Eventually(() => TableManager.Instance.Tables.All(t => t.Step == "等待启动"), 30000));
+            var from = _machine.Output.Length;
+            PressStart("Table1");
+            Assert.True(Poll.Eventually(() => top.Printed == printed + 1, 120000));
+            // 11 engines, 4 strips each, every one shown by the board's 542 trigger pulses.
+            var shown = _machine.Output.Substring(from).Split('\n').Where(l => l.StartsWith("dlp ")).ToList();
+            Assert.All(shown, l => Assert.Contains(" printed for Table1: ", l));
+            Assert.Equal(44, shown.Sum(l => l.Split(new[] { "strip " }, StringSplitOptions.None).Length - 1));
+            Assert.DoesNotContain(shown, l => l.Contains(" 0 frames"));
         }
 
         [Fact]

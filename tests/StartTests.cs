@@ -1,3 +1,6 @@
+using System;
+using System.Diagnostics;
+using System.Text;
 using Xunit;
 
 namespace Zennenex.Tests
@@ -26,6 +29,45 @@ namespace Zennenex.Tests
                 Assert.Contains(table + "_AlignmentRight: " + axes + "_AXR=", text);
             }
             Assert.Contains("error: no coordinate named 'Nope'", _machine.Run("move Nope 1 2"));
+        }
+
+        [Fact]
+        public void QuitJustAfterStartStopsTheCycleAndTheProgramEndsWithNoBoxOpen()
+        {
+            // The program itself: quit right after start, while the cycle's task still brings the
+            // tables to load and no table runs yet.
+            using (new ShippedJobs())
+            using (var program = Process.Start(new ProcessStartInfo("mono", "Zennenex.Start.exe")
+            {
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            }))
+            {
+                var output = new StringBuilder();
+                program.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+                program.BeginOutputReadLine();
+                try
+                {
+                    program.StandardInput.WriteLine("load DEMO-2S");
+                    program.StandardInput.WriteLine("start");
+                    program.StandardInput.WriteLine("quit");
+                    // A box left open by the cycle's thread keeps the program from ending.
+                    var ended = program.WaitForExit(60000);
+                    lock (output)
+                    {
+                        Assert.True(ended, output.ToString());
+                        Assert.Contains("stop requested", output.ToString());
+                        Assert.EndsWith("printing False", output.ToString().TrimEnd());
+                    }
+                }
+                finally
+                {
+                    if (!program.HasExited)
+                        program.Kill();
+                }
+            }
         }
     }
 }
