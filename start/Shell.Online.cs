@@ -1,4 +1,3 @@
-using System.Windows.Forms;
 using Zennenex.Product.Configuration;
 using Zennenex.Services.OnlineFlow;
 
@@ -21,11 +20,7 @@ namespace Zennenex.Start
         /// <summary>Prints the online flow's dialogs and answers them as the window does, and the boards taken off the NG list.</summary>
         private void PrintOnlineEvents()
         {
-            Online.MessWaitConfirmEvent += (s, e) =>
-            {
-                _out.WriteLine("confirm {0}: {1}", e.Title, e.Content);
-                e.Cancel = MessageBox.Show(e.Content, e.Title, e.IsYesNo ? MessageBoxButtons.YesNo : MessageBoxButtons.OK) == DialogResult.No;
-            };
+            Online.MessWaitConfirmEvent += Confirm;
             Online.UpdataNGBoardList += board => _out.WriteLine("board {0} off the NG list", board);
         }
     }

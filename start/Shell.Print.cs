@@ -92,12 +92,7 @@ namespace Zennenex.Start
             foreach (var service in new ServiceBase[] { Workflow, ExposureService.Instance })
             {
                 service.StatusProcess += (s, e) => _out.WriteLine(string.Format(CultureInfo.InvariantCulture, "progress {0} {1} {2}% {3:0.###}s", e.Table?.Name, e.Proecess, e.Value, e.tim));
-                // The window asks the operator; Cancel tells the cycle the answer was No.
-                service.MessWaitConfirmEvent += (s, e) =>
-                {
-                    _out.WriteLine("confirm {0}: {1}", e.Title, e.Content);
-                    e.Cancel = MessageBox.Show(e.Content, e.Title, e.IsYesNo ? MessageBoxButtons.YesNo : MessageBoxButtons.OK) == DialogResult.No;
-                };
+                service.MessWaitConfirmEvent += Confirm;
             }
             Workflow.EnableStopButton += (s, e) => _stopDone.Set();
             Workflow.TableStepState += (t, state) => _out.WriteLine("table {0} state {1}", t.Name, state);
@@ -112,13 +107,20 @@ namespace Zennenex.Start
                     // A table holds the projectors from 检查DLP to 曝光结束 (no other table
                     // prints meanwhile), so the strips in between are its board's.
                     if (step == "检查DLP")
-                        _stripsShown = PluginHelper.QueryPlugins<IDlpController>().OfType<StubDlpController>().Sum(c => c.StripHistory.Count);
+                        _stripsBeforeExposure = PluginHelper.QueryPlugins<IDlpController>().OfType<StubDlpController>().Sum(c => c.StripHistory.Count);
                     if (step == "曝光结束")
                         PrintDlpStrips(t);
                 };
         }
 
-        private int _stripsShown;
+        /// <summary>A dialog of the cycle or the online flow: the window asks the operator; Cancel tells the flow the answer was No.</summary>
+        private void Confirm(object sender, MessDialogConfirmEventArgs e)
+        {
+            _out.WriteLine("confirm {0}: {1}", e.Title, e.Content);
+            e.Cancel = MessageBox.Show(e.Content, e.Title, e.IsYesNo ? MessageBoxButtons.YesNo : MessageBoxButtons.OK) == DialogResult.No;
+        }
+
+        private int _stripsBeforeExposure;
 
         /// <summary>
         /// The strips each DLP stand-in was given since the table's exposure began: the frames the
@@ -130,11 +132,10 @@ namespace Zennenex.Start
             foreach (var controller in PluginHelper.QueryPlugins<IDlpController>().OfType<StubDlpController>())
             {
                 var history = controller.StripHistory;
-                foreach (var dlp in history.Skip(_stripsShown).GroupBy(r => r.DlpId))
+                foreach (var dlp in history.Skip(_stripsBeforeExposure).GroupBy(r => r.DlpId))
                     _out.WriteLine("dlp {0} printed for {1}: {2}", dlp.Key, table.Name,
                         string.Join(", ", dlp.Select(r => string.Format(CultureInfo.InvariantCulture, "strip {0} {1} {2} frames {3} {4} shapes{5}",
                             r.StripIndex, r.ScanDirection, r.Frames, r.RasteRect, r.Raster.Shapes, r.Inverse ? " inverted" : ""))));
-                _stripsShown = history.Count;
             }
         }
     }
