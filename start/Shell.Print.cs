@@ -49,7 +49,7 @@ namespace Zennenex.Start
         /// waits for its end: its tasks, every table's run and the stop's shutdown of the
         /// projectors and lasers.
         /// </summary>
-        private void StopCycle()
+        public void StopCycle()
         {
             var tasks = CycleTasks.Select(f => f.GetValue(Workflow) as Task).Where(t => t != null && !t.IsCompleted).ToArray();
             if (tasks.Length == 0 && TableManager.Instance.Tables.All(t => !t.IsRunning))

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 using Zennenex.Calibration;
 using Newtonsoft.Json;
@@ -155,7 +156,9 @@ namespace Zennenex.Tests
             var strips = Dlps.StripHistory.Count;
             Dialogs.Answer(() => _machine.Run("test"));
             Assert.True(Poll.Eventually(() => Dlps.StripHistory.Count >= strips + 88, 60000));
-            Stop();
+            // The burn-in ends its pass after the stop, when the tables already show no run; a
+            // board started before would have its context cleared and the projectors reset.
+            Assert.True(Task.Run(() => _machine.Shell.StopCycle()).Wait(60000));
 
             var top = JobProviderService.Instance.Layers[LayerSide.Front];
             var printed = top.Printed;
