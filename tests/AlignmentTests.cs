@@ -9,6 +9,7 @@ using Xunit;
 using Zennenex.CalibrationLib.BLedLocationCalibration;
 using Zennenex.Entities.ZennenexJob;
 using Zennenex.Kernal._2D;
+using Zennenex.Kernal.Camera;
 using Zennenex.Kernal.Core;
 using Zennenex.Kernal.Thread;
 using Zennenex.Kernal.Utity;
@@ -161,6 +162,32 @@ namespace Zennenex.Tests
         }
 
         [Fact]
+        public void ASplitBoardWithTwoOrThreeMarksIsJudgedWhileTheOtherTableHasNoBleds()
+        {
+            var table = Prepare(LayerSide.Front);
+            var result = Align(table, out _).Values.First();
+            var job = JobProviderService.Instance.CurrentJob;
+            var before = job.JobType;
+            try
+            {
+                job.JobType = JobType.Split;
+                // Table1 has its BLEDs calibrated; Table2 names none.
+                JsonConvert.PopulateObject("{ \"Bleds\": \"1,2\", \"VerticalBleds\": \"2\" }", table);
+                foreach (var count in new[] { 2, 3 })
+                {
+                    var few = new AlignmentResult(result.Matrix, result.Marks.Take(count).ToList().AsReadOnly());
+                    Service.CalculateJEPE(table, few);
+                    Assert.Equal(count, few.JEError.Count);
+                }
+            }
+            finally
+            {
+                job.JobType = before;
+                JsonConvert.PopulateObject("{ \"Bleds\": \"\", \"VerticalBleds\": \"\" }", table);
+            }
+        }
+
+        [Fact]
         public void MarksPushedOutOfViewAreLeftUnmatchedAndGoToTheManualMatch()
         {
             var table = Prepare(LayerSide.Front);
@@ -302,6 +329,38 @@ namespace Zennenex.Tests
         }
     
         [Fact]
+        public void BledSupplementaryMarksTakeTheirOwnCalibration()
+        {
+            var table = Prepare(LayerSide.Front);
+            var path = Path.Combine(FileSystem.ConfigsPath, "calibration", "BledLocationCalibrationResult.json");
+            var saved = File.ReadAllText(path);
+            try
+            {
+                // A B12 stored before B1, with an exposure time of its own.
+                var results = JArray.Parse(saved);
+                var b12 = results[0].DeepClone();
+                b12["BLedName"] = "B12";
+                b12["bledSupExposureTime"] = 900.0;
+                results.Insert(0, b12);
+                File.WriteAllText(path, results.ToString());
+                CalibrationResultHelper.GetResults<BledLocationCalibrationResult>(null, false, true);
+
+                var mark = new RuntimeMarkInfo(new EntityMarkInfo { Name = "B1", Width = 0.3, Height = 0.3 }, new PointD(300, 10), LightingType.CoaxialLightOn) { Coordinate = table.CoordAlgnmentLeft };
+                Service.ExtractorBledSupMarkInfo(table, mark);
+                Assert.Equal(500, table.CoordAlgnmentLeft.TopCamera.ExposureTime);
+
+                // Without calibration results the preparation keeps no marks and nothing is measured.
+                Service.PhotoBledSupToMarkInfo(new List<BledLocationCalibrationResult>(), table, 2);
+                Assert.Null(Service.BledSupCompen(new List<BledLocationCalibrationResult>(), table));
+            }
+            finally
+            {
+                File.WriteAllText(path, saved);
+                CalibrationResultHelper.GetResults<BledLocationCalibrationResult>(null, false, true);
+            }
+        }
+
+        [Fact]
         public void FixedScaleModeReplacesTheMeasuredScaleByTheJobs()
         {
             var table = Prepare(LayerSide.Front);
@@ -354,11 +413,19 @@ namespace Zennenex.Tests
                 Assert.Same(innerMatrix, inner.First().Value.Matrix);
                 Assert.Equal(1.0003, outer.First().Value.Matrix.ScaleX, 9);
                 Assert.Equal(0.9998, outer.First().Value.Matrix.ScaleY, 9);
+
+                // Offline the outer side takes the scale of the record the inner side stored.
+                JsonConvert.PopulateObject("{ \"OnlineMode\": false }", OnlineConfiguration.Instance);
+                ZennenexContext.SetAlignment(table.Name, "Last_alignmentResult_A", outer.ToDictionary(r => r.Key, r => new AlignmentResult(Matrix.CreateDefault().Scale(1.0001, 0.9999), r.Value.Marks)));
+                Service.TransformScaleToItem(PointD.Zero, table, null, outer);
+                Assert.Equal(1.0001, outer.First().Value.Matrix.ScaleX, 9);
+                Assert.Equal(0.9999, outer.First().Value.Matrix.ScaleY, 9);
             }
             finally
             {
                 (job.RegistrationScaleMode, job.JobType) = (before.RegistrationScaleMode, before.JobType);
                 ZennenexContext.Clear(table.Name, "UpouterAScale");
+                ZennenexContext.SetAlignment<IDictionary<(RectD, RectD), AlignmentResult>>(table.Name, "Last_alignmentResult_A", null);
                 JsonConvert.PopulateObject("{ \"OnlineMode\": " + before.OnlineMode.ToString().ToLowerInvariant() + " }", OnlineConfiguration.Instance);
             }
         }

@@ -327,8 +327,10 @@ namespace Zennenex.Services.Alignment
                 });
 
                 // BLEDs are sorted by X, and the leftmost one is the reference for every pair
-                // distance; the file name is the first BLED name plus the matched BLED name.
+                // distance; the file name is the first BLED name plus the matched BLED name. A
+                // table without calibrated BLEDs has no pair and is passed over.
                 var _bledPoints = dic.OrderBy(c => c.Value.X).ToArray();
+                if (_bledPoints.Length == 0) continue;
                 var bledFirstPos = _bledPoints[0];
                 var disDic = _bledPoints.Skip(1).ToDictionary(c => c.Key, c => bledFirstPos.Value.GetDistance(c.Value));
                 foreach (var d in disDic)

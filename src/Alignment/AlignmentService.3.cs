@@ -47,9 +47,9 @@ namespace Zennenex.Services.Alignment
                 // kept.
                 allResults.ForAll(r => { if (!dic.ContainsKey(r.BLedName)) { dic.Add(r.BLedName, r.bledLocation); } });
                 var bledpos = dic.OrderBy(c => c.Value.X).ToArray();
-                // Requires at least one calibrated B-LED for every table, not only the requested
-                // one. bledpos[0] is the leftmost B-LED, and every distance below is measured from
-                // it.
+                // A table without a calibrated B-LED has no pair and is passed over. bledpos[0] is
+                // the leftmost B-LED, and every distance below is measured from it.
+                if (bledpos.Length == 0) continue;
                 var bledFirstPos = bledpos[0];
                 var bleddistance = bledpos.Skip(1).ToDictionary(c => c.Key, c =>
                 {

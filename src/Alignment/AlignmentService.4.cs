@@ -31,7 +31,7 @@ namespace Zennenex.Services.Alignment
             var layerSide = JobProviderService.Instance.Layers[platform.CurrentLayserSide];
             var br = CalibrationResultHelper
                                   .GetResults<BledLocationCalibrationResult>()
-                                  .Where(c => c.BLedName.Contains(mark.MarkInfo.Name) && c.CheBled)
+                                  .Where(c => c.BLedName == mark.MarkInfo.Name && c.CheBled)
                                   .FirstOrDefault();
             if (br == null)
                 throw new Exception("未标定" + mark.MarkInfo.Name + "-辅位");

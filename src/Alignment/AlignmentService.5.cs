@@ -159,13 +159,15 @@ namespace Zennenex.Services.Alignment{
             {
                 RaiseAlarm(7122, "请检查bled位置标定参数是否正确" + ex.Message);
                 Error(table.Name, "Process bleds error", ex);
+                // A failed preparation keeps no partial marks, so no compensation runs on them.
+                tempMarkInfo.Clear();
             }
             // These context values are written even when an exception was caught, so a failed
-            // preparation still leaves NeedPhotoBledSup true with a partial or empty mark list. An
-            // empty input list throws a NullReferenceException here, outside the try block.
+            // preparation still leaves NeedPhotoBledSup true, with an empty mark list.
             ZennenexContext.Set<bool>(table.Name, "NeedPhotoBledSup", true);
-            // The focus height of the first calibration result is used for every mark.
-            ZennenexContext.Set<double>(table.Name, "PhotoBledSupFocus", list.FirstOrDefault().ZFocus);
+            // The focus height of the first calibration result is used for every mark (0 with no
+            // results).
+            ZennenexContext.Set<double>(table.Name, "PhotoBledSupFocus", list.FirstOrDefault()?.ZFocus ?? 0);
             ZennenexContext.Set<List<RuntimeMarkInfo>>(table.Name, "BledSupMark", tempMarkInfo);
         }
         /// <summary>

@@ -149,24 +149,22 @@ namespace Zennenex.Services.Alignment
                                 if (OnlineConfiguration.Instance.OnlineMode && JobProviderService.Instance.CurrentJob.JobType == JobType.Production)
                                 {
                                     // In online production the scale comes from the context value
-                                    // stored per platform, not from this dictionary.
+                                    // stored per platform, not from the A-side record.
                                     var scale = ZennenexContext.Get<(double, double)>(platform.Name, "UpouterAScale");
                                     theScaleX = scale.Item1;
                                     theScaleY = scale.Item2;
                                 }
                                 else
                                 {
-                                    // Checking for an empty dictionary is the only guard here; the
-                                    // null test cannot succeed, because null was already returned
-                                    // at the top.
-                                    if (transformA == null || !transformA.Any())
+                                    // Otherwise the scale comes from the A-side record the inner
+                                    // side's exposure stored for this platform.
+                                    var lastA = ZennenexContext.GetAlignment<IDictionary<(RectD, RectD), AlignmentResult>>(platform.Name, "Last_alignmentResult_A");
+                                    if (lastA == null || !lastA.Any())
                                     {
                                         throw new Exception("无A面曝光记录!");
                                     }
-                                    // Looks up the entry with the same region key in the
-                                    // dictionary being changed; entries already handled in this
-                                    // loop hold rescaled matrices.
-                                    var first = transformA.Where(tA => tA.Key.Equals(ar.Key)).FirstOrDefault();
+                                    // Looks up the entry with the same region key in the record.
+                                    var first = lastA.Where(tA => tA.Key.Equals(ar.Key)).FirstOrDefault();
                                     theScaleX = first.Value.Matrix.ScaleX;
                                     theScaleY = first.Value.Matrix.ScaleY;
                                 }
