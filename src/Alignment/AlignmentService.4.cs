@@ -153,7 +153,7 @@ namespace Zennenex.Services.Alignment
                 var diff = expPosa.X - expPosb.X;
                 // X differences under 1e-10 count as equal so that rounding noise does not reorder
                 // cameras.
-                return diff > 0 ? 1 : (Math.Abs(diff) < 1e-10 ? 0 : -1);
+                return Math.Abs(diff) < 1e-10 ? 0 : (diff > 0 ? 1 : -1);
             });
             // The sorted list is stored in the context under this key, before disabled coordinates
             // are filtered out below.
@@ -161,7 +161,11 @@ namespace Zennenex.Services.Alignment
             var alignmentCoorsCount = sortedAlignmentCoors.Count;
 
             //计算平均放大倍率
-            var cammeraCalibrationResults = sortedAlignmentCoors.Select(ac => CalibrationResultHelper.GetResult<CameraStageAngleCalibrationResult>(r => r.CoordName == ac.Name && r.CameraName == ac.TopCamera.Name));
+            var cammeraCalibrationResults = sortedAlignmentCoors.Select(ac => CalibrationResultHelper.GetResult<CameraStageAngleCalibrationResult>(r => r.CoordName == ac.Name && r.CameraName == ac.TopCamera.Name)).ToList();
+            if (cammeraCalibrationResults.Any(c => c == null))
+            {
+                throw new AlignmentServiceException(0u, "存在对位相机角度没有标定", null);
+            }
             var avgRatio = cammeraCalibrationResults.Average(r => r.LensRatio);
             var avgPixelSize = sortedAlignmentCoors.Select(ac => ac.TopCamera.PixelSize).Average();
             var avgFrameWidth = sortedAlignmentCoors.Select(ac => (int)ac.TopCamera.FrameWidth).Average();

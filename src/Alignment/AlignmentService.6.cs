@@ -76,7 +76,7 @@ namespace Zennenex.Services.Alignment
                 var sa = aposS.X;
                 var sb = bposS.X;
                 var s = sa - sb;
-                return s > 0 ? 1 : (Math.Abs(s) < 1e-10 ? 0 : -1);
+                return Math.Abs(s) < 1e-10 ? 0 : (s > 0 ? 1 : -1);
             });
             // Any result with no matching mark throws on the spot, so offsets saved for earlier
             // results stay saved and later ones are left untouched.

@@ -122,7 +122,7 @@ namespace Zennenex.Services.Alignment {
             // The cross product is 0, so the result is a pure shift of (1,1).
             var globalMatrix = Matrix.CreateDefault()
                 .Offset(-origin_avgidealpos.ToVector())
-                .Rotate(sinvalue)
+                .Rotate(angle)
                 .Offset(actual_avgidealpos.ToVector());
 
             //验证
@@ -206,7 +206,7 @@ namespace Zennenex.Services.Alignment {
 
             var globalMatrix = Matrix.CreateDefault()
                 .Offset(-origin_avgidealpos.ToVector())
-                .Rotate(sinvalue)
+                .Rotate(angle)
                 .Offset(actual_avgidealpos.ToVector());
 
             //验证
@@ -280,7 +280,7 @@ namespace Zennenex.Services.Alignment {
 
             var globalMatrix = Matrix.CreateDefault()
                 .Offset(-origin_avgidealpos.ToVector())
-                .Rotate(sinvalue)
+                .Rotate(angle)
                 .Offset(actual_avgidealpos.ToVector());
 
             //验证
