@@ -1,13 +1,21 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json;
 using Xunit;
 using Zennenex.CalibrationLib.AlignmentToExposureCalibration;
 using Zennenex.CalibrationLib.DMDCenterLocationCalibration;
 using Zennenex.CalibrationLib.TopCameraLocationCalibration;
 using Zennenex.Kernal._2D;
+using Zennenex.Kernal.Utity;
 using Zennenex.Product;
 using Zennenex.Product.Configuration;
 using Zennenex.Product.Flow;
+using Zennenex.Plugin.Common.Plugins.Motion;
+using Zennenex.Product.Plugin;
 using Zennenex.Services.Coordinates;
+using Zennenex.Stubs.Devices;
 
 namespace Zennenex.Tests
 {
@@ -23,19 +31,39 @@ namespace Zennenex.Tests
         }
 
         [Fact]
-        public void ARoundTripConversionCarriesTheDriftOfTheCameraOffset()
+        public void AlignmentToExposureUndoesExposureToAlignment()
         {
             var table = _machine.Table("Table1");
             var calibration = Calibration(table.CoordExpose);
-            var drift = LiveCameraOffset(table.CoordExpose) - calibration.DMD0ToTopCamBaseLocation;
-            var inverse = calibration.Matrix.Invert();
-            var expected = inverse.Transform(new PointD(drift.X, drift.Y)) - inverse.Transform(new PointD(0, 0));
+            var p = new PointD(400, 300);
+            try
+            {
+                // A manual offset (µm) and a separate exposure stage standing off its base X.
+                JsonConvert.PopulateObject("{ \"OffsetX\": 50, \"OffsetY\": -30 }", table);
+                JsonConvert.PopulateObject("{ \"ExposureXPos\": \"Seprate\" }", SystemConfiguration.Instance);
+                foreach (var mode in new[] { CalibMode.VI, CalibMode.Normal })
+                {
+                    SystemConfiguration.Instance.Calibmode = mode;
+                    var alignment = CoordinatePositionHelper.ConvertExposureToAlignment(table, table.CoordAlgnmentLeft, new PointD(p.X, p.Y), 250);
+                    var back = CoordinatePositionHelper.ConverAlignmentToExposure(table, table.CoordAlgnmentLeft, alignment, 250);
+                    Assert.Equal(p.X, back.X, 9);
+                    Assert.Equal(p.Y, back.Y, 9);
+                }
 
-            var p = new PointD(100, 200);
-            var alignment = CoordinatePositionHelper.ConvertExposureToAlignment(table, table.CoordAlgnmentLeft, new PointD(p.X, p.Y));
-            var back = CoordinatePositionHelper.ConverAlignmentToExposure(table, table.CoordAlgnmentLeft, alignment);
-            Assert.Equal(p.X + expected.X, back.X, 9);
-            Assert.Equal(p.Y + expected.Y, back.Y, 9);
+                // Without a calibration of the exposure coordinate only the camera offset applies, both ways.
+                JsonConvert.PopulateObject("{ \"CoordName\": \"none\" }", calibration);
+                var camera = CoordinatePositionHelper.Convert2(table, table.CoordExpose, table.CoordAlgnmentLeft, new PointD(p.X, p.Y), 250, true);
+                var returned = CoordinatePositionHelper.ConverAlignmentToExposure(table, table.CoordAlgnmentLeft, camera, 250);
+                Assert.Equal(p.X, returned.X, 9);
+                Assert.Equal(p.Y, returned.Y, 9);
+            }
+            finally
+            {
+                JsonConvert.PopulateObject("{ \"CoordName\": \"" + table.CoordExpose.Name + "\" }", calibration);
+                JsonConvert.PopulateObject("{ \"OffsetX\": 0, \"OffsetY\": 0 }", table);
+                JsonConvert.PopulateObject("{ \"ExposureXPos\": \"Movable\" }", SystemConfiguration.Instance);
+                SystemConfiguration.Instance.Calibmode = CalibMode.VI;
+            }
         }
 
         [Fact]
@@ -74,14 +102,59 @@ namespace Zennenex.Tests
             Assert.Equal(300, x, 6);
             Assert.Equal(350, y, 6);
 
-            // A coordinate without a .data file, and an unknown name, are left as they are.
-            foreach (var name in new[] { "Table2_Exposure", "Nope" })
+            // A coordinate without a .data file, one whose .data file cannot be read, and an
+            // unknown name, are left as they are.
+            var data = Path.Combine(FileSystem.ConfigsPath, "Table1_Exposure.data");
+            var saved = File.ReadAllText(data);
+            try
             {
-                x = 300;
-                y = 350;
-                VIcalibcompensate.RemoveVIcalibcompensate(name, ref x, ref y);
-                Assert.Equal(300, x);
-                Assert.Equal(350, y);
+                File.WriteAllText(data, "size 5");
+                VIcalibcompensate.ReLoadALLcompensate();
+                foreach (var name in new[] { "Table2_Exposure", "Table1_Exposure", "Nope" })
+                {
+                    x = 300;
+                    y = 350;
+                    VIcalibcompensate.RemoveVIcalibcompensate(name, ref x, ref y);
+                    Assert.Equal(300, x);
+                    Assert.Equal(350, y);
+                }
+            }
+            finally
+            {
+                File.WriteAllText(data, saved);
+                VIcalibcompensate.ReLoadALLcompensate();
+            }
+        }
+
+        [Fact]
+        public void TriggersAlongXAreSteppedAndPlacedAlongX()
+        {
+            var coordinate = _machine.Table("Table1").CoordExpose;
+            var trigger = (StubPulseTrigger)PluginHelper.QueryPlugin<IPulseTrigger>();
+            // Random mode from X 100 to 110 at one pulse per mm.
+            Assert.Equal(10, coordinate.SetTrigger(AxisType.X, 1, 2, new PointD(100, 200), new PointD(110, 200), 1, TriggerMode.Random));
+
+            // A list of X positions fires where the X axis reaches them, compensated as X positions.
+            var fired = new List<double>();
+            Action<StubPulseTrigger, IAxis, double> onPulse = (t, axis, position) => { if (axis == coordinate.X) lock (fired) fired.Add(position); };
+            coordinate.BeginMove(new PointD(0, 0)).WaitDone(10000);
+            trigger.PulseFired += onPulse;
+            try
+            {
+                coordinate.SetTrigger(AxisType.X, 1, new List<double> { 100, 150, 200 }, 0, 2, "x-list");
+                coordinate.BeginMove(AxisType.X, 250).WaitDone(10000);
+            }
+            finally
+            {
+                trigger.PulseFired -= onPulse;
+                trigger.StopTrigger(coordinate.X, "x-list");
+            }
+            Assert.Equal(3, fired.Count);
+            foreach (var (ideal, position) in new[] { 100.0, 150, 200 }.Zip(fired, (i, f) => (i, f)))
+            {
+                double x = ideal, y = 0;
+                VIcalibcompensate.RemoveVIcalibcompensate(coordinate.Name, ref x, ref y);
+                Assert.Equal(x, position, 6);
             }
         }
 

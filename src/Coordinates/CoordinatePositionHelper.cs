@@ -192,6 +192,10 @@ namespace Zennenex.Services.Coordinates
                     // the locator handling in the other direction.
                     fromPosition = fromPosition.Offset(-currentLocation.X, -currentLocation.Y);
                     fromPosition = fromPosition.Offset(locatorHasOffset.X, locatorHasOffset.Y);
+                    // The camera offset drift and the manual offset the other direction adds are
+                    // taken off before the matrix is inverted.
+                    var offset = compensate - exposureToAlignment.DMD0ToTopCamBaseLocation;
+                    var unshifted = fromPosition.Offset(-offset.X - platform.OffsetX / 1000d, -offset.Y - platform.OffsetY / 1000d);
                     if (SystemConfiguration.Instance.Calibmode == CalibMode.Normal)
                     {
                         var findthematrix = exposureToAlignment.Matrixs.FirstOrDefault(p => p.Region.Contains(fromPosition));
@@ -200,7 +204,11 @@ namespace Zennenex.Services.Coordinates
                             // Inverting the exposure-to-alignment matrix gives the reverse
                             // mapping; unlike the exposure branch, there is no nearest-region
                             // fallback here.
-                            r = findthematrix.Matrix.Invert().Transform(fromPosition);
+                            r = findthematrix.Matrix.Invert().Transform(unshifted);
+                            if (to == platform.CoordExpose && SystemConfiguration.Instance.ExposureXPos == ExposureXPos.Seprate)
+                            {
+                                r.X = r.X + xpos - platform.ExposureBaseAxisXPostion;
+                            }
                             return r;
                         }
                     }
@@ -209,15 +217,19 @@ namespace Zennenex.Services.Coordinates
                         var therealmatrix = exposureToAlignment.Matrix;
                         if (therealmatrix != null)
                         {
-                            r = therealmatrix.Invert().Transform(fromPosition);
+                            r = therealmatrix.Invert().Transform(unshifted);
+                            if (to == platform.CoordExpose && SystemConfiguration.Instance.ExposureXPos == ExposureXPos.Seprate)
+                            {
+                                r.X = r.X + xpos - platform.ExposureBaseAxisXPostion;
+                            }
                             return r;
                         }
                     }
+                    // No usable matrix: the locator shift is undone for the fallback below.
+                    fromPosition = fromPosition.Offset(currentLocation.X, currentLocation.Y);
+                    fromPosition = fromPosition.Offset(-locatorHasOffset.X, -locatorHasOffset.Y);
                 }
-                // Fallback with no usable matrix: the locator shift is undone and only the
-                // inverted camera offset is applied.
-                fromPosition = fromPosition.Offset(currentLocation.X, currentLocation.Y);
-                fromPosition = fromPosition.Offset(-locatorHasOffset.X, -locatorHasOffset.Y);
+                // Fallback with no usable matrix: only the inverted camera offset is applied.
                 var matrix = Matrix.CreateDefault().Offset(compensate).Invert();
                 r = matrix.Transform(fromPosition);
                 if (to == platform.CoordExpose)

@@ -310,9 +310,9 @@ namespace Zennenex.Services.Coordinates
                 // widened until the whole path fits.
                 var count_cc250 = 512;
                 var distance = end.GetDistance(start);
-                // The sign of triggerDistance follows the Y direction of travel, because the
-                // points below are stepped along Y only and the loop exits on a Y comparison.
-                if (start.Y > end.Y)
+                // The sign of triggerDistance follows the direction of travel along the trigger
+                // axis, because the points below are stepped along it and the loop exits on it.
+                if (start.GetPostion(axisType) > end.GetPostion(axisType))
                     triggerDistance = -Math.Abs(triggerDistance);
                 else
                     triggerDistance = Math.Abs(triggerDistance);
@@ -326,24 +326,24 @@ namespace Zennenex.Services.Coordinates
                 var muilt = (int)Math.Ceiling(tdis / Math.Abs(triggerDistance));
                 if (muilt < 1) muilt = 1;
 
-                // tdis takes the sign of triggerDistance here, so the offsets run toward end.Y.
+                // tdis takes the sign of triggerDistance here, so the offsets run toward the end.
                 tdis = muilt * triggerDistance;
 
                 var idealPositions = new List<PointD>();
                 int triggerCount;
-                // The bound is inclusive, so the list can hold count_cc250 + 1 points. If end.Y is
-                // never reached, the loop ends with triggerCount equal to count_cc250 + 1.
+                // The bound is inclusive, so the list can hold count_cc250 + 1 points. If the end
+                // is never reached, the loop ends with triggerCount equal to count_cc250 + 1.
                 for (triggerCount = 0; triggerCount <= count_cc250; triggerCount++)
                 {
-                    var pos = start.Offset(0, tdis * triggerCount);
+                    var pos = axisType == AxisType.X ? start.Offset(tdis * triggerCount, 0) : start.Offset(0, tdis * triggerCount);
                     idealPositions.Add(pos);
-                    // The point that reaches or passes end.Y is still added before the loop exits,
-                    // so the last trigger can sit slightly beyond the end.
-                    if (triggerDistance > 0 && pos.Y >= end.Y)
+                    // The point that reaches or passes the end is still added before the loop
+                    // exits, so the last trigger can sit slightly beyond the end.
+                    if (triggerDistance > 0 && pos.GetPostion(axisType) >= end.GetPostion(axisType))
                     {
                         break;
                     }
-                    else if (triggerDistance < 0 && pos.Y <= end.Y)
+                    else if (triggerDistance < 0 && pos.GetPostion(axisType) <= end.GetPostion(axisType))
                     {
                         break;
                     }
@@ -387,13 +387,13 @@ namespace Zennenex.Services.Coordinates
             #region 版本2
             Parallel.For(0, idealPositions.Count, i =>
             {
-                var tmp = new PointD(0, idealPositions[i]);
+                var tmp = axisType == AxisType.X ? new PointD(idealPositions[i], 0) : new PointD(0, idealPositions[i]);
                 tmp = this.Ideal2Real(tmp);
-                tmp.Y = Y.C2D(tmp.Y, true);
+                var drive = axis.C2D(tmp.GetPostion(axisType), true);
                 // After conversion to controller units, the axis's own compensation is added for
                 // that position.
-                tmp.Y += axis.GetCompensate(tmp.Y);
-                tmp_arr[i] = tmp.Y;
+                drive += axis.GetCompensate(drive);
+                tmp_arr[i] = drive;
             });
             etslist.AddRange(tmp_arr);
             #endregion
@@ -530,8 +530,8 @@ namespace Zennenex.Services.Coordinates
                     Y.Has1DMapping = true;
                 }
 
-                // success is false when either axis has no _1D file. Axes that were already mapped
-                // count as success.
+                // success is false when either axis has no _1D file or its table could not be
+                // read. Axes that were already mapped count as success.
                 if (success)
                     this._mapping1DStatus = MappingStatus.Loaded_Mapping1;
                 else
@@ -573,24 +573,24 @@ namespace Zennenex.Services.Coordinates
 
             // The table is recorded on the axis before the script runs, so the axis has its
             // compensation values even if a controller then fails.
-            RecordAxis1DMapping(axis, content);
+            var recorded = RecordAxis1DMapping(axis, content);
 
             foreach (var cc in PluginHelper.QueryPlugins<IMotionController>(FilterAddonState.Running))
             {
                 cc.RunBuffer(8, content);
             }
 
-            return true;
+            return recorded;
         }
 
-        private void RecordAxis1DMapping(IAxis axis, string content)
+        private bool RecordAxis1DMapping(IAxis axis, string content)
         {
             try
             {
                 // The script is parsed by text search. It expects a line declaring "global real
                 // <axis>_err(N)", lines "<axis>_inc =" and "<axis>_base =", and one "<axis>_err(i)
                 // =" line for each i below N. Any missing line throws, and the table is then not
-                // set.
+                // set and false returned.
                 var contents = content.Split(new[] { "\n" }, StringSplitOptions.None).Where(c => c != null);
                 var axis_numStr = contents.Where(c => c.Contains("global real " + axis.Name + "_err")).FirstOrDefault();
                 var axis_num = Convert.ToInt32(axis_numStr.Split('(')[1].Split(')')[0]);
@@ -613,9 +613,11 @@ namespace Zennenex.Services.Coordinates
                     dic_1D.Add(axis_base + (axis_inc * i), axisRowValue);
                 }
                 axis.Set1DDynamicCompensation(dic_1D);
+                return true;
             }
             catch (Exception)
             {
+                return false;
             }
 
         }

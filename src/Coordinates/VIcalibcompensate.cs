@@ -55,6 +55,8 @@ namespace Zennenex.Services.Coordinates
                 var iret = NativeMethod.VIcalib2_CoordInitReadData(id, ref ToUnicodeBytes(configName)[0]);
                 if (iret != 0)
                 {
+                    // A file the library could not read gives no compensation, as a missing one.
+                    VIcalibcompensateName_ID.Remove(item.Name);
                 }
             }
         }
@@ -80,7 +82,7 @@ namespace Zennenex.Services.Coordinates
 
         /// <summary>
         /// Converts x and y in place from ruler values to real values; unknown names leave them
-        /// unchanged.
+        /// unchanged, and a failed conversion throws.
         /// </summary>
         public static void GetVIcalibcompensate(string CoorName, ref double x, ref double y)
         {
@@ -90,13 +92,14 @@ namespace Zennenex.Services.Coordinates
                 var iret = NativeMethod.VIcalib2_CoordRulerXYToRealXYMultiFiles(id, x, y, 0, ref x, ref y);
                 if (iret != 0)
                 {
+                    throw new Exception($"{CoorName}: {iret}");
                 }
             }
         }
 
         /// <summary>
         /// Reverse of GetVIcalibcompensate, converting in place; unknown names leave x and y
-        /// unchanged.
+        /// unchanged, and a failed conversion throws.
         /// </summary>
         public static void RemoveVIcalibcompensate(string CoorName, ref double x, ref double y)
         {
@@ -106,6 +109,7 @@ namespace Zennenex.Services.Coordinates
                 var iret = NativeMethod.CoordGetRulerValueMultiFiles(VIcalibcompensateName_ID[CoorName], 2, x, y, 0, 640, 512, ref x, ref y);
                 if (iret != 0)
                 {
+                    throw new Exception($"{CoorName}: {iret}");
                 }
             }
         }
