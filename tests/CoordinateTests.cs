@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 using Xunit;
+using Zennenex.Calibration;
 using Zennenex.CalibrationLib.AlignmentToExposureCalibration;
 using Zennenex.CalibrationLib.DMDCenterLocationCalibration;
 using Zennenex.CalibrationLib.TopCameraLocationCalibration;
@@ -129,14 +130,17 @@ namespace Zennenex.Tests
         [Fact]
         public void TriggersAlongXAreSteppedAndPlacedAlongX()
         {
-            var coordinate = _machine.Table("Table1").CoordExpose;
+            var coordinate = (TZCoordinate)_machine.Table("Table1").CoordExpose;
             var trigger = (StubPulseTrigger)PluginHelper.QueryPlugin<IPulseTrigger>();
             // Random mode from X 100 to 110 at one pulse per mm.
             Assert.Equal(10, coordinate.SetTrigger(AxisType.X, 1, 2, new PointD(100, 200), new PointD(110, 200), 1, TriggerMode.Random));
 
-            // A list of X positions fires where the X axis reaches them, compensated as X positions.
+            // A list of X positions fires where the X axis reaches them, with the .data
+            // compensation (which a print cycle's settings may have turned off) of X positions.
             var fired = new List<double>();
             Action<StubPulseTrigger, IAxis, double> onPulse = (t, axis, position) => { if (axis == coordinate.X) lock (fired) fired.Add(position); };
+            var compensation = coordinate.CompensateType;
+            coordinate.SetCompensateType(compensation | CompensateType.moving);
             coordinate.BeginMove(new PointD(0, 0)).WaitDone(10000);
             trigger.PulseFired += onPulse;
             try
@@ -148,6 +152,7 @@ namespace Zennenex.Tests
             {
                 trigger.PulseFired -= onPulse;
                 trigger.StopTrigger(coordinate.X, "x-list");
+                coordinate.SetCompensateType(compensation);
             }
             Assert.Equal(3, fired.Count);
             foreach (var (ideal, position) in new[] { 100.0, 150, 200 }.Zip(fired, (i, f) => (i, f)))
