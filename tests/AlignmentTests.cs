@@ -414,9 +414,10 @@ namespace Zennenex.Tests
                 Assert.Equal(1.0003, outer.First().Value.Matrix.ScaleX, 9);
                 Assert.Equal(0.9998, outer.First().Value.Matrix.ScaleY, 9);
 
-                // Offline the outer side takes the scale of the record the inner side stored.
+                // Offline the outer side takes the scale of the record the inner side stored, here
+                // with a scale of its own.
                 JsonConvert.PopulateObject("{ \"OnlineMode\": false }", OnlineConfiguration.Instance);
-                ZennenexContext.SetAlignment(table.Name, "Last_alignmentResult_A", outer.ToDictionary(r => r.Key, r => new AlignmentResult(Matrix.CreateDefault().Scale(1.0001, 0.9999), r.Value.Marks)));
+                ZennenexContext.SetAlignment(table.Name, "Last_alignmentResult_A", inner.ToDictionary(r => r.Key, r => new AlignmentResult(Matrix.CreateDefault().Scale(1.0001, 0.9999), r.Value.Marks)));
                 Service.TransformScaleToItem(PointD.Zero, table, null, outer);
                 Assert.Equal(1.0001, outer.First().Value.Matrix.ScaleX, 9);
                 Assert.Equal(0.9999, outer.First().Value.Matrix.ScaleY, 9);
