@@ -1,22 +1,31 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 using Zennenex.Calibration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Zennenex.Cam.Common.Logic.CamProvider;
 using Zennenex.Entities.ZennenexExposure;
 using Zennenex.Entities.ZennenexJob;
+using Zennenex.Kernal._2D;
+using Zennenex.Kernal.Thread;
 using Zennenex.Kernal.Utity;
 using Zennenex.Plugin.Common.Plugins.DLP;
+using Zennenex.Plugin.Common.Plugins.Electrolic.Switch;
 using Zennenex.Plugin.Common.Plugins.Laser;
 using Zennenex.Product;
 using Zennenex.Product.Alarm;
 using Zennenex.Product.Configuration;
 using Zennenex.Product.Plugin;
+using Zennenex.Services;
+using Zennenex.Services.Alignment;
 using Zennenex.Services.Coordinates;
+using Zennenex.Services.Exposure;
 using Zennenex.Services.Job;
 using Zennenex.Services.Workflow;
 using Zennenex.Stubs.Devices;
@@ -271,6 +280,135 @@ namespace Zennenex.Tests
             SystemConfiguration.Instance.RunMode = RunMode.Produce;
             _machine.Run("start");
             Assert.True(Poll.Eventually(() => TableManager.Instance.Tables.All(t => t.PrintProecess == PrintProecess.Load || t.PrintProecess == PrintProecess.Alignment), 30000));
+        }
+
+        [Fact]
+        public void ReachingTheCopyCountEndsTheCycleThroughTheExitStep()
+        {
+            TestJobs.Copy("DEMO-1S", "ONE-COPY", j => j.Copies = 1);
+            TestJobs.Load("ONE-COPY");
+            var table = _machine.Table("Table1");
+            var vacuum = PluginHelper.QueryPlugin<ISwitchController>().Switches.Single(s => s.SwitchType == SwitchType.Vacuum && s.PlatformName == "Table1");
+            _machine.Run("start");
+            Assert.True(Poll.Eventually(() => table.Step == "等待启动", 30000));
+            // The one copy printed, 超数 tells so (answered) and the table leaves through 退出,
+            // which switches its vacuum off, before the loop ends.
+            Dialogs.Answer(() =>
+            {
+                PressStart("Table1");
+                Assert.True(Poll.Eventually(() => vacuum.Opened, 60000));
+                Assert.True(Poll.Eventually(() => !table.IsRunning, 120000));
+            });
+            Assert.False(vacuum.Opened);
+        }
+
+        private static object Private(object service, string method, params object[] args)
+        {
+            return service.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, args);
+        }
+
+        [Fact]
+        public void ThePcbRasterRegionOfAPanelSpansAllItsBoards()
+        {
+            TestJobs.Copy("DEMO-2S", "TWO-ROWS", j => { j.FormatRows = 2; j.FormatHeight = 300; });
+            TestJobs.Load("TWO-ROWS");
+            var boards = JobProviderService.Instance.LocalRegions.Select(r => r.R).ToList();
+            Assert.Equal(2, boards.Count);
+            var region = (RectD)Private(ExposureService.Instance, "RasterRegion", "Table1", 0d);
+            // Left and right are the boards' own (no triangle here); bottom and top are padded alike.
+            Assert.Equal(boards.Min(b => b.Left), region.Left, 6);
+            Assert.Equal(boards.Max(b => b.Right), region.Right, 6);
+            Assert.Equal((boards.Min(b => b.Bottom) + boards.Max(b => b.Top)) / 2, region.CenterY, 6);
+        }
+
+        [Fact]
+        public void TheCamIsTransformedWithTheRegionsThatHaveAMatrix()
+        {
+            _machine.Run("load DEMO-2S");
+            var table = _machine.Table("Table1");
+            table.CurrentLayserSide = LayerSide.Front;
+            var geoms = JobProviderService.Instance.Geoms[JobProviderService.Instance.Layers[LayerSide.Front]];
+            var cam = new ZennenexHandle<ICamProvider>("loadcam") { Result = ZennenexCamPool.LoadCamData(geoms.ObjFilePath) };
+            var parts = JobProviderService.Instance.Partitions[LayerSide.Front].ToList();
+            var region = JobProviderService.Instance.PcbRegion;
+            IDictionary<(RectD, RectD), AlignmentResult> result = new Dictionary<(RectD, RectD), AlignmentResult>
+            {
+                { (region, parts[0].R), new AlignmentResult(Matrix.CreateDefault(), null) },
+                { (region, parts[1].R), new AlignmentResult(null, null) },
+            };
+            ZennenexContext.Set(table.Name, "loadCamHandle", cam);
+            ZennenexContext.Set(table.Name, "alignmentResult", result);
+            try
+            {
+                Assert.True(ExposureService.Instance.TransformCam(table));
+                Assert.DoesNotContain(AlarmHelper.Instance.CurrentAlarms, a => a.ID == 7201);
+            }
+            finally
+            {
+                ((IDisposable)cam.Result).Dispose();
+                ZennenexContext.Clear(table.Name);
+            }
+        }
+
+        [Fact]
+        public void TheSinglePointErrorsTakeTheLastCameraPointToo()
+        {
+            var cam = new List<PointD> { new PointD(0, 0), new PointD(10, 0), new PointD(0, 10) };
+            var reference = new List<PointD> { new PointD(0, 0), new PointD(10, 0), new PointD(0, 11) };
+            var errors = (List<double>)Private(Workflow, "CaMaxABSPEError", cam, reference, Matrix.CreateDefault());
+            // Only the last point is 1 mm off its reference, in Y.
+            Assert.Equal(new[] { 0d, 1000d, 1000d }, errors.Skip(3).Select(e => Math.Round(e, 6)));
+        }
+
+        [Fact]
+        public void RegistrationTakesTheMarkOfTheBottomLeftMostPartition()
+        {
+            // The load gives a registration job one partition and no marks; here it has DEMO-2S's
+            // marks and three partitions, listed right, left, middle: the left one (No 0, marks
+            // M1-M4, the first of them at 10,10) is the bottom-left-most.
+            _machine.Run("load DEMO-2S");
+            var table = _machine.Table("Table1");
+            var parts = JobProviderService.Instance.Partitions[LayerSide.Front].ToList();
+            var marks = JobProviderService.Instance.Marks[table][LayerSide.Front];
+            TestJobs.Copy("DEMO-2S", "REGISTRATION", j => j.JobType = JobType.Registration);
+            TestJobs.Load("REGISTRATION");
+            table.CurrentLayserSide = LayerSide.Front;
+            JobProviderService.Instance.Partitions[LayerSide.Front] = new[] { parts[2], parts[0], parts[1] };
+            JobProviderService.Instance.Marks[table][LayerSide.Front] = marks;
+            try
+            {
+                Private(Workflow, "CalculateDefaultCam2WorldMatrices", table);
+                var matrix = ZennenexContext.GetDefaultMatrices(table.Name).Single().Value;
+                // The board's centre (300, 200) plus MarkRealX/Y (10, 10) less the mark's position.
+                Assert.Equal(new PointD(300, 200), matrix.Transform(PointD.Zero));
+            }
+            finally
+            {
+                ZennenexContext.Clear(table.Name);
+            }
+        }
+
+        [Fact]
+        public void TheProductionRecordKeepsTheJobsLeftAndBottomMargins()
+        {
+            TestJobs.Copy("DEMO-2S", "MARGINS", j =>
+            {
+                j.FormatMarginLeft = 1;
+                j.FormatMarginRIGHT = 2;
+                j.FormatMarginTop = 3;
+                j.FormatMarginBottom = 4;
+            });
+            TestJobs.Load("MARGINS");
+            var records = ProductionRecords();
+            var table = _machine.Table("Table1");
+            // As in a cycle, which clears it at its end.
+            table.stopWatch = System.Diagnostics.Stopwatch.StartNew();
+            Workflow.RecordJobInfo(table, new[] { new AlignmentResult(Matrix.CreateDefault(), null) }, new List<MotionExposureArgs>(), new List<Matrix>());
+            var all = JArray.Parse(File.ReadAllText(Path.Combine(FileSystem.ConfigsPath, "produceinfo.json")));
+            Assert.Equal(records + 1, all.Count);
+            var board = JObject.Parse((string)all.Last["RecordInfo"])["BoardInfo"];
+            Assert.Equal(1, (double)board["MarginLeft"]);
+            Assert.Equal(4, (double)board["MargionBottom"]);
         }
     }
 }

@@ -1,10 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 using Zennenex.Kernal.Utity;
 using Zennenex.Services;
 using Zennenex.Services.Job;
+using Zennenex.Services.Workflow;
 
 namespace Zennenex.Tests
 {
@@ -60,6 +62,24 @@ namespace Zennenex.Tests
             var file = Directory.GetFiles(Path.Combine(FileSystem.LogsPath, "exposures"), name + "*").Single();
             var text = File.ReadAllText(file);
             Assert.True(text.IndexOf("while cleared") >= 0 && text.IndexOf("while cleared") < text.IndexOf("after reopening"), text);
+        }
+
+        [Fact]
+        public void ASecondTraceOfTheSameNameWithinTheSecondAppendsToTheFirstsFile()
+        {
+            var name = "TraceTwice" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            // Both opens fall in one second, so both name the same file.
+            while (DateTime.Now.Millisecond > 500)
+                Thread.Sleep(20);
+            var first = new ExposureTraceFile(name);
+            first.Info("test", "from the first");
+            var second = new ExposureTraceFile(name);
+            second.Info("test", "from the second");
+            first.Close();
+            second.Close();
+
+            var text = File.ReadAllText(Directory.GetFiles(Path.Combine(FileSystem.LogsPath, "exposures"), name + "*").Single());
+            Assert.True(text.IndexOf("from the first") >= 0 && text.IndexOf("from the first") < text.IndexOf("from the second"), text);
         }
 
         [Fact]

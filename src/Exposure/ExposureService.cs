@@ -157,8 +157,14 @@ namespace Zennenex.Services.Exposure
             var handle1 = CoordinatePositionHelper.MoveExposure(table,motionExposeArgs.ScanEnd, motionExposeArgs.ScanVelocity);
             
             // The timeout is the scan time (distance over speed, in ms) plus 5 s of slack.
-            handle1.WaitDone((int)(motionExposeArgs.ScanStart.GetDistance(motionExposeArgs.ScanEnd) / motionExposeArgs.ScanVelocity * 1000 + 5000), true);
-            triggerBoard.StopTrigger(table.CoordExpose.Y, "");
+            try
+            {
+                handle1.WaitDone((int)(motionExposeArgs.ScanStart.GetDistance(motionExposeArgs.ScanEnd) / motionExposeArgs.ScanVelocity * 1000 + 5000), true);
+            }
+            finally
+            {
+                triggerBoard.StopTrigger(table.CoordExpose.Y, "");
+            }
             TraceEnd(table.Name, $"ScanStrip{motionArgs.Key.StripIndex}", RX.GetString($"ZENNENEX_STRIP_SCAN_FINISHED", motionArgs.Key.StripIndex));
 
             var idealPosEnd = table.CoordExpose.GetIdealPos();
@@ -200,7 +206,7 @@ namespace Zennenex.Services.Exposure
                 //曝光画幅=曝光宽度下镜头个数*单镜头分辨率(java)
                 loader.SetExposeParams((float)PluginHelper.QueryPlugin<IDlpController>(FilterAddonState.ValidWork)
                     .Dlps.Average(it => it.GridSizeX) * 1000, 8);
-                loader.Transform(alignmentResult.ToDictionary(c => c.Key,
+                loader.Transform(alignmentResult.Where(ar => ar.Value.Matrix != null).ToDictionary(c => c.Key,
                     c => c.Value.Matrix *
                          JobProviderService.Instance.LayerTransform[table.CurrentLayserSide]));
                 return true;
@@ -550,7 +556,7 @@ namespace Zennenex.Services.Exposure
                 var top = JobProviderService.Instance.LocalRegions.Min(c => c.Item1.Bottom);
                 var right = JobProviderService.Instance.LocalRegions.Max(c => c.Item1.TopRight.X);
                 var high = JobProviderService.Instance.LocalRegions.Max(c => c.Item1.Top);
-                left = new RectD(left.BottomLeft, new SizeD(right, high));
+                left = new RectD(new PointD(bottom, top), new SizeD(right - bottom, high - top));
             }
             Dump(platformName, "PCB Region:{0}", left);
 

@@ -35,8 +35,9 @@ namespace Zennenex.Services.Workflow {
             // the same second append to one file.
             string _path = string.Format("{0}\\{1}{2:yyyyMMdd.HHmmss}.txt", path, logName, XTimer.Now);
             // AutoFlush pushes every line to disk as it is written, so the log holds everything up
-            // to a crash without an explicit flush.
-            _streamWriter = new StreamWriter(_path, true, Encoding.Default) { AutoFlush = true };
+            // to a crash without an explicit flush. The file is shared for writing, so a second
+            // open of the same file while the first is still open appends too.
+            _streamWriter = new StreamWriter(new FileStream(_path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite), Encoding.Default) { AutoFlush = true };
         }
 
         public TraceLevel TraceLevel { get; set; }

@@ -158,8 +158,7 @@ namespace Zennenex.Services.Workflow
                 // or its size differs from the comparison count.
                 if ((ZennenexContext.GetCoordinate(platform.Name) == null ||
                      ZennenexContext.GetCoordinate(platform.Name).Count() !=
-                     CoorManager.Instance.Coordinates.Select(c => c.CoordinateType == Product.CoordinateType.PcbCarrier)
-                         .Count()))
+                     CoorManager.Instance.Coordinates.Count(c => c.CoordinateType == Product.CoordinateType.PcbCarrier)))
                 {
                     CoorCameraCheck(platform);
                 }

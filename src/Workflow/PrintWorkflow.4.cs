@@ -58,7 +58,7 @@ namespace Zennenex.Services.Workflow
                         else if (JobProviderService.Instance.Marks[platform][side].Count() < 2)
                         {
                             //下面至少要两个Mark点
-                            var errorMassage = Resources.RX.GetString("ZENNENEX_SERVICE_MARKS_COUNT_ERROR", JobProviderService.Instance.Marks.Count(), JobProviderService.Instance.CurrentJob.Name, EnumHelper.GetDescription(JobProviderService.Instance.CurrentJob.JobType), EnumHelper.GetDescription(JobProviderService.Instance.Layers[side].LayerSide));
+                            var errorMassage = Resources.RX.GetString("ZENNENEX_SERVICE_MARKS_COUNT_ERROR", JobProviderService.Instance.Marks[platform][side].Count(), JobProviderService.Instance.CurrentJob.Name, EnumHelper.GetDescription(JobProviderService.Instance.CurrentJob.JobType), EnumHelper.GetDescription(JobProviderService.Instance.Layers[side].LayerSide));
                             RaiseAlarm(7013, errorMassage, Zennenex.Product.Alarm.AlarmLevel.Error, Zennenex.Product.Alarm.AlarmRelease.UserClose);
                             throw new Exceptions.ExposureWorkflowException((uint)2, errorMassage, null);
                         }
@@ -193,9 +193,10 @@ namespace Zennenex.Services.Workflow
         List<double> CaMaxABSPEError(List<Kernal._2D.PointD> camPos, List<Kernal._2D.PointD> resP, Kernal._2D.Matrix cam2WorldMatrix)
         {
             if (cam2WorldMatrix == null) return null;
-            // With zero or one camera point the loops never run, and all six values stay 0.
+            // With zero camera points the loop never runs, and all six values stay 0; with one,
+            // only the single-point entries 3 to 5 are set.
             List<double> maxErrors = new List<double>() { 0d, 0d, 0d, 0d, 0d, 0d };
-            for (int i = 0; i < camPos.Count - 1; i++)
+            for (int i = 0; i < camPos.Count; i++)
             {
                 var a1 = camPos[i];
                 var a2 = resP[i];

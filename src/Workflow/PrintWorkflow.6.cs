@@ -202,8 +202,8 @@ namespace Zennenex.Services.Workflow
                     Cols = job.FormatCols,
                     HorizontalMode = job.FormatHorizontalMode.GetDescription(),
                     VerticalMode = job.FormatVerticalMode.GetDescription(),
-                    MarginLeft = job.FormatMarginRIGHT,
-                    MargionBottom = job.FormatMarginTop,
+                    MarginLeft = job.FormatMarginLeft,
+                    MargionBottom = job.FormatMarginBottom,
 
                     Tickness = job.FormatThickness,
                     FipMode = job.RegistrationFlipType.GetDescription(),

@@ -57,6 +57,8 @@ namespace Zennenex.Services.Workflow
             table.CurrentLayserSide = table.FirstLayerSide;
             IDictionary<RectD, List<RuntimeMarkInfo>> regionMarks = new Dictionary<RectD, List<RuntimeMarkInfo>>();
             List<Matrix> matrixRealInFixedMeasure = new List<Matrix>();
+            // Set when the copy count is reached, so the loop ends at 结束 after the exit step.
+            var copiesReached = false;
             //log了本次运行的各个程序的耗时信息
             var stopWatch = new Stopwatch();
             var dicSeqTime = new Dictionary<string, TimeSpan>();
@@ -741,6 +743,14 @@ namespace Zennenex.Services.Workflow
                                                         {
                                                             regionMark.Value.ForAll(c => c.CatchReset());
                                                             table.Step = "取消曝光";
+                                                            break;
+                                                        }
+                                                        // Going on with fewer than two marks, the
+                                                        // region is left out as a failed one is
+                                                        // below: its marks are reset.
+                                                        if (markedItems.Count < 2)
+                                                        {
+                                                            regionMark.Value.ForAll(c => c.CatchReset());
                                                             break;
                                                         }
                                                     }
@@ -1515,7 +1525,7 @@ namespace Zennenex.Services.Workflow
                                 break;
                             case "超数":
                                 MessWaitConfirm(table, "警告", string.Format("当前料号{0}面已做完", table.CurrentLayserSide), false);
-                                table.IsWhileContinue = false;
+                                copiesReached = true;
                                 table.Step = "退出";
                                 break;
                             case "失败":
@@ -1596,6 +1606,8 @@ namespace Zennenex.Services.Workflow
                                 ZennenexContext.Get<ZennenexHandle>("openDoorHandle")?.WaitDone(-1);
                                 ZennenexContext.Clear(table.Name);
                                 table.Step = "开始";
+                                if (copiesReached)
+                                    table.IsWhileContinue = false;
                                 // In this run mode, one board ends the loop, and the cleanup after
                                 // the loop runs.
                                 if (SystemConfiguration.Instance.RunMode == RunMode.RunMultipleCardAndStop_And_ClearPlat)

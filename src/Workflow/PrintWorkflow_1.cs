@@ -156,7 +156,7 @@ namespace Zennenex.Services.Workflow
             Dump(platformName, RX.GetString("ZENNENEX_SERVICE_EXPOSURE_JOB_INFO"),jobInfo);
             Dump(platformName, RX.GetString("ZENNENEX_SERVICE_EXPOSURE_LAYER_INFO"),layer);
             Dump(platformName, RX.GetString("ZENNENEX_SERVICE_EXPOSURE_GEOMS_INFO"),geomInfo);
-            Dump(platformName, RX.GetString("ZENNENEX_SERVICE_EXPOSURE_FORMAT_INFO"), $"Width:{jobInfo.FormatWidth},Height:{jobInfo.FormatHeight:F2}mm,MarkRealX:{jobInfo.MarkRealX:F2}mm,MarkRealY:{jobInfo.MarkRealY:F2}mm,HorizontalMode:{EnumHelper.GetDescription(jobInfo.FormatHorizontalMode)},HorizontalMode:{EnumHelper.GetDescription(jobInfo.FormatHorizontalMode)}");
+            Dump(platformName, RX.GetString("ZENNENEX_SERVICE_EXPOSURE_FORMAT_INFO"), $"Width:{jobInfo.FormatWidth},Height:{jobInfo.FormatHeight:F2}mm,MarkRealX:{jobInfo.MarkRealX:F2}mm,MarkRealY:{jobInfo.MarkRealY:F2}mm,HorizontalMode:{EnumHelper.GetDescription(jobInfo.FormatHorizontalMode)},VerticalMode:{EnumHelper.GetDescription(jobInfo.FormatVerticalMode)}");
             Dump(platformName,RX.GetString("ZENNENEX_SERVICE_EXPOSURE_RESIST_INFO"), $"Dosage:{jobInfo.ResistDosage} mJ,BledTime:{jobInfo.ResistBledSpan} s,Polarity:{EnumHelper.GetDescription(jobInfo.ResistPolarity)},Compensate:{jobInfo.ResistCompensate} um");
             Dump(platformName,RX.GetString("ZENNENEX_SERVICE_EXPOSURE_REGISTRATION_INFO"), $"Alignment:{EnumHelper.GetDescription(jobInfo.RegistrationAlignmentType)},FLip:{EnumHelper.GetDescription(jobInfo.RegistrationFlipType)},JE:{jobInfo.RegistrationJE:F2} um,PE:{jobInfo.RegistrationPE:F2} um,Scale:[{jobInfo.RegistrationScaleX:F5},{jobInfo.RegistrationScaleY:F5}],Scale Offset:[{jobInfo.RegistrationOffsetX:F2},{jobInfo.RegistrationOffsetY:F2}],ScaleMode:{EnumHelper.GetDescription(jobInfo.RegistrationScaleMode)}");
             Dump(platformName,RX.GetString("ZENNENEX_SERVICE_EXPOSURE_MARKPARAMETER_INFO"), $"Backgroud:{EnumHelper.GetDescription((BackGround)jobInfo.MarkBackGround)},Roundness:{jobInfo.Score},Threshold:{jobInfo.MarkThreshold},Canny:{jobInfo.EdgeStrength}");
@@ -190,9 +190,9 @@ namespace Zennenex.Services.Workflow
                 for (int i = 1; i < regions.Count(); i++)
                 {
                     var 其他左下角点 = regions[i].R.Copy();
-                    // Every candidate is compared with the first region's corner, mirrored the
-                    // same way when needFlip is set, so regions on the back side are compared in
-                    // their mirrored positions.
+                    // Every candidate is compared with the corner of the region picked so far,
+                    // mirrored the same way when needFlip is set, so regions on the back side are
+                    // compared in their mirrored positions.
                     if (needFlip) 其他左下角点 = scaler.Transform(其他左下角点);
                     var cv = 其他左下角点.BottomLeft - bottomLeftRect.BottomLeft;
                     // A region replaces the current pick when its bottom-left corner lies further
@@ -201,6 +201,7 @@ namespace Zennenex.Services.Workflow
                     if (cv.X + cv.Y < 0)
                     {
                         regionBottomLeft = regions[i];
+                        bottomLeftRect = 其他左下角点;
                     }
                 }
                 // For registration, only marks from the chosen region are kept. SplitAreaNum

@@ -54,8 +54,10 @@ namespace Zennenex.Entities.ZennenexJob
         public int FormatCols { get; set; }
         public HorizontalMode FormatHorizontalMode { get; set; }
         public VerticalMode FormatVerticalMode { get; set; }
+        public double FormatMarginLeft { get; set; }
         public double FormatMarginRIGHT { get; set; }
         public double FormatMarginTop { get; set; }
+        public double FormatMarginBottom { get; set; }
         public double FormatThickness { get; set; }
         #endregion
 
