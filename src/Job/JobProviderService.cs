@@ -649,9 +649,10 @@ namespace Zennenex.Services.Job
                     }
                     else if (table.WorkMode == WorkMode.OneSide)
                     {
-                        // If no layer matches the table's first side, the lookup returns null.
+                        // If no layer matches the table's first side, the lookup returns null and
+                        // there is no exposure time to check.
                         var layer = layers.Where(c => c.LayerSide == table.FirstLayerSide).Select(c => c).FirstOrDefault();
-                        if (!(layer.ExposureTime >= result.FlyPhotoExposureLower && layer.ExposureTime <= result.FlyPhotoExposureUp))
+                        if (layer != null && !(layer.ExposureTime >= result.FlyPhotoExposureLower && layer.ExposureTime <= result.FlyPhotoExposureUp))
                         {
                             errMsgsingle += $"当前料号[{layer.LayerSide}]的曝光时间为[{layer.ExposureTime}]";
                         }

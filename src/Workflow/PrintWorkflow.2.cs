@@ -69,9 +69,9 @@ namespace Zennenex.Services.Workflow
                             this.CalculateDefaultCam2WorldMatrices(table);
 
                             var alignRst = AlignmentService.Instance.RegionAlignmentWorkingWithoutAlignment2(table, out regionMarks);
+                            Random rd = new Random();
                             var fakeRst = alignRst.ToDictionary(rt => rt.Key, rt =>
                             {
-                                Random rd = new Random();
                                 double i1 = rd.Next(1, 100) / 100.0;
                                 double i2 = rd.Next(1, 10) / 100.0;
                                 double i3 = rd.Next(1, 100) / 100.0;
@@ -124,7 +124,7 @@ namespace Zennenex.Services.Workflow
                             // handles and alignment results do not carry into the next board.
                             ZennenexContext.Clear();
                             ZennenexContext.Clear(table.Name);
-                            printedBoard++;
+                            System.Threading.Interlocked.Increment(ref printedBoard);
                             Debugger.Log(0, null, $"ZENNENEX print {printedBoard}");
                             Console.WriteLine($"print {printedBoard}");
                         }

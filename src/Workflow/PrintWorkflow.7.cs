@@ -22,11 +22,11 @@ namespace Zennenex.Services.Workflow
             // on across steps.
             sw.Stop();
 
-            // A repeated step name gets the current time appended so Add doesn't throw on a
-            // duplicate key; a third repeat within the same second would still collide.
+            // A repeated step name gets the current time appended to keep the earlier entry; a
+            // third repeat within the same second replaces the second one's time.
             if (dic.ContainsKey(addstr))
                 addstr += DateTime.Now.ToString("HH:mm:ss");
-            dic.Add(addstr, sw.Elapsed);
+            dic[addstr] = sw.Elapsed;
             sw.Start();
         }
 
