@@ -243,6 +243,7 @@ namespace Zennenex.Tests
 
         [Theory]
         [InlineData(MachineStatus.Alarming, MachineStatus.Configure, SwitchType.OutputStopLED, false, false)]
+        [InlineData(MachineStatus.Alarming, MachineStatus.Alarming, SwitchType.OutputStopLED, false, false)]
         [InlineData(MachineStatus.Printing, MachineStatus.Alarming, SwitchType.OutputStopLED, true, false)]
         [InlineData(MachineStatus.Printing, MachineStatus.Focus, SwitchType.OutputQuasiStopLED, true, false)]
         [InlineData(MachineStatus.Completion, MachineStatus.Completion, SwitchType.OutputResetLED, true, true)]

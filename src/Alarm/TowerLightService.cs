@@ -55,29 +55,32 @@ namespace Zennenex.Services.Alarm
                 TowerBuzzerRun();
 
                 switchController.OpenSwitch(SwitchType.OutputResetLED | SwitchType.OutputQuasiStopLED, false);
-                // Only the first alarming table is handled separately; the loop below looks at
-                // just one other table, so it assumes at most two tables.
+                // The first alarming table is handled here; the loop below sets every other table.
                 var tableName = machineStatus.FirstOrDefault(c => c.Value == MachineStatus.EMO || c.Value == MachineStatus.Alarming).Key;  //找到报警的table
                 switchController.OpenSwitch(SwitchType.OutputWorkLED, tableName, false);
                 switchController.OpenSwitch(SwitchType.OutputAlarmLED, tableName, true);
-                // Count is above zero here, since Any matched an entry. With one table, otherTable
-                // is the default entry, with a null key and the enum's zero value.
+                // Count is above zero here, since Any matched an entry. With one table, the loop
+                // below has nothing to set.
                 if (machineStatus.Count > 0)
                 {
-                    var otherTable = machineStatus.Where(c => c.Key != tableName).FirstOrDefault(); //找到未出现报警的tabl
-                    // Configure, Focus and Checking light the alarm LED, the same as an alarm, in
-                    // both branches.
-                    if (otherTable.Value == MachineStatus.Configure ||
-                        otherTable.Value == MachineStatus.Focus ||
-                        otherTable.Value == MachineStatus.Checking)
+                    foreach (var otherTable in machineStatus.Where(c => c.Key != tableName)) //其余的table
                     {
-                        switchController.OpenSwitch(SwitchType.OutputWorkLED, otherTable.Key, false);
-                        switchController.OpenSwitch(SwitchType.OutputAlarmLED, otherTable.Key, true);
-                    }
-                    else
-                    {
-                        switchController.OpenSwitch(SwitchType.OutputWorkLED, otherTable.Key, true);           //工作中的灯亮
-                        switchController.OpenSwitch(SwitchType.OutputAlarmLED, otherTable.Key, false);        //机器报警灯灭
+                        // Configure, Focus and Checking light the alarm LED, the same as an alarm, in
+                        // both branches; a table that alarms too lights it as well.
+                        if (otherTable.Value == MachineStatus.Configure ||
+                            otherTable.Value == MachineStatus.Focus ||
+                            otherTable.Value == MachineStatus.Checking ||
+                            otherTable.Value == MachineStatus.Alarming ||
+                            otherTable.Value == MachineStatus.EMO)
+                        {
+                            switchController.OpenSwitch(SwitchType.OutputWorkLED, otherTable.Key, false);
+                            switchController.OpenSwitch(SwitchType.OutputAlarmLED, otherTable.Key, true);
+                        }
+                        else
+                        {
+                            switchController.OpenSwitch(SwitchType.OutputWorkLED, otherTable.Key, true);           //工作中的灯亮
+                            switchController.OpenSwitch(SwitchType.OutputAlarmLED, otherTable.Key, false);        //机器报警灯灭
+                        }
                     }
                 }
             }
@@ -108,9 +111,10 @@ namespace Zennenex.Services.Alarm
         {
             ISwitchController switchController =
            PluginHelper.QueryPlugin<ISwitchController>();
-            // Only one buzzer loop runs at a time. The sounding flag is set inside the task, so
-            // close calls can both start a loop.
+            // Only one buzzer loop runs at a time. The sounding flag is set before the task
+            // starts, so a call that follows finds it set.
             if (BuzzerIssounding || switchController == null) return;
+            BuzzerIssounding = true;
 
             // Setting BuzzerStop to true only mutes the beep; the loop keeps running until the
             // stop LED goes off.
