@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json;
 using Xunit;
@@ -145,13 +146,15 @@ namespace Zennenex.Tests
             }
         }
 
-        [Fact]
-        public void AnNgBoardIsRecordedAndReportedToTheLine()
+        [Theory]
+        [InlineData(PrintProecess.BF)]
+        [InlineData(PrintProecess.Failed)]
+        public void AnNgBoardIsRecordedAndReportedToTheLine(PrintProecess result)
         {
-            // A board the judge marks failed (BF) when its exposure ends.
+            // A board the judge marks failed (BF) when its exposure ends, or whose cycle failed.
             Action<ITableConfiguration, string> judge = (t, step) =>
             {
-                if (step == "退出") t.PrintProecess = PrintProecess.BF;
+                if (step == "退出") t.PrintProecess = result;
             };
             var table = _machine.Table("Table1");
             table.StepChanged += judge;
@@ -170,6 +173,28 @@ namespace Zennenex.Tests
             finally
             {
                 table.StepChanged -= judge;
+            }
+        }
+
+        [Fact]
+        public void AnUpstreamMachineHandsAnOkBoardOnUnderItsRecordsId()
+        {
+            JsonConvert.PopulateObject("{ \"PlcLocation\": \"Up\" }", _plc);
+            try
+            {
+                Online(() =>
+                {
+                    StartOnline();
+                    _machine.Run("sim plc board Table1 101");
+                    Assert.True(Poll.Eventually(() => Signals("Table1").Contains("result=1"), 90000), "timed out");
+                    var board = int.Parse(Regex.Match(Signals("Table1"), @"board=(-?\d+)").Groups[1].Value);
+                    Assert.True(board > 0, Signals("Table1"));
+                    Assert.Equal(board, _machine.Table("Table1").BoardIndex);
+                });
+            }
+            finally
+            {
+                JsonConvert.PopulateObject("{ \"PlcLocation\": \"Down\" }", _plc);
             }
         }
 

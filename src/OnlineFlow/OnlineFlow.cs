@@ -641,10 +641,13 @@ namespace Zennenex.Services.OnlineFlow
                                         {
                                             // Guards against starting calibration twice when
                                             // several tables receive the calibration start at
-                                            // once.
-                                            if (AllEnableTable.Any(t => t.CaliResult == CalibStatus.Calibing)) return;
+                                            // once; the lock makes the check and the set one step.
+                                            lock (Step)
+                                            {
+                                                if (AllEnableTable.Any(t => t.CaliResult == CalibStatus.Calibing)) return;
 
-                                            AllEnableTable.ForAll(t => t.CaliResult = CalibStatus.Calibing);
+                                                AllEnableTable.ForAll(t => t.CaliResult = CalibStatus.Calibing);
+                                            }
 
                                             PlcInfo(table.Name + "-开始自动标定!");
                                             AutoCalibrateService.Instance.ShowFormCalibrate(true);
@@ -712,7 +715,8 @@ namespace Zennenex.Services.OnlineFlow
                             case "连线结束":
                                 if (table.PrintProecess == PrintProecess.BT)
                                     OnlineEnd(table, true);
-                                else if (table.PrintProecess == PrintProecess.BF || table.PrintProecess == PrintProecess.OnlyLDING)
+                                else if (table.PrintProecess == PrintProecess.BF || table.PrintProecess == PrintProecess.OnlyLDING ||
+                                    table.PrintProecess == PrintProecess.Failed || table.PrintProecess == PrintProecess.Cancel)
                                     OnlineEnd(table, false);
                                 else if (table.PrintProecess == PrintProecess.ALTX)
                                     OnlineEnd(table, true);

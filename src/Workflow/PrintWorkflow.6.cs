@@ -218,7 +218,10 @@ namespace Zennenex.Services.Workflow
                 }
                 else
                 {
-                    capacity.Save(-1);
+                    // An upstream machine hands the board on to the line (OnlineEnd) under the ID of
+                    // its new record, which the downstream machine looks the board up by.
+                    var id = capacity.Save(-1);
+                    if (plc != null && plc.PlcLocation == PlcLocation.Up) table.BoardIndex = id;
                 }
                 matrixRealInFixedMeasure1.Clear();
                 #endregion
