@@ -18,9 +18,10 @@ namespace Zennenex.Tests
 
         /// <summary>
         /// Restarts the timer with the reminder due or not and the interval given, and returns
-        /// whether a reminder came within one timer period (plus a margin).
+        /// whether a reminder came within one timer period (plus a margin); then keeps these
+        /// settings for the time given.
         /// </summary>
-        private static bool ReminderWithinOnePeriod(bool due, double intervalHours)
+        private static bool ReminderWithinOnePeriod(bool due, double intervalHours, int thenWait = 0)
         {
             var service = AutoCalibrateService.Instance;
             var interval = SystemConfiguration.Instance.AutoCalibrationInterval;
@@ -34,7 +35,9 @@ namespace Zennenex.Tests
                 service.ShowFormCalibrationEventHandler += handler;
                 service.Stop();
                 service.Start();
-                return fired.Wait(Period + 1500);
+                var result = fired.Wait(Period + 1500);
+                Thread.Sleep(thenWait);
+                return result;
             }
             finally
             {
@@ -51,6 +54,29 @@ namespace Zennenex.Tests
         public void ADueReminderComesWithinOneTimerPeriod()
         {
             Assert.True(ReminderWithinOnePeriod(true, 24));
+        }
+
+        [Fact]
+        public void AHandlerThatStopsTheServiceGetsNoFurtherReminder()
+        {
+            var service = AutoCalibrateService.Instance;
+            var reminders = 0;
+            EventHandler stop = (s, e) =>
+            {
+                Interlocked.Increment(ref reminders);
+                service.Stop();
+            };
+            service.ShowFormCalibrationEventHandler += stop;
+            try
+            {
+                Assert.True(ReminderWithinOnePeriod(true, 24, Period + 1500));
+                Assert.Equal(1, reminders);
+            }
+            finally
+            {
+                service.ShowFormCalibrationEventHandler -= stop;
+                service.Start();
+            }
         }
 
         [Theory]

@@ -18,6 +18,7 @@ namespace Zennenex.Services.Calibrate
         public bool IsAutoCalibrating { get; set; }
         public bool IsExceedLimit { get; set; } = false;
         public bool IsAutoStartCalib { get; private set; }
+        private volatile bool _stopped;
         private AutoCalibrateService()
         {
             _autoCaliTimer.Elapsed += OnAutoCalibrateTimerTick;
@@ -47,12 +48,14 @@ namespace Zennenex.Services.Calibrate
 
         public void Start()
         {
+            _stopped = false;
             if (_autoCaliTimer != null)
                 _autoCaliTimer.Start();
         }
 
         public void Stop()
         {
+            _stopped = true;
             _autoCaliTimer.Stop();
         }
 
@@ -81,8 +84,9 @@ namespace Zennenex.Services.Calibrate
             }
             finally
             {
-                // Restarting in finally keeps the polling alive even after a subscriber throws.
-                if (!_autoCaliTimer.Enabled)
+                // Restarting in finally keeps the polling alive even after a subscriber throws,
+                // unless Stop was called meanwhile.
+                if (!_autoCaliTimer.Enabled && !_stopped)
                     _autoCaliTimer.Start();
             }
         }
