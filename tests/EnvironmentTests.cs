@@ -11,6 +11,7 @@ using Zennenex.Product.Alarm;
 using Zennenex.Product.Configuration;
 using Zennenex.Product.Plugin;
 using Zennenex.Services.Alarm;
+using Zennenex.Services.Environment;
 using Zennenex.Stubs.Devices;
 
 namespace Zennenex.Tests
@@ -126,6 +127,8 @@ namespace Zennenex.Tests
                 text = _machine.Run(FormattableString.Invariant($"sim sensor {sensor} {further}"));
                 Assert.DoesNotContain($"alarm {alarm} [", text);
                 Assert.DoesNotContain("exposure", text);
+                // The power-off limits' alarm stays raised too, neither cleared nor raised again.
+                Assert.DoesNotContain("alarm 7306", text);
 
                 Assert.Contains("exposure released by the environment", _machine.Run(FormattableString.Invariant($"sim sensor {sensor} {inside}")));
             }
@@ -155,6 +158,13 @@ namespace Zennenex.Tests
             {
                 RestoreRoom();
             }
+        }
+
+        [Fact]
+        public void ARowWithoutItsSensorOrModuleReportsStatus0()
+        {
+            Assert.Equal(0, new EnvironmentData(null).Status);
+            Assert.Equal(0, new DlpEnvironmentData(null).Status);
         }
 
         [Fact]

@@ -53,14 +53,14 @@ namespace Zennenex.Services.Environment
         [Browsable(false)]
         public ILaserController LaserController { get; set; }
         /// <summary>
-        /// Returns 1 when outside the module's limits, otherwise 0. It dereferences IDlp without a
-        /// null check, and it uses the stored reading even when that reading was above 200.
+        /// Returns 1 when outside the module's limits, otherwise 0 (also with a null module). It
+        /// uses the stored reading even when that reading was above 200.
         /// </summary>
         public int Status
         {
             get
             {
-                if (_value > IDlp.PositiveLimit || _value < this.IDlp.NegativeLimit)
+                if (_value > IDlp?.PositiveLimit || _value < this.IDlp?.NegativeLimit)
                 {
                     return 1;
                 }

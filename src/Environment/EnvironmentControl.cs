@@ -107,12 +107,11 @@ namespace Zennenex.Services.Environment
         {
             get
             {
-                // FirstOrDefault() throws when no switch controller is registered, because
-                // .Switches is read on null.
-                IEnumerable<SwitchInfo> v_PowerSwitches = PluginHelper.QueryPlugins<ISwitchController>().FirstOrDefault().Switches.Where(c => c.SwitchType == SwitchType.MV光源 || c.SwitchType == SwitchType.MV相机
+                // With no switch controller registered there are no power switches.
+                IEnumerable<SwitchInfo> v_PowerSwitches = PluginHelper.QueryPlugins<ISwitchController>().FirstOrDefault()?.Switches.Where(c => c.SwitchType == SwitchType.MV光源 || c.SwitchType == SwitchType.MV相机
                                  || c.SwitchType == SwitchType.MV镜头 || c.SwitchType == SwitchType.MV激光);
 
-                if (v_PowerSwitches.Count() == 0)
+                if (v_PowerSwitches == null || v_PowerSwitches.Count() == 0)
                     return false;
 
                 ISwitchController switchController = PluginHelper.QueryPlugin<ISwitchController>();
@@ -178,21 +177,19 @@ namespace Zennenex.Services.Environment
                 IEnumerable<ISensorInfo> v_IceWaterTemperature = e.Sensors.Where(s => s.SensorType == SensorType.温度传感器 && (s.Name.Contains("水冷") || s.Name.Contains("冷水") || s.Name.Contains("冰水")));
 
                 // All() is true on an empty set, so a missing sensor group counts as within
-                // limits. Humidity is checked first, and each failure throws to skip the remaining
-                // checks, including the chiller gap.
-                EnvironmentStatus = v_EnvronmentHumidity.All(x =>
+                // limits. The three groups are judged first and EnvironmentStatus is set once, so
+                // its alarm changes only when the pass's result does. Then each failure, humidity
+                // first, throws to skip the remaining checks, including the chiller gap.
+                bool v_HumidityStatus = v_EnvronmentHumidity.All(x =>
                     x.SensorStatus == SensorStatus.Normal && x.Value >= x.NegativeLimit && x.Value <= x.PositiveLimit);
-                if (!EnvironmentStatus)
+                bool v_TemperatureStatus = v_EnvronmentTemperature.All(x =>
+                    x.SensorStatus == SensorStatus.Normal && x.Value >= x.NegativeLimit && x.Value <= x.PositiveLimit);
+                EnvironmentStatus = v_HumidityStatus && v_TemperatureStatus && v_IceWaterTemperature.All(x =>
+                    x.SensorStatus == SensorStatus.Normal && x.Value >= x.NegativeLimit && x.Value <= x.PositiveLimit);
+                if (!v_HumidityStatus)
                     throw new Exception("环境湿度超标");
-
-                // Each step ANDs in the previous result, so EnvironmentStatus can only fall during
-                // a pass. Because a failure throws, reaching this line means it is still true.
-                EnvironmentStatus = EnvironmentStatus & v_EnvronmentTemperature.All(x =>
-                    x.SensorStatus == SensorStatus.Normal && x.Value >= x.NegativeLimit && x.Value <= x.PositiveLimit);
-                if (!EnvironmentStatus)
+                if (!v_TemperatureStatus)
                     throw new Exception("环境温度超标");
-                EnvironmentStatus = EnvironmentStatus & v_IceWaterTemperature.All(x =>
-                    x.SensorStatus == SensorStatus.Normal && x.Value >= x.NegativeLimit && x.Value <= x.PositiveLimit);
                 if (!EnvironmentStatus)
                     throw new Exception("冰水机温度超标");
 

@@ -39,10 +39,10 @@ namespace Zennenex.Services.Environment
             get
             {
                 int v_Status = 0;
-                // A null SensorInfo throws here, since the constructor allows null.
-                double v_Value = this.SensorInfo.Value;
+                // A null SensorInfo, which the constructor allows, reports 0 as an unknown type does.
+                double v_Value = this.SensorInfo?.Value ?? 0;
 
-                switch (this.SensorInfo.SensorType)
+                switch (this.SensorInfo?.SensorType)
                 {
                     case SensorType.温度传感器:
 

@@ -425,9 +425,8 @@ namespace Zennenex.Services.Environment
             {
                 try
                 {
-                    // This path formats the raw total time with the temperature unit and two
-                    // decimals, while Update(double) and the constructor go through GetTime.
-                    Value = string.Format("{0:F} ℃", LaserController.GetTotalTime());
+                    // Formats the total time as Update(double) and the constructor do.
+                    Value = GetTime(LaserController.GetTotalTime());
                 }
                 catch (Exception ex)
                 {
