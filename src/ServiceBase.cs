@@ -51,9 +51,18 @@ namespace Zennenex.Services
         protected void TraceBegin(string platformname, string timer, string format, params  object[] args)
         {
             MessageManager.ShowMessage(string.Format(format, args), MessageLevel.Trace);
-            // Unlike the other writers this indexes the dictionary directly, so it throws if
-            // ExposureTrace is null or the platform was never initialized, and it does not buffer.
-            ZennenexContext.ExposureTrace[platformname]?.TraceBegin(timer, this._senderName, format, args);
+            if (ZennenexContext.ExposureTrace != null && ZennenexContext.ExposureTrace.Keys.Contains(platformname))
+            {
+                if (ZennenexContext.ExposureTrace[platformname] == null)
+                {
+                    _waitingActions.Add(() => { ZennenexContext.ExposureTrace[platformname]?.TraceBegin(timer, this._senderName, format, args); });
+                }
+                else
+                {
+                    this.ClearActions();
+                    ZennenexContext.ExposureTrace[platformname]?.TraceBegin(timer, this._senderName, format, args);
+                }
+            }
         }
 
         protected void Error(string platformname, string msg, Exception ex)

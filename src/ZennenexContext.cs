@@ -18,13 +18,13 @@ namespace Zennenex.Services {
 	/// data, next move positions, alignment and coordinates, and the trace files.
 	/// </summary>
 	public class ZennenexContext {
-		private static readonly IDictionary<string, ConcurrentDictionary<string, object>> _tablecaches = new ConcurrentDictionary<string, ConcurrentDictionary<string, object>>();
+		private static readonly ConcurrentDictionary<string, ConcurrentDictionary<string, object>> _tablecaches = new ConcurrentDictionary<string, ConcurrentDictionary<string, object>>();
 		private static readonly IDictionary<string, object> _caches = new ConcurrentDictionary<string, object>();
 		private static readonly IDictionary<Type, object> _typeCaches = new ConcurrentDictionary<Type, object>();
 
 		private static readonly IDictionary<string, IEnumerable<ICoordinate>> _coordinateCache = new ConcurrentDictionary<string, IEnumerable<ICoordinate>>();
-		private static readonly IDictionary<string, ConcurrentDictionary<string, object>> _nextmovelocation = new ConcurrentDictionary<string, ConcurrentDictionary<string, object>>();
-		private static readonly IDictionary<string, ConcurrentDictionary<string, object>> _alignmentcaches = new ConcurrentDictionary<string, ConcurrentDictionary<string, object>>();
+		private static readonly ConcurrentDictionary<string, ConcurrentDictionary<string, object>> _nextmovelocation = new ConcurrentDictionary<string, ConcurrentDictionary<string, object>>();
+		private static readonly ConcurrentDictionary<string, ConcurrentDictionary<string, object>> _alignmentcaches = new ConcurrentDictionary<string, ConcurrentDictionary<string, object>>();
 
 		private static object lockInit = new object();
 		public static object lockexandcheck = new object();
@@ -76,10 +76,9 @@ namespace Zennenex.Services {
 		}
 		public static void Set<T>(string platformName, string key, T obj) {
 			try {
-				// The check and Add are separate steps, so two threads adding the same new
-				// platform can make Add throw; that exception is logged and rethrown.
+				// TryAdd keeps the platform's cache a concurrent caller added first.
 				if (!_tablecaches.Keys.Contains(platformName)) {
-					_tablecaches.Add(platformName, new ConcurrentDictionary<string, object>());
+					_tablecaches.TryAdd(platformName, new ConcurrentDictionary<string, object>());
 				}
 				// Both branches assign; the value is always overwritten.
 				if (!_tablecaches[platformName].Keys.Contains(key)) {
@@ -101,7 +100,7 @@ namespace Zennenex.Services {
 		public static void SetNextMoveLocation<T>(string platformName, string key, T obj) {
 			try {
 				if (!_nextmovelocation.Keys.Contains(platformName)) {
-					_nextmovelocation.Add(platformName, new ConcurrentDictionary<string, object>());
+					_nextmovelocation.TryAdd(platformName, new ConcurrentDictionary<string, object>());
 				}
 				if (!_nextmovelocation[platformName].Keys.Contains(key)) {
 					_nextmovelocation[platformName][key] = obj;
@@ -125,7 +124,7 @@ namespace Zennenex.Services {
 		public static void SetAlignment<T>(string platformName, string key, T obj) {
 			try {
 				if (!_alignmentcaches.Keys.Contains(platformName)) {
-					_alignmentcaches.Add(platformName, new ConcurrentDictionary<string, object>());
+					_alignmentcaches.TryAdd(platformName, new ConcurrentDictionary<string, object>());
 				}
 				if (!_alignmentcaches[platformName].Keys.Contains(key)) {
 					_alignmentcaches[platformName][key] = obj;
@@ -159,9 +158,11 @@ namespace Zennenex.Services {
 			if (_tablecaches.Keys.Contains(platformName)) {
 				_tablecaches[platformName].Clear();
 			}
-			if (ExposureTrace != null && ExposureTrace.Keys.Contains(platformName)) {
-				ExposureTrace[platformName]?.Close();
-				ExposureTrace[platformName] = null;
+			lock (lockInit) {
+				if (ExposureTrace != null && ExposureTrace.Keys.Contains(platformName)) {
+					ExposureTrace[platformName]?.Close();
+					ExposureTrace[platformName] = null;
+				}
 			}
 		}
 

@@ -42,6 +42,11 @@ namespace Zennenex.Tests
                     Info(table, "{0}", text);
                 }
             }
+
+            public void Begin(string table, string text)
+            {
+                TraceBegin(table, "probe", "{0}", text);
+            }
         }
 
         [Fact]
@@ -51,6 +56,9 @@ namespace Zennenex.Tests
             ZennenexContext.Initialize("TraceA", "TraceTable");
             ZennenexContext.Clear("TraceTable");
             service.Write("TraceTable", "while cleared", true);
+            service.Begin("TraceTable", "begun while cleared");
+            // A table that never had a trace file gets no trace.
+            service.Begin("NoTraceTable", "never traced");
 
             var name = "TraceB" + Guid.NewGuid().ToString("N").Substring(0, 8);
             ZennenexContext.Initialize(name, "TraceTable");
@@ -60,6 +68,7 @@ namespace Zennenex.Tests
             var file = Directory.GetFiles(Path.Combine(FileSystem.LogsPath, "exposures"), name + "*").Single();
             var text = File.ReadAllText(file);
             Assert.True(text.IndexOf("while cleared") >= 0 && text.IndexOf("while cleared") < text.IndexOf("after reopening"), text);
+            Assert.True(text.IndexOf("begun while cleared") >= 0 && text.IndexOf("begun while cleared") < text.IndexOf("after reopening"), text);
         }
 
         [Fact]
