@@ -71,14 +71,14 @@ namespace Zennenex.Services.Alarm
         private void ButtonStatusFlash()
         {
             // Guards against starting a second flashing loop while one is running. The flag is
-            // only set inside the task, so two calls close together can both pass this check.
+            // set before the task starts, so a call that follows finds it set.
             if (isEMOAlarming) return;
+            isEMOAlarming = true;
 
             ISwitchController switchController =
            PluginHelper.QueryPlugin<ISwitchController>();
             ZennenexHandle.StartNew(() =>
             {
-                isEMOAlarming = true;
                 isAxisHoming = false;
 
                 // Flashes "急停复位" at about 1 Hz until the emergency button reads open. If no

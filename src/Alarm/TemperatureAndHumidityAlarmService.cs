@@ -28,6 +28,7 @@ namespace Zennenex.Services.Alarm
         /// </summary>
         private static readonly System.Timers.Timer _timer = new System.Timers.Timer() { Interval = 1000 };
         private static string _originalBuffer3;
+        private static System.Timers.ElapsedEventHandler _heartBeat;
 
 
         private TemperatureAndHumidityAlarmService()
@@ -110,12 +111,13 @@ namespace Zennenex.Services.Alarm
                     //加载ACS心跳断电保护
                     if (acsLaserAlarmController != null && acsLaserAlarmController.Initialized && acsLaserAlarmController.InitializeWatchDog())
                     {
-                        // The handler is added on every successful call, so repeated calls send
-                        // several heartbeats per tick from the shared static timer.
-                        _timer.Elapsed += (s, args) =>
+                        // The handler of an earlier call is replaced, so one heartbeat goes per tick.
+                        _timer.Elapsed -= _heartBeat;
+                        _heartBeat = (s, args) =>
                         {
                             acsLaserAlarmController.WatchDogHeartBeat();
                         };
+                        _timer.Elapsed += _heartBeat;
                         _timer.Start();
 
                         #region  避免重启后出现Aborted "Command" @ LAP 在没有发送验证前运行报错退出
