@@ -161,10 +161,11 @@ namespace Zennenex.Tests
         }
 
         [Fact]
-        public void ARowWithoutItsSensorOrModuleReportsStatus0()
+        public void ARowWithoutItsSensorModuleOrLaserReportsStatus0()
         {
             Assert.Equal(0, new EnvironmentData(null).Status);
             Assert.Equal(0, new DlpEnvironmentData(null).Status);
+            Assert.Equal(0, new LaserEnvironmentData(null).Status);
         }
 
         [Fact]

@@ -518,10 +518,10 @@ namespace Zennenex.Services.Environment
 
         /// <summary>
         /// Status compares the last raw value, including values above 200 that were not displayed,
-        /// against the controller's threshold. It calls into LaserController on every read, and
-        /// LaserController must not be null here.
+        /// against the controller's threshold. It calls into LaserController on every read; without
+        /// one it reports 0.
         /// </summary>
-        public int Status { get { return _value > LaserController.GetPositiveTemperature() ? 1 : 0; } }
+        public int Status { get { return _value > LaserController?.GetPositiveTemperature() ? 1 : 0; } }
 
         public void Update()
         {
