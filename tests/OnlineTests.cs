@@ -151,10 +151,13 @@ namespace Zennenex.Tests
         [InlineData(PrintProecess.Failed)]
         public void AnNgBoardIsRecordedAndReportedToTheLine(PrintProecess result)
         {
-            // A board the judge marks failed (BF) when its exposure ends, or whose cycle failed.
+            // A board the judge marks failed (BF) when its exposure ends, or whose cycle failed. The
+            // online loop reads the result after the cycle's 连线结束, and the cycle's next 开始
+            // overwrites it: the cycle waits at 结束 for the line to get it.
             Action<ITableConfiguration, string> judge = (t, step) =>
             {
                 if (step == "退出") t.PrintProecess = result;
+                if (step == "结束") Poll.Eventually(() => Signals(t.Name).Contains("result=2"), 5000);
             };
             var table = _machine.Table("Table1");
             table.StepChanged += judge;
