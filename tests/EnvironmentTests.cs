@@ -11,6 +11,7 @@ using Zennenex.Product.Alarm;
 using Zennenex.Product.Configuration;
 using Zennenex.Product.Plugin;
 using Zennenex.Services.Alarm;
+using Zennenex.Services.Environment;
 using Zennenex.Stubs.Devices;
 
 namespace Zennenex.Tests
@@ -126,6 +127,8 @@ namespace Zennenex.Tests
                 text = _machine.Run(FormattableString.Invariant($"sim sensor {sensor} {further}"));
                 Assert.DoesNotContain($"alarm {alarm} [", text);
                 Assert.DoesNotContain("exposure", text);
+                // The power-off limits' alarm stays raised too, neither cleared nor raised again.
+                Assert.DoesNotContain("alarm 7306", text);
 
                 Assert.Contains("exposure released by the environment", _machine.Run(FormattableString.Invariant($"sim sensor {sensor} {inside}")));
             }
@@ -155,6 +158,14 @@ namespace Zennenex.Tests
             {
                 RestoreRoom();
             }
+        }
+
+        [Fact]
+        public void ARowWithoutItsSensorModuleOrLaserReportsStatus0()
+        {
+            Assert.Equal(0, new EnvironmentData(null).Status);
+            Assert.Equal(0, new DlpEnvironmentData(null).Status);
+            Assert.Equal(0, new LaserEnvironmentData(null).Status);
         }
 
         [Fact]
@@ -243,6 +254,7 @@ namespace Zennenex.Tests
 
         [Theory]
         [InlineData(MachineStatus.Alarming, MachineStatus.Configure, SwitchType.OutputStopLED, false, false)]
+        [InlineData(MachineStatus.Alarming, MachineStatus.Alarming, SwitchType.OutputStopLED, false, false)]
         [InlineData(MachineStatus.Printing, MachineStatus.Alarming, SwitchType.OutputStopLED, true, false)]
         [InlineData(MachineStatus.Printing, MachineStatus.Focus, SwitchType.OutputQuasiStopLED, true, false)]
         [InlineData(MachineStatus.Completion, MachineStatus.Completion, SwitchType.OutputResetLED, true, true)]

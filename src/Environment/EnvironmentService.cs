@@ -425,9 +425,8 @@ namespace Zennenex.Services.Environment
             {
                 try
                 {
-                    // This path formats the raw total time with the temperature unit and two
-                    // decimals, while Update(double) and the constructor go through GetTime.
-                    Value = string.Format("{0:F} ℃", LaserController.GetTotalTime());
+                    // Formats the total time as Update(double) and the constructor do.
+                    Value = GetTime(LaserController.GetTotalTime());
                 }
                 catch (Exception ex)
                 {
@@ -519,10 +518,10 @@ namespace Zennenex.Services.Environment
 
         /// <summary>
         /// Status compares the last raw value, including values above 200 that were not displayed,
-        /// against the controller's threshold. It calls into LaserController on every read, and
-        /// LaserController must not be null here.
+        /// against the controller's threshold. It calls into LaserController on every read; without
+        /// one it reports 0.
         /// </summary>
-        public int Status { get { return _value > LaserController.GetPositiveTemperature() ? 1 : 0; } }
+        public int Status { get { return _value > LaserController?.GetPositiveTemperature() ? 1 : 0; } }
 
         public void Update()
         {
