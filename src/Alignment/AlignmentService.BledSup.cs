@@ -177,7 +177,7 @@ namespace Zennenex.Services.Alignment{
         {
             // The lock keeps two tables from moving shared axes or rewriting the shared marks at
             // the same time.
-            lock (ob)
+            lock (_bledSupLock)
             {
                 var markgroup = ZennenexContext.Get<List<RuntimeMarkInfo>>(table.Name, "BledSupMark");
                 // Fewer than two marks means preparation failed or was never run, so no axis is

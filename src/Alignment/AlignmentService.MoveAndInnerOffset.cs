@@ -60,13 +60,13 @@ namespace Zennenex.Services.Alignment
 
 
                 //空出一个副表已定位的positionY不会为0
-                var hasPosYAxesMarks = markGroups.Values.Skip(1).ToList();
+                var otherMarkGroups = markGroups.Values.Skip(1).ToList();
                 // Stays zero when there is no second coordinate system, which sends the flow to
                 // the computed-position branch.
                 PointD positionY = PointD.Zero;
                 if (nextCoord != null)
                 {
-                    var yAlignMark = hasPosYAxesMarks.FirstOrDefault();
+                    var yAlignMark = otherMarkGroups.FirstOrDefault();
                     if (yAlignMark != null)
                     {
                         // The mark with the largest Y in the second group is used as the target
@@ -90,8 +90,8 @@ namespace Zennenex.Services.Alignment
             }
             // Any earlier move_x started for this table is waited on before positions are read, so
             // the comparison below sees settled axes and two moves never overlap on the same axes.
-            var juHandle = ZennenexContext.Get<ZennenexHandle>(platform.Name, "move_x");
-            juHandle?.WaitDone();
+            var moveXHandle = ZennenexContext.Get<ZennenexHandle>(platform.Name, "move_x");
+            moveXHandle?.WaitDone();
 
             // Only the first and last entries are compared to the current axis positions, with a
             // 0.001 tolerance; a new move is started only if one of them is off, so a repeat call
@@ -171,7 +171,7 @@ namespace Zennenex.Services.Alignment
                 if (otherCoords.Count > 0)
                 {
 
-                    var hasPosYAxisCoord = (otherCoords).FirstOrDefault();
+                    var otherCoord = otherCoords.FirstOrDefault();
                     var yAlignMarkMarker = otherMarksGroup.FirstOrDefault().OrderByDescending(m => m.IdealWorldPosition.Y).FirstOrDefault();
                     var positionY = yAlignMarkMarker.IdealWorldPosition;
                     // With two coordinate systems in the first row, a spacing not larger than
@@ -179,9 +179,9 @@ namespace Zennenex.Services.Alignment
                     // of computing a position.
                     if (Math.Abs(positionY.X - firstCorrdPos.X) > alignmentAxesDistance)//如果另外一个靶点坐标系在运动范围内直接移到这个位置
                     {
-                        var otherAlignPos = CoordinatePositionHelper.ConvertExposureToAlignment(platform, hasPosYAxisCoord, positionY);
-                        TraceBegin(platform.Name, "moveX2", $"moveX2-{hasPosYAxisCoord.X.Name}-准备移动-{DateTime.Now}-:{otherAlignPos}");
-                        axesPosDic.Add(hasPosYAxisCoord.X, otherAlignPos.X);
+                        var otherAlignPos = CoordinatePositionHelper.ConvertExposureToAlignment(platform, otherCoord, positionY);
+                        TraceBegin(platform.Name, "moveX2", $"moveX2-{otherCoord.X.Name}-准备移动-{DateTime.Now}-:{otherAlignPos}");
+                        axesPosDic.Add(otherCoord.X, otherAlignPos.X);
                     }
                     else//另外一个坐标系不在运动范围内需要算一个位置
                     {
@@ -195,10 +195,9 @@ namespace Zennenex.Services.Alignment
                 {
                     var sortedAlignmentCoors = ZennenexContext.Get<List<ICoordinate>>(platform.Name, "sortedAlignmentCoors");
                     var otherCoord = sortedAlignmentCoors[1 - sortedAlignmentCoors.IndexOf(firstMark.Coordinate)];
-                    var firstmarkWithOutSep = firstMark.IdealWorldPosition;
                     var target = PointD.Zero;
 
-                    var separatein34Coord = (sortedAlignmentCoors.IndexOf(firstMark.Coordinate) == 0
+                    var otherAxisOffset = (sortedAlignmentCoors.IndexOf(firstMark.Coordinate) == 0
                         ? +1
                         : -1) * alignmentAxesDistance;// 控制左右离得距离
 
@@ -208,8 +207,8 @@ namespace Zennenex.Services.Alignment
 
                     if (firstRowSecondGroup != null)
                     {
-                        var _pos = firstRowSecondGroup.FirstOrDefault().IdealWorldPosition - firstMark.IdealWorldPosition;
-                        if (Math.Abs(_pos.X) > alignmentAxesDistance)
+                        var toNextGroup = firstRowSecondGroup.FirstOrDefault().IdealWorldPosition - firstMark.IdealWorldPosition;
+                        if (Math.Abs(toNextGroup.X) > alignmentAxesDistance)
                         {
                             target = firstRowSecondGroup.FirstOrDefault().IdealWorldPosition;
                         }
@@ -220,7 +219,7 @@ namespace Zennenex.Services.Alignment
                     // sorted order.
                     if (target.IsZero)
                     {
-                        target = firstMark.IdealWorldPosition.Offset(separatein34Coord, 0);
+                        target = firstMark.IdealWorldPosition.Offset(otherAxisOffset, 0);
                     }
 
                     TraceBegin(platform.Name, "target", $"一个坐标系 coorother:{otherCoord.Name} target:{target}");
@@ -310,32 +309,32 @@ namespace Zennenex.Services.Alignment
             string folder = filePath;
             // Tolerance in the same units as the BLED distances; a mark length within ±20 of a
             // BLED pair distance selects that pair's file.
-            var offset = 20;
+            var tolerance = 20;
             double[] matData = null;
             Matrix innerMat = Matrix.CreateDefault();
             foreach (var table in TableManager.Instance.Tables)
             {
-                var _bledNames = table.Bleds.Split(',').ToList().Select(c => string.Format("{0}{1}", "B", c));
-                var bledCrs = CalibrationResultHelper.GetResults<CalibrationLib.BLedLocationCalibration.BledLocationCalibrationResult>().Where(c => _bledNames.Contains(c.BLedName));
-                var dic = new Dictionary<string, PointD>();
+                var bledNames = table.Bleds.Split(',').ToList().Select(c => string.Format("{0}{1}", "B", c));
+                var bledCrs = CalibrationResultHelper.GetResults<CalibrationLib.BLedLocationCalibration.BledLocationCalibrationResult>().Where(c => bledNames.Contains(c.BLedName));
+                var bledLocations = new Dictionary<string, PointD>();
                 bledCrs.ForAll(r =>
                 {
-                    if (!dic.ContainsKey(r.BLedName))
+                    if (!bledLocations.ContainsKey(r.BLedName))
                     {
-                        dic.Add(r.BLedName, r.bledLocation);
+                        bledLocations.Add(r.BLedName, r.bledLocation);
                     }
                 });
 
                 // BLEDs are sorted by X, and the leftmost one is the reference for every pair
                 // distance; the file name is the first BLED name plus the matched BLED name. A
                 // table without calibrated BLEDs has no pair and is passed over.
-                var _bledPoints = dic.OrderBy(c => c.Value.X).ToArray();
-                if (_bledPoints.Length == 0) continue;
-                var bledFirstPos = _bledPoints[0];
-                var disDic = _bledPoints.Skip(1).ToDictionary(c => c.Key, c => bledFirstPos.Value.GetDistance(c.Value));
-                foreach (var d in disDic)
+                var bledPoints = bledLocations.OrderBy(c => c.Value.X).ToArray();
+                if (bledPoints.Length == 0) continue;
+                var bledFirstPos = bledPoints[0];
+                var distances = bledPoints.Skip(1).ToDictionary(c => c.Key, c => bledFirstPos.Value.GetDistance(c.Value));
+                foreach (var d in distances)
                 {
-                    if (length > d.Value - offset && length < d.Value + offset)
+                    if (length > d.Value - tolerance && length < d.Value + tolerance)
                     {
                         // All tables are scanned, but only a match on the requested platform
                         // changes the file path; without a match, filePath stays the folder and
@@ -368,21 +367,21 @@ namespace Zennenex.Services.Alignment
                    .Where(c => c.Enable)
                    .FirstOrDefault();
 
-            string retname = string.Empty;
+            string suffix = string.Empty;
             // The online suffix is added only in online normal mode with an online PLC and
             // alignment needed, and not for a bottom-inner job on layer side 0.
             if (OnlineConfiguration.Instance.OnlineMode && plcController.PlcLocation == Zennenex.Plugin.Common.Plugins.PLC.PlcLocation.Online &&
                SystemConfiguration.Instance.RunMode == Entities.ZennenexExposure.RunMode.Normal &&
                JobProviderService.Instance.NeedAlignment &&
-               (JobProviderService.Instance.CurrentJob.JobType != Entities.ZennenexJob.JobType.BottomInner || !(table.CurrentLayserSide == 0)))
+               (JobProviderService.Instance.CurrentJob.JobType != Entities.ZennenexJob.JobType.BottomInner || !(table.CurrentLayserSide == Entities.ZennenexJob.LayerSide.Front)))
             {
                 var upName = ZennenexContext.Get<string>(table.Name, "UpTableName");
                 // The suffix is built from the side of the upper table and then the side of this
                 // table.
-                retname = upName.Contains("左") ? "-左" : "-右";
-                retname += table.Name.Contains("左") ? "左" : "右";
+                suffix = upName.Contains("左") ? "-左" : "-右";
+                suffix += table.Name.Contains("左") ? "左" : "右";
             }
-            return retname;
+            return suffix;
         }
         #endregion
     }

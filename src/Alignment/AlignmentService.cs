@@ -33,7 +33,7 @@ namespace Zennenex.Services.Alignment
         private ITableConfiguration Fly_Table;
         private Dictionary<int, RuntimeMarkInfo> Fly_LeftMark;
         private Dictionary<int, RuntimeMarkInfo> Fly_RightMark;
-        private object ob = new object();
+        private object _bledSupLock = new object();
         private AlignmentService() : base(RX.GetString("ZENNENEX_SERVICE_ALIGNMENTSERVICE")) { }
 
         public static AlignmentService Instance => _instance;
@@ -138,8 +138,6 @@ namespace Zennenex.Services.Alignment
             ITableConfiguration platform, RectD geomsRect,
             IDictionary<(RectD, RectD), AlignmentResult> alignmentResult)
         {
-            //获取卡匣数据
-            var job = jobProviderService.CurrentJob;
             if (alignmentResult == null)
             {
                 throw new AlignmentServiceException(1u,
@@ -185,9 +183,6 @@ namespace Zennenex.Services.Alignment
                 throw new AlignmentServiceException(1u,
                     $"transform result is null in {nameof(ApplyScaleSettings)}");
             }
-            // transformA is read here but not used later in this method.
-            var transformA = ZennenexContext.GetAlignment<IDictionary<(RectD, RectD), AlignmentResult>>
-                                   (platform.Name, "Last_alignmentResult_A");
             // Only full run mode stores the scale mode on the job, and it is saved to the database
             // before any matrix is changed.
             if (JobProviderService.Instance.NeedAlignment && job.JobType != JobType.Split && SystemConfiguration.Instance.RunMode == Entities.ZennenexExposure.RunMode.Full)
@@ -242,9 +237,6 @@ namespace Zennenex.Services.Alignment
                 throw new AlignmentServiceException(1u,
                     $"transform result is null in {nameof(ApplyScaleSettingsWithPart)}");
             }
-
-            var transformA = ZennenexContext.GetAlignment<IDictionary<(RectD, RectD), AlignmentResult>>
-                (platform.Name, "Last_alignmentResult_A");
             // Unlike ApplyScaleSettings, this applies the offsets to every job type, split jobs
             // included.
             if (JobProviderService.Instance.NeedAlignment)
@@ -290,7 +282,7 @@ namespace Zennenex.Services.Alignment
         public Matrix GetExposSystemScale(string platformName, Matrix sourceMatrix, RectD sourceRect)
         {
             var job = JobProviderService.Instance.CurrentJob;
-            var platform = TableManager.Instance.Tables.FirstOrDefault(X => X.Name == platformName);
+            var platform = TableManager.Instance.Tables.FirstOrDefault(t => t.Name == platformName);
             // platform is null when no table has this name, and reading it here then throws.
             var leftCal = CalibrationResultHelper.GetResult<AlignmentToExposureCalibrationResult>(p => p.CoordName == platform.CoordAlgnmentLeft.Name);
             var rightCal = CalibrationResultHelper.GetResult<AlignmentToExposureCalibrationResult>(p => p.CoordName == platform.CoordAlgnmentRight.Name);
@@ -324,11 +316,10 @@ namespace Zennenex.Services.Alignment
             {
                 case ScaleMode.SCALE2STANDART_SAEPARATION://图形涨缩到标准铜箔分版
                 case ScaleMode.SCALE2AGING_ERROR:
-                    // Despite the names, minX and minY are the centre of the rectangle, so the
-                    // scale is taken about that centre.
-                    double minX = sourceRect.BottomLeft.X + sourceRect.Width / 2;
-                    double minY = sourceRect.BottomLeft.Y + sourceRect.Height / 2;
-                    scaleM = sourceMatrix * Matrix.CreateDefault().Scale(ScaleX, ScaleY, minX, minY);
+                    // The scale is taken about the centre of the rectangle.
+                    double centerX = sourceRect.BottomLeft.X + sourceRect.Width / 2;
+                    double centerY = sourceRect.BottomLeft.Y + sourceRect.Height / 2;
+                    scaleM = sourceMatrix * Matrix.CreateDefault().Scale(ScaleX, ScaleY, centerX, centerY);
                     break;
 
             }
@@ -470,20 +461,20 @@ namespace Zennenex.Services.Alignment
         /// <summary>
         /// 检查识别子制板是否有识别失败的
         /// </summary>
-        /// <param name="tanble">平台</param>
+        /// <param name="table">平台</param>
         /// <param name="alignmentResult">检查子制板失败</param>
         /// <returns></returns>
-        public bool CheckAgainAlignemntResult(ITableConfiguration tanble, IDictionary<(RectD, RectD), AlignmentResult> alignmentResult)
+        public bool CheckAgainAlignemntResult(ITableConfiguration table, IDictionary<(RectD, RectD), AlignmentResult> alignmentResult)
         {
             var alignmentResultStr = alignmentResult.Aggregate(string.Empty,
                 (s, m) => s + $"R:{m.Key},M:{m.Value.Matrix};");
-            Info(tanble.Name, RX.GetString("ZENNENEX_SERVICE_ALIGNMENT_RESULT_COMPENSATED"), alignmentResultStr.TrimEnd(';'));
+            Info(table.Name, RX.GetString("ZENNENEX_SERVICE_ALIGNMENT_RESULT_COMPENSATED"), alignmentResultStr.TrimEnd(';'));
             // A region counts as aligned only when its matrix is not null; if any value is null,
             // reading Matrix throws.
-            var determintation = alignmentResult.Where(ar => ar.Value.Matrix != null);
+            var alignedRegions = alignmentResult.Where(ar => ar.Value.Matrix != null);
 
             //没有对准成功的Region
-            if (determintation == null || determintation.Count() == 0)
+            if (alignedRegions == null || alignedRegions.Count() == 0)
             {
                 return false;
             }
@@ -506,14 +497,14 @@ namespace Zennenex.Services.Alignment
             (ITableConfiguration platform,
             out IDictionary<RectD, IReadOnlyList<RuntimeMarkInfo>> regionMarks)
         {
-            var b = ZennenexContext.GetDefaultMatrices(platform.Name);
-            var lol = platform.LocatorLocation.ToVector();
+            var defaultMatrices = ZennenexContext.GetDefaultMatrices(platform.Name);
+            var locatorLocation = platform.LocatorLocation.ToVector();
             Info(platform.Name, RX.GetString("ZENNENEX_SERVICE_ALIGNMENT_NO_ALIGNMENT_TIPS"));
             ProcessStatus(100, platform, PrintProecess.Alignment);
             regionMarks = null;
             // With no alignment, each default matrix is moved to the locator position, and
             // regionMarks is null because there are no marks.
-            return b.ToDictionary(rm => rm.Key, m => m.Value.Offset(lol));
+            return defaultMatrices.ToDictionary(rm => rm.Key, m => m.Value.Offset(locatorLocation));
         }
 
     }
