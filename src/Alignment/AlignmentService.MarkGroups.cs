@@ -40,7 +40,6 @@ namespace Zennenex.Services.Alignment
             var cam = coor.TopCamera;
             // The supplementary-light exposure time is set on the camera before the grab.
             cam.ExposureTime = br.bledSupExposureTime;
-            var exposureMarkIdealPos = PointD.Zero;
             try
             {
                 mark.ResetHandle();
@@ -76,7 +75,7 @@ namespace Zennenex.Services.Alignment
         {
             var surfaceMatrix = ZennenexContext.GetDefaultMatrices(platform.Name);
 
-            var lol = platform.LocatorLocation.ToVector();
+            var locatorLocation = platform.LocatorLocation.ToVector();
             var pcbRegions = JobProviderService.Instance.LocalRegions.Select(c => c.R);
             var wholematrixFlip = Matrix.CreateDefault();
             // The back side flips the whole layout about the centre of the valid area, but only
@@ -99,8 +98,7 @@ namespace Zennenex.Services.Alignment
                 var job = JobProviderService.Instance.CurrentJob;
                 // The back side rebuilds the region keys from the job's region size and appends
                 // the flip to each default matrix.
-                var matrixs = surfaceMatrix.ToDictionary(c => c.Key.FromJobRect(JobProviderService.Instance.CurrentJob.REGIONHEIGHT, JobProviderService.Instance.CurrentJob.REGIONWIDTHM), c => c.Value.Multiply(wholematrixFlip));
-                surfaceMatrix = matrixs;
+                surfaceMatrix = surfaceMatrix.ToDictionary(c => c.Key.FromJobRect(JobProviderService.Instance.CurrentJob.REGIONHEIGHT, JobProviderService.Instance.CurrentJob.REGIONWIDTHM), c => c.Value.Multiply(wholematrixFlip));
             }
 
             var regionMarks = surfaceMatrix.ToDictionary(c => new RegionMatrixTuple
@@ -111,7 +109,7 @@ namespace Zennenex.Services.Alignment
                 InvertDefaultMatrix = c.Value.Invert(),//根据拼版的方向来转换
             },
                 c => JobProviderService.Instance.InnerMarks[platform]
-                                                .Where(d => c.Key.Region.Contains(d.IdealWorldPosition - lol))
+                                                .Where(d => c.Key.Region.Contains(d.IdealWorldPosition - locatorLocation))
                                                 .ToList());
             var totalErrMsg = "";
             foreach (var item in regionMarks)
@@ -120,7 +118,7 @@ namespace Zennenex.Services.Alignment
                 {
                     // This second check tests the position relative to the locator, as the
                     // filter above does; any mark that fails is listed in the exception.
-                    if (!item.Key.Region.Contains(mark.IdealWorldPosition - lol))
+                    if (!item.Key.Region.Contains(mark.IdealWorldPosition - locatorLocation))
                     {
                         totalErrMsg += "坐标：" + mark.GetCamPosition().ToString() + "\r\n";
                     }
@@ -181,24 +179,19 @@ namespace Zennenex.Services.Alignment
             var sortedMarks = marks.ToList();
             sortedMarks.Sort((m1, m2) =>
             {
-                double m1posv, m2posv;
-                m1posv = m2posv = 0;
-                m1posv = m1.IdealWorldPosition.Y;
-                m2posv = m2.IdealWorldPosition.Y;
-
-                var m1m2diff = m1posv - m2posv;
+                var m1m2diff = m1.IdealWorldPosition.Y - m2.IdealWorldPosition.Y;
                 // Sorts Y descending; ties within 1e-10 are treated as equal.
                 return Math.Abs(m1m2diff) < 1e-10 ? 0 : (m1m2diff > 0 ? -1 : 1);
             });
 
-            var sortdResults = new List<AlignmentToExposureCalibrationResult>();
+            var exposureCalibrations = new List<AlignmentToExposureCalibrationResult>();
             for (var coorID = 0; coorID < sortedAlignmentCoors.Count; coorID++)
             {
-                sortdResults.Add(CalibrationResultHelper.GetResult<AlignmentToExposureCalibrationResult>(p => p.CoordName == sortedAlignmentCoors[coorID].Name));
+                exposureCalibrations.Add(CalibrationResultHelper.GetResult<AlignmentToExposureCalibrationResult>(p => p.CoordName == sortedAlignmentCoors[coorID].Name));
             }
             // Every alignment coordinate needs an alignment-to-exposure calibration before any
             // split can be computed.
-            if (sortdResults.Any(c => c == null))
+            if (exposureCalibrations.Any(c => c == null))
             {
                 throw new AlignmentServiceException(0u,
                                                          "存在对位到曝光没有标定",
@@ -216,24 +209,23 @@ namespace Zennenex.Services.Alignment
             var allCoorNegativeLimitX = sortedAlignmentCoors.Select(coor => CoordinatePositionHelper.ConverAlignmentToExposure(platform, coor, new PointD(coor.X.NegativeLimit, cPosY), double.NaN, true)).ToList();
             var allCoorPositiveLimitX = sortedAlignmentCoors.Select(coor => CoordinatePositionHelper.ConverAlignmentToExposure(platform, coor, new PointD(coor.X.PositiveLimit, cPosY), double.NaN, true)).ToList();
 
-            var at2ecalibmode = SystemConfiguration.Instance.Calibmode;
             // In this mode the split line middleX is clamped. On the load side it cannot lie left
             // of camera 0's negative limit plus the axis distance plus a 10 margin, nor left of
             // camera 1's calibrated left edge. On the unload side the mirrored maximum applies.
-            if (at2ecalibmode == CalibMode.直接以外观的最大值来划分)
+            if (SystemConfiguration.Instance.Calibmode == CalibMode.直接以外观的最大值来划分)
             {
-                var bc = sortdResults.Select(result => result.Matrixs.Min(c => c.Region.Left + platform.LocatorLocation.X)).ToList();
-                var bp = sortdResults.Select(result => result.Matrixs.Max(c => c.Region.Right + platform.LocatorLocation.X)).ToList();
+                var calibratedLefts = exposureCalibrations.Select(result => result.Matrixs.Min(c => c.Region.Left + platform.LocatorLocation.X)).ToList();
+                var calibratedRights = exposureCalibrations.Select(result => result.Matrixs.Max(c => c.Region.Right + platform.LocatorLocation.X)).ToList();
 
                 if (platform.TableType == TableType.LoadSide)
                 {
-                    middleX = Math.Max(Math.Max(middleX, allCoorNegativeLimitX[0].X + AlignmentConfiguration.Instance.AxesDistance + 10), bc[1]);
+                    middleX = Math.Max(Math.Max(middleX, allCoorNegativeLimitX[0].X + AlignmentConfiguration.Instance.AxesDistance + 10), calibratedLefts[1]);
                 }
                 else
                 {
                     middleX = Math.Min(Math.Min(middleX,
                                                 allCoorPositiveLimitX[1].X - AlignmentConfiguration.Instance.AxesDistance - 10),
-                                       bp[0]);
+                                       calibratedRights[0]);
                 }
             }
 
@@ -244,23 +236,23 @@ namespace Zennenex.Services.Alignment
             // 8+1+1 = 10, which is not under 10, so a new group starts.
             for (int i = 0; i < sortedMarks.Count;)
             {
-                var group_0 = sortedMarks[i];
+                var groupStart = sortedMarks[i];
                 var group = new List<RuntimeMarkInfo>();
                 groups.Add(group);
-                group.Add(group_0);
+                group.Add(groupStart);
                 i++;
                 // The inner loop advances i itself, so every mark lands in exactly one group and
                 // the outer loop resumes at the first mark that did not fit.
                 for (int j = i; j < sortedMarks.Count; j++)
                 {
-                    var grouped_0 = sortedMarks[j];
-                    var diffY = Math.Abs(group_0.IdealWorldPosition.Y - grouped_0.IdealWorldPosition.Y) + group_0.MarkInfo.Height / 2 + grouped_0.MarkInfo.Height / 2;
+                    var candidate = sortedMarks[j];
+                    var diffY = Math.Abs(groupStart.IdealWorldPosition.Y - candidate.IdealWorldPosition.Y) + groupStart.MarkInfo.Height / 2 + candidate.MarkInfo.Height / 2;
 
                     if (diffY >= viewHeight)
                     {
                         break;
                     }
-                    group.Add(grouped_0);
+                    group.Add(candidate);
                     i++;
                 }
                 group.Sort((a, b) => a.IdealWorldPosition.X > b.IdealWorldPosition.X ? 1 : (Math.Abs(a.IdealWorldPosition.X - b.IdealWorldPosition.X) < 1e-10 ? 0 : -1));
@@ -268,8 +260,8 @@ namespace Zennenex.Services.Alignment
 
             // The names are captured before disabled coordinates are filtered out, so that the
             // surviving single camera can be identified afterwards.
-            var xCoor_0_n = sortedAlignmentCoors[0].Name;
-            var xCoor_1_n = sortedAlignmentCoors[1].Name;
+            var firstCoorName = sortedAlignmentCoors[0].Name;
+            var secondCoorName = sortedAlignmentCoors[1].Name;
 
             sortedAlignmentCoors = sortedAlignmentCoors.Where(c => c.Enable).ToList();
             alignmentCoorsCount = sortedAlignmentCoors.Count;
@@ -279,14 +271,14 @@ namespace Zennenex.Services.Alignment
             if (sortedAlignmentCoors.Count == 1)
             {
                 var coversAllMarks = true;
-                if (platform.TableType == TableType.LoadSide && sortedAlignmentCoors[0].Name == xCoor_1_n)
+                if (platform.TableType == TableType.LoadSide && sortedAlignmentCoors[0].Name == secondCoorName)
                 {
                     if (sortedMarks.Any(c => c.IdealWorldPosition.X < allCoorNegativeLimitX[0].X + AlignmentConfiguration.Instance.AxesDistance))
                     {
                         coversAllMarks = false;
                     }
                 }
-                else if (platform.TableType == TableType.UnloadSide && sortedAlignmentCoors[0].Name == xCoor_0_n)
+                else if (platform.TableType == TableType.UnloadSide && sortedAlignmentCoors[0].Name == firstCoorName)
                 {
                     if (sortedMarks.Any(c => c.IdealWorldPosition.X > allCoorPositiveLimitX[1].X - AlignmentConfiguration.Instance.AxesDistance))
                     {
@@ -362,7 +354,7 @@ namespace Zennenex.Services.Alignment
             return groups;
         }
 
-        public void AttachMarkInfo(List<RuntimeMarkInfo> marks, IEnumerable<RectD> pcbRegions, LayerSide layerSide, PointD lol)
+        public void AttachMarkInfo(List<RuntimeMarkInfo> marks, IEnumerable<RectD> pcbRegions, LayerSide layerSide, PointD locatorLocation)
         {
             #region 标注Mark四个角落信息 「左上|右上|左下|右下」
             // The corner labels come from the centre of the bounding box of the marks in this
@@ -385,7 +377,7 @@ namespace Zennenex.Services.Alignment
                 {
                     // FindIndex returns -1 when no region contains the mark, which gives the label
                     // 拼版0 and a PcbRegion of -1.
-                    var regionIndex = pcbRegions.ToList().FindIndex(c => c.Contains((mark.IdealWorldPosition - lol).ToPointD()));
+                    var regionIndex = pcbRegions.ToList().FindIndex(c => c.Contains((mark.IdealWorldPosition - locatorLocation).ToPointD()));
                     // LocationDescription is only appended to, never cleared here, so calling this
                     // twice on the same mark repeats the text.
                     mark.LocationDescription += $"拼版{regionIndex + 1}";

@@ -32,10 +32,10 @@ namespace Zennenex.Services.Alignment
         /// </summary>
         Matrix GetInnerOffsetMatrix3Points(ITableConfiguration platform,double length,double height)
         {
-            var fileName = System.Windows.Forms.Application.StartupPath + @"\..\configs\";
-            var offSetFileName = fileName;
-            var ignorediscrepancyLength = 20;
-            var ignorediscrepancyheight = 20;
+            var folder = System.Windows.Forms.Application.StartupPath + @"\..\configs\";
+            var offSetFileName = folder;
+            var lengthTolerance = 20;
+            var heightTolerance = 20;
             foreach (var tb in TableManager.Instance.Tables)
             {
                 var bleds = tb.Bleds.Split(',').ToList();
@@ -71,11 +71,11 @@ namespace Zennenex.Services.Alignment
                 {
                     // The tolerance is exclusive on both sides. For example, length 300 accepts
                     // distances strictly between 280 and 320.
-                    if (first.Value > length - ignorediscrepancyLength && first.Value < length + ignorediscrepancyLength)
+                    if (first.Value > length - lengthTolerance && first.Value < length + lengthTolerance)
                     {
                         foreach (var second in verticalBleddistance)
                         {
-                            if(second.Value > height - ignorediscrepancyheight && second.Value< height + ignorediscrepancyheight)
+                            if(second.Value > height - heightTolerance && second.Value< height + heightTolerance)
                             {
                                 // Every table is scanned, but only the requested table sets the
                                 // file name. If several pairs fall within tolerance, the last
@@ -85,7 +85,7 @@ namespace Zennenex.Services.Alignment
                                     // The file name joins the three B-LED keys and the table's
                                     // calibration suffix. For example, B1, B4 and B7 give "B1B4B7"
                                     // + suffix + ".csv" in the configs folder.
-                                    offSetFileName = fileName +bledFirstPos.Key+ first.Key + second.Key + GetOnlineFileCalib(tb)+ ".csv";
+                                    offSetFileName = folder +bledFirstPos.Key+ first.Key + second.Key + GetOnlineFileCalib(tb)+ ".csv";
                                 }
                             }
                         }
@@ -207,11 +207,11 @@ namespace Zennenex.Services.Alignment
                             var a = markPositions[0].IdealWorldPosition;
                             var b = markPositions[1].IdealWorldPosition;
                             var c = markPositions[2].IdealWorldPosition;
-                            var aeye = (b-a);
-                            var beye= (c-a);
-                            var GetInnerOffsetMatrix3Pointsss = GetInnerOffsetMatrix3Points(platform, aeye.Length, beye.Length);
+                            var toSecond = (b-a);
+                            var toThird= (c-a);
+                            var innerOffsetMatrix = GetInnerOffsetMatrix3Points(platform, toSecond.Length, toThird.Length);
                             var inMx = CalculateInnerAlignmentResult(platform.Name, tuppleMark.Key.Matrix, markPositions, false);
-                            innerMx = GetInnerOffsetMatrix3Pointsss * inMx;
+                            innerMx = innerOffsetMatrix * inMx;
 
                         }
                         else
@@ -253,7 +253,7 @@ namespace Zennenex.Services.Alignment
         }
 
   
-        public IDictionary<(RectD, RectD), (Matrix, IEnumerable<RuntimeMarkInfo>)> RegionAlignmentWorkingWithoutAlignment2(ITableConfiguration platform, out IDictionary<RectD, List<RuntimeMarkInfo>> regionMarks)
+        public IDictionary<(RectD, RectD), (Matrix, IEnumerable<RuntimeMarkInfo>)> RegionAlignmentWorkingWithoutAlignmentWithPart(ITableConfiguration platform, out IDictionary<RectD, List<RuntimeMarkInfo>> regionMarks)
         {
             IDictionary<(RectD, RectD), (Matrix, IEnumerable<RuntimeMarkInfo>)> dic = new Dictionary<(RectD, RectD), (Matrix, IEnumerable<RuntimeMarkInfo>)>();
             var matrices = ZennenexContext.GetDefaultMatrices(platform.Name);
@@ -277,15 +277,15 @@ namespace Zennenex.Services.Alignment
             return dic;
         }
 
-        public Matrix CalculateAlignemt_b(ITableConfiguration table, Matrix _matrix, IList<PointD> camPos, IList<PointD> idealPos, IList<PointD> regionPos)
+        public Matrix CalculateAlignmentFromPoints(ITableConfiguration table, Matrix defaultMatrix, IList<PointD> camPos, IList<PointD> idealPos, IList<PointD> regionPos)
         {
             if (JobProviderService.Instance.NeedAlignment && JobProviderService.Instance.CurrentJob.JobType == Entities.ZennenexJob.JobType.Plan)
             {
                 // The plan branch needs at least two region points and does no count check of its
                 // own. The spacing comes from regionPos, not from idealPos.
-                var a20 = regionPos[0];
-                var b20 = regionPos[1];
-                var aeye20 = (a20 - b20);
+                var firstPos = regionPos[0];
+                var secondPos = regionPos[1];
+                var spacing = (firstPos - secondPos);
 
                 if (regionPos.Count()==3)
                 {
@@ -293,17 +293,17 @@ namespace Zennenex.Services.Alignment
                     var a = regionPos[0];
                     var b = regionPos[1];
                     var c = regionPos[2];
-                    var aeye = (b - a);
-                    var beye = (c - a);
-                    var GetInnerOffsetMatrix3Pointsss = GetInnerOffsetMatrix3Points(table, aeye.Length, beye.Length);
-                    var inMx = CalculateInnerAlignmentResult2(_matrix, idealPos, regionPos, false);
-                    return GetInnerOffsetMatrix3Pointsss * inMx;
+                    var toSecond = (b - a);
+                    var toThird = (c - a);
+                    var innerOffsetMatrix = GetInnerOffsetMatrix3Points(table, toSecond.Length, toThird.Length);
+                    var inMx = CalculateInnerAlignmentResult2(defaultMatrix, idealPos, regionPos, false);
+                    return innerOffsetMatrix * inMx;
 
                 }
                 else
                 {
-                    var indOffMx = GetInnerOffsetMatrix(table, aeye20.Length);
-                    var inMx = CalculateInnerAlignmentResult2(_matrix, idealPos, regionPos, false);
+                    var indOffMx = GetInnerOffsetMatrix(table, spacing.Length);
+                    var inMx = CalculateInnerAlignmentResult2(defaultMatrix, idealPos, regionPos, false);
                     return indOffMx * inMx;
                 }
             }

@@ -68,7 +68,7 @@ namespace Zennenex.Services.Workflow
                             this.DeviceCheck(table);
                             this.CalculateDefaultCam2WorldMatrices(table);
 
-                            var alignRst = AlignmentService.Instance.RegionAlignmentWorkingWithoutAlignment2(table, out regionMarks);
+                            var alignRst = AlignmentService.Instance.RegionAlignmentWorkingWithoutAlignmentWithPart(table, out regionMarks);
                             Random rd = new Random();
                             var fakeRst = alignRst.ToDictionary(rt => rt.Key, rt =>
                             {

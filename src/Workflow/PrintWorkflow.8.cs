@@ -330,7 +330,7 @@ namespace Zennenex.Services.Workflow
                                     // steps are bypassed.
                                     if (!JobProviderService.Instance.NeedAlignment || JobProviderService.Instance.CurrentJob.JobType == JobType.PCS && table.CurrentLayserSide == LayerSide.Inner)
                                     {
-                                        var transforms = AlignmentService.Instance.RegionAlignmentWorkingWithoutAlignment2(table, out regionMarks);
+                                        var transforms = AlignmentService.Instance.RegionAlignmentWorkingWithoutAlignmentWithPart(table, out regionMarks);
                                         ZennenexContext.Set(table.Name, "regionAlingmentTransform", transforms);
 
                                         if (SystemConfiguration.Instance.ExposureXPos == ExposureXPos.Movable)
@@ -774,7 +774,7 @@ namespace Zennenex.Services.Workflow
                                                 for (int comboIndex = 0; comboIndex < resP.Count; comboIndex++)
                                                 {
 #pragma warning disable CS0618 // 类型或成员已过时
-                                                    var calculateAlignmentFit = AlignmentService.Instance.CalculateAlignemt_b(table, regionMark.Key.Matrix,
+                                                    var calculateAlignmentFit = AlignmentService.Instance.CalculateAlignmentFromPoints(table, regionMark.Key.Matrix,
                                                         markedPoints,
                                                         idealPoints,
                                                         resP[comboIndex]);
