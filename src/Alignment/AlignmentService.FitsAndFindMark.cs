@@ -92,11 +92,11 @@ namespace Zennenex.Services.Alignment {
             var origin_avgidealpos /*变换后的点中点*/ = new PointD((mat1_gidealpos_transformed.X + mat2_gidealpos_transformed.X) / 2,
                 (mat1_gidealpos_transformed.Y + mat2_gidealpos_transformed.Y) /2);
 
-            var actual1_gidealpos = matchedMarks.First().RealWorldPosition;
-            var actual2_gidealpos = matchedMarks.Last().RealWorldPosition;
+            var actual1 = matchedMarks.First().RealWorldPosition;
+            var actual2 = matchedMarks.Last().RealWorldPosition;
 
-            var actual_avgidealpos /*实际点中点*/ = new PointD((actual1_gidealpos.X + actual2_gidealpos.X) / 2,
-                (actual1_gidealpos.Y + actual2_gidealpos.Y) / 2);
+            var actual_midpoint /*实际点中点*/ = new PointD((actual1.X + actual2.X) / 2,
+                (actual1.Y + actual2.Y) / 2);
 
             //*************角度*************//
             //变换
@@ -108,7 +108,7 @@ namespace Zennenex.Services.Alignment {
             //*************角度*************//
 
             var g_idealpos_vector = mat1_gidealpos_transformed - mat2_gidealpos_transformed;
-            var g_actualpos_vector = actual1_gidealpos - actual2_gidealpos;
+            var g_actualpos_vector = actual1 - actual2;
             var crossProcut = VectorD.CrossProduct(g_idealpos_vector, g_actualpos_vector);
             // The cross product divided by both lengths gives the sine of the angle from the ideal
             // segment to the actual segment. If both marks coincide, a length is zero and the
@@ -123,15 +123,7 @@ namespace Zennenex.Services.Alignment {
             var globalMatrix = Matrix.CreateDefault()
                 .Offset(-origin_avgidealpos.ToVector())
                 .Rotate(angle)
-                .Offset(actual_avgidealpos.ToVector());
-
-            //验证
-            var actualAligment1_mat_global_pos /** rotateMat*/ = globalMatrix.Transform(defMatrix.Transform(mat1_gidealpos_transformed));
-
-            var vector1 = actualAligment1_mat_global_pos - actual1_gidealpos;
-            var actualAligment2_mat_global_pos /** rotateMat*/ = (globalMatrix*defMatrix).Transform(mat2_gidealpos_transformed);
-
-            var vector2 = actualAligment2_mat_global_pos - actual2_gidealpos;
+                .Offset(actual_midpoint.ToVector());
 
             // The two-point correction is composed with the caller's default matrix, which becomes
             // part of the returned result.
@@ -181,11 +173,11 @@ namespace Zennenex.Services.Alignment {
             var origin_avgidealpos /*变换后的点中点*/ = new PointD((mat1_gidealpos_transformed.X + mat2_gidealpos_transformed.X) / 2,
                 (mat1_gidealpos_transformed.Y + mat2_gidealpos_transformed.Y) / 2);
 
-            var actual1_gidealpos = matchedMarks.First().RealWorldPosition;
-            var actual2_gidealpos = matchedMarks.Last().RealWorldPosition;
+            var actual1 = matchedMarks.First().RealWorldPosition;
+            var actual2 = matchedMarks.Last().RealWorldPosition;
 
-            var actual_avgidealpos /*实际点中点*/ = new PointD((actual1_gidealpos.X + actual2_gidealpos.X) / 2,
-                (actual1_gidealpos.Y + actual2_gidealpos.Y) / 2);
+            var actual_midpoint /*实际点中点*/ = new PointD((actual1.X + actual2.X) / 2,
+                (actual1.Y + actual2.Y) / 2);
 
             //*************角度*************//
             //变换
@@ -197,25 +189,17 @@ namespace Zennenex.Services.Alignment {
             //*************角度*************//
 
             var g_idealpos_vector = mat1_gidealpos_transformed - mat2_gidealpos_transformed;
-            var g_actualpos_vector = actual1_gidealpos - actual2_gidealpos;
+            var g_actualpos_vector = actual1 - actual2;
             var crossProcut = VectorD.CrossProduct(g_idealpos_vector, g_actualpos_vector);
             var sinvalue = crossProcut / g_idealpos_vector.Length / g_actualpos_vector.Length;
-            Info(platformName, $"内层对位Bled位置，MarkPos1:{actual1_gidealpos},MarkPos2:{actual2_gidealpos}, 角度，rad:{sinvalue};");
+            Info(platformName, $"内层对位Bled位置，MarkPos1:{actual1},MarkPos2:{actual2}, 角度，rad:{sinvalue};");
 
             var angle = Math.Asin(sinvalue);
 
             var globalMatrix = Matrix.CreateDefault()
                 .Offset(-origin_avgidealpos.ToVector())
                 .Rotate(angle)
-                .Offset(actual_avgidealpos.ToVector());
-
-            //验证
-            var actualAligment1_mat_global_pos /** rotateMat*/ = globalMatrix.Transform(defMatrix.Transform(mat1_gidealpos_transformed));
-
-            var vector1 = actualAligment1_mat_global_pos - actual1_gidealpos;
-            var actualAligment2_mat_global_pos /** rotateMat*/ = (globalMatrix*defMatrix).Transform(mat2_gidealpos_transformed);
-
-            var vector2 = actualAligment2_mat_global_pos - actual2_gidealpos;
+                .Offset(actual_midpoint.ToVector());
 
             var ret_matrix = globalMatrix * defaultMatrix;
             return ret_matrix;
@@ -257,11 +241,11 @@ namespace Zennenex.Services.Alignment {
             var origin_avgidealpos /*变换后的点中点*/ = new PointD((mat1_gidealpos_transformed.X + mat2_gidealpos_transformed.X) / 2,
                 (mat1_gidealpos_transformed.Y + mat2_gidealpos_transformed.Y) / 2);
 
-            var actual1_gidealpos = regionPos[0];
-            var actual2_gidealpos = regionPos[1];
+            var actual1 = regionPos[0];
+            var actual2 = regionPos[1];
 
-            var actual_avgidealpos /*实际点中点*/ = new PointD((actual1_gidealpos.X + actual2_gidealpos.X) / 2,
-                (actual1_gidealpos.Y + actual2_gidealpos.Y) / 2);
+            var actual_midpoint /*实际点中点*/ = new PointD((actual1.X + actual2.X) / 2,
+                (actual1.Y + actual2.Y) / 2);
 
             //*************角度*************//
             //变换
@@ -273,7 +257,7 @@ namespace Zennenex.Services.Alignment {
             //*************角度*************//
 
             var g_idealpos_vector = mat1_gidealpos_transformed - mat2_gidealpos_transformed;
-            var g_actualpos_vector = actual1_gidealpos - actual2_gidealpos;
+            var g_actualpos_vector = actual1 - actual2;
             var crossProcut = VectorD.CrossProduct(g_idealpos_vector, g_actualpos_vector);
             var sinvalue = crossProcut / g_idealpos_vector.Length / g_actualpos_vector.Length;
             var angle = Math.Asin(sinvalue);
@@ -281,15 +265,7 @@ namespace Zennenex.Services.Alignment {
             var globalMatrix = Matrix.CreateDefault()
                 .Offset(-origin_avgidealpos.ToVector())
                 .Rotate(angle)
-                .Offset(actual_avgidealpos.ToVector());
-
-            //验证
-            var actualAligment1_mat_global_pos /** rotateMat*/ = globalMatrix.Transform(defMatrix.Transform(mat1_gidealpos_transformed));
-
-            var vector1 = actualAligment1_mat_global_pos - actual1_gidealpos;
-            var actualAligment2_mat_global_pos /** rotateMat*/ = (globalMatrix * defMatrix).Transform(mat2_gidealpos_transformed);
-
-            var vector2 = actualAligment2_mat_global_pos - actual2_gidealpos;
+                .Offset(actual_midpoint.ToVector());
 
             var ret_matrix = globalMatrix *defaultMatrix;
 
@@ -327,11 +303,6 @@ namespace Zennenex.Services.Alignment {
                 var matrix = SimpleMath.SimilarityTransform(matchedMarks.Select(rm => rm.GetCamPosition()).ToList(),
                     matchedMarks.Select(rm => rm.RealWorldPosition).ToList());
 
-                //验证
-                foreach (var mark in matchedMarks)
-                {
-                    var offset = matrix.Transform(mark.GetCamPosition()) - mark.RealWorldPosition;
-                }
                 return matrix;
             }
 
@@ -343,24 +314,9 @@ namespace Zennenex.Services.Alignment {
 
             var retMatrix = SimpleMath.SimilarityTransform_2(camPos, realPos);
 
-            //验证
-            for (var i = 0; i < camPos.Count; i++)
-            {
-                var offset = retMatrix.Transform(camPos[i]) - realPos[i];
-            }
-
             // Multiplying by the mirror afterwards lets the returned matrix take raw camera
-            // positions directly, as the check loop below does.
+            // positions directly.
             retMatrix = retMatrix.Multipy(mirrorMatrix);
-
-            var transformedPos = new List<PointD>();
-            var actualPos = new List<PointD>();
-            foreach (var mark in matchedMarks)
-            {
-                transformedPos.Add(retMatrix.Transform(mark.GetCamPosition()));
-                actualPos.Add(mark.RealWorldPosition);
-                var offset = retMatrix.Transform(mark.GetCamPosition()) - mark.RealWorldPosition;
-            }
             return retMatrix;
         }
 
@@ -417,7 +373,7 @@ namespace Zennenex.Services.Alignment {
             var camPos = matchedMarks.Select(rm => rm.GetCamPosition()).ToList();
             var realPos = matchedMarks.Select(rm => rm.RealWorldPosition).ToList();
 
-            var matrix = SimpleMath.ProjectionTransform(camPos.ToList(), realPos.ToList());
+            var matrix = SimpleMath.ProjectionTransform(camPos, realPos);
             return matrix;
         }
 
@@ -444,8 +400,8 @@ namespace Zennenex.Services.Alignment {
                 // Marks that share the same ideal position are bound to the first of them. Only
                 // that first mark stays in markinfos, so each position is captured once. markGroup
                 // itself is not changed.
-                var repeatedPermarks = markGroup.GroupBy(c => c.IdealWorldPosition);
-                foreach (var item in repeatedPermarks)
+                var marksByPosition = markGroup.GroupBy(c => c.IdealWorldPosition);
+                foreach (var item in marksByPosition)
                 {
                     if (item.Count() > 1) {
                         var main = item.First();
@@ -456,7 +412,6 @@ namespace Zennenex.Services.Alignment {
                         }
                     }
                 }
-                var coors = ZennenexContext.Get<List<ICoordinate>>(platform.Name, "sortedAlignmentCoors");
                 // This runs after binding and before the Max call below. Max throws on an empty
                 // sequence, so an empty group must return here.
                 if (markGroup.Count == 0) {
@@ -574,7 +529,7 @@ namespace Zennenex.Services.Alignment {
                     releaseType: AlarmRelease.Manual);
 
                 Error(platform.Name,
-                    $"Camera: [{((IPlugin)topcam).Name}] mark extractor failed.",
+                    $"Camera: [{topcam.Name}] mark extractor failed.",
                     ex);
                 // The grab event is raised on failure too, so listeners get one notification per
                 // mark either way.
