@@ -133,8 +133,8 @@ namespace Zennenex.Services.Alignment{
                         // RemoveAt(0) throws when no calibrated light matches the left camera, and
                         // the error ends up in the catch below.
                         ordersByleft.RemoveAt(0);
-                        var enumerable = ordersByleft.OrderBy(c => c.bledSupLocation.X);
-                        resulttype.Add(enumerable.FirstOrDefault());
+                        var leftRestByX = ordersByleft.OrderBy(c => c.bledSupLocation.X);
+                        resulttype.Add(leftRestByX.FirstOrDefault());
                         resulttype.Add(ordersByRight.LastOrDefault());
 
                     }

@@ -60,7 +60,7 @@ namespace Zennenex.Services.Alignment
         {
             var blednew = new List<BledDoInnerMark>(bleds);
             //直接处理没有ZFOCUS的bled
-            var dirres = CalibrationResultHelper.GetResults<BledLocationCalibrationResult>()
+            var bledResults = CalibrationResultHelper.GetResults<BledLocationCalibrationResult>()
                 .Where(c => blednew.Any(m => m.Bled.Name == c.BLedName));
             var coords = ZennenexContext.GetCoordinate(table.Name)
                                         .Where(c => c.CoordinateType == CoordinateType.BottomAAndBotoomB).ToList();
@@ -73,14 +73,12 @@ namespace Zennenex.Services.Alignment
                 var aposS = CoordinatePositionHelper.ConverAlignmentToExposure(table, a, apos, table.ExposureBaseAxisXPostion, true);
                 var bpos = b.GetIdealPos();
                 var bposS = CoordinatePositionHelper.ConverAlignmentToExposure(table, b, bpos, table.ExposureBaseAxisXPostion, true);
-                var sa = aposS.X;
-                var sb = bposS.X;
-                var s = sa - sb;
+                var s = aposS.X - bposS.X;
                 return Math.Abs(s) < 1e-10 ? 0 : (s > 0 ? 1 : -1);
             });
             // Any result with no matching mark throws on the spot, so offsets saved for earlier
             // results stay saved and later ones are left untouched.
-            foreach (var item in dirres)
+            foreach (var item in bledResults)
             {
                 // Z is brought to the stored focus before any X/Y move, so the grab below happens
                 // in focus.
@@ -90,11 +88,11 @@ namespace Zennenex.Services.Alignment
                 // The sign depends on where the current coordinate sits after sorting. The first
                 // one (lowest exposure X) gets the other axis placed at +(AxesDistance + 100), and
                 // the rest get the minus side.
-                var angle = (coords.IndexOf(currentCoor) == 0 ? 1 : -1) * (AlignmentConfiguration.Instance.AxesDistance + 100);
+                var otherAxisOffset = (coords.IndexOf(currentCoor) == 0 ? 1 : -1) * (AlignmentConfiguration.Instance.AxesDistance + 100);
                 // Find returns null when the table has only one such coordinate, and otherC.X then
                 // throws.
                 var otherC = coords.Find(c => c.Name != item.CoordName);
-                var otherCoordMarkPos = item.bledSupLocation.Offset(angle, 0);
+                var otherCoordMarkPos = item.bledSupLocation.Offset(otherAxisOffset, 0);
                 IDictionary<IAxis, double> pos = new Dictionary<IAxis, double>();
                 pos.Add(currentCoor.X, item.bledSupLocation.X);
                 pos.Add(otherC.X, otherCoordMarkPos.X);
@@ -104,7 +102,6 @@ namespace Zennenex.Services.Alignment
                 PluginHelper.QueryPlugin<IMotionController>().BeginMove(pos, double.NaN).WaitDone();
                 var cam = currentCoor.TopCamera;
                 cam.ExposureTime = item.Exposuretime;
-                PointD center = new PointD((cam.FrameWidth - 1) / 2.0, (cam.FrameHeight - 1) / 2.0);
                 var stageAngleResult = CalibrationResultHelper.GetResult<CameraStageAngleCalibrationResult>(
                     ca => ca.CameraName == cam.Name && ca.CoordName == currentCoor.Name, true);
                 // Length of one pixel in stage units. For example, PixelSize 3.45 with LensRatio 2
@@ -128,10 +125,10 @@ namespace Zennenex.Services.Alignment
                     VectorD offsetCamera = stageAngleResult.CCDcenter - stageAngleResult.CCD2Axis.Transform(marks.First());
                     var suppos = currentCoor.GetIdealPos().Offset(offsetCamera.ToPointD());
                     var suposTrans = CoordinatePositionHelper.ConverAlignmentToExposure(table, currentCoor, suppos);
-                    var leftNormalTrans = CoordinatePositionHelper.ConverAlignmentToExposure(table, currentCoor, item.bledSupLocation);
+                    var nominalTrans = CoordinatePositionHelper.ConverAlignmentToExposure(table, currentCoor, item.bledSupLocation);
                     // The offset is stored in exposure coordinates, as the measured position minus
                     // the nominal location, both converted the same way.
-                    item.BledSupOffset = suposTrans - leftNormalTrans;
+                    item.BledSupOffset = suposTrans - nominalTrans;
                     item.Save();
                 }
                 else

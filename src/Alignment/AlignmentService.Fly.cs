@@ -65,10 +65,10 @@ namespace Zennenex.Services.Alignment
                 table.CoordAlgnmentLeft.SetTrigger(AxisType.Y, divide, idealPositions, startIndex, endIndex, "");
 
                 //拍照前参数配置
-                var lay = JobProviderService.Instance.Layers[table.CurrentLayserSide];
+                var layer = JobProviderService.Instance.Layers[table.CurrentLayserSide];
                 camera.ForEach(c =>
                 {
-                    c.ExposureTime = lay.ExposureTime;
+                    c.ExposureTime = layer.ExposureTime;
 
                     if (!c.StartSnap(LightingType.CoaxialLightOn).WaitDone(2000, true))
                         throw new Exception(c.Name + " StartSnap fail");
@@ -114,17 +114,17 @@ namespace Zennenex.Services.Alignment
         public List<List<RuntimeMarkInfo>> FlyGroupMarks(ITableConfiguration table, IEnumerable<RuntimeMarkInfo> marks)
         {
             var list = new List<List<RuntimeMarkInfo>>();
-            var fullwindows = JobProviderService.Instance.LocalRegions.Select(c => c.Item1);
-            var lo = table.LocatorLocation;
-            var fullx = fullwindows.GroupBy(c => c.Left);
-            foreach (var xs in fullx)
+            var windows = JobProviderService.Instance.LocalRegions.Select(c => c.Item1);
+            var locatorLocation = table.LocatorLocation;
+            var columns = windows.GroupBy(c => c.Left);
+            foreach (var column in columns)
             {
                 // Windows that share a left edge form one column. The region is their bounding
                 // box, from the lowest bottom to the highest top.
-                var flyRegion = new RectD(new PointD(xs.Min(c => c.Left), xs.Min(c => c.Bottom)), new PointD(xs.Max(c => c.Right), xs.Max(c => c.Top)));
+                var flyRegion = new RectD(new PointD(column.Min(c => c.Left), column.Min(c => c.Bottom)), new PointD(column.Max(c => c.Right), column.Max(c => c.Top)));
                 // Mark positions are taken relative to the locator before the containment test. A
                 // mark can land in several groups or in none.
-                list.Add(marks.Where(c => flyRegion.Contains((c.IdealWorldPosition - lo).ToPointD())).ToList());
+                list.Add(marks.Where(c => flyRegion.Contains((c.IdealWorldPosition - locatorLocation).ToPointD())).ToList());
             }
             return list;
         }
