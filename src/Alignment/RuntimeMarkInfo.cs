@@ -143,7 +143,7 @@ namespace Zennenex.Services.Alignment
             if (SystemConfiguration.Instance.Calibmode==CalibMode.曝光对位)
             {
                 var plat = TableManager.Instance.Tables.FirstOrDefault(p => p.Name == Coordinate.PlatformName);
-                var yuanDian = plat.LocatorOriginalLocation;
+                var locatorOrigin = plat.LocatorOriginalLocation;
                 VectorD offset2;
                 AlignmentToExposureCalibrationResult r1;
                 Matrix matrix = Matrix.CreateDefault();
@@ -170,13 +170,13 @@ namespace Zennenex.Services.Alignment
                 var dmd0ToTopCamBaseLocation = r1.DMD0ToTopCamBaseLocation;
                 // The current DMD0-to-top-camera offset minus the one recorded at calibration time
                 // gives the drift to remove.
-                var offset3 = offset2 - dmd0ToTopCamBaseLocation;
+                var drift = offset2 - dmd0ToTopCamBaseLocation;
                 var invertMatrix = matrix.Invert();
                 var temPos = this.RealWorldPosition;
                 // Order matters: subtract the locator origin, then the drift, then the platform
                 // offset, and only then apply the inverse matrix.
-                temPos = temPos.Offset(-yuanDian.X, -yuanDian.Y);
-                temPos = temPos.Offset(offset3.ToPointD() * -1);
+                temPos = temPos.Offset(-locatorOrigin.X, -locatorOrigin.Y);
+                temPos = temPos.Offset(drift.ToPointD() * -1);
                 // OffsetX/OffsetY are divided by 1000, so they are stored in a unit one thousandth
                 // of the position unit.
                 aligmentPos = invertMatrix.Transform(temPos.Offset(-plat.OffsetX / 1000, -plat.OffsetY / 1000));
@@ -225,8 +225,7 @@ namespace Zennenex.Services.Alignment
                     var realPosition = GrapAligmentPos.Offset(vResult.ToPointD());
                     var realExposurePosition = CoordinatePositionHelper.ConverAlignmentToExposure(platform, Coordinate, realPosition);
                     var idealExposurePosition = CoordinatePositionHelper.ConverAlignmentToExposure(platform, Coordinate, IdealWorldPosition);
-                    var vv = realExposurePosition - idealExposurePosition;
-                    return vv.ToPointD();
+                    return (realExposurePosition - idealExposurePosition).ToPointD();
                 }
                 return new PointD();
             }
@@ -298,18 +297,18 @@ namespace Zennenex.Services.Alignment
                             // The layer's ExposureTime, truncated to int, is the lookup key into
                             // the linearity table. A count outside the table throws
                             // KeyNotFoundException.
-                            var cameraPos = (int)JobProviderService.Instance.Layers[(platform).CurrentLayserSide].ExposureTime;
+                            var exposureCount = (int)JobProviderService.Instance.Layers[platform.CurrentLayserSide].ExposureTime;
                             double Lineoffset = 0;
                             // The left alignment camera takes the X value and the right one takes
                             // the Y value. Both are added to the Y component of the pixel offset.
                             // Any other camera adds nothing.
                             if (camera.Name == platform.CoordAlgnmentLeft.TopCamera.Name)
                             {
-                                Lineoffset = linearityCalibration[cameraPos].X;
+                                Lineoffset = linearityCalibration[exposureCount].X;
                             }
                             else if (camera.Name == platform.CoordAlgnmentRight.TopCamera.Name)
                             {
-                                Lineoffset = linearityCalibration[cameraPos].Y;
+                                Lineoffset = linearityCalibration[exposureCount].Y;
                             }
                             vResult1.Y += Lineoffset;
                         }
@@ -448,20 +447,20 @@ namespace Zennenex.Services.Alignment
         /// <summary>
         /// 靶点查找
         /// </summary>
-        /// <param name="platformName">当前平台</param>
+        /// <param name="platform">当前平台</param>
         /// <param name="image">采集到的靶点图像</param>
         /// <param name="markPixelCenter">靶点在靶点图像中的像素位置</param>
-        public bool GetMarkResult(ITableConfiguration platformName,  CameraImageData image, double pixelSize, out PointD markPixelCenter)
+        public bool GetMarkResult(ITableConfiguration platform,  CameraImageData image, double pixelSize, out PointD markPixelCenter)
         {
-            return GetMarkResult(platformName, image, pixelSize, out markPixelCenter, out var size);
+            return GetMarkResult(platform, image, pixelSize, out markPixelCenter, out var size);
         }
 
         /// <summary>
         /// 多靶点查找
         /// </summary>
-        public bool GetMarkResults(ITableConfiguration platformName, CameraImageData image, double pixelSize, out List<PointD> markPixelCenter)
+        public bool GetMarkResults(ITableConfiguration platform, CameraImageData image, double pixelSize, out List<PointD> markPixelCenter)
         {
-            return GetMarkResults(platformName, image, pixelSize, out markPixelCenter, out var size);
+            return GetMarkResults(platform, image, pixelSize, out markPixelCenter, out var size);
         }
 
         public bool GetMarkResult(ITableConfiguration platform, CameraImageData image, double pixelSize, out PointD markPixelCenter, out SizeD size)
@@ -486,16 +485,14 @@ namespace Zennenex.Services.Alignment
                 var param1 = new CircleExtractParam();
                 // An out-of-range score or edge strength is replaced by a default and written back
                 // to the job, so later searches see the corrected value.
-                bool b1 = job.Score < 0 || job.Score > 1;
-                if (b1)
+                if (job.Score < 0 || job.Score > 1)
                 {
                     job.Score = 0.6f;
                 }
                 param1.Score = (float)job.Score;
                 param1.Background = (BackGround)job.MarkBackGround;     //查找边缘是靶点比图像背景更暗
 
-                bool b2 = job.EdgeStrength < 10 || job.EdgeStrength > 100;
-                if (b2)
+                if (job.EdgeStrength < 10 || job.EdgeStrength > 100)
                 {
                     job.EdgeStrength = 30;
                 }
@@ -545,15 +542,13 @@ namespace Zennenex.Services.Alignment
                     //多圆靶点查找
                     case (int)MarkType.MultiCircle:
                         var param2 = new SunCircleExtractParam();
-                        bool m1 = job.Score < 0 || job.Score > 1;
-                        if (m1)
+                        if (job.Score < 0 || job.Score > 1)
                         {
                             job.Score = 0.6f;
                         }
                         param2.Score = (float)job.Score;
                         param2.Background = (BackGround)job.MarkBackGround;     //查找边缘是靶点比图像背景更暗
-                        bool m2 = job.EdgeStrength < 10 || job.EdgeStrength > 100;
-                        if (m2)
+                        if (job.EdgeStrength < 10 || job.EdgeStrength > 100)
                         {
                             job.EdgeStrength = 30;
                         }
@@ -568,15 +563,13 @@ namespace Zennenex.Services.Alignment
                         return true;
                     default:                       
                         var param1 = new CircleExtractParam();
-                        bool b1 = job.Score < 0 || job.Score > 1;
-                        if (b1)
+                        if (job.Score < 0 || job.Score > 1)
                         {
                             job.Score = 0.6f;
                         }
                         param1.Score = (float)job.Score;
                         param1.Background = (BackGround)job.MarkBackGround;     //查找边缘是靶点比图像背景更暗
-                        bool b2 = job.EdgeStrength < 10 || job.EdgeStrength > 100;
-                        if (b2)
+                        if (job.EdgeStrength < 10 || job.EdgeStrength > 100)
                         {
                             job.EdgeStrength = 30;
                         }
