@@ -20,13 +20,13 @@ namespace Zennenex.Services.Alignment
             if (cam2WorldMatrix == null) return;
             // Maps the camera position to world coordinates and compares the result with the
             // mark's nominal world position.
-            var zero = cam2WorldMatrix.Transform(mark.GetCamPosition());
+            var mapped = cam2WorldMatrix.Transform(mark.GetCamPosition());
             var reference = mark.RealWorldPosition;
             // The factor of 1000 converts to micrometres, assuming mm input: a 0.0025 difference
             // becomes 2.5 um.
-            JEX = ((zero.X - reference.X) * 1000.0);
-            JEY = ((zero.Y - reference.Y) * 1000.0);
-            JED = zero.GetDistance(reference) * 1000.0;
+            JEX = ((mapped.X - reference.X) * 1000.0);
+            JEY = ((mapped.Y - reference.Y) * 1000.0);
+            JED = mapped.GetDistance(reference) * 1000.0;
         }
 
         public ZennenexJEError(RuntimeMarkInfo mark, Matrix cam2WorldMatrix, Matrix innerOffsetMatrix)
@@ -36,11 +36,11 @@ namespace Zennenex.Services.Alignment
             // Removes the inner offset first, so the error is measured in the frame without the
             // offset.
             var finalMatrix = innerOffsetMatrix.Invert() * cam2WorldMatrix;
-            var zero = finalMatrix.Transform(mark.GetCamPosition());
+            var mapped = finalMatrix.Transform(mark.GetCamPosition());
             var reference = mark.RealWorldPosition;
-            JEX = ((zero.X - reference.X) * 1000.0);
-            JEY = ((zero.Y - reference.Y) * 1000.0);
-            JED = zero.GetDistance(reference) * 1000.0;
+            JEX = ((mapped.X - reference.X) * 1000.0);
+            JEY = ((mapped.Y - reference.Y) * 1000.0);
+            JED = mapped.GetDistance(reference) * 1000.0;
         }
 
         public override string ToString()

@@ -27,14 +27,14 @@ namespace Zennenex.Services.Alignment
         public ZennenexPEError(RuntimeMarkInfo first, RuntimeMarkInfo second, Matrix cam2WorldMatrix)
         {
             if (cam2WorldMatrix == null) return;
-            var zero1 = first.GetCamPosition();
+            var cam1 = first.GetCamPosition();
             var reference1 = first.RealWorldPosition;
-            var finalposition1 = cam2WorldMatrix.Transform(zero1);
-            var zero2 = second.GetCamPosition();
+            var finalposition1 = cam2WorldMatrix.Transform(cam1);
+            var cam2 = second.GetCamPosition();
             var reference2 = second.RealWorldPosition;
-            var finalposition2 = cam2WorldMatrix.Transform(zero2);
+            var finalposition2 = cam2WorldMatrix.Transform(cam2);
             var rd = reference1.GetDistance(reference2);
-            var cd = zero1.GetDistance(zero2);
+            var cd = cam1.GetDistance(cam2);
             // fd is the transformed distance, cd the raw camera distance, and rd the nominal
             // distance.
             var fd = finalposition2.GetDistance(finalposition1);
@@ -50,25 +50,25 @@ namespace Zennenex.Services.Alignment
             if (cam2WorldMatrix == null) return;
             if (innerOffsetMatrix == null) return;
             var finalMatrix = innerOffsetMatrix.Invert() * cam2WorldMatrix;
-            var zero1 = first.GetCamPosition();
+            var cam1 = first.GetCamPosition();
             var reference1 = first.RealWorldPosition;
-            var finalposition1 = finalMatrix.Transform(zero1);
-            var zero2 = second.GetCamPosition();
+            var finalposition1 = finalMatrix.Transform(cam1);
+            var cam2 = second.GetCamPosition();
             var reference2 = second.RealWorldPosition;
-            var finalposition2 = finalMatrix.Transform(zero2);
+            var finalposition2 = finalMatrix.Transform(cam2);
             var rd = reference1.GetDistance(reference2);
-            var cd = zero1.GetDistance(zero2);
+            var cd = cam1.GetDistance(cam2);
             var fd = finalposition2.GetDistance(finalposition1);
             // In simulated calibration mode, TDE and TS are taken against the alignment-position
             // distance instead of the nominal one; PED uses rd in both branches.
             if (SystemConfiguration.Instance.Calibmode == CalibMode.模拟)
             {
-                first.GetAligmentPos(out PointD fpall);
-                second.GetAligmentPos(out PointD fpals);
-                var gld = fpall.GetDistance(fpals);
+                first.GetAligmentPos(out PointD alignPos1);
+                second.GetAligmentPos(out PointD alignPos2);
+                var alignDistance = alignPos1.GetDistance(alignPos2);
                 PED = (fd - rd) * 1000.0;
-                TDE = (cd - gld) * 1000.0;
-                TS = Math.Abs(gld / cd);
+                TDE = (cd - alignDistance) * 1000.0;
+                TS = Math.Abs(alignDistance / cd);
             }
             else
             {
