@@ -53,7 +53,7 @@ namespace Zennenex.Tests
 
                 // Without a calibration of the exposure coordinate only the camera offset applies, both ways.
                 JsonConvert.PopulateObject("{ \"CoordName\": \"none\" }", calibration);
-                var camera = CoordinatePositionHelper.Convert2(table, table.CoordExpose, table.CoordAlgnmentLeft, new PointD(p.X, p.Y), 250, true);
+                var camera = CoordinatePositionHelper.ConvertPosition(table, table.CoordExpose, table.CoordAlgnmentLeft, new PointD(p.X, p.Y), 250, true);
                 var returned = CoordinatePositionHelper.ConverAlignmentToExposure(table, table.CoordAlgnmentLeft, camera, 250);
                 Assert.Equal(p.X, returned.X, 9);
                 Assert.Equal(p.Y, returned.Y, 9);

@@ -26,12 +26,12 @@ namespace Zennenex.Services.Coordinates
         /// </summary>
         public static PointD ConvertExposureToAlignment(ITableConfiguration platform, ICoordinate alignmentCoordinate, PointD worldPosition, double referenceXpos = double.NaN)
         {
-            return Convert2(platform, platform.CoordExpose, alignmentCoordinate, worldPosition, referenceXpos);
+            return ConvertPosition(platform, platform.CoordExpose, alignmentCoordinate, worldPosition, referenceXpos);
         }
 
         public static PointD ConverAlignmentToExposure(ITableConfiguration platform, ICoordinate alignmentCoordinate, PointD customPosition, double referenceXpos = double.NaN, bool NeedAddManualOffset = false)
         {
-            return Convert2(platform, alignmentCoordinate, platform.CoordExpose, customPosition, referenceXpos, NeedAddManualOffset);
+            return ConvertPosition(platform, alignmentCoordinate, platform.CoordExpose, customPosition, referenceXpos, NeedAddManualOffset);
         }
 
         /// <summary>
@@ -39,7 +39,7 @@ namespace Zennenex.Services.Coordinates
         /// <param name="from">"From" coordinate</param>
         /// <param name="to">"To" coordinate</param>
         /// <param name="fromPosition">"From" world position to convert</param>
-        public static PointD Convert2(ITableConfiguration platform, ICoordinate from, ICoordinate to, PointD fromPosition, double referenceAixsXPosition = double.NaN, bool NeedAddManualOffset = false)
+        public static PointD ConvertPosition(ITableConfiguration platform, ICoordinate from, ICoordinate to, PointD fromPosition, double referenceAixsXPosition = double.NaN, bool NeedAddManualOffset = false)
         {
             // NaN selects the shared reference set by the move methods, so the result depends on
             // the last exposure X move.
@@ -85,17 +85,17 @@ namespace Zennenex.Services.Coordinates
                     if (SystemConfiguration.Instance.Calibmode == CalibMode.Normal)
                     {
                         /*变换到顶部相机的矩阵*/
-                        var notoptmatrix = in_ExposureToAlignment.Matrixs.FirstOrDefault(p => p.Region.Contains(campos));
-                        if (notoptmatrix == null)
+                        var regionMatrix = in_ExposureToAlignment.Matrixs.FirstOrDefault(p => p.Region.Contains(campos));
+                        if (regionMatrix == null)
                         {
                             // When no calibrated region contains the point, the region whose
                             // center is nearest is used, so points outside the calibrated area
                             // still convert.
-                            notoptmatrix = FindNeerPoint(in_ExposureToAlignment.Matrixs, campos);
+                            regionMatrix = FindNearestRegion(in_ExposureToAlignment.Matrixs, campos);
                         }
-                        if (notoptmatrix != null)
+                        if (regionMatrix != null)
                         {
-                            transform = notoptmatrix.Matrix;
+                            transform = regionMatrix.Matrix;
 
                             // Difference between the live DMD-to-top-camera offset and the one
                             // stored at calibration time, applied as a correction on top of the
@@ -326,25 +326,25 @@ namespace Zennenex.Services.Coordinates
             {
                 throw new Exception(string.Format("{0} to {1}位置关系未标定", coordinate.TopCamera.Name, coordinate.DownCamera.Name));
             }
-            var topcamType = topbotcc.TopCamToBotCCD;
+            var topToBottom = topbotcc.TopCamToBotCCD;
             // Resulting vector is the DMD 0 offset minus the top camera to bottom camera offset.
-            return offset - topcamType;
+            return offset - topToBottom;
         }
 
-        private static AlignmentToExposureCalibrationResult.AlignmentToExposure FindNeerPoint(System.Collections.Generic.List<AlignmentToExposureCalibrationResult.AlignmentToExposure> AlignmentToexposure, PointD p)
+        private static AlignmentToExposureCalibrationResult.AlignmentToExposure FindNearestRegion(System.Collections.Generic.List<AlignmentToExposureCalibrationResult.AlignmentToExposure> regions, PointD p)
         {
             var nearestI = -1;
             var nearstCenterDistance = double.MaxValue;
-            for (int i = 0; i < AlignmentToexposure.Count; i++)
+            for (int i = 0; i < regions.Count; i++)
             {
-                var ele = AlignmentToexposure[i];
+                var ele = regions[i];
                 var distance = ele.Region.Center.GetDistance(p);
                 // A tie at equal distance picks the later element; an empty list returns null.
                 nearestI = distance > nearstCenterDistance ? nearestI : i;
                 nearstCenterDistance = Math.Min(distance, nearstCenterDistance);
             }
 
-            return nearestI < 0 ? null : AlignmentToexposure[nearestI];
+            return nearestI < 0 ? null : regions[nearestI];
         }
     }
 }

@@ -276,30 +276,30 @@ namespace Zennenex.Services.Coordinates
             var pluginTrigger = PluginHelper.QueryPlugin<IPulseTrigger>(FilterAddonState.Running);
             if (triggerMode == TriggerMode.Single || triggerMode == TriggerMode.Mult)
             {
-                var startIdeal = this.Ideal2Real(start);
-                var endIdeal = this.Ideal2Real(end);
+                var startReal = this.Ideal2Real(start);
+                var endReal = this.Ideal2Real(end);
 
                 // With the 2D map loaded, the controller returns its own mapped positions for the
                 // two end points. Those are converted from controller units back with D2C and
                 // replace the values from Ideal2Real.
                 if (this._mapping2DStatus == MappingStatus.Loaded_Mapping1)
                 {
-                    var mPositions = new PointD(X.C2D(startIdeal.X, true), Y.C2D(startIdeal.Y, true));
-                    var endPositions = new PointD(X.C2D(endIdeal.X, true), Y.C2D(endIdeal.Y, true));
-                    var d = pluginTrigger.GetRPositions(zoneID, new[] { mPositions, endPositions })
+                    var startPositions = new PointD(X.C2D(startReal.X, true), Y.C2D(startReal.Y, true));
+                    var endPositions = new PointD(X.C2D(endReal.X, true), Y.C2D(endReal.Y, true));
+                    var d = pluginTrigger.GetRPositions(zoneID, new[] { startPositions, endPositions })
                         .Select(p => new PointD(X.D2C(p.X), Y.D2C(p.Y)))
                         .ToArray();
-                    startIdeal = d[0];
-                    endIdeal = d[1];
+                    startReal = d[0];
+                    endReal = d[1];
                 }
 
                 Log.Info(this, "ideal start:" + start);
                 Log.Info(this, "ideal end:" + end);
-                Log.Info(this, "real start:" + startIdeal);
-                Log.Info(this, "real end:" + endIdeal);
+                Log.Info(this, "real start:" + startReal);
+                Log.Info(this, "real end:" + endReal);
 
-                var s = startIdeal.GetPostion(axisType);
-                var e = endIdeal.GetPostion(axisType);
+                var s = startReal.GetPostion(axisType);
+                var e = endReal.GetPostion(axisType);
 
                 pluginTrigger.SetTrigger(axis, pulseOnTimeMs, pulseTotalTimeMs, s, e, triggerDistance, triggerMode == TriggerMode.Single);
                 return (int)Math.Floor(Math.Abs(e - s) / triggerDistance);
@@ -384,7 +384,6 @@ namespace Zennenex.Services.Coordinates
 
             var etslist = new List<double>();
             double[] tmp_arr = new double[idealPositions.Count];
-            #region 版本2
             Parallel.For(0, idealPositions.Count, i =>
             {
                 var tmp = axisType == AxisType.X ? new PointD(idealPositions[i], 0) : new PointD(0, idealPositions[i]);
@@ -396,7 +395,6 @@ namespace Zennenex.Services.Coordinates
                 tmp_arr[i] = drive;
             });
             etslist.AddRange(tmp_arr);
-            #endregion
             pluginTrigger.SetRandomTrigger(axis, pulseOnTimeMs, etslist, FirstIndex, LastIndex, bindname);
         }
 
@@ -622,7 +620,7 @@ namespace Zennenex.Services.Coordinates
 
         }
 
-        private void DeompensateScale(ref double x, ref double y)
+        private void DecompensateScale(ref double x, ref double y)
         {
 
         }

@@ -30,7 +30,7 @@ namespace Zennenex.Services.Coordinates
                 throw new Exception($"{iRet}");              
             }
             // Switching to VI calibration mode reloads every compensation file from disk.
-            SystemConfiguration.Instance.CalibModeChangeEventHandler += Instance_CalibModeChangeEventHandler;
+            SystemConfiguration.Instance.CalibModeChangeEventHandler += OnCalibModeChanged;
             ReLoadALLcompensate();
         }
 
@@ -106,7 +106,7 @@ namespace Zennenex.Services.Coordinates
             var id = -1;
             if (VIcalibcompensateName_ID.TryGetValue(CoorName, out id))
             { 
-                var iret = NativeMethod.CoordGetRulerValueMultiFiles(VIcalibcompensateName_ID[CoorName], 2, x, y, 0, 640, 512, ref x, ref y);
+                var iret = NativeMethod.CoordGetRulerValueMultiFiles(id, 2, x, y, 0, 640, 512, ref x, ref y);
                 if (iret != 0)
                 {
                     throw new Exception($"{CoorName}: {iret}");
@@ -114,7 +114,7 @@ namespace Zennenex.Services.Coordinates
             }
         }
 
-        private static void Instance_CalibModeChangeEventHandler(object sender, EventArgs e)
+        private static void OnCalibModeChanged(object sender, EventArgs e)
         {
             if (SystemConfiguration.Instance.Calibmode == CalibMode.VI)
             {
