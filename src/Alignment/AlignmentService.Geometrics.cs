@@ -16,7 +16,7 @@ namespace Zennenex.Services.Alignment
         /// Fills GeometricsMap with each table's graphics region, as TransformScaleToOnlineItem
         /// reads it from the table.
         /// </summary>
-        private void UnityPreassignValue()
+        private void FillGeometricsMap()
         {
             lock (GeometricsMap)
             {

@@ -159,12 +159,12 @@ namespace Zennenex.Services.Alignment
             var alignmentCoorsCount = sortedAlignmentCoors.Count;
 
             //计算平均放大倍率
-            var cammeraCalibrationResults = sortedAlignmentCoors.Select(ac => CalibrationResultHelper.GetResult<CameraStageAngleCalibrationResult>(r => r.CoordName == ac.Name && r.CameraName == ac.TopCamera.Name)).ToList();
-            if (cammeraCalibrationResults.Any(c => c == null))
+            var cameraAngleResults = sortedAlignmentCoors.Select(ac => CalibrationResultHelper.GetResult<CameraStageAngleCalibrationResult>(r => r.CoordName == ac.Name && r.CameraName == ac.TopCamera.Name)).ToList();
+            if (cameraAngleResults.Any(c => c == null))
             {
                 throw new AlignmentServiceException(0u, "存在对位相机角度没有标定", null);
             }
-            var avgRatio = cammeraCalibrationResults.Average(r => r.LensRatio);
+            var avgRatio = cameraAngleResults.Average(r => r.LensRatio);
             var avgPixelSize = sortedAlignmentCoors.Select(ac => ac.TopCamera.PixelSize).Average();
             var avgFrameWidth = sortedAlignmentCoors.Select(ac => (int)ac.TopCamera.FrameWidth).Average();
             var avgFrameHeight = sortedAlignmentCoors.Select(ac => (int)ac.TopCamera.FrameHeight).Average();

@@ -85,7 +85,7 @@ namespace Zennenex.Services.Alignment
                 }
                 else//另外一个坐标系不在运动范围内需要算一个位置
                 {
-                    CalAlignemtPos(platform, firstMark.Coordinate, firstCorrdPos, axesPosDic);
+                    CalculateOtherAxisPos(platform, firstMark.Coordinate, firstCorrdPos, axesPosDic);
                 }
             }
             // Any earlier move_x started for this table is waited on before positions are read, so
@@ -105,7 +105,7 @@ namespace Zennenex.Services.Alignment
             return axesPosDic;
         }
 
-        private void CalAlignemtPos(ITableConfiguration platform, ICoordinate currentCoordinate, PointD currentPos,
+        private void CalculateOtherAxisPos(ITableConfiguration platform, ICoordinate currentCoordinate, PointD currentPos,
             IDictionary<IAxis, double> pos)
         {
             try

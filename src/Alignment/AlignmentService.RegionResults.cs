@@ -163,10 +163,10 @@ namespace Zennenex.Services.Alignment
         /// <summary>
         /// 定位点计算比例
         /// </summary>
-        public IDictionary<(RectD, RectD), (Matrix,IEnumerable<RuntimeMarkInfo>)> CalculateAlignmetResultWithPart(ITableConfiguration platform, IDictionary<RegionMatrixTuple, IReadOnlyList<RuntimeMarkInfo>> tupleMarks1)
+        public IDictionary<(RectD, RectD), (Matrix,IEnumerable<RuntimeMarkInfo>)> CalculateAlignmetResultWithPart(ITableConfiguration platform, IDictionary<RegionMatrixTuple, IReadOnlyList<RuntimeMarkInfo>> regionMarks)
         {
             IDictionary<(RectD, RectD), (Matrix, IEnumerable<RuntimeMarkInfo>)> dic = new Dictionary<(RectD, RectD), (Matrix, IEnumerable<RuntimeMarkInfo>)>();
-            foreach (var tuppleMark in tupleMarks1)
+            foreach (var tuppleMark in regionMarks)
             {
                 // The table named by the platform must exist, because the FirstOrDefault result is
                 // dereferenced here. Each region produces one entry per partition of the current

@@ -30,7 +30,7 @@ namespace Zennenex.Services.Alignment
         public IDictionary<(RectD, RectD), AlignmentResult> TransformScaleToItem(PointD registration, ITableConfiguration platform, ChangeSize model, IDictionary<(RectD, RectD), AlignmentResult> transformA)
         {
             // Called before any null check, so it still runs when transformA is null.
-            UnityPreassignValue();
+            FillGeometricsMap();
             if (transformA == null) return transformA;
             // A null result means the platform has no entry in GeometricsMap; a null input is
             // returned unchanged instead.
