@@ -40,8 +40,8 @@ namespace Zennenex.Services.Alignment
             {
                 var bleds = tb.Bleds.Split(',').ToList();
                 var verbleds = tb.VerticalBleds.Split(',').ToList();
-                var _bledNames = bleds.Select(c => "B" + c);
-                var allResults = CalibrationResultHelper.GetResults<BledLocationCalibrationResult>().Where(c => _bledNames.Contains(c.BLedName));
+                var bledNames = bleds.Select(c => "B" + c);
+                var allResults = CalibrationResultHelper.GetResults<BledLocationCalibrationResult>().Where(c => bledNames.Contains(c.BLedName));
                 var dic = new Dictionary<string, PointD>();
                 // If a B-LED name has several calibration results, only the first one returned is
                 // kept.
@@ -55,8 +55,8 @@ namespace Zennenex.Services.Alignment
                 {
                     return bledFirstPos.Value.GetDistance(c.Value);
                 });
-                var _verticalBledNames = verbleds.Select(c => "B" + c);
-                var verticalBleds = CalibrationResultHelper.GetResults<BledLocationCalibrationResult>().Where(c => _verticalBledNames.Contains(c.BLedName));
+                var verticalBledNames = verbleds.Select(c => "B" + c);
+                var verticalBleds = CalibrationResultHelper.GetResults<BledLocationCalibrationResult>().Where(c => verticalBledNames.Contains(c.BLedName));
                 var verdic = new Dictionary<string, PointD>();
                 verticalBleds.ForAll(r => { if (!verdic.ContainsKey(r.BLedName)) { verdic.Add(r.BLedName, r.bledLocation); } });
                 var verticalBledPos = verdic.OrderBy(c => c.Value.Y).ToArray();
