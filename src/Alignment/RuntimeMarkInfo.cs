@@ -295,20 +295,20 @@ namespace Zennenex.Services.Alignment
                             //线性度标定补偿
                             var linearityCalibration = GetTableFlyCalibLinearityResult(platform);
                             // The layer's ExposureTime, truncated to int, is the lookup key into
-                            // the linearity table. A count outside the table throws
+                            // the linearity table. A time outside the table throws
                             // KeyNotFoundException.
-                            var exposureCount = (int)JobProviderService.Instance.Layers[platform.CurrentLayserSide].ExposureTime;
+                            var exposureTime = (int)JobProviderService.Instance.Layers[platform.CurrentLayserSide].ExposureTime;
                             double Lineoffset = 0;
                             // The left alignment camera takes the X value and the right one takes
                             // the Y value. Both are added to the Y component of the pixel offset.
                             // Any other camera adds nothing.
                             if (camera.Name == platform.CoordAlgnmentLeft.TopCamera.Name)
                             {
-                                Lineoffset = linearityCalibration[exposureCount].X;
+                                Lineoffset = linearityCalibration[exposureTime].X;
                             }
                             else if (camera.Name == platform.CoordAlgnmentRight.TopCamera.Name)
                             {
-                                Lineoffset = linearityCalibration[exposureCount].Y;
+                                Lineoffset = linearityCalibration[exposureTime].Y;
                             }
                             vResult1.Y += Lineoffset;
                         }
