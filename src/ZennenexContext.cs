@@ -166,11 +166,11 @@ namespace Zennenex.Services {
 			}
 		}
 
-		public static void Clear(string platformName, string KeyStr) {
+		public static void Clear(string platformName, string key) {
 
-			if (_tablecaches.Keys.Contains(platformName) && _tablecaches[platformName].Keys.Contains(KeyStr)) {
+			if (_tablecaches.Keys.Contains(platformName) && _tablecaches[platformName].Keys.Contains(key)) {
 				object tempObj;
-				_tablecaches[platformName].TryRemove(KeyStr, out tempObj);
+				_tablecaches[platformName].TryRemove(key, out tempObj);
 			}
 
 		}
@@ -189,8 +189,6 @@ namespace Zennenex.Services {
 		}
 
 		internal static void SetDefaultMatrices(string platformName, IDictionary<RectD, Matrix> defaultMatrices) {
-			// sInfo is built but not used.
-			var sInfo = defaultMatrices.Aggregate(string.Empty, (s, m) => s + string.Format("R={0},M={1};", m.Key, m.Value)).TrimEnd(';');
 			Set(platformName, ContextKeys.DefaultMatrices, defaultMatrices);
 		}
 
@@ -219,7 +217,7 @@ namespace Zennenex.Services {
 		}
 
 		#region 产能数据
-		public static void InitializeProduceCapatity() {
+		public static void InitializeProduceCapacity() {
 			// Night shift once more than 12 hours have passed since ShiftTime; e.g. ShiftTime
 			// 08:00 and now 21:00 gives 13 hours, Night.
 			var duty = (DateTime.Now - SystemConfiguration.Instance.ShiftTime).TotalHours > 12 ? Duty.Night : Duty.Day;
@@ -244,9 +242,9 @@ namespace Zennenex.Services {
 			}
 		}
 		/// <summary>
-		/// Does nothing until InitializeProduceCapatity has run; every call saves the record.
+		/// Does nothing until InitializeProduceCapacity has run; every call saves the record.
 		/// </summary>
-		public static void UpdateProduceCapcitaty(int alignmentCount) {
+		public static void UpdateProduceCapacity(int alignmentCount) {
 			if (ProduceCapacity != null) {
 				ProduceCapacity.DateEnd = DateTime.Now;
 				var duty = (DateTime.Now - ProduceCapacity.ShiftTime).TotalHours > 12 ? Duty.Night : Duty.Day;
@@ -267,7 +265,7 @@ namespace Zennenex.Services {
 	/// Keys inside the per-platform table cache.
 	/// </summary>
 	class ContextKeys {
-		public static string AlignmenHandle = "@alignmentHadle";
+		public static string AlignmentHandle = "@alignmentHadle";
 		public static string LoadCamHandle = "@loadCamHandle";
 		public static string TransformCamHandle = "@transformCamHandle";
 		public static string DefaultMatrices = "@defaultMatrices";

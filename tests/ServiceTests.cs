@@ -95,17 +95,17 @@ namespace Zennenex.Tests
         public void TheCapacityRecordResumesForTheSameJobAndStartsAnewForAnother()
         {
             _machine.Run("load DEMO-1S");
-            ZennenexContext.InitializeProduceCapatity();
+            ZennenexContext.InitializeProduceCapacity();
             var first = ZennenexContext.ProduceCapacity;
-            ZennenexContext.UpdateProduceCapcitaty(2);
+            ZennenexContext.UpdateProduceCapacity(2);
 
             ZennenexContext.ProduceCapacity = null;
-            ZennenexContext.InitializeProduceCapatity();
+            ZennenexContext.InitializeProduceCapacity();
             Assert.Equal(first.Id, ZennenexContext.ProduceCapacity.Id);
             Assert.Equal(first.Capacitaty, ZennenexContext.ProduceCapacity.Capacitaty);
 
             _machine.Run("load DEMO-2S");
-            ZennenexContext.InitializeProduceCapatity();
+            ZennenexContext.InitializeProduceCapacity();
             Assert.NotEqual(first.Id, ZennenexContext.ProduceCapacity.Id);
             Assert.Equal("DEMO-2S", ZennenexContext.ProduceCapacity.JobName);
             Assert.Equal(0, ZennenexContext.ProduceCapacity.Capacitaty);

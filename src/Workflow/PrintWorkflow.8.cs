@@ -181,7 +181,7 @@ namespace Zennenex.Services.Workflow
                                     JobProviderService.Instance.CurrentJob.Name,
                                     JobProviderService.Instance.Layers[table.CurrentLayserSide].Name,
                                     table.Name), table.Name);
-                                ZennenexContext.InitializeProduceCapatity();
+                                ZennenexContext.InitializeProduceCapacity();
                                 table.Step = "生成光补文件";
                                 #endregion
                                 break;
@@ -1502,7 +1502,7 @@ namespace Zennenex.Services.Workflow
                                         DBHelper.JobSystem.Update(JobProviderService.Instance.CurrentJob);
                                         UpdateAlreadyPrinted?.Invoke();
                                         if (table.CurrentLayserSide == LayerSide.Outer)
-                                            ZennenexContext.UpdateProduceCapcitaty(currentCount);
+                                            ZennenexContext.UpdateProduceCapacity(currentCount);
                                         Zennenex.Kernal.Utity.Cache.Set(table.Name + "LayerNum", Zennenex.Kernal.Utity.Cache.Get<int>(table.Name + "LayerNum", 0));
                                     }
                                     if (table.WorkMode == WorkMode.DoubleSided)
