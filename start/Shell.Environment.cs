@@ -61,8 +61,8 @@ namespace Zennenex.Start
             {
                 try
                 {
-                    EMOAlarmService.Instance.CheckMachinStatus(this, EventArgs.Empty);
-                    TowerLightService.Instance.CheckMachinStatus(this, EventArgs.Empty);
+                    EMOAlarmService.Instance.CheckMachineStatus(this, EventArgs.Empty);
+                    TowerLightService.Instance.CheckMachineStatus(this, EventArgs.Empty);
                 }
                 catch (Exception ex) when (!(ex is ThreadAbortException))
                 {

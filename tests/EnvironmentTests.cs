@@ -263,7 +263,7 @@ namespace Zennenex.Tests
             try
             {
                 SetStatus(table1, table2);
-                TowerLightService.Instance.CheckMachinStatus(this, EventArgs.Empty);
+                TowerLightService.Instance.CheckMachineStatus(this, EventArgs.Empty);
                 var towers = new[] { SwitchType.OutputResetLED, SwitchType.OutputQuasiStopLED, SwitchType.OutputStopLED };
                 var expected = towers.Select(t => t == tower).Concat(new[] { work1, !work1, work2, !work2 }).ToList();
                 Func<List<bool>> lamps = () => towers.Select(t => Lamp(t)).Concat(new[]

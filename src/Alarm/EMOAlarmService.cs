@@ -53,7 +53,7 @@ namespace Zennenex.Services.Alarm
         {
             timer.Elapsed += OnTimerTick;
         }
-        public void CheckMachinStatus(object sender, EventArgs e)
+        public void CheckMachineStatus(object sender, EventArgs e)
         {
             Dictionary<string, MachineStatus> machineStatusDic = TableManager.Instance.Tables.ToDictionary(c => c.Name, c => c.MachineStatus);
 

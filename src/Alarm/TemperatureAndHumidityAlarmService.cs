@@ -83,7 +83,7 @@ namespace Zennenex.Services.Alarm
         /// </summary>
         public bool AcsPowerAlarm()
         {
-            var acsLaserAlarmController =
+            var watchDog =
                 PluginHelper.QueryPlugins<IWatchDog>().FirstOrDefault();
             //软件自动模式下，开启心跳放电;抛光模式下关闭
             if (SystemConfiguration.Instance.RunMode != RunMode.Manual)
@@ -96,12 +96,12 @@ namespace Zennenex.Services.Alarm
                         string errmsg = string.Empty;
                         // All runs every relay check so errmsg gets each relay's message up to the
                         // first failure, one per line.
-                        if (!PluginHelper.QueryPlugins<IRelayController>().All(m =>
+                        if (!PluginHelper.QueryPlugins<IRelayController>().All(relay =>
                         {
                             string msg = string.Empty;
-                            bool b = m.JudgeSensor(ref msg);
+                            bool passed = relay.JudgeSensor(ref msg);
                             errmsg += msg + System.Environment.NewLine;
-                            return b;
+                            return passed;
                         }))
                         {
                             throw new Exception(errmsg + "禁止使用曝光软件");
@@ -109,13 +109,13 @@ namespace Zennenex.Services.Alarm
                     }
 
                     //加载ACS心跳断电保护
-                    if (acsLaserAlarmController != null && acsLaserAlarmController.Initialized && acsLaserAlarmController.InitializeWatchDog())
+                    if (watchDog != null && watchDog.Initialized && watchDog.InitializeWatchDog())
                     {
                         // The handler of an earlier call is replaced, so one heartbeat goes per tick.
                         _timer.Elapsed -= _heartBeat;
                         _heartBeat = (s, args) =>
                         {
-                            acsLaserAlarmController.WatchDogHeartBeat();
+                            watchDog.WatchDogHeartBeat();
                         };
                         _timer.Elapsed += _heartBeat;
                         _timer.Start();
@@ -125,7 +125,7 @@ namespace Zennenex.Services.Alarm
                         // other error logs and returns false with the timer already running.
                         try
                         {
-                            acsLaserAlarmController.RunWatchDog();
+                            watchDog.RunWatchDog();
                         }
                         catch (Exception ex)
                         {
@@ -241,9 +241,9 @@ namespace Zennenex.Services.Alarm
         {
             try
             {
-                var acsLaserAlarmController =
+                var watchDog =
                     PluginHelper.QueryPlugins<IWatchDog>().FirstOrDefault();
-                if (acsLaserAlarmController!=null&&acsLaserAlarmController.RecoveryBuffer3(_originalBuffer3))
+                if (watchDog!=null&&watchDog.RecoveryBuffer3(_originalBuffer3))
                 {
                     _timer.Stop();
                     return true;

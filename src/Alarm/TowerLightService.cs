@@ -24,7 +24,7 @@ namespace Zennenex.Services.Alarm
         #endregion
 
         #region  字段
-        private bool BuzzerIssounding = false;
+        private bool isBuzzerSounding = false;
         public bool BuzzerStop = false;
         #endregion
         public TowerLightService()
@@ -32,7 +32,7 @@ namespace Zennenex.Services.Alarm
             TowerBuzzerRun();
         }
 
-        public void CheckMachinStatus(object sender, EventArgs e)
+        public void CheckMachineStatus(object sender, EventArgs e)
         {
             var machineStatus = TableManager.Instance.Tables.ToDictionary(c => c.Name, c => c.MachineStatus);
             var switchController = PluginHelper.QueryPlugin<ISwitchController>();
@@ -113,8 +113,8 @@ namespace Zennenex.Services.Alarm
            PluginHelper.QueryPlugin<ISwitchController>();
             // Only one buzzer loop runs at a time. The sounding flag is set before the task
             // starts, so a call that follows finds it set.
-            if (BuzzerIssounding || switchController == null) return;
-            BuzzerIssounding = true;
+            if (isBuzzerSounding || switchController == null) return;
+            isBuzzerSounding = true;
 
             // Setting BuzzerStop to true only mutes the beep; the loop keeps running until the
             // stop LED goes off.
@@ -128,7 +128,7 @@ namespace Zennenex.Services.Alarm
                     // while muted.
                     while (switchController.IsOpen(SwitchType.OutputStopLED))
                     {
-                        BuzzerIssounding = true;
+                        isBuzzerSounding = true;
                         if (!BuzzerStop)
                         {
                             switchController.OpenSwitch(SwitchType.OutputBeep, true);
@@ -143,7 +143,7 @@ namespace Zennenex.Services.Alarm
                     // Makes sure the buzzer ends up off and the loop can be restarted, even when a
                     // switch call throws.
                     switchController.OpenSwitch(SwitchType.OutputBeep, false);
-                    BuzzerIssounding = false;
+                    isBuzzerSounding = false;
                 }
             });
         }

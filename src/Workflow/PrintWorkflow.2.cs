@@ -217,7 +217,7 @@ namespace Zennenex.Services.Workflow
                 case AlarmLevel.Low:
                     break;
             }
-            TowerLightService.Instance.CheckMachinStatus(sender, null);
+            TowerLightService.Instance.CheckMachineStatus(sender, null);
             // The level is stored only after the actions run, so this alarm's own level does not
             // filter it out.
             CurrentAlarmLevel = e.AlarmLevel;
