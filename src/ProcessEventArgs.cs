@@ -5,13 +5,13 @@ using Zennenex.Product.Configuration;
 namespace Zennenex.Services
 {
     /// <summary>
-    /// Progress report for one table; tim stays 0 when the three-argument constructor is used.
+    /// Progress report for one table; ElapsedSeconds stays 0 when the three-argument constructor is used.
     /// </summary>
     public class ProcessEventArgs : EventArgs
     {
         public int Value { get; set; }
 
-        public double tim { get; set; }
+        public double ElapsedSeconds { get; set; }
 
         public ITableConfiguration Table { get; set; }
 
@@ -24,9 +24,9 @@ namespace Zennenex.Services
             this.Proecess = exposureProecess;
         }
 
-        public ProcessEventArgs(int value, double tim, ITableConfiguration table, PrintProecess exposureProecess)
+        public ProcessEventArgs(int value, double elapsedSeconds, ITableConfiguration table, PrintProecess exposureProecess)
         {
-            this.tim = tim;
+            this.ElapsedSeconds = elapsedSeconds;
             this.Value = value;
             this.Table = table;
             this.Proecess = exposureProecess;

@@ -34,17 +34,17 @@ namespace Zennenex.Services
             _senderName = name;
         }
 
-        private void ClearActions()
+        private void ReplayWaitingActions()
         {
             // Replays every buffered trace write; the bag is unordered, so entries may reach the
             // file in a different order than they were logged.
             while (true)
             {
-                Action a;
-                if (!(this._waitingActions.TryTake(out a))) { break; }
+                Action action;
+                if (!(this._waitingActions.TryTake(out action))) { break; }
                 // Each action reads the trace entry again when it runs and does nothing while that
                 // entry is still null.
-                a(); //因为已经有机制保证缓存队列操作的原子性，这里不用再lock一次。
+                action(); //因为已经有机制保证缓存队列操作的原子性，这里不用再lock一次。
             }
         }
 
@@ -59,7 +59,7 @@ namespace Zennenex.Services
                 }
                 else
                 {
-                    this.ClearActions();
+                    this.ReplayWaitingActions();
                     ZennenexContext.ExposureTrace[platformname]?.TraceBegin(timer, this._senderName, format, args);
                 }
             }
@@ -83,7 +83,7 @@ namespace Zennenex.Services
                 {
                     // Buffered writes are flushed first so they land in the file ahead of the
                     // current message.
-                    this.ClearActions();
+                    this.ReplayWaitingActions();
                     ZennenexContext.ExposureTrace[platformname]?.Error(this._senderName, msg, ex);
                 }
             }
@@ -103,7 +103,7 @@ namespace Zennenex.Services
                 else
                 {
 
-                    this.ClearActions();
+                    this.ReplayWaitingActions();
                     ZennenexContext.ExposureTrace[platformname]?.Error(this._senderName, format, args);
                 }
             }
@@ -126,7 +126,7 @@ namespace Zennenex.Services
                 }
                 else
                 {
-                    this.ClearActions();
+                    this.ReplayWaitingActions();
                     ZennenexContext.ExposureTrace[platformname]?.Info(this._senderName, format, args);
                 }
 
@@ -147,7 +147,7 @@ namespace Zennenex.Services
                 }
                 else
                 {
-                    this.ClearActions();
+                    this.ReplayWaitingActions();
                     ZennenexContext.ExposureTrace[platformname]?.Info(this._senderName, format, args);
                 }
             }
@@ -165,7 +165,7 @@ namespace Zennenex.Services
                 }
                 else
                 {
-                    this.ClearActions();
+                    this.ReplayWaitingActions();
                     ZennenexContext.ExposureTrace[platformName]?.Info(this._senderName, format, args);
                 }
             }
@@ -185,7 +185,7 @@ namespace Zennenex.Services
                 }
                 else
                 {
-                    this.ClearActions();
+                    this.ReplayWaitingActions();
                     ZennenexContext.ExposureTrace[platformName]?.TraceEnd(timer, this._senderName, format, args);
                 }
             }
@@ -203,7 +203,7 @@ namespace Zennenex.Services
                 }
                 else
                 {
-                    this.ClearActions();
+                    this.ReplayWaitingActions();
                     ZennenexContext.ExposureTrace[platformName]?.Warn(this._senderName, format, args);
                 }
             }
@@ -234,9 +234,9 @@ namespace Zennenex.Services
             StatusProcess?.Invoke(this, new ProcessEventArgs(value,  tableConfiguration, exposureProecess));
         }
 
-        protected void ProcessStatus(int value, double tim, ITableConfiguration tableConfiguration, PrintProecess exposureProecess)
+        protected void ProcessStatus(int value, double elapsedSeconds, ITableConfiguration tableConfiguration, PrintProecess exposureProecess)
         {
-            StatusProcess?.Invoke(this, new ProcessEventArgs(value, tim, tableConfiguration, exposureProecess));
+            StatusProcess?.Invoke(this, new ProcessEventArgs(value, elapsedSeconds, tableConfiguration, exposureProecess));
         }
 
         protected void OnMessage(string message, MessageLevel level)

@@ -91,7 +91,7 @@ namespace Zennenex.Start
         {
             foreach (var service in new ServiceBase[] { Workflow, ExposureService.Instance })
             {
-                service.StatusProcess += (s, e) => _out.WriteLine(string.Format(CultureInfo.InvariantCulture, "progress {0} {1} {2}% {3:0.###}s", e.Table?.Name, e.Proecess, e.Value, e.tim));
+                service.StatusProcess += (s, e) => _out.WriteLine(string.Format(CultureInfo.InvariantCulture, "progress {0} {1} {2}% {3:0.###}s", e.Table?.Name, e.Proecess, e.Value, e.ElapsedSeconds));
                 service.MessWaitConfirmEvent += Confirm;
             }
             Workflow.EnableStopButton += (s, e) => _stopDone.Set();
