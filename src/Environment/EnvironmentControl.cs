@@ -25,9 +25,9 @@ namespace Zennenex.Services.Environment
 
         public EventHandler<bool> StatusChanged;
 
-        private int errcode_EnvirStatus = 7306;
+        private int _environmentAlarmCode = 7306;
 
-        private int errcode_IceWaterStatus = 7307;
+        private int _iceWaterAlarmCode = 7307;
 
         private bool _status = true;
 
@@ -67,12 +67,12 @@ namespace Zennenex.Services.Environment
                 {
                     if (value)
                     {
-                        Remove(new int[] { this.errcode_EnvirStatus });
+                        Remove(new int[] { this._environmentAlarmCode });
                     }
                     else
                     {
                         PluginLoggerHelper.Error(this, "环境温湿度超出管控值，即将关闭电源");
-                        RaiseAlarm(this.errcode_EnvirStatus, "环境温湿度超出管控值，即将关闭电源", AlarmLevel.Trivial, AlarmRelease.Manually);
+                        RaiseAlarm(this._environmentAlarmCode, "环境温湿度超出管控值，即将关闭电源", AlarmLevel.Trivial, AlarmRelease.Manually);
                     }
                 }
                 _environmentStatus = value;
@@ -91,12 +91,12 @@ namespace Zennenex.Services.Environment
                 {
                     if (value)
                     {
-                        Remove(new int[] { this.errcode_IceWaterStatus });
+                        Remove(new int[] { this._iceWaterAlarmCode });
                     }
                     else
                     {
                         PluginLoggerHelper.Error(this, "冰水机温度与环境温度相差过大，即将关闭管控电源");
-                        RaiseAlarm(this.errcode_IceWaterStatus, "冰水机温度与环境温度相差过大，即将关闭管控电源", AlarmLevel.Trivial, AlarmRelease.Manually);
+                        RaiseAlarm(this._iceWaterAlarmCode, "冰水机温度与环境温度相差过大，即将关闭管控电源", AlarmLevel.Trivial, AlarmRelease.Manually);
                     }
                 }
                 _iceWaterMachineStatus = value;
@@ -108,15 +108,13 @@ namespace Zennenex.Services.Environment
             get
             {
                 // With no switch controller registered there are no power switches.
-                IEnumerable<SwitchInfo> v_PowerSwitches = PluginHelper.QueryPlugins<ISwitchController>().FirstOrDefault()?.Switches.Where(c => c.SwitchType == SwitchType.MV光源 || c.SwitchType == SwitchType.MV相机
+                IEnumerable<SwitchInfo> powerSwitches = PluginHelper.QueryPlugins<ISwitchController>().FirstOrDefault()?.Switches.Where(c => c.SwitchType == SwitchType.MV光源 || c.SwitchType == SwitchType.MV相机
                                  || c.SwitchType == SwitchType.MV镜头 || c.SwitchType == SwitchType.MV激光);
 
-                if (v_PowerSwitches == null || v_PowerSwitches.Count() == 0)
+                if (powerSwitches == null || powerSwitches.Count() == 0)
                     return false;
 
-                ISwitchController switchController = PluginHelper.QueryPlugin<ISwitchController>();
-
-                return v_PowerSwitches.All(p => p.Opened);
+                return powerSwitches.All(p => p.Opened);
             }
         }
         /// <summary>
@@ -126,7 +124,7 @@ namespace Zennenex.Services.Environment
         private EnvironmentControl()
         {
             IEnumerable<ISensorController> initializedSensorControllers = PluginHelper.QueryPlugins<ISensorController>().Where(c => c.Initialized);
-            initializedSensorControllers.ForAll(c => c.SensorControllerValueUpdated += this.C_SensorControllerValueMonitor);
+            initializedSensorControllers.ForAll(c => c.SensorControllerValueUpdated += this.OnSensorControllerValueUpdated);
         }
 
         public static EnvironmentControl Instance
@@ -151,56 +149,56 @@ namespace Zennenex.Services.Environment
         /// are no power switches or if the update holds no configured power-off sensor. The finally
         /// block still recomputes Status.
         /// </summary>
-        void C_SensorControllerValueMonitor(object sender, SensorControllerValueUpdatedEventArgs e)
+        void OnSensorControllerValueUpdated(object sender, SensorControllerValueUpdatedEventArgs e)
         {
             try
             {
-                ISensorController v_SensorControllers = sender as ISensorController;
-                if (v_SensorControllers == null)
+                ISensorController sensorController = sender as ISensorController;
+                if (sensorController == null)
                     return;
-                IEnumerable<SwitchInfo> v_Switches = PluginHelper.QueryPlugins<ISwitchController>().FirstOrDefault().Switches.Where(c => c.SwitchType == SwitchType.MV光源 || c.SwitchType == SwitchType.MV相机
+                IEnumerable<SwitchInfo> switches = PluginHelper.QueryPlugins<ISwitchController>().FirstOrDefault().Switches.Where(c => c.SwitchType == SwitchType.MV光源 || c.SwitchType == SwitchType.MV相机
                                  || c.SwitchType == SwitchType.MV镜头 || c.SwitchType == SwitchType.MV激光);
-                if (v_Switches.Count() == 0)
+                if (switches.Count() == 0)
                     return;
                 // The update is evaluated only if it carries at least one sensor listed in the
                 // power-off configuration. The later filters still scan every sensor in e.Sensors.
-                IEnumerable<ISensorInfo> v_Sensors =
+                IEnumerable<ISensorInfo> powerOffSensors =
                         e.Sensors.Where(s => JudgeConfiguration.Instance.PowerOffDelay.SensorID.Contains(s.ID));
 
-                if (v_Sensors.Count() == 0)
+                if (powerOffSensors.Count() == 0)
                     return;
 
                 // Sensors are classified by substrings of their names, so renaming a sensor
                 // changes which checks apply to it.
-                IEnumerable<ISensorInfo> v_EnvronmentTemperature = e.Sensors.Where(s => s.SensorType == SensorType.温度传感器 && s.Name.Contains("环境"));
-                IEnumerable<ISensorInfo> v_EnvronmentHumidity = e.Sensors.Where(s => s.SensorType == SensorType.湿度传感器 && s.Name.Contains("环境"));
-                IEnumerable<ISensorInfo> v_IceWaterTemperature = e.Sensors.Where(s => s.SensorType == SensorType.温度传感器 && (s.Name.Contains("水冷") || s.Name.Contains("冷水") || s.Name.Contains("冰水")));
+                IEnumerable<ISensorInfo> environmentTemperatures = e.Sensors.Where(s => s.SensorType == SensorType.温度传感器 && s.Name.Contains("环境"));
+                IEnumerable<ISensorInfo> environmentHumidities = e.Sensors.Where(s => s.SensorType == SensorType.湿度传感器 && s.Name.Contains("环境"));
+                IEnumerable<ISensorInfo> iceWaterTemperatures = e.Sensors.Where(s => s.SensorType == SensorType.温度传感器 && (s.Name.Contains("水冷") || s.Name.Contains("冷水") || s.Name.Contains("冰水")));
 
                 // All() is true on an empty set, so a missing sensor group counts as within
                 // limits. The three groups are judged first and EnvironmentStatus is set once, so
                 // its alarm changes only when the pass's result does. Then each failure, humidity
                 // first, throws to skip the remaining checks, including the chiller gap.
-                bool v_HumidityStatus = v_EnvronmentHumidity.All(x =>
+                bool humidityStatus = environmentHumidities.All(x =>
                     x.SensorStatus == SensorStatus.Normal && x.Value >= x.NegativeLimit && x.Value <= x.PositiveLimit);
-                bool v_TemperatureStatus = v_EnvronmentTemperature.All(x =>
+                bool temperatureStatus = environmentTemperatures.All(x =>
                     x.SensorStatus == SensorStatus.Normal && x.Value >= x.NegativeLimit && x.Value <= x.PositiveLimit);
-                EnvironmentStatus = v_HumidityStatus && v_TemperatureStatus && v_IceWaterTemperature.All(x =>
+                EnvironmentStatus = humidityStatus && temperatureStatus && iceWaterTemperatures.All(x =>
                     x.SensorStatus == SensorStatus.Normal && x.Value >= x.NegativeLimit && x.Value <= x.PositiveLimit);
-                if (!v_HumidityStatus)
+                if (!humidityStatus)
                     throw new Exception("环境湿度超标");
-                if (!v_TemperatureStatus)
+                if (!temperatureStatus)
                     throw new Exception("环境温度超标");
                 if (!EnvironmentStatus)
                     throw new Exception("冰水机温度超标");
 
                 // The chiller gap is only judged when both groups exist. Otherwise
                 // IceWaterMachineStatus keeps its last value.
-                if (v_EnvronmentTemperature.Count() != 0 && v_IceWaterTemperature.Count() != 0)
+                if (environmentTemperatures.Count() != 0 && iceWaterTemperatures.Count() != 0)
                 {
                     // This takes the widest spread in both directions. Example: ambient 22–24,
                     // chiller 18–19, limit 5 gives |24−18| = 6 > 5, so the status fails.
-                    if (Math.Abs(v_EnvronmentTemperature.Max(s => s.Value) - v_IceWaterTemperature.Min(s => s.Value)) > JudgeConfiguration.Instance.PowerOffDelay.IceLimitToEnvironment
-                        || Math.Abs(v_IceWaterTemperature.Max(s => s.Value) - v_EnvronmentTemperature.Min(s => s.Value)) > JudgeConfiguration.Instance.PowerOffDelay.IceLimitToEnvironment)
+                    if (Math.Abs(environmentTemperatures.Max(s => s.Value) - iceWaterTemperatures.Min(s => s.Value)) > JudgeConfiguration.Instance.PowerOffDelay.IceLimitToEnvironment
+                        || Math.Abs(iceWaterTemperatures.Max(s => s.Value) - environmentTemperatures.Min(s => s.Value)) > JudgeConfiguration.Instance.PowerOffDelay.IceLimitToEnvironment)
                     {
                         IceWaterMachineStatus = false;
                   

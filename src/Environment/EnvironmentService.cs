@@ -100,7 +100,7 @@ namespace Zennenex.Services.Environment
                     {
                         var list = its.ToList();
                         if (list.Any())
-                            list.ToList().ForEach(it =>
+                            list.ForEach(it =>
                             {
                                 _collection.Add(new DlpEnvironmentData(it));
                             });
@@ -203,7 +203,7 @@ namespace Zennenex.Services.Environment
                                     // Row updates from this thread reach the BindingList off the
                                     // UI thread. Bound Windows Forms controls receive ListChanged
                                     // on this worker thread.
-                                    list.ToList().ForEach(OnDlpEnvironmentValueUpdated);
+                                    list.ForEach(OnDlpEnvironmentValueUpdated);
                                 }
                                 catch (Exception e)
                                 {
@@ -272,8 +272,8 @@ namespace Zennenex.Services.Environment
 
         void LaserItem_SensorValueUpdated(object sender, SensorControllerValueUpdatedEventArgs e)
         {
-            var ldata = sender as ILaserController;
-            OnLaserEnvironmentValueUpdated(ldata, e.Sensors);
+            var laserController = sender as ILaserController;
+            OnLaserEnvironmentValueUpdated(laserController, e.Sensors);
         }
 
         /// <summary>
