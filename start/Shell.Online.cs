@@ -21,7 +21,7 @@ namespace Zennenex.Start
         private void PrintOnlineEvents()
         {
             Online.MessWaitConfirmEvent += Confirm;
-            Online.UpdataNGBoardList += board => _out.WriteLine("board {0} off the NG list", board);
+            Online.UpdateNGBoardList += board => _out.WriteLine("board {0} off the NG list", board);
         }
     }
 }

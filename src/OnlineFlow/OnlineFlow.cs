@@ -41,7 +41,7 @@ namespace Zennenex.Services.OnlineFlow
     public class OnlineFlow : ServiceBase
     {
         private static readonly OnlineFlow _instance = new OnlineFlow();
-        public Action<Int32> UpdataNGBoardList;
+        public Action<Int32> UpdateNGBoardList;
         /// <summary>
         /// One step string per table, keyed by the table configuration object, all starting empty;
         /// OnlineRun and the TableStepState handler both write it, so every state name must match
@@ -111,9 +111,9 @@ namespace Zennenex.Services.OnlineFlow
                     // The board number read from the PLC is stored on the table before the zero
                     // check, so OnlineEnd sees 0 for an empty board and skips NG bookkeeping for
                     // it.
-                    var bodnum = table.BoardIndex = plc.ReadLayerNum(table.Name);
+                    var boardNumber = table.BoardIndex = plc.ReadLayerNum(table.Name);
 
-                    if (bodnum == 0)
+                    if (boardNumber == 0)
                     {
                         MessWaitConfirm(table, "禁止启动", "当前移栽机板子编号为0，不允许启动！");
                         return false;//上载板子编号为 0 则代表 为空
@@ -125,10 +125,10 @@ namespace Zennenex.Services.OnlineFlow
                     {
                         var beginTime = DateTime.Now;
                         //上部生产信息查询
-                        var UpProduceInfo = plc.GetExposureInfo<EntityProduceInfo>(d => d.ID, bodnum);
+                        var upProduceInfos = plc.GetExposureInfo<EntityProduceInfo>(d => d.ID, boardNumber);
                         var searchtime = $"从上游数据库捞取生产数据的时间：{(DateTime.Now - beginTime).TotalMilliseconds}ms";
                         //上游机器中匹配
-                        var upjobname = UpProduceInfo.FirstOrDefault()?.JobName;
+                        var upjobname = upProduceInfos.FirstOrDefault()?.JobName;
                         //找到当前板的Mark点信息
                         string DownJobName = JobProviderService.Instance.CurrentJob.Name;
                         // Ordered by LastModify and then filtered by name, so with duplicate names
@@ -145,7 +145,7 @@ namespace Zennenex.Services.OnlineFlow
                             throw new Exception($"当前上游机曝光料号名称【{upjobname}】与下游机曝光料号名称【{DownJobName}】不符！\r\n如果想要继续曝光【{DownJobName}】料号，请在上游机曝光【{DownJobName}】料号完成一次");
                         }
 
-                        var readlog = $"收到启动信号,读取PLC地址:{plc.PlcAddrs.FirstOrDefault().AddrName}，" + $"当前板子编号:{bodnum}";
+                        var readlog = $"收到启动信号,读取PLC地址:{plc.PlcAddrs.FirstOrDefault().AddrName}，" + $"当前板子编号:{boardNumber}";
                         readlog += $"\r\n{searchtime}";
 
                         PlcInfo(readlog);
@@ -155,11 +155,11 @@ namespace Zennenex.Services.OnlineFlow
 
                             // -1 is the failure value from ReadLayerNum; it is checked only on the
                             // single-job path.
-                            if (bodnum == -1) throw new Exception("读取PLC板子编号失败:" + plc.LastErrMsg);
+                            if (boardNumber == -1) throw new Exception("读取PLC板子编号失败:" + plc.LastErrMsg);
                             //按板子编号查询生产信息
-                            var UpprodInfo = UpProduceInfo.FirstOrDefault();
-                            if (UpprodInfo == null) throw new Exception($"数据库没有，移栽机传入的板子编号{bodnum}的生产信息");
-                            var parseResult = JsonSerializeHelper.FromJson<JobProduceInfo>(UpprodInfo.RecordInfo);
+                            var upProduceInfo = upProduceInfos.FirstOrDefault();
+                            if (upProduceInfo == null) throw new Exception($"数据库没有，移栽机传入的板子编号{boardNumber}的生产信息");
+                            var parseResult = JsonSerializeHelper.FromJson<JobProduceInfo>(upProduceInfo.RecordInfo);
                             ZennenexContext.Set(table.Name, "UpTableName", parseResult.layerInfo.TableName);
                             // The upstream scale is stored per table as an (X, Y) tuple under
                             // "UpouterAScale" for use by the exposure step.
@@ -197,7 +197,7 @@ namespace Zennenex.Services.OnlineFlow
             return true;
         }
 
-        private void OnlineEnd(ITableConfiguration table, bool ExposureResult)
+        private void OnlineEnd(ITableConfiguration table, bool exposureResult)
         {
             if (OnlineConfiguration.Instance.OnlineMode)
             {
@@ -205,22 +205,22 @@ namespace Zennenex.Services.OnlineFlow
 
                 // In rework mode the NG list is updated even for OK boards, so a reworked board
                 // that now passes is removed from it.
-                if ((!ExposureResult && index != 0) || Global.ReWork)
+                if ((!exposureResult && index != 0) || Global.ReWork)
                 {
-                    string DownNGBoardIndex_str = Cache.Get("DownNGBoardIndex", string.Empty);
+                    string downNGBoardsText = Cache.Get("DownNGBoardIndex", string.Empty);
                     var DownNGBoardIndex = new List<string>();
-                    if (!string.IsNullOrEmpty(DownNGBoardIndex_str))
+                    if (!string.IsNullOrEmpty(downNGBoardsText))
                     {
-                        var first = DownNGBoardIndex_str.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                        DownNGBoardIndex.AddRange(first);
+                        var boards = downNGBoardsText.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                        DownNGBoardIndex.AddRange(boards);
                     }
 
-                    if (!ExposureResult)
+                    if (!exposureResult)
                     {
-                        int Maxindex = 100;
+                        int maxCount = 100;
                         // Trims the oldest entries until at most 100 remain before adding, so the
                         // list can hold up to 101 entries.
-                        while (DownNGBoardIndex.Count() > Maxindex)
+                        while (DownNGBoardIndex.Count() > maxCount)
                         {
                             DownNGBoardIndex.RemoveAt(0);
                         }
@@ -234,7 +234,7 @@ namespace Zennenex.Services.OnlineFlow
                         if (DownNGBoardIndex.Contains(index.ToString()))
                         {
                             DownNGBoardIndex.Remove(index.ToString());
-                            UpdataNGBoardList?.Invoke(index);
+                            UpdateNGBoardList?.Invoke(index);
                         }
                     }
 
@@ -258,7 +258,7 @@ namespace Zennenex.Services.OnlineFlow
                         // NG boards are numbered apart from real ones.
                         if (plc.PlcLocation == PlcLocation.Up && index != 0)
                         {
-                            if (!ExposureResult)
+                            if (!exposureResult)
                             {
                                 index = Cache.Get<Int32>("UpNGBoardIndex", 0) - 1;
                                 Cache.Set<Int32>("UpNGBoardIndex", index);
@@ -269,11 +269,11 @@ namespace Zennenex.Services.OnlineFlow
                         }
                         // Result codes written to the PLC: 1 for OK, 2 for NG; 0 is written
                         // elsewhere to clear the result after unloading.
-                        ushort reuslt = (ushort)(ExposureResult ? 1 : 2);//1 ok 2 ng
-                        if (!plc.TellLayerResult(table.Name, reuslt))
-                            throw new Exception($"写入PLC 曝光结果:{reuslt}失败,{plc.LastErrMsg}");
+                        ushort result = (ushort)(exposureResult ? 1 : 2);//1 ok 2 ng
+                        if (!plc.TellLayerResult(table.Name, result))
+                            throw new Exception($"写入PLC 曝光结果:{result}失败,{plc.LastErrMsg}");
                     }
-                    PlcInfo($"{log}，曝光结果:{ExposureResult}");
+                    PlcInfo($"{log}，曝光结果:{exposureResult}");
                 }
                 else
                 {
@@ -360,13 +360,13 @@ namespace Zennenex.Services.OnlineFlow
         {
             if (OnlineConfiguration.Instance.OnlineMode)
             {
-                var plc = PluginHelper.QueryPlugin<ISwitchController>(FilterAddonState.Loaded);
+                var switchController = PluginHelper.QueryPlugin<ISwitchController>(FilterAddonState.Loaded);
                 // The switch call is made only if a switch of that type exists for the named
                 // platform; otherwise the request is silently dropped.
-                var Sw = plc?.Switches.FirstOrDefault(c => c.SwitchType == iotype && c.PlatformName == tablename);
-                if (plc != null && Sw != null)
+                var switchInfo = switchController?.Switches.FirstOrDefault(c => c.SwitchType == iotype && c.PlatformName == tablename);
+                if (switchController != null && switchInfo != null)
                 {
-                    plc.OpenSwitch(iotype, tablename, value);
+                    switchController.OpenSwitch(iotype, tablename, value);
 
                     Dump(tablename, $"IO:{iotype};Value:{value}");
                 }
@@ -374,23 +374,23 @@ namespace Zennenex.Services.OnlineFlow
 
         }
 
-        private void PlcInfo(string format, MessageLevel level = MessageLevel.Info)
+        private void PlcInfo(string message, MessageLevel level = MessageLevel.Info)
         {
             // Assumes a loaded PLC plugin; with none, the log call below throws.
-            var c = PluginHelper.QueryPlugin<IPlcController>(FilterAddonState.Loaded);
-            MessageManager.ShowMessage(format, level);
+            var plc = PluginHelper.QueryPlugin<IPlcController>(FilterAddonState.Loaded);
+            MessageManager.ShowMessage(message, level);
             switch (level)
             {
                 case MessageLevel.Normal:
                 case MessageLevel.Info:
                 case MessageLevel.Caution:
-                    c.NormalInfo(format);
+                    plc.NormalInfo(message);
                     break;
                 case MessageLevel.Error:
-                    c.ErrorInfo(format);
+                    plc.ErrorInfo(message);
                     break;
                 default:
-                    c.NormalInfo(format);
+                    plc.NormalInfo(message);
                     break;
             }
         }
@@ -399,10 +399,10 @@ namespace Zennenex.Services.OnlineFlow
         {
             if (OnlineConfiguration.Instance.OnlineMode)
             {
-                var Allplcs = PluginHelper.QueryPlugins<IPlcController>(FilterAddonState.Loaded);
+                var allPlcs = PluginHelper.QueryPlugins<IPlcController>(FilterAddonState.Loaded);
                 var job = JobProviderService.Instance.CurrentJob;
 
-                var plcs = Allplcs.Where(p => p.PlcLocation != PlcLocation.None);
+                var plcs = allPlcs.Where(p => p.PlcLocation != PlcLocation.None);
 
                 if (plcs.Count() == 0)//检测是不是uplist和downlist
                 {
@@ -411,10 +411,10 @@ namespace Zennenex.Services.OnlineFlow
                 }
 
                 // The alarm switches are taken only from the first PLC that defines any switches.
-                var sw = Allplcs.Where(p => p.PlcSwitchs.Any()).FirstOrDefault();
+                var plcWithSwitches = allPlcs.Where(p => p.PlcSwitchs.Any()).FirstOrDefault();
 
-                var Pswitchs = sw?.PlcSwitchs.Where(s => s.SwitchType == SwitchType.垂直检测); ;
-                if (Pswitchs == null || !Pswitchs.Any()) //移栽机安全信号需要关闭
+                var transferAlarmSwitches = plcWithSwitches?.PlcSwitchs.Where(s => s.SwitchType == SwitchType.垂直检测);
+                if (transferAlarmSwitches == null || !transferAlarmSwitches.Any()) //移栽机安全信号需要关闭
                 {
                     CustomMessageBox.Error("PLC插件中未配置移栽机报警信号!");
                     return false;
@@ -422,7 +422,7 @@ namespace Zennenex.Services.OnlineFlow
 
                 // Any open vertical-check switch means the transfer machine is in an alarm state,
                 // so online start is refused.
-                if (Pswitchs.Count() > 0 && Pswitchs.Any(s => s.Opened))
+                if (transferAlarmSwitches.Count() > 0 && transferAlarmSwitches.Any(s => s.Opened))
                 {
                     CustomMessageBox.Error("移栽机处于异常状态，请解除移栽机报警后重试!");
                     return false;
@@ -579,7 +579,7 @@ namespace Zennenex.Services.OnlineFlow
         public void OnlineRun(ITableConfiguration table)
         {
             // Defaults to exposure start in case no start type has been read yet.
-            int startModel = 1;//曝光启动
+            int startType = 1;//曝光启动
             //H1,H2必须进行反馈【等同于启动信号】
             var AllEnableTable = TableManager.Instance.Tables.Where(t => t.Enable);
             var plc = PluginHelper.QueryPlugin<IPlcController>(FilterAddonState.Loaded);
@@ -619,9 +619,9 @@ namespace Zennenex.Services.OnlineFlow
                                 LDIBoardEmptyIO2Online(table, false);
                                 if (plc != null)
                                 {
-                                    startModel = plc.ReadStartType();
-                                    var typestr = startModel == 1 ? "曝光启动" : "标定启动";
-                                    PlcInfo($"启动类型为【{startModel}-{typestr}】");
+                                    startType = plc.ReadStartType();
+                                    var typestr = startType == 1 ? "曝光启动" : "标定启动";
+                                    PlcInfo($"启动类型为【{startType}-{typestr}】");
                                 }
                                 else
                                 {
@@ -630,7 +630,7 @@ namespace Zennenex.Services.OnlineFlow
                                     throw new Exception(msgphrase);
                                 }
 
-                                switch (startModel)
+                                switch (startType)
                                 {
                                     case 1://曝光启动
                                         Step[table] = "等待曝光准备完毕";
@@ -672,7 +672,7 @@ namespace Zennenex.Services.OnlineFlow
                                     {
                                         var msgstr = "标定结果数据误差已超过上限\r\n请联系供应商处理";
                                         PlcInfo(table.Name + "-" + msgstr, MessageLevel.Caution);
-                                        this.RaiseAlarm(7401, msgstr ?? "", AlarmLevel.Error, AlarmRelease.WhenStopped, table);
+                                        this.RaiseAlarm(7401, msgstr, AlarmLevel.Error, AlarmRelease.WhenStopped, table);
                                         MessageBox.Show(msgstr, "警告", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                                         // Stops every enabled table's loop, not just this one.
                                         AllEnableTable.ForAll(c => c.IsWhileContinue = false);
@@ -727,8 +727,7 @@ namespace Zennenex.Services.OnlineFlow
                                 Step[table] = Global.ReWork ? "连线LDI模式" : "等待下料完成";//重工则循环标定		
                                 break;
                             case "等待下料完成":
-                                var result = WaitBlankComplete(table.Name);
-                                if (result)
+                                if (WaitBlankComplete(table.Name))
                                 {
                                     // Writes 0 a second time after WaitBlankComplete has already
                                     // written it.
