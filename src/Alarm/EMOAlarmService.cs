@@ -154,9 +154,9 @@ namespace Zennenex.Services.Alarm
                     timer.Stop();
                 }
             }
-            catch (Exception ee)
+            catch (Exception ex)
             {
-                Log.Error(typeof(EMOAlarmService), ee);
+                Log.Error(typeof(EMOAlarmService), ex);
             }
         }
     }

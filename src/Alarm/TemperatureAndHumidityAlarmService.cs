@@ -64,9 +64,9 @@ namespace Zennenex.Services.Alarm
                         }
                     }
                 }
-                catch (Exception ee)
+                catch (Exception ex)
                 {
-                    Log.Error(this, ee.Message);
+                    Log.Error(this, ex.Message);
                 }
             }
             else

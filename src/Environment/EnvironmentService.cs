@@ -57,7 +57,7 @@ namespace Zennenex.Services.Environment
                 if (sensorControllers.Any())
                 {
                     #region DMD传感器
-                    var tempController = sensorControllers.FirstOrDefault(mxc => mxc.Sensors != null);
+                    var tempController = sensorControllers.FirstOrDefault(controller => controller.Sensors != null);
                     if (tempController != null)
                     {
                         // The machine has its own temperature view, so only non-DMD sensors and
@@ -77,7 +77,7 @@ namespace Zennenex.Services.Environment
                     #region 相机温度
                     // This uses the same predicate as tempController, so it picks the same
                     // controller. Camera rows come from that controller only.
-                    var cams = sensorControllers.FirstOrDefault(mxc => mxc.Sensors != null);
+                    var cams = sensorControllers.FirstOrDefault(controller => controller.Sensors != null);
                     if (cams != null)
                     {
                         foreach (var s in cams.Sensors.Where(it => it.SensorType == Entities.Enums.SensorType.CameraTemp))
@@ -96,9 +96,9 @@ namespace Zennenex.Services.Environment
                 {
                     // Every DLP of every controller gets one row. Controllers with no DLPs add
                     // nothing.
-                    dlpList.ForEach(its =>
+                    dlpList.ForEach(dlps =>
                     {
-                        var list = its.ToList();
+                        var list = dlps.ToList();
                         if (list.Any())
                             list.ForEach(it =>
                             {
@@ -127,7 +127,7 @@ namespace Zennenex.Services.Environment
                 var sensorControllers = PluginHelper.QueryPlugins<ISensorController>(FilterAddonState.After).Where(c => !(c is IDlpController) && !(c is ILaserController)).ToList();
                 if (sensorControllers.Any())
                 {
-                    var tempController = sensorControllers.FirstOrDefault(mxc => mxc.Sensors != null);
+                    var tempController = sensorControllers.FirstOrDefault(controller => controller.Sensors != null);
                     if (tempController != null)
                     {
                         foreach (var s in tempController.Sensors.Where(it => it.SensorType == Entities.Enums.SensorType.Sensor))
@@ -156,7 +156,7 @@ namespace Zennenex.Services.Environment
                 {
                     try
                     {
-                        var tempController = sensorControllers.FirstOrDefault(mxc => mxc.Sensors != null);
+                        var tempController = sensorControllers.FirstOrDefault(controller => controller.Sensors != null);
                         if (tempController != null)
                         {
                             // cams below resolves to this same controller. With this mode on, the
@@ -167,7 +167,7 @@ namespace Zennenex.Services.Environment
                         #endregion
 
                         #region 相机温度
-                        var cams = sensorControllers.FirstOrDefault(mxc => mxc.Sensors != null);
+                        var cams = sensorControllers.FirstOrDefault(controller => controller.Sensors != null);
                         if (cams != null)
                         {
                             cams.SensorControllerValueUpdated += TempController_SensorControllerValueUpdated;
@@ -193,9 +193,9 @@ namespace Zennenex.Services.Environment
                         // SensorRefreshDuration is in seconds. It is read on every pass, so
                         // changes take effect on the next cycle.
                         Thread.Sleep(JudgeConfiguration.Instance.SensorRefreshDuration * 1000);
-                        dlpList.ForEach(its =>
+                        dlpList.ForEach(dlps =>
                         {
-                            var list = its.ToList();
+                            var list = dlps.ToList();
                             if (list.Any())
                             {
                                 try
@@ -236,7 +236,7 @@ namespace Zennenex.Services.Environment
                 var sensorControllers = PluginHelper.QueryPlugins<ISensorController>(FilterAddonState.After).Where(c => !(c is IDlpController) && !(c is ILaserController)).ToList();
                 if (sensorControllers.Any())
                 {
-                    var tempController = sensorControllers.FirstOrDefault(mxc => mxc.Sensors != null);
+                    var tempController = sensorControllers.FirstOrDefault(controller => controller.Sensors != null);
                     if (tempController != null)
                     {
                         tempController.SensorControllerValueUpdated += TempController_SensorControllerValueUpdated;
@@ -335,10 +335,10 @@ namespace Zennenex.Services.Environment
                 // The sensor list is copied once so it can be tested and read without enumerating
                 // twice. Only the first sensor's value feeds the row. With no sensors, the row
                 // reads from the controller itself.
-                var ss = sensors.ToList();
-                if (ss.Any())
+                var sensorList = sensors.ToList();
+                if (sensorList.Any())
                 {
-                    var value = ss.FirstOrDefault().Value;
+                    var value = sensorList.FirstOrDefault().Value;
 
                     _collection[index].Update(value);
                 }
