@@ -443,7 +443,7 @@ namespace Zennenex.Services.OnlineFlow
                         return false;
                     }
                 }
-                var Switch = PluginHelper.QueryPlugins<ISwitchController>(FilterAddonState.Loaded).FirstOrDefault();
+                var switchController = PluginHelper.QueryPlugins<ISwitchController>(FilterAddonState.Loaded).FirstOrDefault();
 
                 // Only a warning; values of 0 or above 60 are still accepted.
                 if (OnlineConfiguration.Instance.OnlineAutoNotExpTime == 0 || OnlineConfiguration.Instance.OnlineAutoNotExpTime > 60)
@@ -451,19 +451,19 @@ namespace Zennenex.Services.OnlineFlow
                     MessageBox.Show("当前连线自动拒曝时间为0或者大于60", "提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 }
 
-                if (Switch != null && !Switch.IsOpen(SwitchType.移栽机检查))
+                if (switchController != null && !switchController.IsOpen(SwitchType.移栽机检查))
                 {
-                    Switch?.OpenSwitch(SwitchType.移栽机检查, true);
+                    switchController?.OpenSwitch(SwitchType.移栽机检查, true);
                 }
 
 
                 // Turns off both reject switches on the first and last tables only; any table in
                 // between is left as it is.
-                Switch?.OpenSwitch(SwitchType.自动拒曝, alltables.First().Name, false);
-                Switch?.OpenSwitch(SwitchType.不良拒曝, alltables.First().Name, false);
+                switchController?.OpenSwitch(SwitchType.自动拒曝, alltables.First().Name, false);
+                switchController?.OpenSwitch(SwitchType.不良拒曝, alltables.First().Name, false);
 
-                Switch?.OpenSwitch(SwitchType.自动拒曝, alltables.Last().Name, false);
-                Switch?.OpenSwitch(SwitchType.不良拒曝, alltables.Last().Name, false);
+                switchController?.OpenSwitch(SwitchType.自动拒曝, alltables.Last().Name, false);
+                switchController?.OpenSwitch(SwitchType.不良拒曝, alltables.Last().Name, false);
                 //强制改成自动判定
                 if (!JudgeConfiguration.Instance.ValveAuto) { JudgeConfiguration.Instance.ValveAuto = true; }
                 //判断是否为标定,非标定模式自动切换为曝光
@@ -620,8 +620,8 @@ namespace Zennenex.Services.OnlineFlow
                                 if (plc != null)
                                 {
                                     startType = plc.ReadStartType();
-                                    var typestr = startType == 1 ? "曝光启动" : "标定启动";
-                                    PlcInfo($"启动类型为【{startType}-{typestr}】");
+                                    var startTypeName = startType == 1 ? "曝光启动" : "标定启动";
+                                    PlcInfo($"启动类型为【{startType}-{startTypeName}】");
                                 }
                                 else
                                 {
