@@ -53,7 +53,7 @@ namespace Zennenex.Services.Alarm
         {
             timer.Elapsed += OnTimerTick;
         }
-        public void CheckMachinStatus(object sender, EventArgs e)
+        public void CheckMachineStatus(object sender, EventArgs e)
         {
             Dictionary<string, MachineStatus> machineStatusDic = TableManager.Instance.Tables.ToDictionary(c => c.Name, c => c.MachineStatus);
 
@@ -154,9 +154,9 @@ namespace Zennenex.Services.Alarm
                     timer.Stop();
                 }
             }
-            catch (Exception ee)
+            catch (Exception ex)
             {
-                Log.Error(typeof(EMOAlarmService), ee);
+                Log.Error(typeof(EMOAlarmService), ex);
             }
         }
     }
