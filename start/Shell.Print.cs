@@ -97,7 +97,7 @@ namespace Zennenex.Start
             Workflow.EnableStopButton += (s, e) => _stopDone.Set();
             Workflow.TableStepState += (t, state) => _out.WriteLine("table {0} state {1}", t.Name, state);
             Workflow.PrintStatus += printing => _out.WriteLine("printing {0}", printing);
-            Workflow.boolGrate += () => _out.WriteLine("grating ruler of the exposure Y axis not ready");
+            Workflow.GratingNotReady += () => _out.WriteLine("grating ruler of the exposure Y axis not ready");
             Workflow.UpdateAlreadyPrinted += () => _out.WriteLine("printed {0}: {1}", JobProviderService.Instance.CurrentJob?.Name,
                 string.Join(", ", JobProviderService.Instance.Layers.Values.Select(l => l.Name + "=" + l.Printed)));
             foreach (var table in TableManager.Instance.Tables)

@@ -259,16 +259,16 @@ namespace Zennenex.Tests
             try
             {
                 SystemConfiguration.Instance.Calibmode = CalibMode.OneStep;
-                Workflow.SetCompansate(tables);
+                Workflow.SetCompensate(tables);
                 Assert.All(coordinates, c => Assert.Equal(CompensateType.Laminatek | CompensateType.CTCalibration, c.CompensateType));
                 SystemConfiguration.Instance.Calibmode = CalibMode.TwoStep;
-                Workflow.SetCompansate(tables);
+                Workflow.SetCompensate(tables);
                 Assert.All(coordinates, c => Assert.Equal(CompensateType.DlpLive | CompensateType.DefectCorrect, c.CompensateType));
             }
             finally
             {
                 SystemConfiguration.Instance.Calibmode = mode;
-                Workflow.SetCompansate(tables);
+                Workflow.SetCompensate(tables);
             }
             Assert.All(coordinates, c => Assert.Equal(CompensateType.Raw, c.CompensateType));
         }

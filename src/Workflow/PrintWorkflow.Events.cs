@@ -16,18 +16,18 @@ namespace Zennenex.Services.Workflow
         /// <summary>
         /// 更新对象的序列时间
         /// </summary>
-        private void UpdateSeqTime(Dictionary<string, TimeSpan> dic, string addstr, Stopwatch sw)
+        private void UpdateSeqTime(Dictionary<string, TimeSpan> stepTimes, string stepName, Stopwatch watch)
         {
             // Stopped while recording so the stored time is fixed, then restarted so timing goes
             // on across steps.
-            sw.Stop();
+            watch.Stop();
 
             // A repeated step name gets the current time appended to keep the earlier entry; a
             // third repeat within the same second replaces the second one's time.
-            if (dic.ContainsKey(addstr))
-                addstr += DateTime.Now.ToString("HH:mm:ss");
-            dic[addstr] = sw.Elapsed;
-            sw.Start();
+            if (stepTimes.ContainsKey(stepName))
+                stepName += DateTime.Now.ToString("HH:mm:ss");
+            stepTimes[stepName] = watch.Elapsed;
+            watch.Start();
         }
 
         #endregion
@@ -38,7 +38,7 @@ namespace Zennenex.Services.Workflow
 
         public event Action UpdateAlreadyPrinted;
         #region PhotoModeChange
-        public event PrintWorkflow.dele_PhotoModeChange Event_PhotoModeChange;
+        public event PrintWorkflow.PhotoModeChangedHandler PhotoModeChanged;
         #endregion
         public event EventHandler EnableStopButton;
     }

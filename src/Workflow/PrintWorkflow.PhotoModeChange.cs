@@ -5,6 +5,6 @@ namespace Zennenex.Services.Workflow
         /// <summary>
         /// Parameterless callback, so handlers must read the new photo mode themselves.
         /// </summary>
-        public delegate void dele_PhotoModeChange();
+        public delegate void PhotoModeChangedHandler();
     }
 }

@@ -81,7 +81,7 @@ namespace Zennenex.Services.Workflow
                                 {
                                     var motion = PluginHelper.QueryPlugin<IMotionController>();
                                     if (!motion.boolGrating(table.CoordExpose.Y.ID))
-                                        boolGrate();
+                                        GratingNotReady();
                                 }
 
                                 table.stopWatch.Reset();
@@ -201,9 +201,9 @@ namespace Zennenex.Services.Workflow
                                         // controller-side compensation path to be used. A single
                                         // older board switches the whole table to the host-side
                                         // compensated CAM file.
-                                        var firewareVersionGreater4 = dlpController.Dlps.All(dlp => dlp.GetFirewareVersion() >= 4);
+                                        var firmwareAtLeast4 = dlpController.Dlps.All(dlp => dlp.GetFirewareVersion() >= 4);
                                         string cam = null;
-                                        if (firewareVersionGreater4)
+                                        if (firmwareAtLeast4)
                                         {
                                             Info(table.Name, "板卡版本大于4,将会将采用下位机光补功能!");
                                             cam = geom.ObjFilePath;
@@ -223,8 +223,8 @@ namespace Zennenex.Services.Workflow
                                             // Equal values give XOR 0, so the factor is +1. Values
                                             // 0 and 1 give XOR 1, so the factor is -1 and the
                                             // compensation is applied the other way.
-                                            var massaging = (resistPolarity ^ graphPolarity) > 0 ? -1 : 1;
-                                            cam = geom.GetTargetFilePath(JobProviderService.Instance.CurrentJob.ResistCompensate * massaging);
+                                            var compensateSign = (resistPolarity ^ graphPolarity) > 0 ? -1 : 1;
+                                            cam = geom.GetTargetFilePath(JobProviderService.Instance.CurrentJob.ResistCompensate * compensateSign);
                                             if (cam == null)
                                             {
                                                 MessageBox.Show("图形解析文件丢失", "警告", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
@@ -293,9 +293,9 @@ namespace Zennenex.Services.Workflow
                                 break;
                             case "内层靶点计算":
                                 {
-                                    BledDoInnerMark[] opA = null;
-                                    DoInnerASideMarking(table, ref opA);
-                                    ZennenexContext.Set(table.Name, "bledDoInners", opA);
+                                    BledDoInnerMark[] bleds = null;
+                                    DoInnerASideMarking(table, ref bleds);
+                                    ZennenexContext.Set(table.Name, "bledDoInners", bleds);
                                     table.Step = "移动到对位焦面";
                                 }
                                 break;
@@ -473,9 +473,9 @@ namespace Zennenex.Services.Workflow
                                     table.AlignmentStartTime = DateTime.Now;
                                     try
                                     {
-                                        var coor = CoorManager.Instance.Coordinates.Where(p => p.CoordinateType == CoordinateType.Alignment && p.PlatformName == table.Name)
+                                        var cameraNames = CoorManager.Instance.Coordinates.Where(p => p.CoordinateType == CoordinateType.Alignment && p.PlatformName == table.Name)
                                             .Select(c => c.TopCamera.Name);
-                                        var cameras = PluginHelper.QueryPlugins<ICamera>().AsParallel().Where(c => coor.Contains(c.Name)).ToList();
+                                        var cameras = PluginHelper.QueryPlugins<ICamera>().AsParallel().Where(c => cameraNames.Contains(c.Name)).ToList();
 
                                         if (AlignmentConfiguration.Instance.PhotoMode == PhotoMode.SelectMode)
                                         {
@@ -506,7 +506,7 @@ namespace Zennenex.Services.Workflow
 
                                             foreach (var markInfos in groupedMarks)
                                             {
-                                                ZennenexHandle.WaitAll(markInfos.Select(_mark => _mark.Handle), 3001);
+                                                ZennenexHandle.WaitAll(markInfos.Select(m => m.Handle), 3001);
                                             }
                                             ZennenexContext.Set(table.Name, "groupedMarks", groupedMarks);
                                         }
@@ -514,9 +514,9 @@ namespace Zennenex.Services.Workflow
                                         {
                                             var flyGroupedMarks = ZennenexContext.Get<List<List<List<RuntimeMarkInfo>>>>(table.Name, "flyGroupedMarks");
                                             double flyMovePosy = 0;
-                                            for (int j_flyflush = 0; j_flyflush < flyGroupedMarks.Count; j_flyflush++)
+                                            for (int groupIndex = 0; groupIndex < flyGroupedMarks.Count; groupIndex++)
                                             {
-                                                var flyGroupedMark = flyGroupedMarks[j_flyflush];
+                                                var flyGroupedMark = flyGroupedMarks[groupIndex];
                                                 // The first fly group starts from the position
                                                 // reached in the earlier X and Y pre-move steps.
                                                 // Later groups first move X, and move Y to
@@ -540,13 +540,13 @@ namespace Zennenex.Services.Workflow
                                                 // SelectMode for the following cycles.
                                                 if (!GetTriggerPosition(table, flyGroupedMark, ref triggerPosition, ref minMarkInfos, ref maxMarkInfos, ref flyMovePosy, ref conditionFailed))
                                                 {
-                                                    var _Message = "当前料号不满足飞拍条件【" + conditionFailed + "】，是否切换至定拍模式";
+                                                    var message = "当前料号不满足飞拍条件【" + conditionFailed + "】，是否切换至定拍模式";
 
-                                                    Info(table.Name, _Message);
-                                                    if (!MessWaitConfirm(table, "警告", _Message, true))
+                                                    Info(table.Name, message);
+                                                    if (!MessWaitConfirm(table, "警告", message, true))
                                                     {
                                                         AlignmentConfiguration.Instance.PhotoMode = PhotoMode.SelectMode;
-                                                        Event_PhotoModeChange?.Invoke();
+                                                        PhotoModeChanged?.Invoke();
                                                     }
                                                     //本次曝光直接取消
                                                     table.Step = "取消曝光";
@@ -559,7 +559,7 @@ namespace Zennenex.Services.Workflow
                                                 // unaffected.
                                                 cameras.ForEach(ccd => ccd.TriggerMode = true);
                                                 var plugin = PluginHelper.QueryPlugin<IPulseTrigger>();
-                                                AlignmentService.Instance.FlyPhotoFindMark(table, triggerPosition, plugin, minMarkInfos, maxMarkInfos, cameras, j_flyflush == flyGroupedMarks.Count - 1);
+                                                AlignmentService.Instance.FlyPhotoFindMark(table, triggerPosition, plugin, minMarkInfos, maxMarkInfos, cameras, groupIndex == flyGroupedMarks.Count - 1);
                                                 cameras.ForEach(ccd => ccd.TriggerMode = false);
                                             }
                                             ProcessStatus(70, table.stopWatch.ElapsedMilliseconds / 1000.0, table, PrintProecess.Alignment);
@@ -570,9 +570,9 @@ namespace Zennenex.Services.Workflow
                                                 break;
                                             foreach (List<List<RuntimeMarkInfo>> flyGroupedMark in flyGroupedMarks)
                                             {
-                                                foreach (var markInfoss in flyGroupedMark)
+                                                foreach (var markInfos in flyGroupedMark)
                                                 {
-                                                    ZennenexHandle.WaitAll(markInfoss.Select(_mark => _mark.Handle), 3002);
+                                                    ZennenexHandle.WaitAll(markInfos.Select(m => m.Handle), 3002);
                                                 }
                                             }
 
@@ -652,8 +652,8 @@ namespace Zennenex.Services.Workflow
                                     // This keeps the regions whose marks all satisfy the count
                                     // constraint. If none do, the operator is asked, and a true
                                     // answer cancels.
-                                    var noNumberCorresk = regionMarks.Where(rm => rm.Value.All(m => m.NumberCorresponded == true));
-                                    if ((noNumberCorresk.Any() == false))
+                                    var countedRegions = regionMarks.Where(rm => rm.Value.All(m => m.NumberCorresponded == true));
+                                    if ((countedRegions.Any() == false))
                                     {
                                         if (MessWaitConfirm(table, "警告", "单次拍照抓取的靶点数量超出靶点数量上限，是否继续曝光？", true))
                                         {
@@ -692,14 +692,14 @@ namespace Zennenex.Services.Workflow
                                     var tupleMarks = ZennenexContext.Get<IDictionary<RegionMatrixTuple, List<RuntimeMarkInfo>>>(
                                         table.Name, "tupleMarks");
 
-                                    var lstitem = new List<EntityForceExp>();
-                                    var expitems = AlignmentConfiguration.Instance.ForcedExposure.Split(',');
+                                    var forcedOptions = new List<EntityForceExp>();
+                                    var optionNames = AlignmentConfiguration.Instance.ForcedExposure.Split(',');
                                     typeof(EntityForceExp).GetEnumNames().ForAll(a =>
                                     {
                                         var item = (EntityForceExp)Enum.Parse(typeof(EntityForceExp), a);
-                                        if (expitems.Contains(item.GetDescription().Trim('[', ']', ' ')))
+                                        if (optionNames.Contains(item.GetDescription().Trim('[', ']', ' ')))
                                         {
-                                            lstitem.Add(item);
+                                            forcedOptions.Add(item);
                                         }
                                     });
 
@@ -707,14 +707,14 @@ namespace Zennenex.Services.Workflow
                                     // forced-exposure option is configured, otherwise 4. The
                                     // option names are matched against the enum descriptions with
                                     // brackets and spaces trimmed.
-                                    var MarksNum = lstitem.Contains(EntityForceExp.Exp3) ? 3 : 4;
+                                    var minMarks = forcedOptions.Contains(EntityForceExp.Exp3) ? 3 : 4;
 
                                     foreach (var regionMark in tupleMarks)
                                     {
                                         // PCS jobs always pass this gate. Panel jobs pass only if
-                                        // every split area in the region has at least MarksNum
+                                        // every split area in the region has at least minMarks
                                         // matched marks.
-                                        if (regionMark.Value.GroupBy(c => c.MarkInfo.SplitAreaNum).All(c => c.Where(k => k.Matched).Count() >= MarksNum) ||
+                                        if (regionMark.Value.GroupBy(c => c.MarkInfo.SplitAreaNum).All(c => c.Where(k => k.Matched).Count() >= minMarks) ||
                                             JobProviderService.Instance.CurrentJob.JobType == JobType.PCS)//PCS原则上不涉及区域的筛选
                                         {
                                             foreach (var partition in JobProviderService.Instance.Partitions[table.CurrentLayserSide])
@@ -738,8 +738,8 @@ namespace Zennenex.Services.Workflow
                                                     // 2.
                                                     if (table.VerticalBleds != "" && JobProviderService.Instance.CurrentJob.FormatHeight >= table.VerticalBledsMinHeight ? markedItems.Count < 3 : markedItems.Count < 2)
                                                     {
-                                                        var noBarcodeMessage = "当前板区域抓到的靶点小于" + (table.VerticalBleds == "" ? "2" : "3个");
-                                                        if (MessWaitConfirm(table, "警告", noBarcodeMessage, true))
+                                                        var fewMarksMessage = "当前板区域抓到的靶点小于" + (table.VerticalBleds == "" ? "2" : "3个");
+                                                        if (MessWaitConfirm(table, "警告", fewMarksMessage, true))
                                                         {
                                                             regionMark.Value.ForAll(c => c.CatchReset());
                                                             table.Step = "取消曝光";
@@ -764,9 +764,9 @@ namespace Zennenex.Services.Workflow
                                                 var resP = (from x in markedItems[0].RealWorldPosition_before
                                                             from y in markedItems[1].RealWorldPosition_before
                                                             select new List<PointD>() { x, y }).ToList();
-                                                for (int _tow_go = 2; _tow_go < markedItems.Count; _tow_go++)
+                                                for (int markIndex = 2; markIndex < markedItems.Count; markIndex++)
                                                     resP = (from x in resP
-                                                            from y in markedItems[_tow_go].RealWorldPosition_before
+                                                            from y in markedItems[markIndex].RealWorldPosition_before
                                                             select (x ?? new List<PointD>()).Concat(new[] { y }).ToList()).ToList();
 
                                                 int minPEErrorID = 0;
@@ -778,34 +778,34 @@ namespace Zennenex.Services.Workflow
                                                         markedPoints,
                                                         idealPoints,
                                                         resP[comboIndex]);
-                                                    var _tmp_abs_diff = CaMaxABSPEError(markedPoints, resP[comboIndex], calculateAlignmentFit);
-                                                    if (_tmp_abs_diff == null)
+                                                    var maxErrors = CaMaxABSPEError(markedPoints, resP[comboIndex], calculateAlignmentFit);
+                                                    if (maxErrors == null)
                                                         continue;
 
                                                     // A combination is scored by the sum of the six
                                                     // entries returned by CaMaxABSPEError. Combinations
                                                     // that return null are skipped.
-                                                    var _tmp_minPEError = _tmp_abs_diff[0] + _tmp_abs_diff[1] + _tmp_abs_diff[2] +
-                                                        _tmp_abs_diff[3] + _tmp_abs_diff[4] + _tmp_abs_diff[5];
+                                                    var errorSum = maxErrors[0] + maxErrors[1] + maxErrors[2] +
+                                                        maxErrors[3] + maxErrors[4] + maxErrors[5];
                                                     // The lowest sum wins, and ties keep the earlier
                                                     // index. If every combination returned null, index 0
                                                     // is used.
-                                                    minPEErrorID = minPEError < _tmp_minPEError ? minPEErrorID : comboIndex;
-                                                    minPEError = minPEError < _tmp_minPEError ? minPEError : _tmp_minPEError;
+                                                    minPEErrorID = minPEError < errorSum ? minPEErrorID : comboIndex;
+                                                    minPEError = minPEError < errorSum ? minPEError : errorSum;
                                                 }
 
                                                 // The winning candidate is written back to each
                                                 // mark. MeasuredCenter is taken from the same list
                                                 // index so that it stays paired with the chosen
                                                 // RealWorldPosition.
-                                                for (int _tow_go = 0; _tow_go < resP[minPEErrorID].Count; _tow_go++)
-                                                    foreach (var _sin_mk_n in source)
+                                                for (int markIndex = 0; markIndex < resP[minPEErrorID].Count; markIndex++)
+                                                    foreach (var mark in source)
                                                     {
-                                                        if (_sin_mk_n.RealWorldPosition_before.Contains(resP[minPEErrorID][_tow_go]))
+                                                        if (mark.RealWorldPosition_before.Contains(resP[minPEErrorID][markIndex]))
                                                         {
-                                                            var posnum = _sin_mk_n.RealWorldPosition_before.FindIndex(c => c == resP[minPEErrorID][_tow_go]);
-                                                            _sin_mk_n.RealWorldPosition = resP[minPEErrorID][_tow_go];
-                                                            _sin_mk_n.MeasuredCenter = _sin_mk_n.MeasuredCenter_before[posnum];
+                                                            var posnum = mark.RealWorldPosition_before.FindIndex(c => c == resP[minPEErrorID][markIndex]);
+                                                            mark.RealWorldPosition = resP[minPEErrorID][markIndex];
+                                                            mark.MeasuredCenter = mark.MeasuredCenter_before[posnum];
                                                         }
                                                     }
                                             }
@@ -819,7 +819,7 @@ namespace Zennenex.Services.Workflow
                                             regionMark.Value.ForAll(c => c.CatchReset());  //将靶点匹配结果重置
 
                                             if (MessWaitConfirm(table, "警告", string.Format("有板子区域的靶点数量为{0}(管控≥{1}个)\r\nYes=>继续曝光\r\nNo=>平台退出",
-                                                matchCount, MarksNum), true))
+                                                matchCount, minMarks), true))
                                             {
                                                 table.Step = "取消曝光";
                                                 break;
@@ -1113,14 +1113,14 @@ namespace Zennenex.Services.Workflow
 
                             case "移动Y曝光初始位":
                                 {
-                                    var axis_y_pos = Zennenex.Kernal.Utity.Cache.Get<double>(table.Name + "ScanStartY", 0);
+                                    var scanStartY = Zennenex.Kernal.Utity.Cache.Get<double>(table.Name + "ScanStartY", 0);
                                     ZennenexHandle handleMoveToExpositionStart;
                                     // After the first round, the scan start Y cached in the X
                                     // pre-move step of the previous cycle is reused. A cached
                                     // value of 0 or the first round falls back to 25 below the
                                     // locator Y.
-                                    if (axis_y_pos != 0 && !table.FirstRound)
-                                        handleMoveToExpositionStart = table.CoordExpose.Y.BeginMoveTo(axis_y_pos);
+                                    if (scanStartY != 0 && !table.FirstRound)
+                                        handleMoveToExpositionStart = table.CoordExpose.Y.BeginMoveTo(scanStartY);
                                     else
                                         handleMoveToExpositionStart = table.CoordExpose.Y.BeginMoveTo(table.LocatorLocation.Y - 25);
                                     ZennenexContext.Set(table.Name, "YmoveToExposureStartPos", handleMoveToExpositionStart);
@@ -1172,8 +1172,8 @@ namespace Zennenex.Services.Workflow
                             case "计算条带":
                                 {
                                     var motionArgs = ExposureService.Instance.CalculateStripArgs(table);
-                                    var dlpControllering = PluginHelper.QueryPlugin<IDlpController>();
-                                    Dump(table.Name, dlpControllering.DumpRuntimeParameters());
+                                    var dlpController = PluginHelper.QueryPlugin<IDlpController>();
+                                    Dump(table.Name, dlpController.DumpRuntimeParameters());
                                     ZennenexContext.Set(table.Name, "stripResult", motionArgs);
                                     table.Step = "移动X曝光初始位";
                                 }
@@ -1183,13 +1183,13 @@ namespace Zennenex.Services.Workflow
                                 {
                                     ZennenexContext.Get<ZennenexHandle>(table.Name, "MoveExposure_X1")?.WaitDone(-1);
 
-                                    var xms = ZennenexContext.Get<IDictionary<MotionExposureArgs, IReadOnlyList<StripInfo>>>(table.Name, "stripResult");
+                                    var stripResult = ZennenexContext.Get<IDictionary<MotionExposureArgs, IReadOnlyList<StripInfo>>>(table.Name, "stripResult");
                                     // Only the first motion group's scan start is used for
                                     // pre-positioning. Its Y is cached for the next cycle's Y
                                     // pre-move.
-                                    ZennenexHandle handle_x = table.CoordExpose.X.BeginMoveTo(xms.FirstOrDefault().Key.ScanStart.X);
-                                    ZennenexContext.SetNextMoveLocation(table.Name, "XmoveToExposureStartPos", xms.FirstOrDefault().Key.ScanStart.X);
-                                    Zennenex.Kernal.Utity.Cache.Set<double>(table.Name + "ScanStartY", xms.FirstOrDefault().Key.ScanStart.Y);
+                                    ZennenexHandle handle_x = table.CoordExpose.X.BeginMoveTo(stripResult.FirstOrDefault().Key.ScanStart.X);
+                                    ZennenexContext.SetNextMoveLocation(table.Name, "XmoveToExposureStartPos", stripResult.FirstOrDefault().Key.ScanStart.X);
+                                    Zennenex.Kernal.Utity.Cache.Set<double>(table.Name + "ScanStartY", stripResult.FirstOrDefault().Key.ScanStart.Y);
                                     ZennenexContext.Set(table.Name, "XmoveToExposureStartPos", handle_x);
                                     ZennenexContext.Get<ZennenexHandle>(table.Name, "SwitchPEG")?.WaitDone(5000);
                                     table.Step = "判断是否超数";
@@ -1243,14 +1243,14 @@ namespace Zennenex.Services.Workflow
                                     {
                                         try
                                         {
-                                            var firewareVersionGreater4 = dlpController2.Dlps.All(dlp => dlp.GetFirewareVersion() >= 4);
+                                            var firmwareAtLeast4 = dlpController2.Dlps.All(dlp => dlp.GetFirewareVersion() >= 4);
                                             // This must match the choice made when the CAM was
                                             // loaded. With firmware 4 or higher the CAM is
                                             // uncompensated, so the job value goes to the
                                             // controller, e.g. ResistCompensate 15 gives 0.015.
                                             // Otherwise the file was already compensated, so 0 is
                                             // passed to avoid applying it twice.
-                                            var compensate = firewareVersionGreater4 ? JobProviderService.Instance.CurrentJob.ResistCompensate / 1000.0 : 0;
+                                            var compensate = firmwareAtLeast4 ? JobProviderService.Instance.CurrentJob.ResistCompensate / 1000.0 : 0;
                                             var tp = dlpController2.ProcessStrips(camProvider, stripResult.SelectMany(m => m.Value), compensate);
                                             ZennenexContext.Set(table.Name, "dlpControllerCancelHandler", tp);
                                             tp.WaitDone(-1);
@@ -1268,12 +1268,12 @@ namespace Zennenex.Services.Workflow
                                 break;
                             case "设置dlp触发方式":
                                 {
-                                    var dlp_CommonSet = PluginHelper.QueryPlugin<IDlpController>();
+                                    var dlpController = PluginHelper.QueryPlugin<IDlpController>();
 
-                                    if (!dlp_CommonSet.SetTrigerSource(TriggerSource.DMD))
+                                    if (!dlpController.SetTrigerSource(TriggerSource.DMD))
                                     {
-                                        string str1 = RX.GetString("ZENNENEX_SERVICE_EXPOSURE_SET_DLP_TRIGGER_SOURCE_ERROR");
-                                        RaiseAlarm(7200, str1, AlarmLevel.Output, AlarmRelease.Clear);
+                                        string message = RX.GetString("ZENNENEX_SERVICE_EXPOSURE_SET_DLP_TRIGGER_SOURCE_ERROR");
+                                        RaiseAlarm(7200, message, AlarmLevel.Output, AlarmRelease.Clear);
                                         MessWaitConfirm(table, "警告", "设置dlp触发方式失败", false);
                                         table.Step = "失败";
                                         break;
@@ -1400,12 +1400,12 @@ namespace Zennenex.Services.Workflow
                                         int index = 0;
                                         TraceBegin(table.Name, "条带打印", "开始计算条带打印CT耗时...");
                                         table.ExposureStartTime = DateTime.Now;
-                                        foreach (var temp in stripResult)
+                                        foreach (var stripGroup in stripResult)
                                         {
                                             // The last group is found by Equals on the pair, and
                                             // the flag is passed so PrintStrip can tell when it is
                                             // running the final group.
-                                            if (ExposureService.Instance.PrintStrip(table, temp, stripResult.LastOrDefault().Equals(temp)))
+                                            if (ExposureService.Instance.PrintStrip(table, stripGroup, stripResult.LastOrDefault().Equals(stripGroup)))
                                                 ProcessStatus(20 + 70 / stripResult.Count * index++, table.stopWatch.ElapsedMilliseconds / 1000.0, table, PrintProecess.Print);
                                             else
                                             {
@@ -1452,19 +1452,19 @@ namespace Zennenex.Services.Workflow
                                         // value of 0 means nothing is queued.
                                         if (SystemConfiguration.Instance.ExposureXPos != ExposureXPos.Movable)
                                         {
-                                            var Otable = tables.Where(c => c.Name != table.Name).ToList().FirstOrDefault();
-                                            double xms = 0;
-                                            if (Otable != null)
+                                            var otherTable = tables.Where(c => c.Name != table.Name).ToList().FirstOrDefault();
+                                            double nextScanStartX = 0;
+                                            if (otherTable != null)
                                             {
-                                                xms = ZennenexContext.GetNextMoveLocation<double>(Otable.Name, "XmoveToExposureStartPos");
+                                                nextScanStartX = ZennenexContext.GetNextMoveLocation<double>(otherTable.Name, "XmoveToExposureStartPos");
                                             }
                                             else
                                             {
-                                                xms = ZennenexContext.GetNextMoveLocation<double>(table.Name, "XmoveToExposureStartPos");
+                                                nextScanStartX = ZennenexContext.GetNextMoveLocation<double>(table.Name, "XmoveToExposureStartPos");
                                             }
-                                            if (xms != 0)
+                                            if (nextScanStartX != 0)
                                             {
-                                                table.CoordExpose.X.BeginMoveTo(xms);
+                                                table.CoordExpose.X.BeginMoveTo(nextScanStartX);
                                             }
                                         }
                                     }
@@ -1543,24 +1543,24 @@ namespace Zennenex.Services.Workflow
                                 // until the downstream machine reports Normal.
                                 if (!OnlineConfiguration.Instance.OnlineMode || OnlineConfiguration.Instance.OnlineMode && table.DownMachineStatus == DownMachineStatus.Normal)
                                 {
-                                    var camProvider2 = ZennenexContext.Get<ZennenexHandle<ICamProvider>>(table.Name, "loadCamHandle");
-                                    if (camProvider2 != null)
+                                    var loadCamHandle = ZennenexContext.Get<ZennenexHandle<ICamProvider>>(table.Name, "loadCamHandle");
+                                    if (loadCamHandle != null)
                                     {
-                                        var stripResult2 = ZennenexContext.Get<IDictionary<MotionExposureArgs, IReadOnlyList<StripInfo>>>(table.Name, "stripResult");
-                                        if (stripResult2 != null)
+                                        var stripResult = ZennenexContext.Get<IDictionary<MotionExposureArgs, IReadOnlyList<StripInfo>>>(table.Name, "stripResult");
+                                        if (stripResult != null)
                                         {
                                             // Strip handles get up to 30 s to finish before the
                                             // CAM provider they read from is disposed.
-                                            ZennenexHandle.WaitAll(from m in stripResult2
+                                            ZennenexHandle.WaitAll(from m in stripResult
                                                                 from d in m.Value
                                                                 select d.Handle, 30000);
                                         }
-                                        ((IDisposable)camProvider2.Result)?.Dispose();
+                                        loadCamHandle.Result?.Dispose();
                                     }
                                     var xAxis2 = table.CoordExpose.X;
-                                    var yisa2 = table.CoordExpose.Y;
+                                    var yAxis2 = table.CoordExpose.Y;
                                     xAxis2.SetMaxVelocity();
-                                    yisa2.SetMaxVelocity();
+                                    yAxis2.SetMaxVelocity();
                                     var posY = table.LoadPcbLocation.Y;
                                     // Motion safety gratings are re-armed for the return move
                                     // unless the door is enabled and reports Normal.
@@ -1583,8 +1583,8 @@ namespace Zennenex.Services.Workflow
                                         // A cancelled or failed cycle reports NG to the line, and
                                         // anything else reports OK. A stop request suppresses the
                                         // report.
-                                        string okgo = table.PrintProecess == PrintProecess.Cancel || table.PrintProecess == PrintProecess.Failed ? "NG" : "OK";
-                                        Info(table.Name, $@"曝光结果为：{okgo}-板子编号为：{table.BoardIndex}");
+                                        string result = table.PrintProecess == PrintProecess.Cancel || table.PrintProecess == PrintProecess.Failed ? "NG" : "OK";
+                                        Info(table.Name, $@"曝光结果为：{result}-板子编号为：{table.BoardIndex}");
                                         TableStepState?.Invoke(table, "连线结束");
                                     }
                                     OpenDoor(table, true);
@@ -1633,15 +1633,15 @@ namespace Zennenex.Services.Workflow
                     }
                     catch (ExposureWorkflowException ex)
                     {
-                        string _dtd = ex.Message;
-                        CustomMessageBox.Warn(_dtd);
-                        RaiseAlarm(7016, "曝光错误" + _dtd, AlarmLevel.Stop, AlarmRelease.Reset, table);
+                        string message = ex.Message;
+                        CustomMessageBox.Warn(message);
+                        RaiseAlarm(7016, "曝光错误" + message, AlarmLevel.Stop, AlarmRelease.Reset, table);
                     }
                     catch (AlignmentServiceException ex)
                     {
-                        string _dtd = ex.Message;
-                        CustomMessageBox.Warn(_dtd);
-                        RaiseAlarm(7016, "对位系统出错:" + _dtd, AlarmLevel.Stop, AlarmRelease.Reset, table);
+                        string message = ex.Message;
+                        CustomMessageBox.Warn(message);
+                        RaiseAlarm(7016, "对位系统出错:" + message, AlarmLevel.Stop, AlarmRelease.Reset, table);
                     }
                     catch (OperationCanceledException)
                     {
@@ -1660,24 +1660,24 @@ namespace Zennenex.Services.Workflow
 
                     catch (Exception ex)
                     {
-                        string _dis = RX.GetString("ZENNENEX_SERVICE_EXPOSURE_MODEL_ERROR");
-                        string _remess = "";
+                        string caption = RX.GetString("ZENNENEX_SERVICE_EXPOSURE_MODEL_ERROR");
+                        string message = "";
                         // An AggregateException from parallel or task work is shown as its inner
                         // messages, one per line.
                         if (ex is System.AggregateException)
                         {
                             var aggregateException = ex as AggregateException;
-                            for (int i_ex = 0; i_ex < aggregateException.InnerExceptions.Count; i_ex++)
+                            for (int i = 0; i < aggregateException.InnerExceptions.Count; i++)
                             {
-                                _remess += aggregateException.InnerExceptions[i_ex].Message + "\n";
+                                message += aggregateException.InnerExceptions[i].Message + "\n";
                             }
                         }
-                        else { _remess = ex.Message; }
-                        CustomMessageBox.Error(_remess, _dis);
-                        Error(table.Name, _dis, ex);
+                        else { message = ex.Message; }
+                        CustomMessageBox.Error(message, caption);
+                        Error(table.Name, caption, ex);
                         Log.Error(this, "主流程错误", ex);
                         table.boolChangeStartOrEnd = true;
-                        RaiseAlarm(7016, "流程未知错误:" + _dis, AlarmLevel.Stop, AlarmRelease.Reset, table);
+                        RaiseAlarm(7016, "流程未知错误:" + caption, AlarmLevel.Stop, AlarmRelease.Reset, table);
                     }
                 }
                 // Each pass sleeps 2 ms, so polling steps such as the table-exclusion waits, or a

@@ -52,7 +52,7 @@ namespace Zennenex.Services.Workflow
         /// </summary>
         private Task onlineTask;
 
-        public Action boolGrate;
+        public Action GratingNotReady;
         public Action<bool> PrintStatus;
 
         public EventHandler<TableEventArgs> LayerSideEventHandler;
@@ -102,9 +102,9 @@ namespace Zennenex.Services.Workflow
             }
         }
 
-        public void SetCompansate(List<ITableConfiguration> platforms)
+        public void SetCompensate(List<ITableConfiguration> platforms)
         {
-            foreach (var v in platforms)
+            foreach (var table in platforms)
             {
                 // Raw is kept when the calibration mode is neither one-step nor two-step.
                 var compensatetype = CompensateType.Raw;
@@ -118,7 +118,7 @@ namespace Zennenex.Services.Workflow
                 }
                 // Every coordinate whose name contains the table name gets the type, so a table
                 // name that is a substring of another also matches that table's coordinates.
-                CoorManager.Instance.Coordinates.Where(c => c.Name.Contains(v.Name)).ForAll(c => c.SetCompensateType(compensatetype));
+                CoorManager.Instance.Coordinates.Where(c => c.Name.Contains(table.Name)).ForAll(c => c.SetCompensateType(compensatetype));
 
                 // Pauses 500 ms per table, so with three enabled tables the start waits about 1.5
                 // s before exposure starts.
@@ -182,7 +182,7 @@ namespace Zennenex.Services.Workflow
                             // Compensation is set before the job state changes and before tables
                             // move, so the coordinates already carry the calibration mode when
                             // exposure begins.
-                            SetCompansate(ls);
+                            SetCompensate(ls);
                             JobProviderService.Instance.ChangeJobState(Entities.ZennenexJob.JobState.JobRuning);
                             ls.ForAll(c => MoveToPcbLocation(c));
                             if (ls.Count > 0)
@@ -300,12 +300,12 @@ namespace Zennenex.Services.Workflow
         {
             // Only releases up to Level2 can be cleared from software; ReLight and ReStart need a
             // power cycle.
-            if ((int)CurrentAlarmRelease <= (int)Zennenex.Product.Alarm.AlarmRelease.Level2)
+            if (CurrentAlarmRelease <= Zennenex.Product.Alarm.AlarmRelease.Level2)
             {
-                var fa = PluginHelper.QueryPlugin<IMotionController>(FilterAddonState.Enabled);
+                var motion = PluginHelper.QueryPlugin<IMotionController>(FilterAddonState.Enabled);
                 // If any axis has lost servo power or homing, the reset is refused because the
                 // axes must be powered and homed again first.
-                if (fa != null && fa.Initialized && fa.Axes.Any(c => !c.GetAxisState().HasFlag(MotionState.ServoActive) || !c.Homed))
+                if (motion != null && motion.Initialized && motion.Axes.Any(c => !c.GetAxisState().HasFlag(MotionState.ServoActive) || !c.Homed))
                 {
                     CustomMessageBox.Warn("解除该报警请先旋开急停按钮并按下准备按钮至少等待15S后重启软件!");
                     EnableStopButton?.Invoke(this, null);

@@ -5,11 +5,11 @@ using Zennenex.Entities.ZennenexJob;
 
 namespace Zennenex.Services.Workflow {
 	public class AlertEventArgs : EventArgs {
-		public string Mess { get; set; }
+		public string Message { get; set; }
 		public string Caption { get; set; }
 
-		public AlertEventArgs(string caption, string mess) {
-			Mess = mess;
+		public AlertEventArgs(string caption, string message) {
+			Message = message;
 			Caption = caption;
 		}
 	}
@@ -27,14 +27,14 @@ namespace Zennenex.Services.Workflow {
 	/// default there.
 	/// </summary>
 	public class MessDialogConfirmEventArgs : CancelEventArgs {
-		public MessDialogConfirmEventArgs(ITableConfiguration tableConfiguration, string tilte, string content, int waitTime,bool isYesNo) {
-			this.tableConfiguration = tableConfiguration;
-			this.Title = tilte;
+		public MessDialogConfirmEventArgs(ITableConfiguration tableConfiguration, string title, string content, int waitTime,bool isYesNo) {
+			this.Table = tableConfiguration;
+			this.Title = title;
 			this.Content = content;
 			this.WaitTime = waitTime;
 			this.IsYesNo = isYesNo;
 		}
-		public ITableConfiguration tableConfiguration { get; }
+		public ITableConfiguration Table { get; }
 		public string Title { get; }
 
 		public string Content { get; }
@@ -46,11 +46,11 @@ namespace Zennenex.Services.Workflow {
 	/// </summary>
 	public class WaitUserConfirmExposureEventArgs : CancelEventArgs {
 		public WaitUserConfirmExposureEventArgs(ITableConfiguration tableConfiguration,EntityJob job, EntityLayer layer) {
-			this.tableConfiguration = tableConfiguration;
+			this.Table = tableConfiguration;
 			this.ExposureJob = job;
 			this.ExposureLayer = layer;
 		}
-		public ITableConfiguration tableConfiguration { get; }
+		public ITableConfiguration Table { get; }
 		public EntityJob ExposureJob { get; }
 		public EntityLayer ExposureLayer { get; }
 	}
