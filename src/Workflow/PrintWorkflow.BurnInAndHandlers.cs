@@ -69,20 +69,21 @@ namespace Zennenex.Services.Workflow
                             this.CalculateDefaultCam2WorldMatrices(table);
 
                             var alignRst = AlignmentService.Instance.RegionAlignmentWorkingWithoutAlignment2(table, out regionMarks);
-                            Random rd = new Random();
+                            Random random = new Random();
                             var fakeRst = alignRst.ToDictionary(rt => rt.Key, rt =>
                             {
-                                double i1 = rd.Next(1, 100) / 100.0;
-                                double i2 = rd.Next(1, 10) / 100.0;
-                                double i3 = rd.Next(1, 100) / 100.0;
-                                double i4 = rd.Next(1, 10) / 10000.0;
-                                double i5 = rd.Next(1, 10) / 10000.0;
-                                System.Console.WriteLine($"scale X:{i4} Y:{i5}");
+                                double offsetX = random.Next(1, 100) / 100.0;
+                                double rotation = random.Next(1, 10) / 100.0;
+                                double offsetY = random.Next(1, 100) / 100.0;
+                                double scaleX = random.Next(1, 10) / 10000.0;
+                                double scaleY = random.Next(1, 10) / 10000.0;
+                                System.Console.WriteLine($"scale X:{scaleX} Y:{scaleY}");
                                 // The fake alignment offsets X and Y by 0.01 to 0.99, rotates by
                                 // 0.01 to 0.09 and scales each axis by 1.0001 to 1.0009. For
-                                // example, i1=0.5, i3=0.2, i2=0.03 and i4=0.0004 give offset (0.5,
-                                // 0.2), scale 1.0004 and rotation 0.03.
-                                var mat = rt.Value.Item1.Offset(new VectorD(i1, i3)).Scale(1 + i4, 1 + i5).Rotate(i2);
+                                // example, offsetX=0.5, offsetY=0.2, rotation=0.03 and
+                                // scaleX=0.0004 give offset (0.5, 0.2), scale 1.0004 and rotation
+                                // 0.03.
+                                var mat = rt.Value.Item1.Offset(new VectorD(offsetX, offsetY)).Scale(1 + scaleX, 1 + scaleY).Rotate(rotation);
                                 return new AlignmentResult(mat, rt.Value.Item2 == null ? null : rt.Value.Item2.ToList().AsReadOnly());
                             });
 
@@ -229,8 +230,8 @@ namespace Zennenex.Services.Workflow
             {
                 // Start switches are read from the controller's full switch list. Cancel, fan and
                 // trigger checks below use only the switches carried by this event.
-                var swthcs = PluginHelper.QueryPlugin<ISwitchController>().Switches;
-                var starts = swthcs.Where(s => s.SwitchType == SwitchType.Start && s.PlatformName.Contains(c.Name));
+                var switches = PluginHelper.QueryPlugin<ISwitchController>().Switches;
+                var starts = switches.Where(s => s.SwitchType == SwitchType.Start && s.PlatformName.Contains(c.Name));
                 // Count() > 0 is needed because All() returns true on an empty set. Without it, a
                 // table with no start switch would start on any switch change.
                 if (starts.Count() > 0 && starts.All(s => s.Opened) && StartCheck(c))
@@ -248,8 +249,8 @@ namespace Zennenex.Services.Workflow
                     }
                 }
 
-                var exps = e.Switches.Where(s => s.SwitchType == SwitchType.ExposeControl && s.PlatformName.Contains(c.Name));
-                if (exps.Count() > 0 && exps.Any(s => s.Opened))
+                var cancelSwitches = e.Switches.Where(s => s.SwitchType == SwitchType.ExposeControl && s.PlatformName.Contains(c.Name));
+                if (cancelSwitches.Count() > 0 && cancelSwitches.Any(s => s.Opened))
                 {
                     Dump(c.Name, "取消曝光按钮被触发....");
                     c.Step = "取消曝光";
@@ -275,7 +276,7 @@ namespace Zennenex.Services.Workflow
                             RaiseAlarm(1009, fan.PlatformName + "鼓风机报警", AlarmLevel.C, AlarmRelease.C);
                             // Opened fan triggers on the faulted fan's platform are switched back
                             // with Open(false).
-                            swthcs.Where(s => s.SwitchType == SwitchType.FanTrigger && s.PlatformName == fan.PlatformName && s.Opened).ForAll(b => b.Open(false));
+                            switches.Where(s => s.SwitchType == SwitchType.FanTrigger && s.PlatformName == fan.PlatformName && s.Opened).ForAll(b => b.Open(false));
                         }
                     }
                 }

@@ -189,19 +189,19 @@ namespace Zennenex.Services.Workflow
                 if (needFlip) bottomLeftRect = scaler.Transform(bottomLeftRect);
                 for (int i = 1; i < regions.Count(); i++)
                 {
-                    var 其他左下角点 = regions[i].R.Copy();
+                    var candidateRect = regions[i].R.Copy();
                     // Every candidate is compared with the corner of the region picked so far,
                     // mirrored the same way when needFlip is set, so regions on the back side are
                     // compared in their mirrored positions.
-                    if (needFlip) 其他左下角点 = scaler.Transform(其他左下角点);
-                    var cv = 其他左下角点.BottomLeft - bottomLeftRect.BottomLeft;
+                    if (needFlip) candidateRect = scaler.Transform(candidateRect);
+                    var cv = candidateRect.BottomLeft - bottomLeftRect.BottomLeft;
                     // A region replaces the current pick when its bottom-left corner lies further
                     // down and left in the X+Y sense. For example, a corner offset of (-30, 10)
                     // gives -20, so that region is chosen.
                     if (cv.X + cv.Y < 0)
                     {
                         regionBottomLeft = regions[i];
-                        bottomLeftRect = 其他左下角点;
+                        bottomLeftRect = candidateRect;
                     }
                 }
                 // For registration, only marks from the chosen region are kept. SplitAreaNum

@@ -36,12 +36,12 @@ namespace Zennenex.Services.Workflow
     public partial class PrintWorkflow : ServiceBase
     {
         /// <summary>
-        /// Builds the fly-shot trigger list from mark rows in groupedMarks3. Returns false with a
+        /// Builds the fly-shot trigger list from mark rows in groupedMarks. Returns false with a
         /// reason in flyPhotoCondition when marks are missing or do not fit the view or axis
         /// spacing. The ref lists are filled as it goes, so on a false return they may hold partial
         /// data.
         /// </summary>
-        private bool GetTriggerPosition(ITableConfiguration platform, List<List<RuntimeMarkInfo>> groupedMarks3, ref List<double> YTriggerPos, ref Dictionary<int, RuntimeMarkInfo> LeftArray, ref Dictionary<int, RuntimeMarkInfo> RightArray, ref double YPosStart, ref string flyPhotoCondition)
+        private bool GetTriggerPosition(ITableConfiguration platform, List<List<RuntimeMarkInfo>> groupedMarks, ref List<double> YTriggerPos, ref Dictionary<int, RuntimeMarkInfo> LeftArray, ref Dictionary<int, RuntimeMarkInfo> RightArray, ref double YPosStart, ref string flyPhotoCondition)
         {
             bool result;
 
@@ -50,9 +50,9 @@ namespace Zennenex.Services.Workflow
             {
                 throw new Exception("【" + platform.Name + "】飞拍没有标定结果");
             }
-            // Photo_Offset stays zero in this method, so the stored alignment positions equal the
+            // photoOffset stays zero in this method, so the stored alignment positions equal the
             // trigger positions.
-            double Photo_Offset = 0;
+            double photoOffset = 0;
             // Only YTriggerPos is cleared here; LeftArray and RightArray are added to by key, so a
             // key already present from an earlier call makes Add throw.
             YTriggerPos.Clear();
@@ -62,19 +62,19 @@ namespace Zennenex.Services.Workflow
             int TriggerIndex = 0;
             // An empty first row counts as no marks even when later rows have some, because the
             // first row supplies the sample coordinate and the start mark.
-            if (groupedMarks3.Count == 0 || groupedMarks3[0].Count == 0)
+            if (groupedMarks.Count == 0 || groupedMarks[0].Count == 0)
             {
                 flyPhotoCondition = "料号中不存在靶点信息";
                 result = false;
             }
             else
             {
-                var FirstRowMarks = groupedMarks3[0];
+                var FirstRowMarks = groupedMarks[0];
                 var sampleCoordinate = FirstRowMarks[0].Coordinate;
                 var vel = sampleCoordinate.Y.MaxVelocity;
                 var exposuretime = JobProviderService.Instance.Layers[platform.CurrentLayserSide].ExposureTime;
-                Info(platform.Name, "飞拍-相机曝光值的补偿参数  Photo_Offset:{0},vel:{1},exposuretime{2}", Photo_Offset, vel, exposuretime);
-                foreach (List<RuntimeMarkInfo> group in groupedMarks3)
+                Info(platform.Name, "飞拍-相机曝光值的补偿参数  photoOffset:{0},vel:{1},exposuretime{2}", photoOffset, vel, exposuretime);
+                foreach (List<RuntimeMarkInfo> group in groupedMarks)
                 {
                     try
                     {
@@ -101,7 +101,7 @@ namespace Zennenex.Services.Workflow
                             {
                                 var mark1 = markList[0];
                                 var position1 = CoordinatePositionHelper.ConvertExposureToAlignment(platform, mark1.Coordinate, mark1.IdealWorldPosition);
-                                mark1.SetAligmentPos(position1.Y + Photo_Offset);
+                                mark1.SetAligmentPos(position1.Y + photoOffset);
                                 if (mark1.Coordinate.TopCamera.Name.Contains(platform.CoordAlgnmentLeft.TopCamera.Name))
                                 {
                                     PosList1.Add(position1);
@@ -138,8 +138,8 @@ namespace Zennenex.Services.Workflow
                                 if (Math.Abs(pos1.Y - pos2.Y) < interval)  //单边飞拍
                                 {
                                     var posY = (pos1.Y + pos2.Y) / 2;
-                                    mark1.SetAligmentPos(posY + Photo_Offset);
-                                    mark2.SetAligmentPos(posY + Photo_Offset);
+                                    mark1.SetAligmentPos(posY + photoOffset);
+                                    mark2.SetAligmentPos(posY + photoOffset);
                                     YTriggerPos.Add(posY);
                                     LeftArray.Add(TriggerIndex, mark1);
                                     RightArray.Add(TriggerIndex, mark2);
@@ -148,8 +148,8 @@ namespace Zennenex.Services.Workflow
                                 }
                                 else
                                 {
-                                    mark1.SetAligmentPos(pos1.Y + Photo_Offset);
-                                    mark2.SetAligmentPos(pos2.Y + Photo_Offset);
+                                    mark1.SetAligmentPos(pos1.Y + photoOffset);
+                                    mark2.SetAligmentPos(pos2.Y + photoOffset);
                                     // Separate triggers are added in ascending Y, so TriggerIndex
                                     // follows the order the table reaches them along Y.
                                     if (pos1.Y < pos2.Y)
@@ -249,17 +249,17 @@ namespace Zennenex.Services.Workflow
                     yp = yp + ap;
                     // An extra margin of up to 30 is shrunk in steps of 3 until it fits inside the
                     // limit. If nothing fits, the start is clamped to 3 inside the positive limit.
-                    double oldpostion = 30;
+                    double margin = 30;
                     // 条件：若 (yp + 可调整的距离) > positiveLimit，则更新 yp
-                    while (yp + oldpostion > positiveLimit)
+                    while (yp + margin > positiveLimit)
                     {
-                        oldpostion = oldpostion - 3;
-                        if (oldpostion <= 0)
+                        margin = margin - 3;
+                        if (margin <= 0)
                         {
                             break;
                         }
                     }
-                    yp = yp + oldpostion;
+                    yp = yp + margin;
                     if (yp > positiveLimit)
                     {
                         yp = positiveLimit - 3;
@@ -269,16 +269,16 @@ namespace Zennenex.Services.Workflow
                     // YPosStart is set after the margin and clamp, so it is the position the table
                     // moves to before shooting.
                     YPosStart = yp;
-                    oldpostion = 30;
-                    while ((yn - oldpostion) < negativeLimit)
+                    margin = 30;
+                    while ((yn - margin) < negativeLimit)
                     {
-                        oldpostion = oldpostion - 3;
-                        if (oldpostion <= 0)
+                        margin = margin - 3;
+                        if (margin <= 0)
                         {
                             break;
                         }
                     }
-                    yn = yn - oldpostion;
+                    yn = yn - margin;
                     if (yn < negativeLimit)
                     {
                         yn = negativeLimit + 3;
@@ -310,7 +310,7 @@ namespace Zennenex.Services.Workflow
         /// 拼板面状态更新
         /// </summary>
         /// <param name="table"></param>
-        private void LaysSideTriggger(ITableConfiguration table)
+        private void LayerSideTrigger(ITableConfiguration table)
         {
             LayerSideEventHandler?.Invoke(this, new TableEventArgs(table));
         }

@@ -16,9 +16,8 @@ namespace Zennenex.Services.Workflow
         /// <summary>
         /// 检查工作层是否适合运行，此方法可能会触发 <see cref="Exceptions.ExposureWorkflowException"/>
         /// </summary>
-        void CheckAndPrepareLayerData(ITableConfiguration platform, LayerSide CurrentWorkLayerSide)
+        void CheckAndPrepareLayerData(ITableConfiguration platform, LayerSide side)
         {
-            LayerSide side = CurrentWorkLayerSide;
             // Double-sided mode needs exactly two layers, one per side. Any other count is
             // rejected before any side is looked up.
             if (platform.WorkMode == WorkMode.DoubleSide && JobProviderService.Instance.Layers.Count() != 2)
@@ -28,16 +27,16 @@ namespace Zennenex.Services.Workflow
             if (JobProviderService.Instance.Layers[side] == null)
             {
                 //这里可能没有 JobConfiguration ，还是使用字符串格式
-                var errorMassage = Resources.RX.GetString("ZENNENEX_SERVICE_LAYERS_COUNT_MSG", side, 0, JobProviderService.Instance.CurrentJob.Name);
-                RaiseAlarm(7011, errorMassage, Zennenex.Product.Alarm.AlarmLevel.Error, Zennenex.Product.Alarm.AlarmRelease.UserClose);
-                Warn(platform.Name, errorMassage);
+                var errorMessage = Resources.RX.GetString("ZENNENEX_SERVICE_LAYERS_COUNT_MSG", side, 0, JobProviderService.Instance.CurrentJob.Name);
+                RaiseAlarm(7011, errorMessage, Zennenex.Product.Alarm.AlarmLevel.Error, Zennenex.Product.Alarm.AlarmRelease.UserClose);
+                Warn(platform.Name, errorMessage);
                 throw new Exceptions.ExposureWorkflowException(0, $"{platform.Name}不存在{side}面", null);
             }
             if (JobProviderService.Instance.Geoms[JobProviderService.Instance.Layers[side]] == null)
             {
-                var errorMassage = Zennenex.Services.Resources.RX.GetString("ZENNENEX_SERVICE_NO_GEOM_INFO_ERROR", JobProviderService.Instance.Layers[side].Name);
-                RaiseAlarm(7012, errorMassage, Zennenex.Product.Alarm.AlarmLevel.Error, Zennenex.Product.Alarm.AlarmRelease.UserClose);
-                throw new Exceptions.ExposureWorkflowException((uint)2, errorMassage, null);
+                var errorMessage = Zennenex.Services.Resources.RX.GetString("ZENNENEX_SERVICE_NO_GEOM_INFO_ERROR", JobProviderService.Instance.Layers[side].Name);
+                RaiseAlarm(7012, errorMessage, Zennenex.Product.Alarm.AlarmLevel.Error, Zennenex.Product.Alarm.AlarmRelease.UserClose);
+                throw new Exceptions.ExposureWorkflowException(2, errorMessage, null);
             }
             // The mark checks run only when the job needs alignment. Without alignment, a layer
             // with geometry is enough.
@@ -51,32 +50,32 @@ namespace Zennenex.Services.Workflow
                         if (JobProviderService.Instance.Layers[LayerSide.Up] == null)
                         {
                             //不带下面了
-                            var errorMassage = Resources.RX.GetString("ZENNENEX_SERVICE_LAYERS_COUNT_MSG", LayerSide.Up, 0, JobProviderService.Instance.CurrentJob.Name);
-                            RaiseAlarm(7011, errorMassage, Zennenex.Product.Alarm.AlarmLevel.Error, Zennenex.Product.Alarm.AlarmRelease.UserClose);
-                            throw new Exceptions.ExposureWorkflowException(1, errorMassage, null);
+                            var errorMessage = Resources.RX.GetString("ZENNENEX_SERVICE_LAYERS_COUNT_MSG", LayerSide.Up, 0, JobProviderService.Instance.CurrentJob.Name);
+                            RaiseAlarm(7011, errorMessage, Zennenex.Product.Alarm.AlarmLevel.Error, Zennenex.Product.Alarm.AlarmRelease.UserClose);
+                            throw new Exceptions.ExposureWorkflowException(1, errorMessage, null);
                         }
                         else if (JobProviderService.Instance.Marks[platform][side].Count() < 2)
                         {
                             //下面至少要两个Mark点
-                            var errorMassage = Resources.RX.GetString("ZENNENEX_SERVICE_MARKS_COUNT_ERROR", JobProviderService.Instance.Marks[platform][side].Count(), JobProviderService.Instance.CurrentJob.Name, EnumHelper.GetDescription(JobProviderService.Instance.CurrentJob.JobType), EnumHelper.GetDescription(JobProviderService.Instance.Layers[side].LayerSide));
-                            RaiseAlarm(7013, errorMassage, Zennenex.Product.Alarm.AlarmLevel.Error, Zennenex.Product.Alarm.AlarmRelease.UserClose);
-                            throw new Exceptions.ExposureWorkflowException((uint)2, errorMassage, null);
+                            var errorMessage = Resources.RX.GetString("ZENNENEX_SERVICE_MARKS_COUNT_ERROR", JobProviderService.Instance.Marks[platform][side].Count(), JobProviderService.Instance.CurrentJob.Name, EnumHelper.GetDescription(JobProviderService.Instance.CurrentJob.JobType), EnumHelper.GetDescription(JobProviderService.Instance.Layers[side].LayerSide));
+                            RaiseAlarm(7013, errorMessage, Zennenex.Product.Alarm.AlarmLevel.Error, Zennenex.Product.Alarm.AlarmRelease.UserClose);
+                            throw new Exceptions.ExposureWorkflowException(2, errorMessage, null);
                         }
                     }
                 }
                 else
                 {
-                    foreach (var partition in JobProviderService.Instance.Partitions[CurrentWorkLayerSide])
+                    foreach (var partition in JobProviderService.Instance.Partitions[side])
                     {
                         //第三个点是辅助 Mark 点
-                        var marks = JobProviderService.Instance.Marks[platform][CurrentWorkLayerSide].Where(mark => mark.SplitAreaNum - 1 == partition.Item1);
+                        var marks = JobProviderService.Instance.Marks[platform][side].Where(mark => mark.SplitAreaNum - 1 == partition.Item1);
                         // Each partition needs two alignment marks plus the auxiliary third one,
                         // so fewer than three stops the exposure.
                         if (marks.Count() < 3)
                         {
-                            var errorMassage = Resources.RX.GetString("ZENNENEX_SERVICE_MARKS_COUNT_ERROR2", marks.Count(), JobProviderService.Instance.CurrentJob.Name, partition, EnumHelper.GetDescription(JobProviderService.Instance.CurrentJob.JobType), EnumHelper.GetDescription(JobProviderService.Instance.Layers[side].LayerSide));
-                            RaiseAlarm(7013, errorMassage, Zennenex.Product.Alarm.AlarmLevel.Error, Zennenex.Product.Alarm.AlarmRelease.UserClose);
-                            throw new Exceptions.ExposureWorkflowException((uint)2, errorMassage, null);
+                            var errorMessage = Resources.RX.GetString("ZENNENEX_SERVICE_MARKS_COUNT_ERROR2", marks.Count(), JobProviderService.Instance.CurrentJob.Name, partition, EnumHelper.GetDescription(JobProviderService.Instance.CurrentJob.JobType), EnumHelper.GetDescription(JobProviderService.Instance.Layers[side].LayerSide));
+                            RaiseAlarm(7013, errorMessage, Zennenex.Product.Alarm.AlarmLevel.Error, Zennenex.Product.Alarm.AlarmRelease.UserClose);
+                            throw new Exceptions.ExposureWorkflowException(2, errorMessage, null);
                         }
                     }
                 }
@@ -198,35 +197,34 @@ namespace Zennenex.Services.Workflow
             List<double> maxErrors = new List<double>() { 0d, 0d, 0d, 0d, 0d, 0d };
             for (int i = 0; i < camPos.Count; i++)
             {
-                var a1 = camPos[i];
-                var a2 = resP[i];
+                var camPoint = camPos[i];
+                var refPoint = resP[i];
                 for (int j = i + 1; j < camPos.Count; j++)
                 {
-                    PointD p1 = cam2WorldMatrix.Transform(a1);
-                    var p2 = camPos[j];
-                    var r = resP[j];
-                    PointD tp = cam2WorldMatrix.Transform(p2);
-                    var k1 = a2.GetDistance(r);
-                    var show = a1.GetDistance(p2);
-                    var new_show = tp.GetDistance(p1);
-                    var ABS = Math.Abs(new_show - k1) * 1000;
-                    var PE = Math.Abs(show - k1) * 1000;
-                    // If two camera points coincide, show is zero and this ratio becomes infinite
-                    // or NaN.
-                    var ABSPE = Math.Abs(k1 / show);
-                    maxErrors[0] = Math.Max(ABS, maxErrors[0]);
-                    maxErrors[1] = Math.Max(PE, maxErrors[1]);
-                    maxErrors[2] = Math.Max(ABSPE, maxErrors[2]);
+                    PointD worldPoint = cam2WorldMatrix.Transform(camPoint);
+                    var otherCamPoint = camPos[j];
+                    var otherRefPoint = resP[j];
+                    PointD otherWorldPoint = cam2WorldMatrix.Transform(otherCamPoint);
+                    var refDistance = refPoint.GetDistance(otherRefPoint);
+                    var camDistance = camPoint.GetDistance(otherCamPoint);
+                    var worldDistance = otherWorldPoint.GetDistance(worldPoint);
+                    var worldError = Math.Abs(worldDistance - refDistance) * 1000;
+                    var camError = Math.Abs(camDistance - refDistance) * 1000;
+                    // If two camera points coincide, camDistance is zero and this ratio becomes
+                    // infinite or NaN.
+                    var distanceRatio = Math.Abs(refDistance / camDistance);
+                    maxErrors[0] = Math.Max(worldError, maxErrors[0]);
+                    maxErrors[1] = Math.Max(camError, maxErrors[1]);
+                    maxErrors[2] = Math.Max(distanceRatio, maxErrors[2]);
 
                 }
-                var tpp1 = cam2WorldMatrix.Transform(a1);
-                var tr = a2;
-                var d_abs = Math.Abs(tpp1.X - tr.X) * 1000;
-                var f_abs = Math.Abs(tpp1.Y - tr.Y) * 1000;
-                var i_abs = Math.Abs(tpp1.GetDistance(tr)) * 1000;
-                maxErrors[3] = Math.Max(d_abs, maxErrors[3]);
-                maxErrors[4] = Math.Max(f_abs, maxErrors[4]);
-                maxErrors[5] = Math.Max(i_abs, maxErrors[5]);
+                var transformed = cam2WorldMatrix.Transform(camPoint);
+                var xError = Math.Abs(transformed.X - refPoint.X) * 1000;
+                var yError = Math.Abs(transformed.Y - refPoint.Y) * 1000;
+                var distanceError = Math.Abs(transformed.GetDistance(refPoint)) * 1000;
+                maxErrors[3] = Math.Max(xError, maxErrors[3]);
+                maxErrors[4] = Math.Max(yError, maxErrors[4]);
+                maxErrors[5] = Math.Max(distanceError, maxErrors[5]);
             }
             return maxErrors;
         }

@@ -48,8 +48,8 @@ namespace Zennenex.Services.Workflow
         /// <param name="table"></param>
         /// <param name="alignmentResult"></param>
         /// <param name="stripInfosInUsed"></param>
-        /// <param name="matrixRealInFixedMeasure1"></param>
-        public void RecordJobInfo(ITableConfiguration table, IEnumerable<AlignmentResult> alignmentResult, IEnumerable<MotionExposureArgs> stripInfosInUsed, List<Matrix> matrixRealInFixedMeasure1)
+        /// <param name="matrixRealInFixedMeasure"></param>
+        public void RecordJobInfo(ITableConfiguration table, IEnumerable<AlignmentResult> alignmentResult, IEnumerable<MotionExposureArgs> stripInfosInUsed, List<Matrix> matrixRealInFixedMeasure)
         {
             try
             {
@@ -70,8 +70,8 @@ namespace Zennenex.Services.Workflow
                 var job = JobProviderService.Instance.CurrentJob;
                 var geom = JobProviderService.Instance.Geoms[JobProviderService.Instance.Layers[table.CurrentLayserSide]];
                 var sensorinfos = PluginHelper.QueryPlugins<ISensorController>(FilterAddonState.Enabled).Where(c => !(c is IDlpController) && !(c is Zennenex.Plugin.Common.Plugins.Laser.ILaserController)).Where(it => it.Sensors != null).SelectMany(c => c.Sensors);
-                var tem = sensorinfos.FirstOrDefault(c => c.SensorType == SensorType.ControlRoomTem);
-                var hum = sensorinfos.FirstOrDefault(c => c.SensorType == SensorType.ControlRoomHum);
+                var temperature = sensorinfos.FirstOrDefault(c => c.SensorType == SensorType.ControlRoomTem);
+                var humidity = sensorinfos.FirstOrDefault(c => c.SensorType == SensorType.ControlRoomHum);
                 var vacuum = sensorinfos.FirstOrDefault(c => c.SensorType == SensorType.Vacuum);
                 var dlpController = PluginHelper.QueryPlugin<IDlpController>(FilterAddonState.Enabled);
                 var dlps = dlpController.Dlps;
@@ -81,10 +81,8 @@ namespace Zennenex.Services.Workflow
                 var dmdRatioAngle = Zennenex.Product.Flow.CalibrationResultHelper.GetResults<DMDLensRatioCalibrationResult>();
 
                 #region 基本信息
-                var tims = sensorinfos.Where(s => s.SensorType == SensorType.Vacuum);
                 capacity.JobName = job.Name;
-                Duty pp = (DateTime.Now - SystemConfiguration.Instance.ShiftTime).TotalHours > 12 ? Duty.Night : Duty.Day;
-                var layerNum = Cache.Get<int>(table.Name + "LayerNum", 0);
+                Duty duty = (DateTime.Now - SystemConfiguration.Instance.ShiftTime).TotalHours > 12 ? Duty.Night : Duty.Day;
                 capacity.layerInfo = new LayerInfo
                 {
                     TableName = table.Name,
@@ -92,7 +90,7 @@ namespace Zennenex.Services.Workflow
                     ExposureTotalTime = (table.stopWatch.ElapsedMilliseconds / 1000d).ToString(),
                     AlignmentTime = table.AlignmentEndTime.Subtract(table.AlignmentStartTime).TotalSeconds.ToString("f3"),
                     RealExposureTime = table.ExposureEndTime.Subtract(table.ExposureStartTime).TotalSeconds.ToString("f3"),
-                    Duty = pp.GetDescription(),
+                    Duty = duty.GetDescription(),
                     Worker = LoginToken.CurrentToken.User.Memo != null ? LoginToken.CurrentToken.User.Memo : "",
                     Name = JobProviderService.Instance.Layers[table.CurrentLayserSide].Name,
                     EndTime = DateTime.Now.ToString(),
@@ -104,8 +102,8 @@ namespace Zennenex.Services.Workflow
                     JobType = JobProviderService.Instance.CurrentJob.JobType.GetDescription(),
                     EnviromentInfo = new EnviromentInfo
                     {
-                        EnviromentTem = tem != null ? tem.Refresh().ToString("f3") : "-1",
-                        EnviromentHum = hum != null ? hum.Refresh().ToString("f3") : "-1",
+                        EnviromentTem = temperature != null ? temperature.Refresh().ToString("f3") : "-1",
+                        EnviromentHum = humidity != null ? humidity.Refresh().ToString("f3") : "-1",
                         Vacuum = vacuum != null ? vacuum.Refresh().ToString("f6") : "-1"
                     },
                     DryFilmInfo = new DryFilmInfo
@@ -124,7 +122,7 @@ namespace Zennenex.Services.Workflow
                         ScaleX = alignmentResult.Select(c => c.Matrix.ScaleX).Average(),
                         ScaleY = alignmentResult.Select(c => c.Matrix.ScaleY).Average(),
                         DefaultMatrix = alignmentResult.Select(c => c.Matrix).Aggregate("", (i, j) => i + j.ToString() + System.Environment.NewLine),
-                        IdealScaleValue = matrixRealInFixedMeasure1.Aggregate("", (i, j) => $"{i}实际X:{j.ScaleX.ToString("f6")} 实际Y :{j.ScaleY.ToString("f6")} \r\n"),
+                        IdealScaleValue = matrixRealInFixedMeasure.Aggregate("", (i, j) => $"{i}实际X:{j.ScaleX.ToString("f6")} 实际Y :{j.ScaleY.ToString("f6")} \r\n"),
                         ScaleValue = alignmentResult.Select(c => c.Matrix).Aggregate("", (i, j) => i + string.Format("应用X:{0} 应用Y :{1} \r\n", j.ScaleX, j.ScaleY)),
                         ScaleOffset = $"X:{job.RegistrationScaleX} Y:{job.RegistrationScaleY}"
                     },
@@ -223,7 +221,7 @@ namespace Zennenex.Services.Workflow
                     var id = capacity.Save(-1);
                     if (plc != null && plc.PlcLocation == PlcLocation.Up) table.BoardIndex = id;
                 }
-                matrixRealInFixedMeasure1.Clear();
+                matrixRealInFixedMeasure.Clear();
                 #endregion
             }
             catch (Exception ex)

@@ -90,7 +90,7 @@ namespace Zennenex.Services.Workflow
                                 stopWatch.Restart();
                                 dicSeqTime.Clear();
                                 table.PrintProecess = PrintProecess.PrepareLoad;
-                                LaysSideTriggger(table);
+                                LayerSideTrigger(table);
                                 ProcessStatus(0, 0, table, PrintProecess.PrepareLoad);
                                 table.MachineStatus = MachineStatus.Normal;
                                 table.Step = "开安全门";
