@@ -123,7 +123,7 @@ namespace Zennenex.Services.Exposure
             {
                 // Cutting every strip can take at most 30 s. On timeout the controller's work is
                 // cancelled and the strip reports failure.
-                ZennenexHandle.WaitAll(stripInfos.Select(s => (ZennenexHandle) s.Handle), 30000, true);
+                ZennenexHandle.WaitAll(stripInfos.Select(s => s.Handle), 30000, true);
             }
             catch (Exception ex)
             {
@@ -154,12 +154,12 @@ namespace Zennenex.Services.Exposure
             triggerBoard.StartTrigger(table.CoordExpose.Y);
             var idealPosStart = table.CoordExpose.GetIdealPos();
 
-            var handle1 = CoordinatePositionHelper.MoveExposure(table,motionExposeArgs.ScanEnd, motionExposeArgs.ScanVelocity);
+            var scanHandle = CoordinatePositionHelper.MoveExposure(table,motionExposeArgs.ScanEnd, motionExposeArgs.ScanVelocity);
             
             // The timeout is the scan time (distance over speed, in ms) plus 5 s of slack.
             try
             {
-                handle1.WaitDone((int)(motionExposeArgs.ScanStart.GetDistance(motionExposeArgs.ScanEnd) / motionExposeArgs.ScanVelocity * 1000 + 5000), true);
+                scanHandle.WaitDone((int)(motionExposeArgs.ScanStart.GetDistance(motionExposeArgs.ScanEnd) / motionExposeArgs.ScanVelocity * 1000 + 5000), true);
             }
             finally
             {
@@ -334,13 +334,13 @@ namespace Zennenex.Services.Exposure
             var dlpController = PluginHelper.QueryPlugin<IDlpController>(FilterAddonState.ValidWork);
             var dlps = dlpController.Dlps.ToList();
             var dlpCount = dlps.Count;
-            var sign = dlps.FirstOrDefault();
+            var firstDlp = dlps.FirstOrDefault();
             var triangle = dlps.Average(d => d.TriangleFaculaBoundingBoxWidth);
 
-            var dlpWidth = sign.FaculaBoundingBoxSize.Width;
+            var dlpWidth = firstDlp.FaculaBoundingBoxSize.Width;
             // Usable advance per strip is the facula width less the triangle overlap that
             // neighbouring strips share.
-            var i = dlpWidth - triangle;
+            var stripStep = dlpWidth - triangle;
 
             var rasterRegion = RasterRegion(platform.Name, triangle);
             var dlpPositions = dlpPositionsHandle.Result;
@@ -356,9 +356,9 @@ namespace Zennenex.Services.Exposure
             if (dlpCount == 1)
             {
                 // With one engine, the whole raster width is tiled by strips that overlap by the
-                // triangle width. For example, a 100 width, triangle 0.5 and i = 9.5 give
-                // ceil(99.5 / 9.5) = 11.
-                stripCount = (int)Math.Ceiling((rasterRegion.Size.Width - triangle) / i);
+                // triangle width. For example, a 100 width, triangle 0.5 and stripStep = 9.5
+                // give ceil(99.5 / 9.5) = 11.
+                stripCount = (int)Math.Ceiling((rasterRegion.Size.Width - triangle) / stripStep);
             }
             else
             {
@@ -383,11 +383,12 @@ namespace Zennenex.Services.Exposure
                     distanceToNextDlp.Aggregate(string.Empty,
                         (s, d) => s + $"[{d.Key.Name}-{d.Key.ID}:{d.Value:F5}]"));
                 // With several engines, strips per engine is the average gap to the next engine
-                // divided by the usable width i, rounded up. For example, a 40 gap and i = 9.5
-                // give 5 strips. Each engine only has to fill the gap to its neighbour.
-                stripCount = (int)Math.Ceiling(distance / i);
+                // divided by the usable width stripStep, rounded up. For example, a 40 gap and
+                // stripStep = 9.5 give 5 strips. Each engine only has to fill the gap to its
+                // neighbour.
+                stripCount = (int)Math.Ceiling(distance / stripStep);
             }
-            Info(platform.Name, RX.GetString("ZENNENEX_EXPOSURE_CALSTRIP"), stripCount, sign.LensRatioX, sign.LensRatioY, sign.FaculaBoundingBoxSize.DecimalPoint(5));
+            Info(platform.Name, RX.GetString("ZENNENEX_EXPOSURE_CALSTRIP"), stripCount, firstDlp.LensRatioX, firstDlp.LensRatioY, firstDlp.FaculaBoundingBoxSize.DecimalPoint(5));
 
             CalculateVelocityAndPower(platform, JobProviderService.Instance.CurrentJob.ResistDosage, out double velocity, out double laserPower);
             double acceleration = platform.CoordExpose.Y.Acceleration;
@@ -424,7 +425,7 @@ namespace Zennenex.Services.Exposure
                         .Where(c => dlpPositions.Select(s => s.Key.ID).Contains(c.Key)).ToDictionary(c => c.Key, c => c.Value / 1000)
                     : dlpPositions.ToDictionary(c => c.Key.ID, c => VectorD.Empty);
 
-                var exposuredWidth = i * stripIndex;
+                var exposuredWidth = stripStep * stripIndex;
                 var dlp0StripLocation = new PointD(rasterRegion.Left + exposuredWidth, rasterRegion.Bottom);
                 // This Select is lazy and reads beforeStripOffset and stripOffset when it runs.
                 // The ToList further down must run before beforeStripOffset is updated at the end
@@ -450,10 +451,10 @@ namespace Zennenex.Services.Exposure
                         }
                         else if (distanceToNextDlp.ContainsKey(dp.Key))
                         {
-                            var dd = distanceToNextDlp[dp.Key];
-                            var remain = dd - exposuredWidth - beforeStripOffset[dp.Key.ID].X;
+                            var gap = distanceToNextDlp[dp.Key];
+                            var remain = gap - exposuredWidth - beforeStripOffset[dp.Key.ID].X;
                             actualStripSize.Width = remain + triangle;
-                            Dump(platform.Name, RX.GetString("ZENNENEX_LAST_STRIP_INFO"), stripIndex, dp.Key.Name, dp.Key.ID, dd, exposuredWidth, beforeStripOffset[dp.Key.ID].X, remain, actualStripSize.Width);
+                            Dump(platform.Name, RX.GetString("ZENNENEX_LAST_STRIP_INFO"), stripIndex, dp.Key.Name, dp.Key.ID, gap, exposuredWidth, beforeStripOffset[dp.Key.ID].X, remain, actualStripSize.Width);
                         }
                         else
                         {
@@ -464,8 +465,8 @@ namespace Zennenex.Services.Exposure
                     });
 
                 var motionExposeArgs = new MotionExposureArgs(stripIndex, scanDir, velocity, laserPower);
-                var halfHeight = sign.FaculaBoundingBoxSize.Height / 2d;
-                var halfWidth = sign.FaculaBoundingBoxSize.Width / 2d;
+                var halfHeight = firstDlp.FaculaBoundingBoxSize.Height / 2d;
+                var halfWidth = firstDlp.FaculaBoundingBoxSize.Width / 2d;
 
                 // Independent mode carries its offsets per engine in the raster rectangles.
                 // Otherwise one offset per strip moves the whole motion.
@@ -549,24 +550,24 @@ namespace Zennenex.Services.Exposure
         {
             double dlpBlankHeight = PluginHelper.QueryPlugins<IDlpController>(FilterAddonState.ValidWork).SelectMany(c => c.Dlps).Average(d => d.FaculaBoundingBoxSize.Height + 2);
             Info(platformName, "DLP Blank Height(H+2mm):{0} mm", dlpBlankHeight);
-            var left = JobProviderService.Instance.PcbRegion.Copy();
+            var region = JobProviderService.Instance.PcbRegion.Copy();
             if (JobProviderService.Instance.CurrentJob.FormatRows > 1 || JobProviderService.Instance.CurrentJob.FormatCols > 1)
             {
-                var bottom = JobProviderService.Instance.LocalRegions.Min(c => c.Item1.BottomLeft.X);
-                var top = JobProviderService.Instance.LocalRegions.Min(c => c.Item1.Bottom);
-                var right = JobProviderService.Instance.LocalRegions.Max(c => c.Item1.TopRight.X);
-                var high = JobProviderService.Instance.LocalRegions.Max(c => c.Item1.Top);
-                left = new RectD(new PointD(bottom, top), new SizeD(right - bottom, high - top));
+                var minX = JobProviderService.Instance.LocalRegions.Min(c => c.Item1.BottomLeft.X);
+                var minY = JobProviderService.Instance.LocalRegions.Min(c => c.Item1.Bottom);
+                var maxX = JobProviderService.Instance.LocalRegions.Max(c => c.Item1.TopRight.X);
+                var maxY = JobProviderService.Instance.LocalRegions.Max(c => c.Item1.Top);
+                region = new RectD(new PointD(minX, minY), new SizeD(maxX - minX, maxY - minY));
             }
-            Dump(platformName, "PCB Region:{0}", left);
+            Dump(platformName, "PCB Region:{0}", region);
 
             // The board is padded by the triangle width left and right and by the blank height
             // (facula height plus 2) top and bottom. This leaves room for the overlap and for the
             // light field to clear the board.
-            left.Location = left.Location.Offset(-triangle, -dlpBlankHeight);
-            left.Width = left.Size.Width + triangle * 2;
-            left.Height = left.Size.Height + dlpBlankHeight * 2;
-            return left;
+            region.Location = region.Location.Offset(-triangle, -dlpBlankHeight);
+            region.Width = region.Size.Width + triangle * 2;
+            region.Height = region.Size.Height + dlpBlankHeight * 2;
+            return region;
         }
 
         private IDictionary<IDlp, VectorD> CalculateDlpPositions(ITableConfiguration platform)
@@ -640,8 +641,7 @@ namespace Zennenex.Services.Exposure
                 (s, r) => s + $"dlp={r.Key.Name},id={r.Key.ID},Offset={r.Value.DecimalPoint(5)};").TrimEnd(';'));
             // The engines are ordered left to right by X offset. The strip and gap logic in
             // CalculateStripArgs depends on this order.
-            var dic = argsDictionary.OrderBy(d => d.Value.X).ToDictionary(d => d.Key, d => d.Value);
-            return dic;
+            return argsDictionary.OrderBy(d => d.Value.X).ToDictionary(d => d.Key, d => d.Value);
         }
 
 
@@ -665,18 +665,17 @@ namespace Zennenex.Services.Exposure
                 var maxPower = GetMaxValidPower();                          
                 velocity = ExposureConfiguration.Instance.MaxScanVelocity;
                 var dlp = PluginHelper.QueryPlugin<IDlpController>(FilterAddonState.ValidWork).Dlps.FirstOrDefault();
-                var Sy = dlp.LensRatioY;
                 var rows = dlp.Rows;
                 var columns = dlp.FramePixelWith;
-                var width = dlp.PixelSize;
+                var pixelSize = dlp.PixelSize;
                 // Area of one light engine's image: rows and frame columns times pixel size, each
                 // scaled by its lens ratio. Dividing by 100 puts the area in the unit the next
                 // line divides into maxPower * 1000.
-                double a =  rows * width * dlp.LensRatioY *  columns * width * dlp.LensRatioX/100;
-                var maxPowerReallyPerSqrCm = maxPower * 1000 / a;
+                double imageArea =  rows * pixelSize * dlp.LensRatioY *  columns * pixelSize * dlp.LensRatioX/100;
+                var maxPowerReallyPerSqrCm = maxPower * 1000 / imageArea;
                 var N = dlp.N;
                 //扫描路线方向有效像素比获取
-                double d = width * rows * Sy * Math.Sqrt(N * N + 1) / N;
+                double d = pixelSize * rows * dlp.LensRatioY * Math.Sqrt(N * N + 1) / N;
                 var maxPowerOnEffectiveSqrMM = maxPowerReallyPerSqrCm * d;
                 // Velocity is the lower of the configured maximum and the speed at which full
                 // power just gives the job dosage. Dose scales as power over speed, so a higher
