@@ -134,7 +134,7 @@ namespace Zennenex.Services.Job
         /// <summary>
         ///     Flip
         /// </summary>
-        private Matrix SetLayerTranform(RotateFlipType rotateFlip, RectD CamRegion)
+        private Matrix GetLayerTransform(RotateFlipType rotateFlip, RectD CamRegion)
         {
             // Pure rotations turn about the origin, while mirror cases mirror about the region
             // centre before rotating; flip types not listed, including FlipY ones, leave the
@@ -171,8 +171,7 @@ namespace Zennenex.Services.Job
 
         private IEnumerable<EntityDivideLine> LoadLines()
         {
-            var lines = CurrentJob.GetLines().ToList();
-            return lines;
+            return CurrentJob.GetLines().ToList();
         }
 
         private IDictionary<LayerSide, IEnumerable<ValueTuple<int, RectD>>> LoadPartitions()
@@ -210,9 +209,9 @@ namespace Zennenex.Services.Job
                     if (MarksOutOfGeomRegion != null && MarksOutOfGeomRegion.Count > 0)
                     {
                         //取靶点坐标
-                        var poss = MarksOutOfGeomRegion.Aggregate("", (m, n) => m + $"({n.CenterX},{n.CenterY})");
-                        var msg = $@"有靶点不在区域内{System.Environment.NewLine}层名称-{sideLayer.Name}{System.Environment.NewLine}区域外靶点坐标{poss}{System.Environment.NewLine}图形区域{GeomRegion}";
-                        throw new JobServiceException((uint)0, msg);
+                        var positions = MarksOutOfGeomRegion.Aggregate("", (m, n) => m + $"({n.CenterX},{n.CenterY})");
+                        var msg = $@"有靶点不在区域内{System.Environment.NewLine}层名称-{sideLayer.Name}{System.Environment.NewLine}区域外靶点坐标{positions}{System.Environment.NewLine}图形区域{GeomRegion}";
+                        throw new JobServiceException(0, msg);
                     };
                 }
 
@@ -288,26 +287,26 @@ namespace Zennenex.Services.Job
 
             if (layerInfo == null) return null;
             var mks = layerInfo.GetMarks().ToList();
-            var state = mks.Count;
+            var markCount = mks.Count;
 
             if (CurrentJob.JobType == JobType.Normal)
             {
                 // Normal jobs need at least three marks when alignment is on; other job types need
                 // two.
-                if (NeedAlignment && state < 3)
+                if (NeedAlignment && markCount < 3)
                 {
-                    var message = RX.GetString("ZENNENEX_SERVICE_MARKS_COUNT_MSG", state, layerInfo.Name);
+                    var message = RX.GetString("ZENNENEX_SERVICE_MARKS_COUNT_MSG", markCount, layerInfo.Name);
                     RaiseAlarm(7013, message, AlarmLevel.Error, AlarmRelease.Ok);
-                    throw new JobServiceException((uint)7013, message);
+                    throw new JobServiceException(7013, message);
                 }
             }
             else
             {
-                if (NeedAlignment && state < 2)
+                if (NeedAlignment && markCount < 2)
                 {
-                    var message = RX.GetString("ZENNENEX_SERVICE_MARKS_COUNT_MSG", state, layerInfo.Name);
+                    var message = RX.GetString("ZENNENEX_SERVICE_MARKS_COUNT_MSG", markCount, layerInfo.Name);
                     RaiseAlarm(7013, message, AlarmLevel.Error, AlarmRelease.Ok);
-                    throw new JobServiceException((uint)7013, message);
+                    throw new JobServiceException(7013, message);
                 }
             }
 
@@ -347,7 +346,7 @@ namespace Zennenex.Services.Job
         {
             var layers = jobInfo.GetLayers(null, true).ToList();
             if (!layers.Any())
-                throw new JobServiceException((uint)0, RX.GetString( "ZENNENEX_SERVICE_LAYERS_IS_NULL", jobInfo.Name));
+                throw new JobServiceException(0, RX.GetString( "ZENNENEX_SERVICE_LAYERS_IS_NULL", jobInfo.Name));
 
             var front = layers.Count(l => l.LayerSide == LayerSide.Front);
             var reversal = layers.Count(l => l.LayerSide == LayerSide.Reverse);
@@ -371,14 +370,14 @@ namespace Zennenex.Services.Job
             if (front == 1)
             {
                 var cRegion = layers.FirstOrDefault(c => c.LayerSide == LayerSide.Front).GetGeoms();
-                LayerTransform[LayerSide.Front] = SetLayerTranform((RotateFlipType)cRegion.RotateType, new RectD(new PointD(cRegion.LocationX, cRegion.LocationY), new SizeD(cRegion.Width, cRegion.Height)));
+                LayerTransform[LayerSide.Front] = GetLayerTransform((RotateFlipType)cRegion.RotateType, new RectD(new PointD(cRegion.LocationX, cRegion.LocationY), new SizeD(cRegion.Width, cRegion.Height)));
                 Layers[LayerSide.Front] = layers.FirstOrDefault(c => c.LayerSide == LayerSide.Front);
             }
 
             if (reversal == 1)
             {
                 var cRegion = layers.FirstOrDefault(c => c.LayerSide == LayerSide.Reverse).GetGeoms();
-                LayerTransform[LayerSide.Reverse] = SetLayerTranform((RotateFlipType)cRegion.RotateType, new RectD(new PointD(cRegion.LocationX, cRegion.LocationY), new SizeD(cRegion.Width, cRegion.Height)));
+                LayerTransform[LayerSide.Reverse] = GetLayerTransform((RotateFlipType)cRegion.RotateType, new RectD(new PointD(cRegion.LocationX, cRegion.LocationY), new SizeD(cRegion.Width, cRegion.Height)));
                 Layers[LayerSide.Reverse] = layers.FirstOrDefault(c => c.LayerSide == LayerSide.Reverse);
             }
         }
@@ -413,7 +412,7 @@ namespace Zennenex.Services.Job
                 {
                     var msg = RX.GetString("ZENNENEX_SERVICE_FORMAT_INFO_IS_INVALID", origin, vSize);
                     this.RaiseAlarm(7100, msg, AlarmLevel.Error, AlarmRelease.Ok);
-                    throw new JobServiceException((uint)11, msg);
+                    throw new JobServiceException(11, msg);
                 }
 
                 // Board size is what remains of the valid area after inner gaps and both outer
@@ -421,7 +420,7 @@ namespace Zennenex.Services.Job
                 // (500 - 10 - 40) / 2 = 225.
                 double height = (vSize.Height - (rows - 1) * bH - 2 * oH) / rows;
                 double width = (vSize.Width - (cols - 1) * bW - 2 * oW) / cols;
-                var exposurePositionArrangement = InitilizeExposurePos(rows, cols);
+                var exposurePositionArrangement = InitializeExposurePos(rows, cols);
                 for (int row = 0; row < rows; row++)
                 {
                     double y = row * height;
@@ -478,7 +477,7 @@ namespace Zennenex.Services.Job
             LocalRegions = regions;
         }
 
-        private IEnumerable<(ValueTuple<int, int> RowCol, DefaultExposurePos pos)> InitilizeExposurePos(int rows, int cols)
+        private IEnumerable<(ValueTuple<int, int> RowCol, DefaultExposurePos pos)> InitializeExposurePos(int rows, int cols)
         {
             List<ValueTuple<ValueTuple<int, int>, DefaultExposurePos>> results = new List<ValueTuple<ValueTuple<int, int>, DefaultExposurePos>>();
 
@@ -585,8 +584,8 @@ namespace Zennenex.Services.Job
                 InitializeLocalInfo();
 
                 ZennenexContext.ClearAlignment();
-                RestTableLayerSide();
-                // Runs after RestTableLayerSide because the one-side check looks up the layer by
+                ResetTableLayerSide();
+                // Runs after ResetTableLayerSide because the one-side check looks up the layer by
                 // each table's FirstLayerSide.
                 CheckFlyPhotoConditions(TableManager.Instance.Tables.Where(i => i.Enable).ToList(), CurrentJob);
                 CurrentJobLoaded?.Invoke(this, EventArgs.Empty);
@@ -606,7 +605,7 @@ namespace Zennenex.Services.Job
             }
         }
 
-        private void RestTableLayerSide()
+        private void ResetTableLayerSide()
         {
             TableManager.Instance.Tables.ForAll(c =>
             {
@@ -651,7 +650,7 @@ namespace Zennenex.Services.Job
                     {
                         // If no layer matches the table's first side, the lookup returns null and
                         // there is no exposure time to check.
-                        var layer = layers.Where(c => c.LayerSide == table.FirstLayerSide).Select(c => c).FirstOrDefault();
+                        var layer = layers.Where(c => c.LayerSide == table.FirstLayerSide).FirstOrDefault();
                         if (layer != null && !(layer.ExposureTime >= result.FlyPhotoExposureLower && layer.ExposureTime <= result.FlyPhotoExposureUp))
                         {
                             errMsgsingle += $"当前料号[{layer.LayerSide}]的曝光时间为[{layer.ExposureTime}]";
@@ -731,24 +730,24 @@ namespace Zennenex.Services.Job
         public IEnumerable<EntityMarkInfo> LoadMarks()
         {
             var mks = CurrentJob.GetMarks().ToList();
-            var state = mks.Count;
+            var markCount = mks.Count;
             //判断
             if (CurrentJob.JobType == JobType.Normal)
             {
-                if (NeedAlignment && state < 3)
+                if (NeedAlignment && markCount < 3)
                 {
-                    var message = RX.GetString("ZENNENEX_SERVICE_MARKS_COUNT_MSG", state, CurrentJob.Name);
+                    var message = RX.GetString("ZENNENEX_SERVICE_MARKS_COUNT_MSG", markCount, CurrentJob.Name);
                     RaiseAlarm(7013, message, AlarmLevel.Error, AlarmRelease.Ok);
-                    throw new JobServiceException((uint)7013, message);
+                    throw new JobServiceException(7013, message);
                 }
             }
             else
             {
-                if (NeedAlignment && state < 2)
+                if (NeedAlignment && markCount < 2)
                 {
-                    var message = RX.GetString("ZENNENEX_SERVICE_MARKS_COUNT_MSG", state, CurrentJob.Name);
+                    var message = RX.GetString("ZENNENEX_SERVICE_MARKS_COUNT_MSG", markCount, CurrentJob.Name);
                     RaiseAlarm(7013, message, AlarmLevel.Error, AlarmRelease.Ok);
-                    throw new JobServiceException((uint)7013, message);
+                    throw new JobServiceException(7013, message);
                 }
             }
 

@@ -24,20 +24,20 @@ namespace Zennenex.Services.Workflow {
             // Each listed character is removed from the name before it becomes part of the file
             // path, so a name holding "/", "\\" or ":" cannot leave the exposures folder. Both
             // ASCII and full-width forms are listed.
-            string[] ms = new string[]{ "?","？","、","[","]","{","}",":","<",">","|","\\","#","(","（",")","）","+","_","+","'","&","^","!","~",";","，",",","。","】","【","|","/"};
-            foreach (string m in ms) {
-                if (logName.Contains(m))
-                    logName = logName.Replace(m, string.Empty);
+            string[] invalidChars = new string[]{ "?","？","、","[","]","{","}",":","<",">","|","\\","#","(","（",")","）","+","_","+","'","&","^","!","~",";","，",",","。","】","【","|","/"};
+            foreach (string c in invalidChars) {
+                if (logName.Contains(c))
+                    logName = logName.Replace(c, string.Empty);
             }
 
             // The timestamp suffix separates files for the same name, e.g. "Run" opened at
             // 14:03:05 on 2024-01-02 gives "Run20240102.140305.txt". Two opens of one name within
             // the same second append to one file.
-            string _path = string.Format("{0}\\{1}{2:yyyyMMdd.HHmmss}.txt", path, logName, XTimer.Now);
+            string filePath = string.Format("{0}\\{1}{2:yyyyMMdd.HHmmss}.txt", path, logName, XTimer.Now);
             // AutoFlush pushes every line to disk as it is written, so the log holds everything up
             // to a crash without an explicit flush. The file is shared for writing, so a second
             // open of the same file while the first is still open appends too.
-            _streamWriter = new StreamWriter(new FileStream(_path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite), Encoding.Default) { AutoFlush = true };
+            _streamWriter = new StreamWriter(new FileStream(filePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite), Encoding.Default) { AutoFlush = true };
         }
 
         public TraceLevel TraceLevel { get; set; }

@@ -261,7 +261,7 @@ namespace Zennenex.Services.Workflow
                 // opened, and there must be at least one.
                 if (fanTriggers.Count() > 0 && fanTriggers.All(s => s.Opened))
                 {
-                    ZennenexHandle.StartNew(CheckBlowMachinOverTime);
+                    ZennenexHandle.StartNew(CheckBlowMachineOverTime);
                 }
 
                 var fans = e.Switches.Where(s => s.SwitchType == SwitchType.Fan);

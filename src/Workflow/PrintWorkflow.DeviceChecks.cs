@@ -75,7 +75,7 @@ namespace Zennenex.Services.Workflow
             });
         }
 
-        private void CheckBlowMachinOverTime()
+        private void CheckBlowMachineOverTime()
         {
             // The flag keeps a second caller from starting another polling loop while one is
             // already watching the blower.
@@ -219,7 +219,7 @@ namespace Zennenex.Services.Workflow
         {
             List<ICoordinate> coors = new List<ICoordinate>();
             List<List<string>> list = new List<List<string>>();
-            List<string> sPlace = new List<string>();
+            List<string> places = new List<string>();
             int i = 0;
             string str = null;
             // Coordinates with no platform are reported alone; the camera and axis checks below
@@ -227,9 +227,9 @@ namespace Zennenex.Services.Workflow
             if (CoorManager.Instance.Coordinates.Any(c => c.PlatformName == null))
             {
                 list.Add(CoorManager.Instance.Coordinates.Where(c => c.PlatformName == null).Select(d => d.Name).ToList());
-                sPlace.Add("平台");
+                places.Add("平台");
             }
-            if (sPlace.Count == 0)
+            if (places.Count == 0)
             {
                 foreach (var item in tables)
                 {
@@ -240,22 +240,22 @@ namespace Zennenex.Services.Workflow
                 if (coors.Any(c => c.DownCamera == null))
                 {
                     list.Add(coors.Where(c => c.DownCamera == null).Select(d => d.Name).ToList());
-                    sPlace.Add("底部相机");
+                    places.Add("底部相机");
                 }
                 if (coors.Any(c => c.X == null))
                 {
                     list.Add(coors.Where(c => c.X == null).Select(d => d.Name).ToList());
-                    sPlace.Add("X轴");
+                    places.Add("X轴");
                 }
                 if (coors.Any(c => c.Y == null))
                 {
                     list.Add(coors.Where(c => c.Y == null).Select(d => d.Name).ToList());
-                    sPlace.Add("Y轴");
+                    places.Add("Y轴");
                 }
                 if (coors.Any(c => c.Z == null))
                 {
                     list.Add(coors.Where(c => c.Z == null).Select(d => d.Name).ToList());
-                    sPlace.Add("Z轴");
+                    places.Add("Z轴");
                 }
             }
             // The list and the place names are filled in the same order, so index i ties each name
@@ -268,13 +268,13 @@ namespace Zennenex.Services.Workflow
                     {
                         // Axis labels contain the character for axis and get the longer message
                         // that also mentions the axis being disabled.
-                        if (sPlace[i].Contains("轴"))
+                        if (places[i].Contains("轴"))
                         {
-                            str = str + "坐标系【" + coorName + "】未绑定【" + sPlace[i] + "】或对应的【" + sPlace[i] + "】未启用，请检查坐标系选项与轴配置选项！\r\n";
+                            str = str + "坐标系【" + coorName + "】未绑定【" + places[i] + "】或对应的【" + places[i] + "】未启用，请检查坐标系选项与轴配置选项！\r\n";
                         }
                         else
                         {
-                            str = str + "坐标系【" + coorName + "】未绑定【" + sPlace[i] + "】，请检查坐标系选项！\r\n";
+                            str = str + "坐标系【" + coorName + "】未绑定【" + places[i] + "】，请检查坐标系选项！\r\n";
                         }
                     }
                 }
@@ -308,7 +308,7 @@ namespace Zennenex.Services.Workflow
         /// The check runs on its own handle; callers wait on it and read the table's Step, which is
         /// set to the cancel value on failure.
         /// </summary>
-        private Kernal.Thread.ZennenexHandle CheckVacuum(ITableConfiguration _platform)
+        private Kernal.Thread.ZennenexHandle CheckVacuum(ITableConfiguration table)
         {
             return Kernal.Thread.ZennenexHandle.StartNew(() =>
             {
@@ -323,9 +323,9 @@ namespace Zennenex.Services.Workflow
                     {
                         str += "压力传感器【" + sensor.Name + "】未绑定平台！\r\n";
                     }
-                    MessWaitConfirm(_platform, "警告", str, false);
-                    Info(_platform.Name,str);
-                    _platform.Step = "取消曝光";
+                    MessWaitConfirm(table, "警告", str, false);
+                    Info(table.Name,str);
+                    table.Step = "取消曝光";
                 }
                 else
                 {
@@ -337,20 +337,20 @@ namespace Zennenex.Services.Workflow
                         
                         // Only the first sensor bound to this table is read; if none is bound, the
                         // check passes.
-                        var s=sensors.FirstOrDefault(it => it.PlatformName == _platform.Name);
+                        var s=sensors.FirstOrDefault(it => it.PlatformName == table.Name);
                         // Higher readings mean weaker vacuum here; a reading above the standard
                         // fails.
                         if (s!=null && s.Refresh() > JudgeConfiguration.Instance.ValveStandard)
                         {
-                            str = string.Format("{0} 真空度:{1:F3} Kpa,管控值:{2:F3} Kpa 达不到基准值", _platform.Name,s.Refresh(), JudgeConfiguration.Instance.ValveStandard);
+                            str = string.Format("{0} 真空度:{1:F3} Kpa,管控值:{2:F3} Kpa 达不到基准值", table.Name,s.Refresh(), JudgeConfiguration.Instance.ValveStandard);
                             str += OnlineConfiguration.Instance.NeedMeasure ? "\r\n问题解决后再放一张板测量涨缩" : string.Empty;
                             // The confirmation waits with the online auto time limit before the
                             // alarm is raised and exposure cancelled.
-                            MessWaitConfirm(_platform, "警告", str, false, OnlineConfiguration.Instance.OnlineAutoNotExpTime);
+                            MessWaitConfirm(table, "警告", str, false, OnlineConfiguration.Instance.OnlineAutoNotExpTime);
                             {
                                 this.RaiseAlarm(7102, str, AlarmLevel.Error, AlarmRelease.Manual, null);
-                                Info(_platform.Name,str);
-                                _platform.Step = "取消曝光";
+                                Info(table.Name,str);
+                                table.Step = "取消曝光";
                             }
                         }
                     }
@@ -359,16 +359,16 @@ namespace Zennenex.Services.Workflow
                         // With no vacuum sensor, the valve switch state is checked instead, using
                         // the bottom valve for tables of other types.
                         var switchController = PluginHelper.QueryPlugins<Plugin.Common.Plugins.Electrolic.Switch.ISwitchController>(FilterAddonState.Enabled).FirstOrDefault();
-                        if (switchController.Switches.Any(s => s.SwitchType == (_platform.TableType == TableType.Table ? Plugin.Common.Plugins.Electrolic.Switch.SwitchType.VacuumValve : Plugin.Common.Plugins.Electrolic.Switch.SwitchType.VacuumValve_Down)))
+                        if (switchController.Switches.Any(s => s.SwitchType == (table.TableType == TableType.Table ? Plugin.Common.Plugins.Electrolic.Switch.SwitchType.VacuumValve : Plugin.Common.Plugins.Electrolic.Switch.SwitchType.VacuumValve_Down)))
                         {
-                            if (!(((_platform.TableType == Product.TableType.Table) ? switchController?.IsOpen(Plugin.Common.Plugins.Electrolic.Switch.SwitchType.VacuumValve) : switchController?.IsOpen(Plugin.Common.Plugins.Electrolic.Switch.SwitchType.VacuumValve_Down)) ?? false) && JudgeConfiguration.Instance.ValveAuto)
+                            if (!(((table.TableType == Product.TableType.Table) ? switchController?.IsOpen(Plugin.Common.Plugins.Electrolic.Switch.SwitchType.VacuumValve) : switchController?.IsOpen(Plugin.Common.Plugins.Electrolic.Switch.SwitchType.VacuumValve_Down)) ?? false) && JudgeConfiguration.Instance.ValveAuto)
                             {
-                                str = _platform.Name + "真空度达不到基准值";
+                                str = table.Name + "真空度达不到基准值";
                                 str += OnlineConfiguration.Instance.NeedMeasure ? "\r\n问题解决后再放一张板测量涨缩" : string.Empty;
                                 this.RaiseAlarm(7102, str, AlarmLevel.Error, AlarmRelease.Manual, null);
-                                Info(_platform.Name,str);
-                                MessWaitConfirm(_platform, "警告", str, false, OnlineConfiguration.Instance.OnlineAutoNotExpTime);
-                                _platform.Step = "取消曝光";
+                                Info(table.Name,str);
+                                MessWaitConfirm(table, "警告", str, false, OnlineConfiguration.Instance.OnlineAutoNotExpTime);
+                                table.Step = "取消曝光";
                             }
                         }
                         else

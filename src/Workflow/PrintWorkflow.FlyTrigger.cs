@@ -73,7 +73,7 @@ namespace Zennenex.Services.Workflow
                 var sampleCoordinate = FirstRowMarks[0].Coordinate;
                 var vel = sampleCoordinate.Y.MaxVelocity;
                 var exposuretime = JobProviderService.Instance.Layers[platform.CurrentLayserSide].ExposureTime;
-                Info(platform.Name, "飞拍-相机曝光值的补偿参数  photoOffset:{0},vel:{1},exposuretime{2}", photoOffset, vel, exposuretime);
+                Info(platform.Name, "飞拍-相机曝光值的补偿参数  Photo_Offset:{0},vel:{1},exposuretime{2}", photoOffset, vel, exposuretime);
                 foreach (List<RuntimeMarkInfo> group in groupedMarks)
                 {
                     try
