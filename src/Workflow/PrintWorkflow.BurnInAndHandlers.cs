@@ -148,7 +148,7 @@ namespace Zennenex.Services.Workflow
         {
             foreach (var coord in CoorManager.Instance.Coordinates)
             {
-                var c = coord.GetIdealPos();
+                coord.GetIdealPos();
             }
             if (SystemConfiguration.Instance.ExposureXPos == ExposureXPos.OutFrame)
             {

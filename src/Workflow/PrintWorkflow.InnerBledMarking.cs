@@ -54,14 +54,14 @@ namespace Zennenex.Services.Workflow
 
         /// <summary>
         /// Burns the marks: lights the BLEDs for the resist's BLED time (s) and switches them off,
-        /// timed on WatchBledSup for the table. Nothing is done when there are none.
+        /// timed on BledMarkingWatches for the table. Nothing is done when there are none.
         /// </summary>
         private void InnerASideOpenBled(ITableConfiguration table, BledDoInnerMark[] bleds)
         {
             if (bleds == null || bleds.Length == 0)
                 return;
             var controller = PluginHelper.QueryPlugin<IBLedController>(FilterAddonState.ValidWork);
-            var watch = WatchBledSup.AddOrUpdate(table.Name, n => Stopwatch.StartNew(), (n, w) => { w.Restart(); return w; });
+            var watch = BledMarkingWatches.AddOrUpdate(table.Name, n => Stopwatch.StartNew(), (n, w) => { w.Restart(); return w; });
             try
             {
                 foreach (var b in bleds)

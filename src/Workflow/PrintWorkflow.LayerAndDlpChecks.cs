@@ -167,8 +167,8 @@ namespace Zennenex.Services.Workflow
             // GridSizeY is rounded to four decimals, and the Y ratio is scaled by rounded/raw so
             // the controllers see the rounded grid size. For example, 0.01368 becomes 0.0137, so
             // dmdY is about 1.00146 times the average.
-            var dmdSizeY_I = (int)Math.Round(dmdSizeY / 0.0001) * 0.0001;
-            var dmdY = dmdSizeY_I / dmdSizeY * average;
+            var roundedDmdSizeY = (int)Math.Round(dmdSizeY / 0.0001) * 0.0001;
+            var dmdY = roundedDmdSizeY / dmdSizeY * average;
             foreach (var c in dlpControllers)
             {
                 // When the configuration turns averaging off, the X ratio comes from the

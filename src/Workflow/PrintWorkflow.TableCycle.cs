@@ -833,7 +833,7 @@ namespace Zennenex.Services.Workflow
 
                             case "计算对位结果":
                                 {
-                                    var tupleMarks2 = ZennenexContext.Get<IDictionary<RegionMatrixTuple, List<RuntimeMarkInfo>>>(
+                                    var tupleMarks = ZennenexContext.Get<IDictionary<RegionMatrixTuple, List<RuntimeMarkInfo>>>(
                                         table.Name, "tupleMarks");
 
                                     Info(table.Name, "Dump Mark Infos:");
@@ -847,7 +847,7 @@ namespace Zennenex.Services.Workflow
                                     // Only regions with at least one matched mark are passed on,
                                     // and only their matched marks. If no region qualifies, the
                                     // cycle is cancelled.
-                                    var passedMarks = tupleMarks2.Where(c => c.Value.Where(m => m.Matched).Count() != 0).ToDictionary(
+                                    var passedMarks = tupleMarks.Where(c => c.Value.Where(m => m.Matched).Count() != 0).ToDictionary(
                                         tm => tm.Key, tm => (IReadOnlyList<RuntimeMarkInfo>)tm.Value.Where(ma => ma.Matched).ToList().AsReadOnly());
 
                                     if (passedMarks.Count == 0)
@@ -909,8 +909,8 @@ namespace Zennenex.Services.Workflow
                                             table.Step = "再次确认对位结果";
                                             break;
                                         }
-                                        var alignmentResult2 = ZennenexContext.Get<IDictionary<(RectD, RectD), AlignmentResult>>(table.Name, "alignmentResult");
-                                        var ars = alignmentResult2.Where(ar => ar.Value != null && ar.Value.Matrix != null && ar.Value.Marks != null).Select(ar => ar.Value).ToList();
+                                        var alignmentResult = ZennenexContext.Get<IDictionary<(RectD, RectD), AlignmentResult>>(table.Name, "alignmentResult");
+                                        var ars = alignmentResult.Where(ar => ar.Value != null && ar.Value.Matrix != null && ar.Value.Marks != null).Select(ar => ar.Value).ToList();
                                         Parallel.ForEach(ars, item =>
                                         {
                                             AlignmentService.Instance.CalculateJEPE(table, item, true);
@@ -966,22 +966,22 @@ namespace Zennenex.Services.Workflow
 
                             case "对位窗口弹出":
                                 {
-                                    var alignmentResult1 = ZennenexContext.Get<IDictionary<(RectD, RectD), AlignmentResult>>(table.Name, "alignmentResult");
+                                    var alignmentResult = ZennenexContext.Get<IDictionary<(RectD, RectD), AlignmentResult>>(table.Name, "alignmentResult");
 
-                                    var marks = alignmentResult1.SelectMany(r => r.Value.Marks).ToList();
-                                    var peErros1 = ZennenexContext.Get<List<ZennenexPEError>>(table.Name, "peErros");
-                                    var jeErrors1 = ZennenexContext.Get<List<ZennenexJEError>>(table.Name, "jeErrors");
-                                    double jeLimit1 = Math.Abs(JobProviderService.Instance.CurrentJob.RegistrationJE);
-                                    double peLimit1 = Math.Abs(JobProviderService.Instance.CurrentJob.RegistrationPE);
-                                    double scaleLimit1 = Math.Abs(JudgeConfiguration.Instance.ScaleJudge);
+                                    var marks = alignmentResult.SelectMany(r => r.Value.Marks).ToList();
+                                    var peErros = ZennenexContext.Get<List<ZennenexPEError>>(table.Name, "peErros");
+                                    var jeErrors = ZennenexContext.Get<List<ZennenexJEError>>(table.Name, "jeErrors");
+                                    double jeLimit = Math.Abs(JobProviderService.Instance.CurrentJob.RegistrationJE);
+                                    double peLimit = Math.Abs(JobProviderService.Instance.CurrentJob.RegistrationPE);
+                                    double scaleLimit = Math.Abs(JudgeConfiguration.Instance.ScaleJudge);
                                     // The review window is modal and can cancel the cycle when
                                     // confirmation is forced, when a limit is exceeded, or when a
                                     // mark is unmatched. Otherwise the result is only displayed.
-                                    if (AlignmentConfiguration.Instance.ManualConfirm == true || (scaleLimit1 > Global.Epsilon && peErros1.Any(pe => Math.Abs(pe.TS - 1) > scaleLimit1 / 10000)) ||
+                                    if (AlignmentConfiguration.Instance.ManualConfirm == true || (scaleLimit > Global.Epsilon && peErros.Any(pe => Math.Abs(pe.TS - 1) > scaleLimit / 10000)) ||
                                            marks.Any(m => m.Matched == false) ||
-                                                 (jeLimit1 > Global.Epsilon && jeErrors1.Any(je => Math.Abs(je.JED) > jeLimit1)) || (peLimit1 > Global.Epsilon && peErros1.Any(pe => Math.Abs(pe.PED) > peLimit1)))//判断JE PE值，允许HMI弹窗
+                                                 (jeLimit > Global.Epsilon && jeErrors.Any(je => Math.Abs(je.JED) > jeLimit)) || (peLimit > Global.Epsilon && peErros.Any(pe => Math.Abs(pe.PED) > peLimit)))//判断JE PE值，允许HMI弹窗
                                     {
-                                        if (AlignmentService.Instance.OnAlignmentResultManualConfirm(table, alignmentResult1))
+                                        if (AlignmentService.Instance.OnAlignmentResultManualConfirm(table, alignmentResult))
                                         {
                                             table.Step = "再次确认对位结果";
                                         }
@@ -992,7 +992,7 @@ namespace Zennenex.Services.Workflow
                                     }
                                     else
                                     {
-                                        AlignmentService.Instance.OnAlignmentResultManualConfirmOnlyShow(alignmentResult1);
+                                        AlignmentService.Instance.OnAlignmentResultManualConfirmOnlyShow(alignmentResult);
                                         table.Step = "再次确认对位结果";
                                     }
                                 }

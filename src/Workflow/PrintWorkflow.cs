@@ -132,7 +132,7 @@ namespace Zennenex.Services.Workflow
         private bool calibrationFlowRunning = false;
         #region 流程
 
-        public ConcurrentDictionary<string, Stopwatch> WatchBledSup = new ConcurrentDictionary<string, Stopwatch>();
+        public ConcurrentDictionary<string, Stopwatch> BledMarkingWatches = new ConcurrentDictionary<string, Stopwatch>();
         /// <summary>
         /// 曝光流程啟動
         /// </summary>
