@@ -1187,10 +1187,10 @@ namespace Zennenex.Services.Workflow
                                     // Only the first motion group's scan start is used for
                                     // pre-positioning. Its Y is cached for the next cycle's Y
                                     // pre-move.
-                                    ZennenexHandle handle_x = table.CoordExpose.X.BeginMoveTo(stripResult.FirstOrDefault().Key.ScanStart.X);
+                                    ZennenexHandle moveXHandle = table.CoordExpose.X.BeginMoveTo(stripResult.FirstOrDefault().Key.ScanStart.X);
                                     ZennenexContext.SetNextMoveLocation(table.Name, "XmoveToExposureStartPos", stripResult.FirstOrDefault().Key.ScanStart.X);
                                     Zennenex.Kernal.Utity.Cache.Set<double>(table.Name + "ScanStartY", stripResult.FirstOrDefault().Key.ScanStart.Y);
-                                    ZennenexContext.Set(table.Name, "XmoveToExposureStartPos", handle_x);
+                                    ZennenexContext.Set(table.Name, "XmoveToExposureStartPos", moveXHandle);
                                     ZennenexContext.Get<ZennenexHandle>(table.Name, "SwitchPEG")?.WaitDone(5000);
                                     table.Step = "判断是否超数";
                                 }
@@ -1434,7 +1434,7 @@ namespace Zennenex.Services.Workflow
                                         // failed or throwing print still shuts them off. The
                                         // handle is stored without a table name so that the next
                                         // DLP check of either table waits for it.
-                                        var handle_closelaser = ZennenexHandle.StartNew(() =>
+                                        var closeLaserHandle = ZennenexHandle.StartNew(() =>
                                                 {
                                                     TraceBegin(table.Name, "closelaser", "关闭激光器...");
                                                     PluginHelper.QueryPlugins<ILaserController>().LongParallelForEach(l => l.CloseLaser());
@@ -1444,7 +1444,7 @@ namespace Zennenex.Services.Workflow
                                                     dlpController.Float();
                                                     dlpController.SetTrigerSource(TriggerSource.Encoder);
                                                 });
-                                        ZennenexContext.Set("dlpResetHandle", handle_closelaser);
+                                        ZennenexContext.Set("dlpResetHandle", closeLaserHandle);
 
                                         // With fixed exposure X, the axis starts moving toward the
                                         // other table's cached scan start X, or its own when
